@@ -1,0 +1,5 @@
+using prineTia.Framework;
+
+namespace prineTia.Translator.LabPro
+{
+}

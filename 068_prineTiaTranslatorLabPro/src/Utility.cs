@@ -1,0 +1,6 @@
+using prineTia.Framework;
+
+
+namespace prineTia.Translator.LabPro
+{   
+}

@@ -1,0 +1,3 @@
+namespace prineTia.Translator.LabProt {
+
+}
