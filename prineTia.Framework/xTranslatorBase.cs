@@ -1,0 +1,76 @@
+using System;
+
+namespace prineTia.Framework
+{
+    /// <summary>
+    /// A translator: it talks to its device through its connector (m_Connector) and to the data
+    /// server through the engine (PostToParent).
+    /// </summary>
+    public abstract class xTranslatorBase : xPluginBase
+    {
+        /// <summary>The module's connector; the engine sets it before initializing the translator.</summary>
+        public xConnectorBase m_Connector;
+
+        private eLinkState m_LinkState = eLinkState.Idle;
+
+        /// <summary>Raised with a packet's uid when the connector has written it.</summary>
+        public event Action<Guid> OnPacketSent;
+
+        protected xTranslatorBase(xModule module_, xParamDictionary params_, IPluginActivator activator_)
+            : base(module_, params_, activator_)
+        {
+        }
+
+        public eLinkState LinkState
+        {
+            get { return m_LinkState; }
+            set
+            {
+                m_LinkState = value;
+                m_log.Debug2("LinkState transition: eLinkState.{0}", value);
+            }
+        }
+
+        protected abstract void InitializeTranslator();
+        protected abstract void DestroyTranslator();
+
+        protected override void InitializePlugin() => InitializeTranslator();
+        protected override void DestroyPlugin() => DestroyTranslator();
+
+        protected override void Dispatch(xmIMessage xm_)
+        {
+            if (xm_ is xmPacketSent sent)
+                OnPacketSent?.Invoke(sent.PacketUid);
+            else
+                base.Dispatch(xm_);
+        }
+
+        public void WriteDataToConnector(Guid resourceUid_, Guid packetUid_, PacketBuffer pb_)
+        {
+            m_Connector.Post(new xmSendData(ModuleUid, resourceUid_, packetUid_, pb_));
+        }
+
+        public void WriteDataToConnector(Guid resourceUid_, PacketBuffer pb_)
+        {
+            WriteDataToConnector(resourceUid_, Guid.NewGuid(), pb_);
+        }
+
+        /// <summary>Reports the outcome of the message refMessageUid_ names to the data server.</summary>
+        public void SendStatusMessage(Guid refMessageUid_, kvStatusCode statusCode_, string message_, kvErrorCode errorCode_ = kvErrorCode.NONE, xParamDictionary params_ = null)
+        {
+            var xwm = new xwmStatus
+            {
+                SendingEntityUidType = kvKey.Module,
+                SendingEntityUid = ModuleUid,
+                RecipientEntityUid = ConfigDb.Instance.QuaritoDataServerUid,
+                SourceDeviceUid = ModuleUid,
+                RefMessageUid = refMessageUid_,
+                StatusCode = statusCode_,
+                ErrorCode = errorCode_,
+                Message = message_,
+                Params = params_ ?? new xParamDictionary()
+            };
+            PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, xwm));
+        }
+    }
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using prineTia.Engine;
+using prineTia.Framework;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace prineTia.Tests
+{
+    /// <summary>
+    /// Starts the engine in-process from settings text, with the data server played on a loopback
+    /// port through the framework's own wire serialization.
+    /// </summary>
+    public sealed class EngineHarness : IDisposable
+    {
+        public static readonly Guid EngineUid = Guid.NewGuid();
+        public static readonly Guid DataServerUid = Guid.NewGuid();
+
+        public readonly string Dir;
+        public ConfigDb Config;
+        private xEngine m_engine;
+        private TcpListener m_ds;
+        private TcpClient m_link;
+        private readonly BlockingCollection<xWireMessageBase> m_received = new BlockingCollection<xWireMessageBase>();
+
+        /// <summary>A harness in a new folder, or in dir_ to start again where another stopped.</summary>
+        public EngineHarness(string dir_ = null)
+        {
+            Dir = dir_ ?? Path.Combine(Path.GetTempPath(), "prineTia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>Writes the settings (header, then modules_), starts the engine and waits for its link.</summary>
+        public void Start(string modules_)
+        {
+            m_ds = new TcpListener(IPAddress.Loopback, 0);
+            m_ds.Start();
+            string settings = Path.Combine(Dir, "engine.settings");
+            File.WriteAllText(settings,
+                $"EngineUid = {EngineUid}\nQuaritoDataServerUid = {DataServerUid}\nDatabaseDir = db\n" +
+                $"DataServerPort = {((IPEndPoint)m_ds.LocalEndpoint).Port}\n" + modules_);
+            Config = ConfigDb.Load(settings);
+            m_engine = new xEngine(Config);
+            m_engine.Start();
+            m_link = m_ds.AcceptTcpClient();
+            new Thread(ReadProc) { IsBackground = true }.Start();
+        }
+
+        private void ReadProc()
+        {
+            var ps = new xWireParseState();
+            var buf = new byte[8192];
+            try
+            {
+                int n;
+                while ((n = m_link.GetStream().Read(buf, 0, buf.Length)) > 0)
+                {
+                    var pb = new PacketBuffer();
+                    pb.Write(buf, n);
+                    ps.AppendData(pb);
+                    while (ps.TryParseHeader())
+                        m_received.Add(xWireMessageBase.Deserialize(ps));
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>Sends a wire message from the data server to the module named.</summary>
+        public void SendFromDataServer(Guid moduleUid_, xWireMessageBase xwm_)
+        {
+            xwm_.SendingEntityUid = DataServerUid;
+            xwm_.RecipientEntityUid = moduleUid_;
+            var data = xwm_.Serialize();
+            m_link.GetStream().Write(data, 0, data.Length);
+        }
+
+        /// <summary>The next wire message of type T that reaches the data server, passing over others.</summary>
+        public T WaitFor<T>(int seconds_ = 20) where T : xWireMessageBase
+        {
+            var until = DateTime.Now.AddSeconds(seconds_);
+            while (m_received.TryTake(out var xwm, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+                if (xwm is T t)
+                    return t;
+            throw new TimeoutException("No " + typeof(T).Name + " reached the data server");
+        }
+
+        public void Stop()
+        {
+            m_engine?.Stop();
+            m_engine = null;
+            m_link?.Close();
+            m_ds?.Stop();
+        }
+
+        public void Dispose() => Stop();
+    }
+
+    /// <summary>A device played on a loopback port: it accepts connections and keeps what they send.</summary>
+    public sealed class DevicePlayer : IDisposable
+    {
+        public readonly int Port;
+        private readonly TcpListener m_listener;
+        private readonly MemoryStream m_data = new MemoryStream();
+
+        public DevicePlayer(int port_ = 0)
+        {
+            m_listener = new TcpListener(IPAddress.Loopback, port_);
+            m_listener.Start();
+            Port = ((IPEndPoint)m_listener.LocalEndpoint).Port;
+            new Thread(AcceptProc) { IsBackground = true }.Start();
+        }
+
+        private void AcceptProc()
+        {
+            try
+            {
+                for (; ; )
+                {
+                    var client = m_listener.AcceptTcpClient();
+                    new Thread(() =>
+                    {
+                        var buf = new byte[4096];
+                        int n;
+                        try
+                        {
+                            while ((n = client.GetStream().Read(buf, 0, buf.Length)) > 0)
+                                lock (m_data)
+                                    m_data.Write(buf, 0, n);
+                        }
+                        catch (Exception) { }
+                    }) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception) { }
+        }
+
+        /// <summary>What has arrived, once at least count_ bytes are there (or the time is up).</summary>
+        public byte[] WaitForBytes(int count_, int seconds_ = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds_);
+            for (; ; Thread.Sleep(100))
+                lock (m_data)
+                    if (m_data.Length >= count_ || DateTime.Now > until)
+                        return m_data.ToArray();
+        }
+
+        public void Dispose() => m_listener.Stop();
+    }
+}
