@@ -88,6 +88,8 @@ namespace prineTia.Framework
         public void Write(byte[] data_) => Write(data_, data_.Length);
         public void Write(byte b_) => Write(new[] { b_ }, 1);
         public void Write(char c_) => Write((byte)c_);
+        public void Write(eAstmControlChar c_) => Write((byte)c_);
+        public void Write(PacketBuffer pb_, int start_, int count_) => Write(pb_.GetRangeCopy(start_, count_));
         public void Write(PacketBuffer pb_) => Write(pb_.GetRangeCopy(0, pb_.Length));
         public void Write(Guid g_) => Write(g_.ToByteArray());
         public void Write(int v_) => Write(BitConverter.GetBytes(v_));
@@ -100,6 +102,8 @@ namespace prineTia.Framework
         {
             WriteBlobWithLen(PacketEncoding.GetBytes(s_));
         }
+
+        public void WriteBlobWithLen(PacketBuffer pb_) => WriteBlobWithLen(pb_.GetRangeCopy(0, pb_.Length));
 
         public void WriteBlobWithLen(byte[] data_)
         {
@@ -143,6 +147,9 @@ namespace prineTia.Framework
 
         public string GetRangeCopyAsString(int start_, int count_) => PacketEncoding.GetString(GetRangeCopy(start_, count_));
 
+        /// <summary>The bytes from start_ up to and including end_.</summary>
+        public byte[] GetRangeCopyUpto(int start_, int end_) => GetRangeCopy(start_, end_ - start_ + 1);
+
         public void RemoveRange(int start_, int count_)
         {
             if (start_ < 0 || count_ < 0 || start_ + count_ > m_len)
@@ -169,6 +176,12 @@ namespace prineTia.Framework
         }
 
         public int GetPatternPosition(byte pattern_) => GetPatternPosition(0, pattern_);
+        /// <summary>A lone number is the byte to find, not a start.</summary>
+        public int GetPatternPosition(int pattern_) => GetPatternPosition(0, (byte)pattern_);
+
+        public int GetPatternPosition(int start_, string pattern_, Encoding encoding_) => GetPatternPosition(start_, encoding_.GetBytes(pattern_));
+        public int GetPatternPosition(int start_, string pattern_) => GetPatternPosition(start_, pattern_, PacketEncoding.StringEncoding);
+        public int GetPatternPosition(string pattern_, Encoding encoding_) => GetPatternPosition(0, pattern_, encoding_);
 
         public override string ToString() => GetRangeCopyAsString(0, m_len);
     }

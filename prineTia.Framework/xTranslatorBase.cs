@@ -55,6 +55,13 @@ namespace prineTia.Framework
             WriteDataToConnector(resourceUid_, Guid.NewGuid(), pb_);
         }
 
+        public void WriteDataToConnector(Guid resourceUid_, eAstmControlChar c_)
+        {
+            var pb = new PacketBuffer();
+            pb.Write(c_);
+            WriteDataToConnector(resourceUid_, pb);
+        }
+
         /// <summary>Reports the outcome of the message refMessageUid_ names to the data server.</summary>
         public void SendStatusMessage(Guid refMessageUid_, kvStatusCode statusCode_, string message_, kvErrorCode errorCode_ = kvErrorCode.NONE, xParamDictionary params_ = null)
         {

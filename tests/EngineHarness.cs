@@ -44,6 +44,13 @@ namespace prineTia.Tests
             return port;
         }
 
+        /// <summary>A module section of the settings: the translator with a TCP connector to port_, then "key = value" lines.</summary>
+        public static string Module(Guid uid_, string name_, string translatorType_, int port_, params string[] lines_)
+        {
+            return $"[module]\nuid = {uid_}\nname = {name_}\ndescription = {name_} under test\ntranslator = {translatorType_}\n" +
+                   $"connector = prineTia.Engine.cnTcpStream, prineTia.Engine\nconnector.port = {port_}\n" + string.Join("\n", lines_) + "\n";
+        }
+
         /// <summary>Writes the settings (header, then modules_), starts the engine and waits for its link.</summary>
         public void Start(string modules_)
         {
@@ -111,12 +118,16 @@ namespace prineTia.Tests
         public void Dispose() => Stop();
     }
 
-    /// <summary>A device played on a loopback port: it accepts connections and keeps what they send.</summary>
+    /// <summary>
+    /// A device played on a loopback port: it accepts the connector's connections, keeps what they
+    /// send, and sends on the latest one.
+    /// </summary>
     public sealed class DevicePlayer : IDisposable
     {
         public readonly int Port;
         private readonly TcpListener m_listener;
         private readonly MemoryStream m_data = new MemoryStream();
+        private TcpClient m_client;
 
         public DevicePlayer(int port_ = 0)
         {
@@ -133,6 +144,7 @@ namespace prineTia.Tests
                 for (; ; )
                 {
                     var client = m_listener.AcceptTcpClient();
+                    m_client = client;
                     new Thread(() =>
                     {
                         var buf = new byte[4096];
@@ -150,16 +162,47 @@ namespace prineTia.Tests
             catch (Exception) { }
         }
 
+        /// <summary>Sends on the latest connection, once the connector has connected.</summary>
+        public void Send(byte[] data_)
+        {
+            var until = DateTime.Now.AddSeconds(10);
+            while (m_client == null && DateTime.Now < until)
+                Thread.Sleep(50);
+            m_client.GetStream().Write(data_, 0, data_.Length);
+        }
+
+        public void Send(string text_) => Send(PacketEncoding.GetBytes(text_));
+
         /// <summary>What has arrived, once at least count_ bytes are there (or the time is up).</summary>
         public byte[] WaitForBytes(int count_, int seconds_ = 20)
         {
             var until = DateTime.Now.AddSeconds(seconds_);
-            for (; ; Thread.Sleep(100))
+            for (; ; Thread.Sleep(50))
                 lock (m_data)
                     if (m_data.Length >= count_ || DateTime.Now > until)
                         return m_data.ToArray();
         }
 
-        public void Dispose() => m_listener.Stop();
+        /// <summary>Takes what has arrived, once it contains text_ (or the time is up).</summary>
+        public string TakeText(string text_, int seconds_ = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds_);
+            for (; ; Thread.Sleep(50))
+                lock (m_data)
+                {
+                    string s = PacketEncoding.GetString(m_data.ToArray());
+                    if (s.Contains(text_) || DateTime.Now > until)
+                    {
+                        m_data.SetLength(0);
+                        return s;
+                    }
+                }
+        }
+
+        public void Dispose()
+        {
+            m_listener.Stop();
+            m_client?.Close();
+        }
     }
 }

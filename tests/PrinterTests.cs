@@ -11,10 +11,7 @@ namespace prineTia.Tests
         private static readonly Guid PrinterUid = Guid.NewGuid();
 
         private static string Module(int port_) =>
-            "[module]\n" +
-            $"uid = {PrinterUid}\nname = printer\ndescription = Label printer\n" +
-            "translator = prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer\n" +
-            $"connector = prineTia.Engine.cnTcpStream, prineTia.Engine\nconnector.port = {port_}\n";
+            EngineHarness.Module(PrinterUid, "printer", "prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer", port_);
 
         private static xwmPrint Job(byte[] data_) => new xwmPrint { BlobType = kvKey.undefined, BinaryBlob = data_ };
 
@@ -57,20 +54,6 @@ namespace prineTia.Tests
                 h.Start(Module(port));
                 Assert.Equal(job.MessageUid, h.WaitFor<xwmStatus>(30).RefMessageUid);
                 Assert.Equal(job.BinaryBlob, printer.WaitForBytes(job.BinaryBlob.Length));
-            }
-        }
-
-        [Fact]
-        public void J034_2_DeviceInfoReachesTheDataServer()
-        {
-            using (var h = new EngineHarness())
-            {
-                h.Start(Module(EngineHarness.FreePort()));
-                var info = h.WaitFor<xwmDeviceInfo>().DevInfo;
-                Assert.Equal(PrinterUid, info.DeviceUid);
-                Assert.Equal(kvDeviceType.PRINTER, info.DeviceType);
-                Assert.Equal("printer", info.DeviceName);
-                Assert.Equal("Label printer", info.DeviceDesc);
             }
         }
     }

@@ -527,9 +527,10 @@ namespace prineTia.Translator.TosohG8
         {
             int bufferLen = pb_.Length;
             
-            // The checksum is computed over the accumulated frame buffer, not over the packet just
-            // received, so the buffer must already hold the frame from STX through ETX.
-            byte cksmCalc = CxChecksum(buffer.GetRangeCopy(0, buffer.Length), 0, buffer.Length);
+            // The checksum is computed over the accumulated frame buffer from STX through ETX, not
+            // over the packet just received; a checksum byte after ETX in the buffer is not summed.
+            int sumLen = buffer.GetPatternPosition((byte)eAstmControlChar.ETX) + 1;
+            byte cksmCalc = CxChecksum(buffer.GetRangeCopy(0, sumLen), 0, sumLen);
 
             // OPTION
             string strValidateCheckSum = m_params.ParamString("validate_checksum", "Yes");
@@ -670,7 +671,7 @@ namespace prineTia.Translator.TosohG8
         //
         private xAstmStorage ProcessResult(xAstmStorage storage_)
         {
-            return Storage;
+            return storage_;
         }
 
         //=====================================================================================

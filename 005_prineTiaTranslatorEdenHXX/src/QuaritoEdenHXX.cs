@@ -176,6 +176,10 @@ namespace prineTia.Translator.EdenHXX
 
                 patient.f04_LabId = lotNumber;
 
+                // ParseResults adds the results to the first order, identified by the QC flag id.
+                patient.Orders.Add(new xAstmOrder(xAstm));
+                patient.Orders[0].f03_SpecimenIds.Add(qcFlagId);
+
                 // The default type "11" set above applies unless level is "L" (10) or "H" (12).
                 switch(level)
                 {

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace prineTia.Framework
+{
+    /// <summary>A queued ASTM message (an order or result) kept in a DiskBackedSyncList.</summary>
+    public class xAstmQueueEntry : IDiskQueueEntry
+    {
+        public Guid MessageUid { get => ((IDiskQueueEntry)this).DQE_EntryUid; set => ((IDiskQueueEntry)this).DQE_EntryUid = value; }
+        public DateTime Timestamp { get => ((IDiskQueueEntry)this).DQE_Timestamp; set => ((IDiskQueueEntry)this).DQE_Timestamp = value; }
+        public kvStatusCode Status { get => DQE_Status; set => DQE_Status = value; }
+        /// <summary>The assembly-qualified type of the wire message the entry came in.</summary>
+        public string ContainerXwmType { get; set; } = string.Empty;
+        public xAstmStorage Storage { get; set; }
+
+        Guid IDiskQueueEntry.DQE_EntryUid { get; set; }
+        DateTime IDiskQueueEntry.DQE_Timestamp { get; set; }
+        public kvStatusCode DQE_Status { get; set; }
+
+        void IDiskQueueEntry.DQE_Serialize(PacketBuffer pb_)
+        {
+            pb_.Write(MessageUid);
+            pb_.WriteStringWithLen(ContainerXwmType);
+            Storage.Serialize(pb_);
+        }
+
+        void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
+        {
+            MessageUid = pb_.ReadGuid();
+            ContainerXwmType = pb_.ReadStringWithLen();
+            Storage = new xAstmStorage();
+            Storage.Deserialize(pb_, true);
+        }
+    }
+
+    public static class xAstmUtil
+    {
+        /// <summary>The first queued entry with an order for the specimen id (or patient id), or null.</summary>
+        public static xAstmQueueEntry makeQueue(string specimenId_, SyncList<xAstmQueueEntry> buffer_)
+        {
+            string id = (specimenId_ ?? string.Empty).Trim();
+            return buffer_.Find(e => e.Storage != null && e.Storage.Header.Patients.Any(p =>
+                p.f03_PracticeId.Trim() == id && id.Length > 0 || p.Orders.Any(o => o.ContainsSpecimen(id)))).FirstOrDefault();
+        }
+
+        /// <summary>Every queued entry, in queue order.</summary>
+        public static List<xAstmQueueEntry> makeQueueList(SyncList<xAstmQueueEntry> buffer_)
+        {
+            return buffer_.Find(e => e.Storage != null);
+        }
+
+        public static xAstmQueueEntry findQueueEntry(Guid messageUid_, SyncList<xAstmQueueEntry> buffer_)
+        {
+            return buffer_.Find(e => e.MessageUid == messageUid_).FirstOrDefault();
+        }
+    }
+
+    /// <summary>The control characters of the device links.</summary>
+    public enum eAstmControlChar : byte
+    {
+        Osc = 0x01,
+        STX = 0x02,
+        ETX = 0x03,
+        EOT = 0x04,
+        ENQ = 0x05,
+        ACK = 0x06,
+        LF = 0x0A,
+        FF = 0x0C,
+        CR = 0x0D,
+        Eol = 0x0D,
+        NAK = 0x15,
+        ETB = 0x17,
+        FS = 0x1C,
+    }
+}

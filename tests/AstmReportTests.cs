@@ -1,0 +1,164 @@
+using System;
+using System.Linq;
+using System.Threading;
+using prineTia.Framework;
+using Xunit;
+
+namespace prineTia.Tests
+{
+    internal static class Astm
+    {
+        /// <summary>The ASTM storage a results message carries.</summary>
+        public static xAstmStorage Of(xwmResults results_)
+        {
+            var astm = new xAstmStorage();
+            Assert.True(astm.Deserialize(new PacketBuffer(results_.BinaryBlob)));
+            return astm;
+        }
+    }
+
+    /// <summary>005 EdenHXX: ';'-field lines, one message up to END_RESULT.</summary>
+    public class EdenHXXTests
+    {
+        private static string Message(string mode_, Func<int, string> line_)
+        {
+            var lines = Enumerable.Range(0, 40).Select(i => "X;" + i).ToArray();
+            lines[2] = "Date;2026-12-13";
+            lines[3] = "Time;10:15:00";
+            lines[4] = "Mode;" + mode_;
+            for (int i = 0; i < 40; i++)
+                lines[i] = line_(i) ?? lines[i];
+            return string.Join("\r", lines) + "\rEND_RESULT\r";
+        }
+
+        private static string Result(int i_) => $"T{i_};{i_}.5;g/dL; ;a;b;c;d";
+
+        [Fact]
+        public void J005_1_PatientAndQcResultsAreForwarded()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "eden", "prineTia.Translator.EdenHXX.QuaritoEdenHXX, prineTia.Translator.EdenHXX", dev.Port));
+                string patient = Message("Normal", i => i == 7 ? "Sid;S100" : i == 8 ? "Pid;P200" : i == 12 ? "Dob;1970-01-02" : i >= 20 ? Result(i) : null);
+                // sent in two pieces: the message is complete only at END_RESULT
+                dev.Send(patient.Substring(0, 100));
+                dev.Send(patient.Substring(100));
+                var astm = Astm.Of(h.WaitFor<xwmResults>());
+                var p = astm.Header.Patients[0];
+                Assert.Equal("P200", p.f03_PracticeId);
+                Assert.Equal(new DateTime(1970, 1, 2), p.f08_DOB);
+                Assert.Equal("S100", p.Orders[0].f03_SpecimenIds[0]);
+                Assert.Equal(new DateTime(2026, 12, 13, 10, 15, 0), p.Orders[0].f23_ResultsReportTimestamp);
+                Assert.Equal(20, p.Orders[0].Results.Count);
+                Assert.Equal("T20", p.Orders[0].Results[0].f03_TestIds[0].c04_TestCode);
+                Assert.Equal(20.5.ToString(), p.Orders[0].Results[0].f04_ResulValues[0]);
+
+                dev.Send(Message("QC", i => i == 7 ? "LotNo;LOT9" : i == 10 ? "Level;H" : i >= 16 && i < 36 ? Result(i) : null));
+                var qc = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
+                Assert.Equal("12", qc.f36x_PatientType);
+                Assert.Equal("LOT9", qc.f04_LabId);
+                Assert.Equal("1213101500LOT9", qc.Orders[0].f03_SpecimenIds[0]);
+                Assert.Equal("T16", qc.Orders[0].Results[0].f03_TestIds[0].c04_TestCode);
+            }
+        }
+    }
+
+    /// <summary>036 Streck ESR: a printout, sent bottom line first and reversed, ended by a "*" line.</summary>
+    public class StreckESRTests
+    {
+        [Fact]
+        public void J036_1_PrintoutResultIsForwarded()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "esr", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", dev.Port,
+                    "param.run_date_format = dd/MM/yyyy", "param.run_time_format = HH:mm"));
+                string printout = "\n*\nSTRECK ESR-Auto Plus\n13/12/2026 09:41\n------\nSample ID:S555\n\nESR mm/hr:17\n";
+                dev.Send("\n");
+                Thread.Sleep(300);
+                dev.Send(new string(printout.Reverse().ToArray()));
+                var o = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0];
+                Assert.Equal("S555", o.f03_SpecimenIds[0]);
+                Assert.Equal("ESR", o.Results[0].f03_TestIds[0].c04_TestCode);
+                Assert.Equal("17", o.Results[0].f04_ResulValues[0]);
+                Assert.Equal(new DateTime(2026, 12, 13, 9, 41, 0), o.Results[0].f13_CompletedTimestamp);
+            }
+        }
+    }
+
+    /// <summary>087 Waters HPLC: a printed report, one result message per sample.</summary>
+    public class WatersHPLCTests
+    {
+        [Fact]
+        public void J087_1_ReportSamplesAreForwardedOneByOne()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "hplc", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", dev.Port));
+                dev.Send("Printed Mon Dec 14 10:15:00 2026\r\n\tID\tName\tng/mL\r\n" +
+                         "Sample Name: Smith  Sample ID: S1\r\n1\tS1\tVitD\t25.4\r\n2\tS1\tVitB\t\r\n" +
+                         "Sample Name: Jones  Sample ID: S2\r\n1\tS2\tVitD\t31.0\r\n");
+                var first = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
+                var second = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
+                Assert.Equal("Smith", first.f06_Patient.c01_LastName);
+                Assert.Equal(new[] { "S1", "S1" }, first.Orders.Select(o => o.f03_SpecimenIds[0]));
+                Assert.Equal(new[] { "25.4", "0" }, first.Orders.Select(o => o.Results[0].f04_ResulValues[0]));
+                Assert.Equal("ng/mL", first.Orders[0].Results[0].f05_Units);
+                Assert.Equal(new DateTime(2026, 12, 14, 10, 15, 0), first.Orders[0].f23_ResultsReportTimestamp);
+                Assert.Equal("Jones", second.f06_Patient.c01_LastName);
+                Assert.Equal("31.0", second.Orders[0].Results[0].f04_ResulValues[0]);
+            }
+        }
+    }
+
+    /// <summary>031 CoagSense: the POCT1-A dialogue (HEL, DST, REQ, OBS, EOT, END).</summary>
+    public class CoagsenseTests
+    {
+        private static string Hdr(string id_) => $"<HDR><HDR.control_id V=\"{id_}\"/><HDR.version_id V=\"POCT1\"/></HDR>";
+
+        [Fact]
+        public void J031_1_DialogueForwardsInrAndQcResults()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "coag", "prineTia.Translator.Coagsense.QuaritoCoagsense, prineTia.Translator.Coagsense", dev.Port));
+                dev.Send("<HEL.R01>" + Hdr("101") + "</HEL.R01>");
+                Assert.Contains("<ACK.ack_control_id V = \"101\"/>", dev.TakeText("</ACK.R01>"));
+                dev.Send("<DST.R01>" + Hdr("102") + "</DST.R01>");
+                Assert.Contains("<ACK.ack_control_id V = \"102\"/>", dev.TakeText("</ACK.R01>"));
+                Assert.Contains("<REQ.request_cd V = \"ROBS\" />", dev.TakeText("</REQ.R01>"));
+                dev.Send("<OBS.R01>" + Hdr("103") +
+                         "<SVC><SVC.observation_dttm V=\"2026-12-13T08:30:00\"/><PT><PT.patient_id V=\"PT77\"/>" +
+                         "<OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"2.4\" U=\"INR\"/><OBS.interpretation_cd V=\"N\"/></OBS>" +
+                         "</PT></SVC></OBS.R01>");
+                Assert.Contains("<ACK.ack_control_id V = \"103\"/>", dev.TakeText("</ACK.R01>"));
+                var p = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
+                Assert.Equal("PT77", p.f03_PracticeId);
+                Assert.Equal("PT77", p.Orders[0].f03_SpecimenIds[0]);
+                Assert.Equal("INR", p.Orders[0].Results[0].f03_TestIds[0].c04_TestCode);
+                Assert.Equal("2.4", p.Orders[0].Results[0].f04_ResulValues[0]);
+                Assert.Equal(new DateTime(2026, 12, 13, 8, 30, 0), p.Orders[0].Results[0].f13_CompletedTimestamp);
+
+                dev.Send("<OBS.R02>" + Hdr("104") +
+                         "<SVC><SVC.observation_dttm V=\"2026-12-13T08:40:00\"/><CTC><CTC.name V=\"CTRL\"/><CTC.level_cd V=\"HIGH\"/>" +
+                         "<OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"3.1\" U=\"INR\"/><OBS.qualitative_value V=\"PASS\"/></OBS></CTC>" +
+                         "<RGT><RGT.lot_number V=\"LOT42\"/></RGT></SVC></OBS.R02>");
+                var qc = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
+                Assert.Equal("12", qc.f36x_PatientType);
+                Assert.Equal("LOT42", qc.f04_LabId);
+                Assert.Equal("3.1", qc.Orders[0].Results[0].f04_ResulValues[0]);
+
+                dev.Send("<EOT.R01>" + Hdr("105") + "</EOT.R01>");
+                Assert.Contains("<END.R01>", dev.TakeText("</END.R01>"));
+            }
+        }
+    }
+}
