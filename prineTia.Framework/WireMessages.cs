@@ -12,6 +12,7 @@ namespace prineTia.Framework
         Results,
         Order,
         Print,
+        InboundResults,
     }
 
     /// <summary>
@@ -27,6 +28,7 @@ namespace prineTia.Framework
             { kvMessageType.Results, typeof(xwmResults) },
             { kvMessageType.Order, typeof(xwmOrder) },
             { kvMessageType.Print, typeof(xwmPrint) },
+            { kvMessageType.InboundResults, typeof(xwmInboundResults) },
         };
 
         public Guid MessageUid { get; set; } = Guid.NewGuid();
@@ -207,6 +209,25 @@ namespace prineTia.Framework
             DevInfo.DeviceType = (kvDeviceType)pb_.ReadInt32();
             DevInfo.DeviceName = pb_.ReadStringWithLen();
             DevInfo.DeviceDesc = pb_.ReadStringWithLen();
+        }
+    }
+
+    /// <summary>Results that came in from an outside system (an HL7 interface or a dropped file), on their way to the data server.</summary>
+    public class xwmInboundResults : xwmBlobMessage
+    {
+        /// <summary>The file the results came from, if any.</summary>
+        public string FileName { get; set; }
+
+        protected override void SerializeDerived(PacketBuffer pb_)
+        {
+            base.SerializeDerived(pb_);
+            pb_.WriteStringWithLen(FileName);
+        }
+
+        protected override void DeserializeDerived(PacketBuffer pb_)
+        {
+            base.DeserializeDerived(pb_);
+            FileName = pb_.ReadStringWithLen();
         }
     }
 }
