@@ -152,6 +152,7 @@ namespace prineTia.Tests
                 Assert.Equal("AA", ack.MSA_Segment.f01_AcknowledgementCode);
                 Assert.Equal("ORD0001", ack.MSA_Segment.f02_MessageControlId);
                 Assert.Equal("ACK^O01", ack.f09_MessageType);
+                Assert.InRange((ack.f07_Timestamp - DateTimeOffset.Now).TotalMinutes, -5, 5);
 
                 h.SendFromDataServer(uid, new xwmResults { BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.Oru) });
                 Assert.Equal(Hl7Kit.Oru, peer.ReceiveAndAck());

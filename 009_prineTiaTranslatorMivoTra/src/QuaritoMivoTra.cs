@@ -17,7 +17,7 @@ namespace prineTia.Translator.MivoTra
         {
             // Timestamps in HL7 messages handled by this translator use this pattern: date, time,
             // four fractional-second digits, then the UTC offset.
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
         }
         #endregion
 

@@ -13,7 +13,7 @@ namespace prineTia.Translator.GenericResultsOut
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
             // Each code map is created only when its parameter is true, with "true" passed as the
             // fallback value. A map that is not created here is left as the base class holds it.
             if (m_params.ParamBool("xlate_race", "true"))

@@ -12,7 +12,7 @@ namespace prineTia.Translator.PrivoNor
 
 		protected override void InitializeHl7Translator()
 		{
-			m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+			m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
 			// Each map is built only when its flag is on, and the flag defaults to "true". When
 			// the flag is off, the field is not assigned here.
