@@ -84,7 +84,6 @@ namespace prineTia.Framework
 
         public string c01_PointOfCare { get => Get(1); set => Set(1, value); }
         public string c02_Room { get => Get(2); set => Set(2, value); }
-        public string c03_Bed { get => Get(3); set => Set(3, value); }
         public string c04_FacilityName { get => Get(4); set => Set(4, value); }
         public string c09_LocationsDescription { get => Get(9); set => Set(9, value); }
     }

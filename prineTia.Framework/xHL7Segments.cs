@@ -194,7 +194,6 @@ namespace prineTia.Framework
         public xHL7DH f05_ReceivingApplication { get => GetType(5, s => new xHL7DH(s)); set => SetType(5, value); }
         public xHL7DH f06_ReceivingFacility { get => GetType(6, s => new xHL7DH(s)); set => SetType(6, value); }
         public DateTimeOffset f07_Timestamp { get => GetTimestamp(7); set => SetTimestamp(7, value); }
-        public string f08_Security { get => GetField(8); set => SetField(8, value); }
         public string f09_MessageType { get => GetField(9); set => SetField(9, value); }
         public string f10_MessageControlId { get => GetField(10); set => SetField(10, value); }
         public string f11_ProcessingId { get => GetField(11); set => SetField(11, value); }
@@ -231,10 +230,9 @@ namespace prineTia.Framework
 
         protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { PV1 }, INX, new[] { GTX }, OBR, ORC);
 
-        public string f01_SetId { get => GetField(1); set => SetField(1, value); }
+        public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_PatientIdExternal { get => GetField(2); set => SetField(2, value); }
         public string f03_PatientIdInternal { get => GetField(3); set => SetField(3, value); }
-        public string f04_AlternatePatientId { get => GetField(4); set => SetField(4, value); }
         public xHL7PatientInfo f05_Patient { get => GetType(5, s => new xHL7PatientInfo(s)); set => SetType(5, value); }
         public DateTimeOffset f07_DOB { get => GetTimestamp(7); set => SetTimestamp(7, value); }
         public string f08_sex { get => GetField(8); set => SetField(8, value); }
@@ -264,9 +262,8 @@ namespace prineTia.Framework
     {
         public xHL7Insurance(xHL7Storage storage_) : base(storage_, "IN1") { }
 
-        public string f01_SetId { get => GetField(1); set => SetField(1, value); }
+        public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f03_CarrierCode { get => GetField(3); set => SetField(3, value); }
-        public string f17_InsuredRelationship { get => GetField(17); set => SetField(17, value); }
     }
 
     /// <summary>GT1.</summary>
@@ -274,8 +271,7 @@ namespace prineTia.Framework
     {
         public xHL7Guarantor(xHL7Storage storage_) : base(storage_, "GT1") { }
 
-        public string f01_SetId { get => GetField(1); set => SetField(1, value); }
-        public string f11_Relationship { get => GetField(11); set => SetField(11, value); }
+        public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
     }
 
     /// <summary>ORC, with its OBRs.</summary>
@@ -306,7 +302,7 @@ namespace prineTia.Framework
 
         protected override IEnumerable<xHL7SegmentBase> Children() => Join(DG1, OBX);
 
-        public string f01_SetId { get => GetField(1); set => SetField(1, value); }
+        public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_PlacerOrderNumber { get => GetField(2); set => SetField(2, value); }
         public string f03_FillerOrderNumber { get => GetField(3); set => SetField(3, value); }
         public string f05_Priority { get => GetField(5); set => SetField(5, value); }
@@ -324,7 +320,7 @@ namespace prineTia.Framework
     {
         public xHL7Result(xHL7Storage storage_) : base(storage_, "OBX") { }
 
-        public string f01_SetId { get => GetField(1); set => SetField(1, value); }
+        public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_ValueType { get => GetField(2); set => SetField(2, value); }
         public string f04_ObservationSubIn { get => GetField(4); set => SetField(4, value); }
         public string f05_ResultValues { get => GetField(5); set => SetField(5, value); }
@@ -336,7 +332,7 @@ namespace prineTia.Framework
     {
         public xHL7DG1(xHL7Storage storage_) : base(storage_, "DG1") { }
 
-        public string f01_SetId { get => GetField(1); set => SetField(1, value); }
+        public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_CodingMethod { get => GetField(2); set => SetField(2, value); }
     }
 }

@@ -84,7 +84,7 @@ namespace prineTia.Tests
             var s = Hl7Kit.Parse(Hl7Kit.Orm + "ORC|NW|ACC201\rOBR|1|ACC201||TSH\rOBX|1|ST|Q1||yes\r");
             var pat = s.Header.Patients[0];
             Assert.Equal("555^^^EMR", pat.f03_PatientIdInternal);
-            Assert.Equal("1", pat.INX.Single().f17_InsuredRelationship);
+            Assert.Equal("1", pat.INX.Single().GetField(17));
             Assert.Equal(new[] { "ACC200", "ACC201" }, pat.ORC.Select(o => o.f02_PlacerOrderNumber));
             Assert.Equal("R53.83^Fatigue^I10", pat.ORC[0].OBR[0].DG1.Single().GetField(3));
             Assert.Equal("yes", pat.ORC[1].OBR[0].OBX.Single().f05_ResultValues);
