@@ -358,6 +358,7 @@ namespace prineTia.Framework
     {
         OpenResource,
         CloseResource,
+        ProxyReady,
     }
 
 }

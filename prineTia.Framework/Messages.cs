@@ -125,6 +125,7 @@ namespace prineTia.Framework
         }
 
         public string Message { get; set; }
+        public xParamDictionary Params { get; set; } = new xParamDictionary();
     }
 
     /// <summary>A connector reports a failure of the link or of one resource.</summary>

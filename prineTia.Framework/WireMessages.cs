@@ -12,6 +12,9 @@ namespace prineTia.Framework
         Results,
         Order,
         Print,
+        Fax,
+        RpcRequest,
+        RpcResponse,
     }
 
     /// <summary>
@@ -27,6 +30,9 @@ namespace prineTia.Framework
             { kvMessageType.Results, typeof(xwmResults) },
             { kvMessageType.Order, typeof(xwmOrder) },
             { kvMessageType.Print, typeof(xwmPrint) },
+            { kvMessageType.Fax, typeof(xwmFax) },
+            { kvMessageType.RpcRequest, typeof(xwmRpcRequest) },
+            { kvMessageType.RpcResponse, typeof(xwmRpcResponse) },
         };
 
         public Guid MessageUid { get; set; } = Guid.NewGuid();

@@ -56,7 +56,7 @@ namespace prineTia.Connector.ClientFax
         private Guid m_ProxyRpcServerUid;
         private xRpcApi m_rpc;
 
-        private Mutex m_mtxStopProxyProcess;
+        private xNamedMutex m_mtxStopProxyProcess;
         private ThreadProcImpl m_thdProxyStopMutex;
 
         private ManualResetEvent m_evtFaxProxyReady;
@@ -224,10 +224,10 @@ namespace prineTia.Connector.ClientFax
                     m_log.Debug1("Using FaxManJr proxy stop mutex: " + inclProxyStopMtxName);
                     // Created already owned by this thread; the proxy gets the name through --mtx
                     // and its release is the shutdown signal.
-                    m_mtxStopProxyProcess = new Mutex(true, inclProxyStopMtxName);
+                    m_mtxStopProxyProcess = new xNamedMutex(true, inclProxyStopMtxName);
                     var proxyProcStartInfo = new ProcessStartInfo()
                     {
-                        FileName = "prineTia.Connector.ClientFax.FaxManJrProxy.exe",
+                        FileName = Path.Combine(Path.GetDirectoryName(typeof(cnClientFax).Assembly.Location), "prineTia.Connector.ClientFax.FaxManJrProxy.exe"),
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true,
                         ErrorDialog = false,
@@ -342,11 +342,45 @@ namespace prineTia.Connector.ClientFax
             xWireMessageBase xwm_
         )
         {
-            // Picks the HandleRpcMessage overload for the runtime type; only the object overload
-            // exists, so every incoming RPC message gets a failure response.
+            // Picks the HandleRpcMessage overload for the runtime type; a message with no overload
+            // of its own gets a failure response.
             return HandleRpcMessage(xwm_ as dynamic);
 
         } // OnMessage
+
+        // ------------------------------------------------------------------------
+        // ----
+        // The proxy's first call: its RPC server is up, under the uid it sends from.
+        private xWireMessageBase HandleRpcMessage
+        (
+            xwmRpcRequest xwm_
+        )
+        {
+            if (xwm_.RequestCode != kvRequestCode.ProxyReady)
+                return HandleRpcMessage((object)xwm_);
+
+            m_ProxyRpcServerUid = xwm_.SendingEntityUid;
+            m_evtFaxProxyReady.Set();
+            return new xwmRpcResponse() { StatusCode = kvStatusCode.Success };
+
+        } // HandleRpcMessage
+
+        // ------------------------------------------------------------------------
+        // ----
+        // A fax's outcome from the proxy goes to the translator: sent as a status report, failed
+        // as an error; both carry the fax's message_uid.
+        private xWireMessageBase HandleRpcMessage
+        (
+            xwmStatus xwm_
+        )
+        {
+            if (xwm_.StatusCode == kvStatusCode.CONTINUE)
+                PostToParent(new xmStatusReport(ModuleUid, xwm_.StatusCode, xwm_.Message) { Params = xwm_.Params });
+            else
+                PostToParent(new xmError(ModuleUid, xwm_.Message) { Params = xwm_.Params });
+            return new xwmRpcResponse() { StatusCode = kvStatusCode.Success };
+
+        } // HandleRpcMessage
 
         // ------------------------------------------------------------------------
         // ----
