@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using prineTia.Engine;
 using prineTia.Framework;
@@ -98,6 +100,13 @@ namespace prineTia.Tests
                 if (xwm is T t)
                     return t;
             throw new TimeoutException("No " + typeof(T).Name + " reached the data server");
+        }
+
+        /// <summary>The translator the engine runs for a module (to reach its state and its connector).</summary>
+        public xTranslatorBase Translator(Guid moduleUid_)
+        {
+            var field = typeof(xEngine).GetField("m_translators", BindingFlags.NonPublic | BindingFlags.Instance);
+            return ((Dictionary<Guid, xTranslatorBase>)field.GetValue(m_engine))[moduleUid_];
         }
 
         public void Stop()

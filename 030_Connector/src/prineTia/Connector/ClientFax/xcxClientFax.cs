@@ -227,7 +227,7 @@ namespace prineTia.Connector.ClientFax
                     m_mtxStopProxyProcess = new xNamedMutex(true, inclProxyStopMtxName);
                     var proxyProcStartInfo = new ProcessStartInfo()
                     {
-                        FileName = Path.Combine(Path.GetDirectoryName(typeof(cnClientFax).Assembly.Location), "prineTia.Connector.ClientFax.FaxManJrProxy.exe"),
+                        FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prineTia.Connector.ClientFax.FaxManJrProxy.exe"),
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true,
                         ErrorDialog = false,
