@@ -13,6 +13,9 @@ namespace prineTia.Framework
         Order,
         Print,
         InboundResults,
+        Fax,
+        RpcRequest,
+        RpcResponse,
     }
 
     /// <summary>
@@ -29,6 +32,9 @@ namespace prineTia.Framework
             { kvMessageType.Order, typeof(xwmOrder) },
             { kvMessageType.Print, typeof(xwmPrint) },
             { kvMessageType.InboundResults, typeof(xwmInboundResults) },
+            { kvMessageType.Fax, typeof(xwmFax) },
+            { kvMessageType.RpcRequest, typeof(xwmRpcRequest) },
+            { kvMessageType.RpcResponse, typeof(xwmRpcResponse) },
         };
 
         public Guid MessageUid { get; set; } = Guid.NewGuid();
