@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace prineTia.Framework
 {
@@ -37,6 +38,42 @@ namespace prineTia.Framework
         public int DataServerPort;
         public xParamDictionary Settings = new xParamDictionary();
         public List<xModule> Modules = new List<xModule>();
+
+        /// <summary>
+        /// Writes a module's translator params into the settings file: each "param.X" line is
+        /// replaced, or added at the end of the module's section.
+        /// </summary>
+        public void InsertOrReplaceParams(xParamDictionary params_, string moduleName_)
+        {
+            lock (this)
+            {
+                var module = Modules.First(m => m.module_name == moduleName_);
+                var lines = File.ReadAllLines(SettingsFile).ToList();
+                int start = -1, end = lines.Count;
+                for (int i = 0; i < lines.Count; i++)
+                {
+                    string line = lines[i].Trim();
+                    if (line.Equals("[module]", StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (start >= 0) { end = i; break; }
+                        continue;
+                    }
+                    if (line.StartsWith("name") && line.Contains("=") && line.Substring(line.IndexOf('=') + 1).Trim() == moduleName_
+                        && line.Substring(0, line.IndexOf('=')).Trim().Equals("name", StringComparison.OrdinalIgnoreCase))
+                        start = i;
+                }
+                foreach (var kv in params_)
+                {
+                    module.translator_params[kv.Key] = kv.Value;
+                    int at = lines.FindIndex(start, end - start, l => l.Contains("=") && l.Substring(0, l.IndexOf('=')).Trim().Equals("param." + kv.Key, StringComparison.OrdinalIgnoreCase));
+                    if (at >= 0)
+                        lines[at] = $"param.{kv.Key} = {kv.Value}";
+                    else
+                        lines.Insert(end++, $"param.{kv.Key} = {kv.Value}");
+                }
+                File.WriteAllLines(SettingsFile, lines);
+            }
+        }
 
         public static ConfigDb Load(string path_)
         {

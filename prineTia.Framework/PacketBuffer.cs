@@ -35,11 +35,19 @@ namespace prineTia.Framework
             m_len = data_.Length;
         }
 
+        /// <summary>A buffer over data_; multicastBuffer_ false makes it a copy of its own.</summary>
+        public PacketBuffer(byte[] data_, bool multicastBuffer_, int unused_ = 0) : this(data_, takeOwnership_: multicastBuffer_)
+        {
+        }
+
         public PacketBuffer(PacketBuffer other_) : this(other_.GetRangeCopy(0, other_.Length), true)
         {
         }
 
         public int Length => m_len;
+
+        /// <summary>True when every byte has been read.</summary>
+        public bool AtEndOfStream => m_len == 0;
 
         /// <summary>The bytes held, as one array of exactly Length bytes.</summary>
         public byte[] RawUnsafeBuffer
@@ -133,6 +141,7 @@ namespace prineTia.Framework
         public DateTime ReadDateTime() => DateTime.FromBinary(ReadInt64());
         public Guid ReadGuid() => new Guid(ReadBytes(16));
         public string ReadStringWithLen() => PacketEncoding.GetString(ReadBytes(ReadInt32()));
+        public string ReadStringWithLen(int length_) => PacketEncoding.GetString(ReadBytes(length_));
         public byte[] ReadBlobWithLen() => ReadBytes(ReadInt32());
         #endregion Read
 

@@ -54,6 +54,35 @@ namespace prineTia.Framework
         {
             return buffer_.Find(e => e.MessageUid == messageUid_).FirstOrDefault();
         }
+
+        private static xParamDictionary ParamsOf(string moduleName_)
+        {
+            return ConfigDb.Instance.Modules.First(m => m.module_name == moduleName_).translator_params;
+        }
+
+        /// <summary>
+        /// The module's map of a LIS test code (c04, else c01) to the device's, from its param
+        /// "map.CODE"; null when the test has no map or an empty one.
+        /// </summary>
+        public static xMap mapEnabledResult(string moduleName_, xAstmTestInfo test_)
+        {
+            string code = test_.c04_TestCode.Length > 0 ? test_.c04_TestCode : test_.c01_TestId;
+            string dst = ParamsOf(moduleName_).ParamString("map." + code, string.Empty);
+            return dst.Length == 0 ? null : new xMap { src_code = code, dst_code = dst };
+        }
+
+        /// <summary>The module's entry for a control's lab id, param "control.LABID", split at commas.</summary>
+        public static string[] mapControl(string moduleName_, string labId_)
+        {
+            return ParamsOf(moduleName_).ParamString("control." + labId_, string.Empty).Split(',');
+        }
+    }
+
+    /// <summary>One test code map of a module.</summary>
+    public class xMap
+    {
+        public string src_code;
+        public string dst_code;
     }
 
     /// <summary>The control characters of the device links.</summary>

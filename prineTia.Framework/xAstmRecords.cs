@@ -25,11 +25,14 @@ namespace prineTia.Framework
         public List<xAstmPatient> Patients { get; set; } = new List<xAstmPatient>();
         public List<xAstmQuery> Queries { get; set; } = new List<xAstmQuery>();
 
+        /// <summary>When true, the header is written with its delimiters alone.</summary>
+        public bool shortHeader { get; set; }
+
         internal override string SerializeRecord(int sequenceNr_)
         {
             if (f10_ReceiverID == null)
                 f10_ReceiverID = new xAstmReceiverIdInfo(m_storage);
-            var fields = base.SerializeRecord(sequenceNr_).Split(m_storage.FieldDelimiter).ToList();
+            var fields = shortHeader ? new List<string> { RecordTypeId } : base.SerializeRecord(sequenceNr_).Split(m_storage.FieldDelimiter).ToList();
             if (fields.Count < 2)
                 fields.Add(string.Empty);
             fields[1] = new string(new[] { m_storage.RepeatDelimiter, m_storage.ComponentDelimiter, m_storage.EscapeDelimiter });
@@ -61,7 +64,7 @@ namespace prineTia.Framework
         public int f02_SequenceNr;
         public string f03_PracticeId = string.Empty;
         public string f04_LabId = string.Empty;
-        public string f05_PatientId3 = string.Empty;
+        public string f05_SSN = string.Empty;
         public xAstmPatientInfo f06_Patient;
         public string f07_MothersMaidenName = string.Empty;
         public DateTime f08_DOB;
@@ -70,10 +73,21 @@ namespace prineTia.Framework
         public string f11_Address = string.Empty;
         public string f13_Phone = string.Empty;
         public xAstmSerializableList<xAstmPhysicianInfo> f14_Physicians = new xAstmSerializableList<xAstmPhysicianInfo>();
+        public string f15_VisitId = string.Empty;
         public string f26_Location = string.Empty;
+        public string f35_DoseCat = string.Empty;
         public string f36x_PatientType = string.Empty;
 
         public List<xAstmOrder> Orders { get; set; } = new List<xAstmOrder>();
+
+        /// <summary>The format of the date of birth (field 8), when it is not the storage's.</summary>
+        public string FormatDateTime_f08 { get; set; }
+
+        /// <summary>When true, the visit id (field 15) is written as it is, its component delimiters kept.</summary>
+        public bool componentVisit { get; set; }
+
+        internal override string FormatOf(int field_) => field_ == 8 ? FormatDateTime_f08 : null;
+        internal override bool IsRaw(int field_) => field_ == 15 && componentVisit;
 
         public xAstmPatient Clone(xAstmStorage storage_, bool deep_ = true)
         {

@@ -135,6 +135,12 @@ namespace prineTia.Framework
             return pb_;
         }
 
+        /// <summary>A timestamp format of one field, when it is not the storage's.</summary>
+        internal virtual string FormatOf(int field_) => null;
+
+        /// <summary>True for a text field written as it is, delimiters and all.</summary>
+        internal virtual bool IsRaw(int field_) => false;
+
         internal virtual string SerializeRecord(int sequenceNr_)
         {
             var fields = new List<string> { RecordTypeId };
@@ -147,7 +153,9 @@ namespace prineTia.Framework
                 object v = xAstmLayout.Get(m.Item3, this);
                 if (m.Item1 == 2 && m.Item3.Name == "f02_SequenceNr")
                     v = (v is int n && n > 0) ? n : sequenceNr_;
-                string text = m_storage.FormatField(v);
+                string text = IsRaw(m.Item1) ? (string)v : v is DateTime d && FormatOf(m.Item1) != null
+                    ? (d == DateTime.MinValue ? string.Empty : d.ToString(FormatOf(m.Item1), CultureInfo.InvariantCulture))
+                    : m_storage.FormatField(v);
                 if (m.Item2 > 0)
                 {
                     // fNNcM_: component M of field NN
@@ -177,7 +185,7 @@ namespace prineTia.Framework
                     var comps = text.Split(m_storage.ComponentDelimiter);
                     text = m.Item2 <= comps.Length ? comps[m.Item2 - 1] : string.Empty;
                 }
-                xAstmLayout.Set(m.Item3, this, m_storage.ParseField(xAstmLayout.TypeOf(m.Item3), text));
+                xAstmLayout.Set(m.Item3, this, IsRaw(m.Item1) ? text : m_storage.ParseField(xAstmLayout.TypeOf(m.Item3), text));
             }
         }
 
@@ -378,9 +386,15 @@ namespace prineTia.Framework
         /// the terminator (or the end). Records of a type it does not know are passed over. Returns
         /// false when there is no header. With advanceBufferCursor_, what was read is removed from pb_.
         /// </summary>
-        public bool Deserialize(PacketBuffer pb_, bool advanceBufferCursor_ = false)
+        public bool Deserialize(PacketBuffer pb_, bool advanceBufferCursor_ = false, bool allowAutoEncoding = false)
         {
             string text = pb_.GetRangeCopyAsString(0, pb_.Length);
+            if (allowAutoEncoding)
+            {
+                // text that is valid UTF-8 is read as UTF-8, other text byte for byte
+                try { text = new UTF8Encoding(false, true).GetString(pb_.GetRangeCopy(0, pb_.Length)); }
+                catch (DecoderFallbackException) { }
+            }
             int start = text.IndexOf('H');
             while (start > 0 && text[start - 1] != '\r' && text[start - 1] != '\n' && !char.IsControl(text[start - 1]))
                 start = text.IndexOf('H', start + 1);
