@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -205,6 +206,26 @@ namespace prineTia.Tests
                         m_data.SetLength(0);
                         return s;
                     }
+                }
+        }
+
+        /// <summary>Takes the bytes up to and including the first end_ byte, once it has arrived.</summary>
+        public byte[] TakeUntil(byte end_, int seconds_ = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds_);
+            for (; ; Thread.Sleep(20))
+                lock (m_data)
+                {
+                    var data = m_data.ToArray();
+                    int at = Array.IndexOf(data, end_);
+                    if (at >= 0)
+                    {
+                        m_data.SetLength(0);
+                        m_data.Write(data, at + 1, data.Length - at - 1);
+                        return data.Take(at + 1).ToArray();
+                    }
+                    if (DateTime.Now > until)
+                        throw new TimeoutException("No byte " + end_ + " came from the engine");
                 }
         }
 
