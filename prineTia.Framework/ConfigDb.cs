@@ -62,7 +62,7 @@ namespace prineTia.Framework
                         && line.Substring(0, line.IndexOf('=')).Trim().Equals("name", StringComparison.OrdinalIgnoreCase))
                         start = i;
                 }
-                foreach (var kv in params_)
+                foreach (var kv in params_.ToList())
                 {
                     module.translator_params[kv.Key] = kv.Value;
                     int at = lines.FindIndex(start, end - start, l => l.Contains("=") && l.Substring(0, l.IndexOf('=')).Trim().Equals("param." + kv.Key, StringComparison.OrdinalIgnoreCase));
