@@ -86,6 +86,14 @@ namespace prineTia.Framework
         }
 
         public void Write(byte[] data_) => Write(data_, data_.Length);
+
+        /// <summary>Appends count_ bytes of data_ from start_.</summary>
+        public void Write(byte[] data_, int start_, int count_)
+        {
+            Ensure(count_);
+            Buffer.BlockCopy(data_, start_, m_buf, m_start + m_len, count_);
+            m_len += count_;
+        }
         public void Write(byte b_) => Write(new[] { b_ }, 1);
         public void Write(char c_) => Write((byte)c_);
         public void Write(eAstmControlChar c_) => Write((byte)c_);
@@ -134,6 +142,12 @@ namespace prineTia.Framework
         public Guid ReadGuid() => new Guid(ReadBytes(16));
         public string ReadStringWithLen() => PacketEncoding.GetString(ReadBytes(ReadInt32()));
         public byte[] ReadBlobWithLen() => ReadBytes(ReadInt32());
+
+        /// <summary>The next length_ bytes as text (no length is read from the buffer).</summary>
+        public string ReadStringWithLen(int length_) => PacketEncoding.GetString(ReadBytes(length_));
+
+        /// <summary>True when every byte has been read.</summary>
+        public bool AtEndOfStream => m_len == 0;
         #endregion Read
 
         public byte[] GetRangeCopy(int start_, int count_)

@@ -54,6 +54,15 @@ namespace prineTia.Framework
         {
             return buffer_.Find(e => e.MessageUid == messageUid_).FirstOrDefault();
         }
+
+        /// <summary>The sum of count_ bytes from start_, modulo 256.</summary>
+        public static byte ChecksumMod256(byte[] data_, int start_, int count_)
+        {
+            int sum = 0;
+            for (int i = start_; i < start_ + count_; i++)
+                sum += data_[i];
+            return (byte)(sum & 0xff);
+        }
     }
 
     /// <summary>The control characters of the device links.</summary>

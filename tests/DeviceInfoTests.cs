@@ -14,6 +14,9 @@ namespace prineTia.Tests
         [InlineData("J034.2", "prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer", kvDeviceType.PRINTER)]
         [InlineData("J036.2", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", kvDeviceType.Analyzer)]
         [InlineData("J087.2", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", kvDeviceType.Analyzer)]
+        [InlineData("J068.2", "prineTia.Translator.LabPro.QuaritoLabPro, prineTia.Translator.LabPro", kvDeviceType.Immunoassay)]
+        [InlineData("J069.2", "prineTia.Translator.LabProt.QuaritoLabProt, prineTia.Translator.LabProt", kvDeviceType.PhenoProfiler)]
+        [InlineData("J084.3", "prineTia.Translator.VitrosKermit.QuaritoVitrosKermit, prineTia.Translator.VitrosKermit", kvDeviceType.GenericDevice)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
         {
             var uid = Guid.NewGuid();

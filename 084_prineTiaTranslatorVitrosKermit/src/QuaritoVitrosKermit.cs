@@ -327,10 +327,9 @@ namespace prineTia.Translator.VitrosKermit
             int nextchar = 0; ;
 
             pb.ReadByte(); //OSC
-            // Sums every byte after the start mark except the last three; the check character sits
-            // third from the end, so PeekByte after the loop lands on it. This assumes the packet
-            // ends with check character plus two trailing bytes.
-            for (int i = 0; i < pb.Length - 3; i++)
+            // Sums every byte after the start mark except the last two; the check character sits
+            // second from the end (before the end byte), so PeekByte after the loop lands on it.
+            for (int i = 0, n = pb.Length - 2; i < n; i++)
             {
                 total += pb.ReadByte();
             }
@@ -553,9 +552,8 @@ namespace prineTia.Translator.VitrosKermit
                 }
                 else
                 {
-                    // Each later code puts a newline in front of the comment so far and then
-                    // appends the new text.
-                    sComment = "\n" + sComment + m_ErrorCodes.ParamString(err, "Unknown Error");
+                    // Each later code goes on a new line after the comment so far.
+                    sComment = sComment + "\n" + m_ErrorCodes.ParamString(err, "Unknown Error");
                 }
             }
             return sComment;
@@ -687,9 +685,8 @@ namespace prineTia.Translator.VitrosKermit
             // Example: "Y" gives 1+2=3, sent as (char)35 '#'.
             int nLength = msg_.Length + 2; //add 2 to calculation to account for sequence+checksum characters
             char cLength = (char)(nLength + 32);
-            // Kermit printable encoding: sequence 0 is sent as a space. Sequences above 94 would
-            // leave the printable range; m_Sequence is reset to 0 at each new exchange.
-            char cSeq = (char)(sequence_ + 32);
+            // Kermit printable encoding: sequence 0 is sent as a space; numbers run modulo 64.
+            char cSeq = (char)(sequence_ % 64 + 32);
             pb.Write(cLength);
             pb.Write(cSeq);
             pb.WriteString(msg_);
