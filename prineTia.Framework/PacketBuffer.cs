@@ -94,6 +94,14 @@ namespace prineTia.Framework
         }
 
         public void Write(byte[] data_) => Write(data_, data_.Length);
+
+        /// <summary>Appends count_ bytes of data_ from start_.</summary>
+        public void Write(byte[] data_, int start_, int count_)
+        {
+            Ensure(count_);
+            Buffer.BlockCopy(data_, start_, m_buf, m_start + m_len, count_);
+            m_len += count_;
+        }
         public void Write(byte b_) => Write(new[] { b_ }, 1);
         public void Write(char c_) => Write((byte)c_);
         public void Write(eAstmControlChar c_) => Write((byte)c_);

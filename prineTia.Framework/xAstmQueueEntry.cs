@@ -55,6 +55,15 @@ namespace prineTia.Framework
             return buffer_.Find(e => e.MessageUid == messageUid_).FirstOrDefault();
         }
 
+        /// <summary>The sum of count_ bytes from start_, modulo 256.</summary>
+        public static byte ChecksumMod256(byte[] data_, int start_, int count_)
+        {
+            int sum = 0;
+            for (int i = start_; i < start_ + count_; i++)
+                sum += data_[i];
+            return (byte)(sum & 0xff);
+        }
+
         private static xParamDictionary ParamsOf(string moduleName_)
         {
             return ConfigDb.Instance.Modules.First(m => m.module_name == moduleName_).translator_params;

@@ -16,6 +16,9 @@ namespace prineTia.Tests
         [InlineData("J008.3", "prineTia.Translator.CLC800.QuaritoCLC800, prineTia.Translator.CLC800", kvDeviceType.MAIN_ANALYZER)]
         [InlineData("J082.2", "prineTia.Translator.QuidelSofia.QuaritoQuidelSofia, prineTia.Translator.QuidelSofia", kvDeviceType.ANALYZER)]
         [InlineData("J087.2", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", kvDeviceType.Analyzer)]
+        [InlineData("J068.2", "prineTia.Translator.LabPro.QuaritoLabPro, prineTia.Translator.LabPro", kvDeviceType.Immunoassay)]
+        [InlineData("J069.2", "prineTia.Translator.LabProt.QuaritoLabProt, prineTia.Translator.LabProt", kvDeviceType.PhenoProfiler)]
+        [InlineData("J084.3", "prineTia.Translator.VitrosKermit.QuaritoVitrosKermit, prineTia.Translator.VitrosKermit", kvDeviceType.GenericDevice)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
         {
             var uid = Guid.NewGuid();
