@@ -184,5 +184,13 @@ namespace prineTia.Framework
         public int GetPatternPosition(string pattern_, Encoding encoding_) => GetPatternPosition(0, pattern_, encoding_);
 
         public override string ToString() => GetRangeCopyAsString(0, m_len);
+
+        /// <summary>Lets go of the array (after RawUnsafeBuffer handed it on): the buffer is empty after.</summary>
+        public void DetachFromBuffer()
+        {
+            m_buf = new byte[64];
+            m_start = 0;
+            m_len = 0;
+        }
     }
 }

@@ -97,4 +97,30 @@ namespace prineTia.Framework
         public string c02_LastName { get => Get(2); set => Set(2, value); }
         public string c03_FirstName { get => Get(3); set => Set(3, value); }
     }
+
+    /// <summary>CE: a test (id, name, coding system).</summary>
+    public class xHL7TestInfo : xHL7DataType
+    {
+        public xHL7TestInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c01_TestId { get => Get(1); set => Set(1, value); }
+        public string c02_TestName { get => Get(2); set => Set(2, value); }
+        public string c03_CodingSystem { get => Get(3); set => Set(3, value); }
+    }
+
+    /// <summary>CE: the units of a result.</summary>
+    public class xHL7UnitsInfo : xHL7DataType
+    {
+        public xHL7UnitsInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c01_Identifier { get => Get(1); set => Set(1, value); }
+    }
+
+    /// <summary>CE: the producer (performing lab) of a result.</summary>
+    public class xHL7ProducerInfo : xHL7DataType
+    {
+        public xHL7ProducerInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c01_ID { get => Get(1); set => Set(1, value); }
+    }
 }

@@ -313,6 +313,8 @@ namespace prineTia.Framework
         public string f24_DiagnosticServiceId { get => GetField(24); set => SetField(24, value); }
         public string f25_ResultStatus { get => GetField(25); set => SetField(25, value); }
         public string f27_Priority { get => GetField(27); set => SetField(27, value); }
+        public xHL7TestInfo f04_TestId { get => GetType(4, s => new xHL7TestInfo(s)); set => SetType(4, value); }
+        public DateTimeOffset f22_ResultsReported { get => GetTimestamp(22); set => SetTimestamp(22, value); }
     }
 
     /// <summary>OBX.</summary>
@@ -325,6 +327,14 @@ namespace prineTia.Framework
         public string f04_ObservationSubIn { get => GetField(4); set => SetField(4, value); }
         public string f05_ResultValues { get => GetField(5); set => SetField(5, value); }
         public string f11_ResultStatus { get => GetField(11); set => SetField(11, value); }
+        public xHL7TestInfo f03_TestIds { get => GetType(3, s => new xHL7TestInfo(s)); set => SetType(3, value); }
+        public xHL7UnitsInfo f06_Units { get => GetType(6, s => new xHL7UnitsInfo(s)); set => SetType(6, value); }
+        public xHL7ProducerInfo f15_ProducerId { get => GetType(15, s => new xHL7ProducerInfo(s)); set => SetType(15, value); }
+
+        /// <summary>Embedded files (ZEF) that follow the OBX.</summary>
+        public List<xHL7ZEF> ZEF = new List<xHL7ZEF>();
+
+        protected override IEnumerable<xHL7SegmentBase> Children() => ZEF ?? new List<xHL7ZEF>();
     }
 
     /// <summary>DG1.</summary>
@@ -334,5 +344,13 @@ namespace prineTia.Framework
 
         public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_CodingMethod { get => GetField(2); set => SetField(2, value); }
+    }
+
+    /// <summary>ZEF: a file embedded in the message (field 2, as Base64).</summary>
+    public class xHL7ZEF : xHL7SegmentBase
+    {
+        public xHL7ZEF(xHL7Storage storage_) : base(storage_, "ZEF") { }
+
+        public byte[] f02_EmbeddedFile { get => Convert.FromBase64String(GetField(2)); set => SetField(2, Convert.ToBase64String(value ?? new byte[0])); }
     }
 }

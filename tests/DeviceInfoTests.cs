@@ -14,6 +14,10 @@ namespace prineTia.Tests
         [InlineData("J034.2", "prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer", kvDeviceType.PRINTER)]
         [InlineData("J036.2", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", kvDeviceType.Analyzer)]
         [InlineData("J087.2", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", kvDeviceType.Analyzer)]
+        [InlineData("J040.2", "prineTia.Translator.ABI7500.QuaritoABI7500, prineTia.Translator.ABI7500", kvDeviceType.Unknown)]
+        [InlineData("J045.2", "prineTia.Translator.BioerFQD.QuaritoBioerFQD, prineTia.Translator.BioerFQD", kvDeviceType.METER)]
+        [InlineData("J067.2", "prineTia.Translator.IntelliQube.QuaritoIntelliQube, prineTia.Translator.IntelliQube", kvDeviceType.IMPORTER)]
+        [InlineData("J080.2", "prineTia.Translator.PgxResults.QuaritoPgxResults, prineTia.Translator.PgxResults", kvDeviceType.DEVTYPE_DEVICE_INTERFACE)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
         {
             var uid = Guid.NewGuid();
