@@ -19,6 +19,10 @@ namespace prineTia.Tests
         [InlineData("J068.2", "prineTia.Translator.LabPro.QuaritoLabPro, prineTia.Translator.LabPro", kvDeviceType.Immunoassay)]
         [InlineData("J069.2", "prineTia.Translator.LabProt.QuaritoLabProt, prineTia.Translator.LabProt", kvDeviceType.PhenoProfiler)]
         [InlineData("J084.3", "prineTia.Translator.VitrosKermit.QuaritoVitrosKermit, prineTia.Translator.VitrosKermit", kvDeviceType.GenericDevice)]
+        [InlineData("J040.2", "prineTia.Translator.ABI7500.QuaritoABI7500, prineTia.Translator.ABI7500", kvDeviceType.Unknown)]
+        [InlineData("J045.2", "prineTia.Translator.BioerFQD.QuaritoBioerFQD, prineTia.Translator.BioerFQD", kvDeviceType.METER)]
+        [InlineData("J067.2", "prineTia.Translator.IntelliQube.QuaritoIntelliQube, prineTia.Translator.IntelliQube", kvDeviceType.IMPORTER)]
+        [InlineData("J080.2", "prineTia.Translator.PgxResults.QuaritoPgxResults, prineTia.Translator.PgxResults", kvDeviceType.DEVTYPE_DEVICE_INTERFACE)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
         {
             var uid = Guid.NewGuid();

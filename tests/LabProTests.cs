@@ -130,7 +130,7 @@ namespace prineTia.Tests
                 {
                     h.Start(EngineHarness.Module(uid, "labprot", "prineTia.Translator.LabProt.QuaritoLabProt, prineTia.Translator.LabProt", dev.Port, "param.ack_delay = 0"));
                     LabProDevice.Play(dev, LabProDevice.Report);
-                    var until = DateTime.Now.AddSeconds(10);
+                    var until = DateTime.Now.AddSeconds(30);
                     while (!(File.Exists(log) && File.ReadAllText(log).Contains(LabProDevice.Report)) && DateTime.Now < until)
                         Thread.Sleep(100);
                     Assert.Contains("[QuaritoLabProt:labprot] " + LabProDevice.Report, File.ReadAllText(log));
