@@ -53,6 +53,17 @@ namespace prineTia.Framework
         public string NameSpaceID { get => Get(1); set => Set(1, value); }
         public string UniversalID { get => Get(2); set => Set(2, value); }
         public string UniversalIDType { get => Get(3); set => Set(3, value); }
+
+        /// <summary>A facility or application named by its namespace id alone (the parts assign plain text).</summary>
+        public static implicit operator xHL7DH(string value_)
+        {
+            var dh = new xHL7DH(null);
+            dh.Parse(value_);
+            return dh;
+        }
+
+        /// <summary>The field's text, trimmed.</summary>
+        public string Trim() => Serialize().Trim();
     }
 
     /// <summary>XPN: a person's name.</summary>
@@ -96,5 +107,10 @@ namespace prineTia.Framework
         public string c01_ID { get => Get(1); set => Set(1, value); }
         public string c02_LastName { get => Get(2); set => Set(2, value); }
         public string c03_FirstName { get => Get(3); set => Set(3, value); }
+
+        public string c05_Suffix { get => Get(5); set => Set(5, value); }
+        public string c07_Degree { get => Get(7); set => Set(7, value); }
+        public string c08_SourceTable { get => Get(8); set => Set(8, value); }
+        public string c13_IdentifierTypeCode { get => Get(13); set => Set(13, value); }
     }
 }

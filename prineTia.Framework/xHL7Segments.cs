@@ -87,7 +87,7 @@ namespace prineTia.Framework
         }
 
         protected DateTimeOffset GetTimestamp(int field_) => m_storage.ParseTimestamp(GetField(field_));
-        protected void SetTimestamp(int field_, DateTimeOffset value_) => SetField(field_, m_storage.FormatTimestamp(value_));
+        protected void SetTimestamp(int field_, DateTimeOffset value_) => SetField(field_, m_storage.FormatTimestamp(value_, DateTimeFormat));
 
         /// <summary>Field n read as data type T; the same object is kept, so changes to it are written.</summary>
         protected T GetType<T>(int field_, Func<xHL7Storage, T> create_) where T : xHL7DataType
@@ -116,7 +116,14 @@ namespace prineTia.Framework
         {
             var fields = new List<string>(m_fields);
             foreach (var kv in m_types)
-                fields[kv.Key] = kv.Value?.Serialize() ?? string.Empty;
+            {
+                // A data type read past the end of the segment is written only if it was given a value.
+                string value = kv.Value?.Serialize() ?? string.Empty;
+                while (value.Length > 0 && fields.Count <= kv.Key)
+                    fields.Add(string.Empty);
+                if (kv.Key < fields.Count)
+                    fields[kv.Key] = value;
+            }
             if (!(m_storage.Header?.TrimBlankFields ?? true))
                 while (fields.Count <= Index(DeclaredFieldCount))
                     fields.Add(string.Empty);
@@ -155,6 +162,9 @@ namespace prineTia.Framework
                         yield return s;
         }
         #endregion Write
+
+        /// <summary>The .NET format this segment's timestamps are written in; null: the storage's.</summary>
+        public string DateTimeFormat;
     }
 
     /// <summary>A segment the model has no class for, kept as it came.</summary>
@@ -228,7 +238,7 @@ namespace prineTia.Framework
         public List<xHL7ObservationRequest> OBR = new List<xHL7ObservationRequest>();
         public List<xHL7CommonOrderSegment> ORC = new List<xHL7CommonOrderSegment>();
 
-        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { PV1 }, INX, new[] { GTX }, OBR, ORC);
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { PV1 }, INX, new[] { GTX }, OBR, ORC, ZPS);
 
         public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_PatientIdExternal { get => GetField(2); set => SetField(2, value); }
@@ -239,6 +249,12 @@ namespace prineTia.Framework
         public xHL7CWE f10_Race { get => GetType(10, s => new xHL7CWE(s)); set => SetType(10, value); }
         public string f18_AccountNo { get => GetField(18); set => SetField(18, value); }
         public string f19_SSN { get => GetField(19); set => SetField(19, value); }
+
+        /// <summary>The performing labs (ZPS) named in the patient's results; written after the orders.</summary>
+        public List<xHL7ZPS> ZPS = new List<xHL7ZPS>();
+        public xHL7Address f11_Address { get => GetType(11, s => new xHL7Address(s)); set => SetType(11, value); }
+        public xHL7PhoneInfo f13_HomePhone { get => GetType(13, s => new xHL7PhoneInfo(s)); set => SetType(13, value); }
+        public xHL7PhoneInfo f14_WorkPhone { get => GetType(14, s => new xHL7PhoneInfo(s)); set => SetType(14, value); }
     }
 
     /// <summary>PV1, with the diagnoses that follow it.</summary>
@@ -290,6 +306,9 @@ namespace prineTia.Framework
         public string f05_OrderStatus { get => GetField(5); set => SetField(5, value); }
         public DateTimeOffset f09_TransactionDateTime { get => GetTimestamp(9); set => SetTimestamp(9, value); }
         public xHL7PhysicianInfo f12_OrderingProvider { get => GetType(12, s => new xHL7PhysicianInfo(s)); set => SetType(12, value); }
+
+        public xHL7PhysicianInfo f10_EnteredBy { get => GetType(10, s => new xHL7PhysicianInfo(s)); set => SetType(10, value); }
+        public xHL7LocationInfo f13_EntersLocation { get => GetType(13, s => new xHL7LocationInfo(s)); set => SetType(13, value); }
     }
 
     /// <summary>OBR, with its diagnoses and results.</summary>
@@ -313,6 +332,11 @@ namespace prineTia.Framework
         public string f24_DiagnosticServiceId { get => GetField(24); set => SetField(24, value); }
         public string f25_ResultStatus { get => GetField(25); set => SetField(25, value); }
         public string f27_Priority { get => GetField(27); set => SetField(27, value); }
+
+        public xHL7TestInfo f04_TestId { get => GetType(4, s => new xHL7TestInfo(s)); set => SetType(4, value); }
+        public xHL7PhysicianInfo f10_CollectorIndentifier { get => GetType(10, s => new xHL7PhysicianInfo(s)); set => SetType(10, value); }
+        public xHL7PhysicianInfo f16_OrderingProvider { get => GetType(16, s => new xHL7PhysicianInfo(s)); set => SetType(16, value); }
+        public xHL7PhoneInfo f17_CallBackPhone { get => GetType(17, s => new xHL7PhoneInfo(s)); set => SetType(17, value); }
     }
 
     /// <summary>OBX.</summary>
@@ -325,6 +349,18 @@ namespace prineTia.Framework
         public string f04_ObservationSubIn { get => GetField(4); set => SetField(4, value); }
         public string f05_ResultValues { get => GetField(5); set => SetField(5, value); }
         public string f11_ResultStatus { get => GetField(11); set => SetField(11, value); }
+
+        /// <summary>The notes (NTE) and embedded files (ZEF) that follow the result.</summary>
+        public List<xHL7Comment> NTE = new List<xHL7Comment>();
+        public List<xHL7ZEF> ZEF = new List<xHL7ZEF>();
+
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(NTE, ZEF);
+
+        public xHL7TestInfo f03_TestIds { get => GetType(3, s => new xHL7TestInfo(s)); set => SetType(3, value); }
+        public xHL7UnitsInfo f06_Units { get => GetType(6, s => new xHL7UnitsInfo(s)); set => SetType(6, value); }
+        public DateTimeOffset f14_ObservationTimestamp { get => GetTimestamp(14); set => SetTimestamp(14, value); }
+        public xHL7ProducerInfo f15_ProducerId { get => GetType(15, s => new xHL7ProducerInfo(s)); set => SetType(15, value); }
+        public DateTimeOffset f19_DateTimeOfAnalysis { get => GetTimestamp(19); set => SetTimestamp(19, value); }
     }
 
     /// <summary>DG1.</summary>

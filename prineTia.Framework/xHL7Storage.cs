@@ -74,6 +74,7 @@ namespace prineTia.Framework
             xHL7Patient patient = null;
             xHL7CommonOrderSegment orc = null;
             xHL7ObservationRequest obr = null;
+            xHL7Result obx = null;
             for (int i = first + 1; i < records.Length; i++)
             {
                 string rec = records[i];
@@ -89,6 +90,7 @@ namespace prineTia.Framework
                     Header.Patients.Add(patient);
                     orc = null;
                     obr = null;
+                    obx = null;
                 }
                 else if (id == "PV1" && patient != null && patient.PV1 == null && orc == null && obr == null)
                     seg = patient.PV1 = new xHL7Visit(this);
@@ -104,6 +106,7 @@ namespace prineTia.Framework
                     seg = orc = new xHL7CommonOrderSegment(this);
                     patient.ORC.Add(orc);
                     obr = null;
+                    obx = null;
                 }
                 else if (id == "OBR" && patient != null)
                 {
@@ -112,11 +115,27 @@ namespace prineTia.Framework
                         orc.OBR.Add(obr);
                     else
                         patient.OBR.Add(obr);
+                    obx = null;
                 }
                 else if (id == "OBX" && obr != null)
                 {
-                    seg = new xHL7Result(this);
-                    obr.OBX.Add((xHL7Result)seg);
+                    seg = obx = new xHL7Result(this);
+                    obr.OBX.Add(obx);
+                }
+                else if (id == "NTE" && obx != null && (last == obx || last is xHL7Comment || last is xHL7ZEF))
+                {
+                    seg = new xHL7Comment(this);
+                    obx.NTE.Add((xHL7Comment)seg);
+                }
+                else if (id == "ZEF" && obx != null && (last == obx || last is xHL7Comment || last is xHL7ZEF))
+                {
+                    seg = new xHL7ZEF(this);
+                    obx.ZEF.Add((xHL7ZEF)seg);
+                }
+                else if (id == "ZPS" && patient != null)
+                {
+                    seg = new xHL7ZPS(this);
+                    patient.ZPS.Add((xHL7ZPS)seg);
                 }
                 else if (id == "DG1" && obr != null && obr.OBX.Count == 0)
                 {
@@ -244,14 +263,15 @@ namespace prineTia.Framework
             return default(DateTimeOffset);
         }
 
-        /// <summary>A timestamp written in DateTimeFormat (zone as +hhmm, as HL7 has it); empty for the default value.</summary>
-        public string FormatTimestamp(DateTimeOffset value_)
+        /// <summary>A timestamp written in format_ (else DateTimeFormat; zone as +hhmm, as HL7 has it); empty for the default value.</summary>
+        public string FormatTimestamp(DateTimeOffset value_, string format_ = null)
         {
             if (value_ == default(DateTimeOffset))
                 return string.Empty;
-            string s = value_.ToString(DateTimeFormat, CultureInfo.InvariantCulture);
+            format_ = format_ ?? DateTimeFormat;
+            string s = value_.ToString(format_, CultureInfo.InvariantCulture);
             // "zzz"/"zzzz" give +hh:mm; HL7 wants +hhmm.
-            if (DateTimeFormat.Contains("zzz") && s.Length > 6 && s[s.Length - 3] == ':')
+            if (format_.Contains("zzz") && s.Length > 6 && s[s.Length - 3] == ':')
                 s = s.Remove(s.Length - 3, 1);
             return s;
         }

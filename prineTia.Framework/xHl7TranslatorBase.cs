@@ -400,5 +400,37 @@ namespace prineTia.Framework
             ProcessDeviceQue();
         }
         #endregion Outbound
+
+        #region Sanitize
+        /// <summary>A social security number as its digits alone ("123-45-6789" gives "123456789").</summary>
+        protected string SanitizeSSN(string ssn_) => new string((ssn_ ?? string.Empty).Where(char.IsDigit).ToArray());
+
+        /// <summary>An address with each of its lines, city, state and zip trimmed, inner runs of blanks made one.</summary>
+        protected xHL7Address SanitizeAddress(xHL7Storage storage_, xHL7Address address_)
+        {
+            var a = address_ ?? new xHL7Address(storage_);
+            a.c01_Address = CollapseBlanks(a.c01_Address);
+            a.c02_Address2 = CollapseBlanks(a.c02_Address2);
+            a.c03_City = CollapseBlanks(a.c03_City);
+            a.c04_State = CollapseBlanks(a.c04_State);
+            a.c05_Zip = CollapseBlanks(a.c05_Zip);
+            return a;
+        }
+
+        /// <summary>A phone number as its digits ("(555) 123-4567" gives "5551234567"); formatted_ writes ten digits as (555)123-4567.</summary>
+        protected xHL7PhoneInfo SanitizePhoneInfo(xHL7PhoneInfo phone_, bool formatted_)
+        {
+            if (phone_ == null)
+                return null;
+            string digits = new string(phone_.c01_PhoneNumber.Where(char.IsDigit).ToArray());
+            if (formatted_ && digits.Length == 10)
+                digits = "(" + digits.Substring(0, 3) + ")" + digits.Substring(3, 3) + "-" + digits.Substring(6);
+            phone_.c01_PhoneNumber = digits;
+            return phone_;
+        }
+
+        private static string CollapseBlanks(string text_) =>
+            string.Join(" ", (text_ ?? string.Empty).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+        #endregion Sanitize
     }
 }

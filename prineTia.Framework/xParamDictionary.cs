@@ -20,7 +20,7 @@ namespace prineTia.Framework
 
         public int ParamInt(string key_, string default_ = "0") => int.Parse(ParamString(key_, default_).Trim());
         public ushort ParamUShort(string key_, string default_ = "0") => ushort.Parse(ParamString(key_, default_).Trim());
-        public bool ParamBool(string key_, string default_ = "false") => bool.Parse(ParamString(key_, default_).Trim());
+        public bool ParamBool(string paramName_, string default_ = "false") => bool.Parse(ParamString(paramName_, default_).Trim());
         public Guid ParamGuid(string key_, string default_ = "00000000-0000-0000-0000-000000000000") => Guid.Parse(ParamString(key_, default_).Trim());
         public T ParamEnum<T>(string key_, string default_) where T : struct => (T)Enum.Parse(typeof(T), ParamString(key_, default_).Trim(), true);
 

@@ -12,7 +12,7 @@ namespace prineTia.Translator.EvroMex
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             // Each map is built only when its flag is set; the flags default to "true".
             if (m_params.ParamBool("xlate_race", "true"))

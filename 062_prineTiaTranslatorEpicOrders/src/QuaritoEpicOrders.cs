@@ -8,7 +8,7 @@ namespace prineTia.Translator.EpicOrders
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             // Each map is built only when its flag is set. The flags default to "false", so
             // nothing is converted unless configured.

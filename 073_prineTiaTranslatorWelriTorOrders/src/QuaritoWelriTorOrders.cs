@@ -16,7 +16,7 @@ namespace prineTia.Translator.WelriTorOrders
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             // Each map is built only when its flag is true, which is the default.
             if (m_params.ParamBool("xlate_race", "true"))

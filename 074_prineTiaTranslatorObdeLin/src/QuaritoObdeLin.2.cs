@@ -6,32 +6,10 @@ namespace prineTia.Translator.ObdeLin
     /// Translator that relays HL7 result messages, rewriting facility fields and order control
     /// segments before they are sent on.
     /// </summary>
-    public class QuaritoObdeLin : xHl7TranslatorBase
+    public partial class QuaritoObdeLin
     {
-        public QuaritoObdeLin(xModule module_, xParamDictionary params_, IPluginActivator activator_) : base(module_, params_, activator_)
-        {
-        }
-
-        protected override void InitializeHl7Translator()
-        {
-            // "hh" is the 12-hour clock, so afternoon times repeat morning hours.
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
-        }
-
-        protected override xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_)
-        {
-            var xm_availInst = new xmDeviceInfoAvailable(ModuleUid);
-            xm_availInst.DevInfo = new DeviceInfo
-            {
-                DeviceUid = ModuleUid,
-                DeviceType = kvDeviceType.LabAnalyzer,
-                DeviceName = ModuleName,
-                DeviceDesc = m_module.description
-            };
-            return xm_availInst;
-        }
-
-        protected override xHL7Storage TranslateStorage(xHL7Storage storage_)
+        /// <summary>Applied after the rewrites of QuaritoObdeLin.cs: MSH-4 and MSH-6 from the patient, placer from filler.</summary>
+        private xHL7Storage TranslateFacilitiesAndPlacer(xHL7Storage storage_)
         {
             var hdr = storage_.Header;
             // Only the first patient is read; a header with no patients throws here.

@@ -3,7 +3,7 @@ using prineTia.Framework;
 
 namespace prineTia.Translator.ObdeLin
 {
-    public class QuaritoObdeLin : xHl7TranslatorBase
+    public partial class QuaritoObdeLin : xHl7TranslatorBase
     {
         public QuaritoObdeLin(xModule module_, xParamDictionary params_, IPluginActivator activator_)
             : base(module_, params_, activator_)
@@ -12,7 +12,7 @@ namespace prineTia.Translator.ObdeLin
 
         override protected void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
         }
 
         override protected xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_)
@@ -58,7 +58,7 @@ namespace prineTia.Translator.ObdeLin
 
             SanitizeAll(storage_, false);
 
-            return storage_;
+            return TranslateFacilitiesAndPlacer(storage_);
         }
 
     }

@@ -5,29 +5,9 @@ namespace prineTia.Translator.GarveDor {
 
     #endregion
 
-    public class QuaritoGarveDor : xHl7TranslatorBase {
-        public QuaritoGarveDor(xModule module_, xParamDictionary params_, IPluginActivator activator_)
-            : base(module_: module_, params_: params_, activator_: activator_) {
-        }
-
-        protected override void InitializeHl7Translator() {
-            m_xHL7Impl.SetDateTimeFormat(format_: "yyyyMMddhhmmss");
-        }
-
-        protected override xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_) {
-            var reply = new xmDeviceInfoAvailable(sourceId: ModuleUid) {
-                DevInfo = new DeviceInfo {
-                    DeviceUid  = ModuleUid,
-                    DeviceType = kvDeviceType.kvDeviceTypeGenericDevice,
-                    DeviceName = ModuleName,
-                    DeviceDesc = m_module.description
-                }
-            };
-
-            return reply;
-        }
-
-        protected override xHL7Storage TranslateStorage(xHL7Storage storage_) {
+    public partial class QuaritoGarveDor {
+        /// <summary>Applied after the rewrites of QuaritoGarveDor.cs; adds the placer number taken from the filler.</summary>
+        private xHL7Storage TranslatePlacerNumbers(xHL7Storage storage_) {
             var hl7header     = storage_.Header;
             // Only the first patient is read, so a message with no patients throws here; every
             // later field comes from this one patient and its PV1.
@@ -53,9 +33,5 @@ namespace prineTia.Translator.GarveDor {
             return storage_;
         }
 
-        protected override bool ProcessInBound(xHL7Storage storage_)
-        {
-            return base.ProcessInBound(storage_);
-        }
     }
 }

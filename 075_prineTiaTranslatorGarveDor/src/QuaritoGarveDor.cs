@@ -3,7 +3,7 @@ using prineTia.Framework;
 
 namespace prineTia.Translator.GarveDor
 {
-    public class QuaritoGarveDor : xHl7TranslatorBase
+    public partial class QuaritoGarveDor : xHl7TranslatorBase
     {
         public QuaritoGarveDor (xModule module_, xParamDictionary params_, IPluginActivator activator_) : base (module_, params_, activator_) { }
 
@@ -50,7 +50,7 @@ namespace prineTia.Translator.GarveDor
 
             // Runs after the edits, so the new facility and order values are sanitized too.
             SanitizeAll(storage_, false);
-            return storage_;
+            return TranslatePlacerNumbers(storage_);
         }
 
         protected override bool ProcessInBound(xHL7Storage storage_)

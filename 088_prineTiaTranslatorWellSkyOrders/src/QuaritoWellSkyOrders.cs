@@ -16,7 +16,7 @@ namespace prineTia.Translator.WellSkyOrders
 		/// </summary>
 		protected override void InitializeHl7Translator()
 		{
-			m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+			m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
 			// --- handle 'race' mapping ---
 			if (m_params.ParamBool("xlate_race", "false"))
