@@ -184,5 +184,8 @@ namespace prineTia.Framework
         public int GetPatternPosition(string pattern_, Encoding encoding_) => GetPatternPosition(0, pattern_, encoding_);
 
         public override string ToString() => GetRangeCopyAsString(0, m_len);
+
+        /// <summary>What callers lock on when several threads fill or drain one buffer.</summary>
+        public object SyncRoot { get; } = new object();
     }
 }

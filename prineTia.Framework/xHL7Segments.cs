@@ -187,7 +187,7 @@ namespace prineTia.Framework
             fields_[1] = new string(new[] { s.ComponentDelimiter, s.RepeatDelimiter, s.EscapeDelimiter, s.SubComponentDelimiter });
         }
 
-        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { MSA_Segment }, Patients);
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new xHL7SegmentBase[] { MSA_Segment, ERR_Segment, QAK_Segment, QRD_Segment, QRF_Segment, QPD_Segment, SPM_Segment }, Dsp, new[] { Dsc }, Patients);
 
         public xHL7DH f03_SendingApplication { get => GetType(3, s => new xHL7DH(s)); set => SetType(3, value); }
         public xHL7DH f04_SendingFacility { get => GetType(4, s => new xHL7DH(s)); set => SetType(4, value); }
@@ -201,6 +201,36 @@ namespace prineTia.Framework
         public string f15_AcceptAckType { get => GetField(15); set => SetField(15, value); }
         public string f16_ApplicationAckType { get => GetField(16); set => SetField(16, value); }
         public string f18_CharacterSet { get => GetField(18); set => SetField(18, value); }
+
+        // Query and display segments (QCK, DSR, RSP answers; QRY and QBP queries), written after MSA.
+        public xHL7ERR ERR_Segment;
+        public xHL7QAK QAK_Segment;
+        public xHL7QRD QRD_Segment;
+        public xHL7QRF QRF_Segment;
+        public xHL7QPD QPD_Segment;
+        public xHL7SPM SPM_Segment;
+        public List<xHL7DSP> Dsp = new List<xHL7DSP>();
+        public xHL7DSC Dsc;
+
+        /// <summary>A header-level segment of a query or its answer read into its place; null if it has none (or it is taken).</summary>
+        internal xHL7SegmentBase TakeHeaderSegment(string id_)
+        {
+            switch (id_)
+            {
+                case "ERR": return ERR_Segment == null ? ERR_Segment = new xHL7ERR(m_storage) : null;
+                case "QAK": return QAK_Segment == null ? QAK_Segment = new xHL7QAK(m_storage) : null;
+                case "QRD": return QRD_Segment == null ? QRD_Segment = new xHL7QRD(m_storage) : null;
+                case "QRF": return QRF_Segment == null ? QRF_Segment = new xHL7QRF(m_storage) : null;
+                case "QPD": return QPD_Segment == null ? QPD_Segment = new xHL7QPD(m_storage) : null;
+                case "SPM": return SPM_Segment == null ? SPM_Segment = new xHL7SPM(m_storage) : null;
+                case "DSC": return Dsc == null ? Dsc = new xHL7DSC(m_storage) : null;
+                case "DSP":
+                    var dsp = new xHL7DSP(m_storage);
+                    Dsp.Add(dsp);
+                    return dsp;
+            }
+            return null;
+        }
     }
 
     /// <summary>MSA: the acknowledgement of the message whose control id it names.</summary>
@@ -290,6 +320,18 @@ namespace prineTia.Framework
         public string f05_OrderStatus { get => GetField(5); set => SetField(5, value); }
         public DateTimeOffset f09_TransactionDateTime { get => GetTimestamp(9); set => SetTimestamp(9, value); }
         public xHL7PhysicianInfo f12_OrderingProvider { get => GetType(12, s => new xHL7PhysicianInfo(s)); set => SetType(12, value); }
+
+        /// <summary>TQ1 (timing and priority): kept first among the segments written right after the ORC.</summary>
+        public xHL7TQ1 TQ1_Segment
+        {
+            get => Others.Find(s => s is xHL7TQ1) as xHL7TQ1;
+            set
+            {
+                Others.RemoveAll(s => s is xHL7TQ1);
+                if (value != null)
+                    Others.Insert(0, value);
+            }
+        }
     }
 
     /// <summary>OBR, with its diagnoses and results.</summary>
@@ -313,6 +355,9 @@ namespace prineTia.Framework
         public string f24_DiagnosticServiceId { get => GetField(24); set => SetField(24, value); }
         public string f25_ResultStatus { get => GetField(25); set => SetField(25, value); }
         public string f27_Priority { get => GetField(27); set => SetField(27, value); }
+
+        public xHL7TestInfo f04_TestId { get => GetType(4, s => new xHL7TestInfo(s)); set => SetType(4, value); }
+        public string f11_SpecimenActionCode { get => GetField(11); set => SetField(11, value); }
     }
 
     /// <summary>OBX.</summary>
@@ -325,6 +370,10 @@ namespace prineTia.Framework
         public string f04_ObservationSubIn { get => GetField(4); set => SetField(4, value); }
         public string f05_ResultValues { get => GetField(5); set => SetField(5, value); }
         public string f11_ResultStatus { get => GetField(11); set => SetField(11, value); }
+
+        public xHL7TestInfo f03_TestIds { get => GetType(3, s => new xHL7TestInfo(s)); set => SetType(3, value); }
+        public xHL7UnitsInfo f06_Units { get => GetType(6, s => new xHL7UnitsInfo(s)); set => SetType(6, value); }
+        public xHL7PhysicianInfo f16_ObserverId { get => GetType(16, s => new xHL7PhysicianInfo(s)); set => SetType(16, value); }
     }
 
     /// <summary>DG1.</summary>

@@ -49,11 +49,12 @@ namespace prineTia.Framework
             return Deserialize(text);
         }
 
+        /// <summary>Reads one message from its text; a leading MLLP start block (left by callers that frame themselves) is skipped.</summary>
         public bool Deserialize(string text_)
         {
             ErrorList.Clear();
             Header = null;
-            var records = (text_ ?? string.Empty).Split(new[] { RecordDelimiter, RecordDelimiter1 }, StringSplitOptions.RemoveEmptyEntries);
+            var records = (text_ ?? string.Empty).TrimStart((char)xHL7Impl.StartBlock).Split(new[] { RecordDelimiter, RecordDelimiter1 }, StringSplitOptions.RemoveEmptyEntries);
             int first = Array.FindIndex(records, r => r.StartsWith("MSH", StringComparison.Ordinal));
             if (first < 0 || records[first].Length < 8)
             {
@@ -99,6 +100,12 @@ namespace prineTia.Framework
                 }
                 else if (id == "GT1" && patient != null && patient.GTX == null && orc == null && obr == null)
                     seg = patient.GTX = new xHL7Guarantor(this);
+                else if (id == "ORC" && patient != null && orc == null && obr != null && Header.f09_MessageType.StartsWith("OUL"))
+                {
+                    // OUL^R22: the ORC follows its OBR, and the OBX after it belong to that OBR.
+                    seg = new xHL7CommonOrderSegment(this);
+                    patient.ORC.Add((xHL7CommonOrderSegment)seg);
+                }
                 else if (id == "ORC" && patient != null)
                 {
                     seg = orc = new xHL7CommonOrderSegment(this);
@@ -128,6 +135,10 @@ namespace prineTia.Framework
                     seg = new xHL7DG1(this);
                     patient.PV1.DG1.Add((xHL7DG1)seg);
                 }
+                else if (patient == null && Header.TakeHeaderSegment(id) is xHL7SegmentBase hs)
+                    seg = hs;
+                else if (id == "SPM" && patient != null && obr == null && Header.TakeHeaderSegment(id) is xHL7SegmentBase spm)
+                    seg = spm;
                 else
                 {
                     seg = new xHL7Segment(this);
@@ -141,10 +152,11 @@ namespace prineTia.Framework
         #endregion Parse
 
         #region Serialize
-        /// <summary>Writes the message's text (each segment ended by RecordDelimiter) to pb_.</summary>
-        public void Serialize(PacketBuffer pb_)
+        /// <summary>Writes the message's text (each segment ended by RecordDelimiter) to pb_, which is returned.</summary>
+        public PacketBuffer Serialize(PacketBuffer pb_)
         {
             pb_.WriteString(Serialize());
+            return pb_;
         }
 
         public string Serialize()

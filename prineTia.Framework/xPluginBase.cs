@@ -19,7 +19,7 @@ namespace prineTia.Framework
     /// A translator or connector of one module. It has its own message queue and thread: Post
     /// queues a message, and ReceiveMessage handles it on the plugin's thread.
     /// </summary>
-    public abstract class xPluginBase : IProvideLoggerContext
+    public abstract class xPluginBase : IProvideLoggerContext, xIMessageQueHandler
     {
         protected xModule m_module;
         protected xParamDictionary m_params;

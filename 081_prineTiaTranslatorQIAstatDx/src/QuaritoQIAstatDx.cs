@@ -561,12 +561,12 @@ namespace prineTia.Translator.QIAstatDx
             {
                 f01_Query = new xHL7CWE(response) { c01_ID = "WOS", c02_Name = "Work Order Step" },
                 f02_Tag = inStorage.Header.QPD_Segment.f02_Tag,
-                f03_SpecimenId = inStorage.Header.SPM_Segment.f02_SpecimenId
+                f03_SpecimenId = inStorage.Header.QPD_Segment.f03_SpecimenId
             };
             response.Header.SPM_Segment = new xHL7SPM(response)
             {
                 f01_SequenceNr = 1,
-                f02_SpecimenId = inStorage.Header.SPM_Segment.f02_SpecimenId,
+                f02_SpecimenId = inStorage.Header.QPD_Segment.f03_SpecimenId,
                 f04_SpecimenType = new xHL7CWE(response) { c01_ID = qe.Storage.Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c01_SpecimenType},
                 f11_SpecimenRole = "P",
                 f17_SpecimenCollectionTimeStamp = new xHL7DR(response)
@@ -579,7 +579,7 @@ namespace prineTia.Translator.QIAstatDx
             // Patient Id segment
             xHL7Patient patientId = new xHL7Patient(response)
             {
-                f01_SequenceNr = 1,
+                f01_SequenceNr = "1",
                 f03_PatientIdInternal = qe.Storage.Header.Patients[0].f03_PracticeId,
                 f05_Patient = new xHL7PatientInfo(response)
                 {
@@ -608,8 +608,8 @@ namespace prineTia.Translator.QIAstatDx
 
                     ORC.OBR.Add(new xHL7ObservationRequest(response)
                     {
-                        f01_SequenceNr = 1,
-                        f02_PlacerOrderNumber = inStorage.Header.SPM_Segment.f02_SpecimenId,
+                        f01_SequenceNr = "1",
+                        f02_PlacerOrderNumber = inStorage.Header.QPD_Segment.f03_SpecimenId,
                         f04_TestId = new xHL7TestInfo(response) { c01_TestId = testId.c04_TestCode },
                         f11_SpecimenActionCode = "A"
                     });
