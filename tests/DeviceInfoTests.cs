@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using prineTia.Framework;
 using Xunit;
 
@@ -14,12 +15,17 @@ namespace prineTia.Tests
         [InlineData("J034.2", "prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer", kvDeviceType.PRINTER)]
         [InlineData("J036.2", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", kvDeviceType.Analyzer)]
         [InlineData("J087.2", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", kvDeviceType.Analyzer)]
-        public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
+        [InlineData("J047.3", "prineTia.Translator.BS480.QuaritoBS480, prineTia.Translator.BS480", kvDeviceType.Both)]
+        [InlineData("J081.3", "prineTia.Translator.QIAstatDx.QuaritoQIAstatDx, prineTia.Translator.QIAstatDx", kvDeviceType.prineTiaTranslator)]
+        [InlineData("J064.4", "prineTia.Translator.H60.QuaritoH60, prineTia.Translator.H60", kvDeviceType.Device, "param.service_host = 127.0.0.1", "param.service_port = {port}")]
+        public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();
             using (var h = new EngineHarness())
             {
-                h.Start(EngineHarness.Module(uid, "dev", translatorType_, EngineHarness.FreePort(), "param.download_type = QueryBased"));
+                // lines_: more settings of the module; "{port}" stands for a free loopback port
+                var lines = new[] { "param.download_type = QueryBased" }.Concat(lines_.Select(l => l.Replace("{port}", EngineHarness.FreePort().ToString()))).ToArray();
+                h.Start(EngineHarness.Module(uid, "dev", translatorType_, EngineHarness.FreePort(), lines));
                 var info = h.WaitFor<xwmDeviceInfo>().DevInfo;
                 Assert.Equal(uid, info.DeviceUid);
                 Assert.Equal(deviceType_, info.DeviceType);
