@@ -209,5 +209,7 @@ namespace prineTia.Framework
             m_start = 0;
             m_len = 0;
         }
+        /// <summary>What callers lock on when several threads fill or drain one buffer.</summary>
+        public object SyncRoot { get; } = new object();
     }
 }

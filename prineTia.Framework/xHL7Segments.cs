@@ -197,7 +197,7 @@ namespace prineTia.Framework
             fields_[1] = new string(new[] { s.ComponentDelimiter, s.RepeatDelimiter, s.EscapeDelimiter, s.SubComponentDelimiter });
         }
 
-        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { MSA_Segment }, Patients);
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new xHL7SegmentBase[] { MSA_Segment, ERR_Segment, QAK_Segment, QRD_Segment, QRF_Segment, QPD_Segment, SPM_Segment }, Dsp, new[] { Dsc }, Patients);
 
         public xHL7DH f03_SendingApplication { get => GetType(3, s => new xHL7DH(s)); set => SetType(3, value); }
         public xHL7DH f04_SendingFacility { get => GetType(4, s => new xHL7DH(s)); set => SetType(4, value); }
@@ -211,6 +211,36 @@ namespace prineTia.Framework
         public string f15_AcceptAckType { get => GetField(15); set => SetField(15, value); }
         public string f16_ApplicationAckType { get => GetField(16); set => SetField(16, value); }
         public string f18_CharacterSet { get => GetField(18); set => SetField(18, value); }
+
+        // Query and display segments (QCK, DSR, RSP answers; QRY and QBP queries), written after MSA.
+        public xHL7ERR ERR_Segment;
+        public xHL7QAK QAK_Segment;
+        public xHL7QRD QRD_Segment;
+        public xHL7QRF QRF_Segment;
+        public xHL7QPD QPD_Segment;
+        public xHL7SPM SPM_Segment;
+        public List<xHL7DSP> Dsp = new List<xHL7DSP>();
+        public xHL7DSC Dsc;
+
+        /// <summary>A header-level segment of a query or its answer read into its place; null if it has none (or it is taken).</summary>
+        internal xHL7SegmentBase TakeHeaderSegment(string id_)
+        {
+            switch (id_)
+            {
+                case "ERR": return ERR_Segment == null ? ERR_Segment = new xHL7ERR(m_storage) : null;
+                case "QAK": return QAK_Segment == null ? QAK_Segment = new xHL7QAK(m_storage) : null;
+                case "QRD": return QRD_Segment == null ? QRD_Segment = new xHL7QRD(m_storage) : null;
+                case "QRF": return QRF_Segment == null ? QRF_Segment = new xHL7QRF(m_storage) : null;
+                case "QPD": return QPD_Segment == null ? QPD_Segment = new xHL7QPD(m_storage) : null;
+                case "SPM": return SPM_Segment == null ? SPM_Segment = new xHL7SPM(m_storage) : null;
+                case "DSC": return Dsc == null ? Dsc = new xHL7DSC(m_storage) : null;
+                case "DSP":
+                    var dsp = new xHL7DSP(m_storage);
+                    Dsp.Add(dsp);
+                    return dsp;
+            }
+            return null;
+        }
     }
 
     /// <summary>MSA: the acknowledgement of the message whose control id it names.</summary>
@@ -309,6 +339,17 @@ namespace prineTia.Framework
 
         public xHL7PhysicianInfo f10_EnteredBy { get => GetType(10, s => new xHL7PhysicianInfo(s)); set => SetType(10, value); }
         public xHL7LocationInfo f13_EntersLocation { get => GetType(13, s => new xHL7LocationInfo(s)); set => SetType(13, value); }
+        /// <summary>TQ1 (timing and priority): kept first among the segments written right after the ORC.</summary>
+        public xHL7TQ1 TQ1_Segment
+        {
+            get => Others.Find(s => s is xHL7TQ1) as xHL7TQ1;
+            set
+            {
+                Others.RemoveAll(s => s is xHL7TQ1);
+                if (value != null)
+                    Others.Insert(0, value);
+            }
+        }
     }
 
     /// <summary>OBR, with its diagnoses and results.</summary>
@@ -338,6 +379,8 @@ namespace prineTia.Framework
         public xHL7PhysicianInfo f10_CollectorIndentifier { get => GetType(10, s => new xHL7PhysicianInfo(s)); set => SetType(10, value); }
         public xHL7PhysicianInfo f16_OrderingProvider { get => GetType(16, s => new xHL7PhysicianInfo(s)); set => SetType(16, value); }
         public xHL7PhoneInfo f17_CallBackPhone { get => GetType(17, s => new xHL7PhoneInfo(s)); set => SetType(17, value); }
+
+        public string f11_SpecimenActionCode { get => GetField(11); set => SetField(11, value); }
     }
 
     /// <summary>OBX.</summary>
@@ -362,6 +405,7 @@ namespace prineTia.Framework
         public DateTimeOffset f14_ObservationTimestamp { get => GetTimestamp(14); set => SetTimestamp(14, value); }
         public xHL7ProducerInfo f15_ProducerId { get => GetType(15, s => new xHL7ProducerInfo(s)); set => SetType(15, value); }
         public DateTimeOffset f19_DateTimeOfAnalysis { get => GetTimestamp(19); set => SetTimestamp(19, value); }
+        public xHL7PhysicianInfo f16_ObserverId { get => GetType(16, s => new xHL7PhysicianInfo(s)); set => SetType(16, value); }
     }
 
     /// <summary>DG1.</summary>
