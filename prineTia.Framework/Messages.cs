@@ -104,6 +104,8 @@ namespace prineTia.Framework
 
         public Guid PacketUid { get; }
         public PacketBuffer Data { get; }
+        /// <summary>What the connector needs for this packet (a request's endpoint and method, a file's name).</summary>
+        public xParamDictionary Params { get; set; } = new xParamDictionary();
     }
 
     /// <summary>A connector tells its translator that the packet was written.</summary>

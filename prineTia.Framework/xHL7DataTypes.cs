@@ -75,6 +75,7 @@ namespace prineTia.Framework
         public string c02_Name { get => Get(2); set => Set(2, value); }
         public string c02_Text { get => Get(2); set => Set(2, value); }
         public string c03_CodingSystem { get => Get(3); set => Set(3, value); }
+        public string c01_Code { get => Get(1); set => Set(1, value); }
     }
 
     /// <summary>PL: a location.</summary>
@@ -96,5 +97,33 @@ namespace prineTia.Framework
         public string c01_ID { get => Get(1); set => Set(1, value); }
         public string c02_LastName { get => Get(2); set => Set(2, value); }
         public string c03_FirstName { get => Get(3); set => Set(3, value); }
+        public string c06_prefix { get => Get(6); set => Set(6, value); }
+    }
+
+    /// <summary>CE of a test: its code and name.</summary>
+    public class xHL7TestInfo : xHL7DataType
+    {
+        public xHL7TestInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c01_TestId { get => Get(1); set => Set(1, value); }
+        public string c02_TestName { get => Get(2); set => Set(2, value); }
+    }
+
+    /// <summary>CE of a result's units.</summary>
+    public class xHL7UnitsInfo : xHL7DataType
+    {
+        public xHL7UnitsInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c01_Identifier { get => Get(1); set => Set(1, value); }
+        public string c02_Text { get => Get(2); set => Set(2, value); }
+    }
+
+    /// <summary>A medication of a list (MXO-2): its name and when it was last taken.</summary>
+    public class xHL7MedicationInfo : xHL7DataType
+    {
+        public xHL7MedicationInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c02_MedicationName { get => Get(2); set => Set(2, value); }
+        public string c03_LastTaken { get => Get(3); set => Set(3, value); }
     }
 }

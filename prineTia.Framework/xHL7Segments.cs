@@ -116,7 +116,18 @@ namespace prineTia.Framework
         {
             var fields = new List<string>(m_fields);
             foreach (var kv in m_types)
-                fields[kv.Key] = kv.Value?.Serialize() ?? string.Empty;
+            {
+                // A data type read past the end of the segment extends it only when it got a value.
+                string value = kv.Value?.Serialize() ?? string.Empty;
+                if (kv.Key < fields.Count)
+                    fields[kv.Key] = value;
+                else if (value.Length > 0)
+                {
+                    while (fields.Count < kv.Key)
+                        fields.Add(string.Empty);
+                    fields.Add(value);
+                }
+            }
             if (!(m_storage.Header?.TrimBlankFields ?? true))
                 while (fields.Count <= Index(DeclaredFieldCount))
                     fields.Add(string.Empty);
@@ -248,13 +259,17 @@ namespace prineTia.Framework
 
         public List<xHL7DG1> DG1 = new List<xHL7DG1>();
 
-        protected override IEnumerable<xHL7SegmentBase> Children() => DG1 ?? new List<xHL7DG1>();
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(DG1, OBX, RXO, MXO);
 
         public string f02_PatientClass { get => GetField(2); set => SetField(2, value); }
         public xHL7LocationInfo f03_PatientLocation { get => GetType(3, s => new xHL7LocationInfo(s)); set => SetType(3, value); }
         public xHL7PhysicianInfo f08_ReferringDoc { get => GetType(8, s => new xHL7PhysicianInfo(s)); set => SetType(8, value); }
         public string f19_VisitId { get => GetField(19); set => SetField(19, value); }
         public DateTimeOffset f44_AdmitTimeStamp { get => GetTimestamp(44); set => SetTimestamp(44, value); }
+        public List<xHL7Result> OBX = new List<xHL7Result>();
+        public List<xHL7RXO> RXO = new List<xHL7RXO>();
+        /// <summary>The medication list a part builds (MXO), written after the visit's other segments.</summary>
+        public List<xHL7MXO> MXO = new List<xHL7MXO>();
     }
 
     /// <summary>IN1.</summary>
@@ -290,6 +305,8 @@ namespace prineTia.Framework
         public string f05_OrderStatus { get => GetField(5); set => SetField(5, value); }
         public DateTimeOffset f09_TransactionDateTime { get => GetTimestamp(9); set => SetTimestamp(9, value); }
         public xHL7PhysicianInfo f12_OrderingProvider { get => GetType(12, s => new xHL7PhysicianInfo(s)); set => SetType(12, value); }
+        public xHL7PhysicianInfo f10_EnteredBy { get => GetType(10, s => new xHL7PhysicianInfo(s)); set => SetType(10, value); }
+        public xHL7LocationInfo f13_EntersLocation { get => GetType(13, s => new xHL7LocationInfo(s)); set => SetType(13, value); }
     }
 
     /// <summary>OBR, with its diagnoses and results.</summary>
@@ -313,6 +330,13 @@ namespace prineTia.Framework
         public string f24_DiagnosticServiceId { get => GetField(24); set => SetField(24, value); }
         public string f25_ResultStatus { get => GetField(25); set => SetField(25, value); }
         public string f27_Priority { get => GetField(27); set => SetField(27, value); }
+        public xHL7TestInfo f04_TestId { get => GetType(4, s => new xHL7TestInfo(s)); set => SetType(4, value); }
+        public xHL7PhysicianInfo f10_CollectorIndentifier { get => GetType(10, s => new xHL7PhysicianInfo(s)); set => SetType(10, value); }
+        public DateTimeOffset f14_ReceivedTimeStamp { get => GetTimestamp(14); set => SetTimestamp(14, value); }
+        public string f15_SpecimenSource { get => GetField(15); set => SetField(15, value); }
+        public xHL7PhysicianInfo f16_OrderingProvider { get => GetType(16, s => new xHL7PhysicianInfo(s)); set => SetType(16, value); }
+        public string f19_Fasting { get => GetField(19); set => SetField(19, value); }
+        public DateTimeOffset f22_ResultsReported { get => GetTimestamp(22); set => SetTimestamp(22, value); }
     }
 
     /// <summary>OBX.</summary>
@@ -325,6 +349,9 @@ namespace prineTia.Framework
         public string f04_ObservationSubIn { get => GetField(4); set => SetField(4, value); }
         public string f05_ResultValues { get => GetField(5); set => SetField(5, value); }
         public string f11_ResultStatus { get => GetField(11); set => SetField(11, value); }
+        public xHL7TestInfo f03_TestIds { get => GetType(3, s => new xHL7TestInfo(s)); set => SetType(3, value); }
+        public xHL7UnitsInfo f06_Units { get => GetType(6, s => new xHL7UnitsInfo(s)); set => SetType(6, value); }
+        public xHL7PhysicianInfo f16_ObserverId { get => GetType(16, s => new xHL7PhysicianInfo(s)); set => SetType(16, value); }
     }
 
     /// <summary>DG1.</summary>
@@ -334,5 +361,24 @@ namespace prineTia.Framework
 
         public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_CodingMethod { get => GetField(2); set => SetField(2, value); }
+        public xHL7CWE f03_coding { get => GetType(3, s => new xHL7CWE(s)); set => SetType(3, value); }
+        public string f04_Description { get => GetField(4); set => SetField(4, value); }
+    }
+
+    /// <summary>RXO: a medication the patient takes (the visit's list, ahead of its orders).</summary>
+    public class xHL7RXO : xHL7SegmentBase
+    {
+        public xHL7RXO(xHL7Storage storage_) : base(storage_, "RXO") { }
+
+        public xHL7CWE f01_Medication { get => GetType(1, s => new xHL7CWE(s)); set => SetType(1, value); }
+    }
+
+    /// <summary>MXO: one entry of a medication list a part builds from the answers of an order.</summary>
+    public class xHL7MXO : xHL7SegmentBase
+    {
+        public xHL7MXO(xHL7Storage storage_) : base(storage_, "MXO") { }
+
+        public int f01_SequenceNr { get => int.TryParse(GetField(1), out var n) ? n : 0; set => SetField(1, value.ToString()); }
+        public xHL7MedicationInfo f02_Medications { get => GetType(2, s => new xHL7MedicationInfo(s)); set => SetType(2, value); }
     }
 }

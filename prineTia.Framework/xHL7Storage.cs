@@ -8,7 +8,8 @@ namespace prineTia.Framework
     /// <summary>
     /// One HL7 v2 message as a tree: the MSH (Header) holds the MSA and the patients; a patient
     /// (PID) holds its visit, insurances, guarantor, orders (ORC) and the OBRs met before any ORC;
-    /// an ORC holds its OBRs, an OBR its results (OBX) and diagnoses (DG1). A segment the tree has
+    /// an ORC holds its OBRs, an OBR its results (OBX) and diagnoses (DG1); the visit (PV1) holds
+    /// the answers (OBX) and medications (RXO) that come before any order. A segment the tree has
     /// no place for is kept, in order, after the segment it followed (Others), so a message comes
     /// out as it came in. Fields hold the text as it stands on the wire (escape sequences and
     /// delimiters as sent); the components of data types are read and written unescaped.
@@ -127,6 +128,16 @@ namespace prineTia.Framework
                 {
                     seg = new xHL7DG1(this);
                     patient.PV1.DG1.Add((xHL7DG1)seg);
+                }
+                else if (id == "OBX" && patient?.PV1 != null && orc == null && obr == null)
+                {
+                    seg = new xHL7Result(this);
+                    patient.PV1.OBX.Add((xHL7Result)seg);
+                }
+                else if (id == "RXO" && patient?.PV1 != null && orc == null && obr == null)
+                {
+                    seg = new xHL7RXO(this);
+                    patient.PV1.RXO.Add((xHL7RXO)seg);
                 }
                 else
                 {

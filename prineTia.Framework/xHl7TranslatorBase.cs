@@ -10,10 +10,14 @@ namespace prineTia.Framework
     /// Inbound: each message from the outside system is read into an xHL7Storage, handed to
     /// ProcessInBound, then (if that says so) mapped, translated (TranslateStorage) and sent to the
     /// data server, results (ORU/OUL) as xwmInboundResults and all else as xwmOrder; the outside
-    /// system gets an ACK (AA), or AR/AE when the message cannot be read or translated.
+    /// system gets an ACK (AA), or AR/AE when the message cannot be read or translated. A message
+    /// the part takes itself (ProcessInBound false) gets no ACK from the base.
     /// Outbound: each HL7 message the data server routes to the module is kept on disk, made
     /// ready by ProcessDeviceQueDerived (by default mapped and translated), sent one at a time,
-    /// and reported to the data server when the outside system acknowledges it.
+    /// and reported to the data server when the outside system acknowledges it. A message made
+    /// ready with params for the connector (m_tpmparams: a file's name) goes out as plain text and
+    /// is done when the connector has written it; one the part delivered itself (m_MessageSent)
+    /// is done when the part, or the connector it wrote to, reports it sent (onPacketSent).
     /// The maps (m_mapRace, m_mapRelationship, m_mapSex, m_mapPriority) replace a value found as a
     /// key by the key's value: PID-10 (first component of each race), PID-8, GT1-11 and IN1-17
     /// (first component), OBR-5.
@@ -45,6 +49,13 @@ namespace prineTia.Framework
         private DateTime m_InFlightSince;
         private DateTime m_LastConnect = DateTime.MinValue;
         private ThreadProcImpl m_TickThread;
+
+        /// <summary>Params handed to the connector with the message in the making (set by TranslateStorage).</summary>
+        protected xParamDictionary m_tpmparams;
+        /// <summary>Set by a part that delivered the message in the making itself; the base then writes nothing.</summary>
+        protected bool m_MessageSent;
+        /// <summary>The message in flight is done when its packet is sent (no ACK comes).</summary>
+        private bool m_AwaitPacketSent;
 
         /// <summary>Posted to itself once a second, so the outbound queue moves on the translator's thread.</summary>
         private class xmDeviceQueTick : xmMessageBase
@@ -162,6 +173,13 @@ namespace prineTia.Framework
             m_AuditFile.ReadFromDisk();
             m_RoutedMsgBuffer = new DiskBackedSyncList<xHL7LogEntry>(m_log, Path.Combine(db, ModuleName + "-hl7queue.db"));
             m_RoutedMsgBuffer.ReadFromDisk();
+            OnPacketSent += uid_ =>
+            {
+                if (!m_AwaitPacketSent)
+                    return;
+                onPacketSent(uid_);
+                ProcessDeviceQue();
+            };
             InitializeHl7Translator();
             m_TickThread = ThreadProcImpl.CreateThread("Hl7Tick-" + ModuleName, exit_ =>
             {
@@ -263,10 +281,7 @@ namespace prineTia.Framework
             if (m_CreateAuditEntry)
                 CreateFileAuditEntry(text_, kvStatusCode.PENDING);
             if (!ProcessInBound(storage))
-            {
-                SendAck(resourceUid_, storage, "AA");
                 return;
-            }
             var translated = TranslateAndValidateStorage(storage);
             if (translated == null || translated.ErrorList.Count > 0)
             {
@@ -344,6 +359,12 @@ namespace prineTia.Framework
             if (entry == null)
                 return;
             xHL7Storage storage;
+            m_tpmparams = null;
+            m_MessageSent = false;
+            m_AwaitPacketSent = false;
+            // In flight while the part makes it ready, so a part that delivers it reports it sent.
+            m_InFlight = entry;
+            m_InFlightStorage = entry.Storage;
             try
             {
                 storage = ProcessDeviceQueDerived(entry);
@@ -353,6 +374,12 @@ namespace prineTia.Framework
                 storage = entry.Storage;
                 storage.ErrorList.Add(e_.Message);
             }
+            if (m_InFlight != entry)
+            {
+                ProcessDeviceQue();
+                return;
+            }
+            m_InFlight = null;
             if (storage == null)
             {
                 m_RoutedMsgBuffer.Remove(entry);
@@ -371,9 +398,29 @@ namespace prineTia.Framework
             m_InFlight = entry;
             m_InFlightStorage = storage;
             m_InFlightSince = DateTime.Now;
+            m_AwaitPacketSent = m_MessageSent || m_tpmparams != null;
+            if (m_MessageSent)
+                return;
             if (m_CreateAuditEntry)
                 CreateFileAuditEntry(text, kvStatusCode.PENDING);
-            WriteDataToConnector(m_ResourceUid, m_xHL7Impl.Frame(text));
+            if (m_tpmparams != null)
+                WriteDataToConnector(m_ResourceUid, new PacketBuffer(PacketEncoding.GetBytes(text), false), m_tpmparams);
+            else
+                WriteDataToConnector(m_ResourceUid, m_xHL7Impl.Frame(text));
+        }
+
+        /// <summary>The message in flight was delivered (written to a file, posted, handed over): reported and taken off the queue.</summary>
+        protected void onPacketSent(Guid packetUid_)
+        {
+            var entry = m_InFlight;
+            if (entry == null)
+                return;
+            m_InFlight = null;
+            m_AwaitPacketSent = false;
+            m_RoutedMsgBuffer.Remove(entry);
+            if (m_CreateAuditEntry)
+                CreateAnAuditEntry(m_InFlightStorage, kvStatusCode.Success);
+            SendStatusMessage(entry.MessageUid, kvStatusCode.NORMAL, "Message Successfully Sent");
         }
 
         /// <summary>The outside system's answer to the message in flight: AA/CA sent, anything else refused.</summary>

@@ -55,6 +55,12 @@ namespace prineTia.Framework
             WriteDataToConnector(resourceUid_, Guid.NewGuid(), pb_);
         }
 
+        /// <summary>Writes with the params the connector needs for the packet (e.g. a request's endpoint).</summary>
+        public void WriteDataToConnector(Guid resourceUid_, PacketBuffer pb_, xParamDictionary params_)
+        {
+            m_Connector.Post(new xmSendData(ModuleUid, resourceUid_, Guid.NewGuid(), pb_) { Params = params_ ?? new xParamDictionary() });
+        }
+
         public void WriteDataToConnector(Guid resourceUid_, eAstmControlChar c_)
         {
             var pb = new PacketBuffer();

@@ -14,6 +14,12 @@ namespace prineTia.Tests
         [InlineData("J034.2", "prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer", kvDeviceType.PRINTER)]
         [InlineData("J036.2", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", kvDeviceType.Analyzer)]
         [InlineData("J087.2", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", kvDeviceType.Analyzer)]
+        [InlineData("J014.2", "prineTia.Translator.SelriMex.QuaritoSelriMex, prineTia.Translator.SelriMex", kvDeviceType.XLateHL7)]
+        [InlineData("J039.2", "prineTia.Translator.SDB2400.SDB2400, prineTia.Translator.SDB2400", kvDeviceType.Device)]
+        [InlineData("J058.2", "prineTia.Translator.pelroZa.TpmpelroZa, prineTia.Translator.pelroZa", kvDeviceType.HL7_APP)]
+        [InlineData("J059.2", "prineTia.Translator.dorreZoOrders.TpmeMdOrders, prineTia.Translator.dorreZoOrders", kvDeviceType.ITS_SIMPLE_GENERAL)]
+        [InlineData("J076.2", "prineTia.Translator.LanveNia.TmpLanveNia, prineTia.Translator.LanveNia", kvDeviceType.InterfaceEngine)]
+        [InlineData("J079.2", "prineTia.Translator.PgxOrders.QuaritoPgxOrders, prineTia.Translator.PgxOrders", kvDeviceType.Module)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
         {
             var uid = Guid.NewGuid();

@@ -93,6 +93,7 @@ namespace prineTia.Translator.SelriMex
                 };
 
                 WriteDataToConnector(m_ResourceUid, xb, p);
+                m_MessageSent = true;
             }
             catch (System.Exception e)
             {
@@ -106,8 +107,8 @@ namespace prineTia.Translator.SelriMex
 
         protected override xHL7Storage ProcessDeviceQueDerived(xHL7LogEntry msg_)
         {
-            // The stored message is returned unchanged.
-            var m = msg_.Storage;
+            // The stored message is translated; TranslateStorage posts it to the endpoint itself.
+            var m = TranslateAndValidateStorage(msg_.Storage);
 
             return m;
         }

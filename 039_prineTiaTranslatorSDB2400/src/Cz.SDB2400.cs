@@ -102,7 +102,7 @@ namespace prineTia.Translator.SDB2400
             msa.f02_MessageControlId = inStorage.Header.f10_MessageControlId;
 
             var pb = new PacketBuffer();
-            ack.Serialize(pb);
+            ack.SerializeToWireFormat(pb);
 
             WriteDataToConnector(m_ResourceUid, pb);
         }
@@ -184,7 +184,7 @@ namespace prineTia.Translator.SDB2400
                     {
                         var r = new xAstmResult(astmo)
                         {
-                            f02_SequenceNr = j++
+                            f02_SequenceNr = j
                         };
 
                         var ti = new xAstmTestInfo(astmo)

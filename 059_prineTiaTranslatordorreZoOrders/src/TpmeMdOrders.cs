@@ -26,7 +26,7 @@ namespace prineTia.Translator.dorreZoOrders
         protected override void InitializeHl7Translator()
         {
            // Used to Convert NDI Time to HL7 Time
-           this.m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+           this.m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
            // The timer is created disabled, with no due time and no period. DorrezoTimerStart arms it.
            m_timer = new Timer(new TimerCallback(DorrezoTimerCallBack), null, Timeout.Infinite, Timeout.Infinite);
 
@@ -113,10 +113,10 @@ namespace prineTia.Translator.dorreZoOrders
                  foreach (var commonOrder in first.ORC)
                  {
                     commonOrder.f09_TransactionDateTime = time;
-                    commonOrder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddhhmmss");
+                    commonOrder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddHHmmss");
                     foreach (var obrorder in commonOrder.OBR)
                     {
-                       obrorder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddhhmmss");
+                       obrorder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddHHmmss");
                        obrorder.f06_RequestedTimeStamp = time;
                     }
                  }
@@ -149,7 +149,7 @@ namespace prineTia.Translator.dorreZoOrders
            foreach (var commonOrder in storage_.Header.Patients[0].ORC)
            {
               commonOrder.f09_TransactionDateTime = time;
-              commonOrder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddhhmmss");
+              commonOrder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddHHmmss");
               
               xHL7CommonOrderSegment  commOrder = new xHL7CommonOrderSegment(ConsolidateStorage)
               {
@@ -166,7 +166,7 @@ namespace prineTia.Translator.dorreZoOrders
               ConsolidateStorage.Header.Patients[0].ORC.Add(commOrder);
               foreach (var obrorder in commonOrder.OBR)
               {
-                 obrorder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddhhmmss");
+                 obrorder.f03_FillerOrderNumber = time.toLocalHL7("yyyyMMddHHmmss");
                  obrorder.f06_RequestedTimeStamp = time;
                  
                  xHL7ObservationRequest obr = new xHL7ObservationRequest(ConsolidateStorage)

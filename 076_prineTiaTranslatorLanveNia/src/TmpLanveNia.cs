@@ -14,7 +14,7 @@ namespace prineTia.Translator.LanveNia
         /// </summary>
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             if (m_params.ParamBool("xlate_race", "true"))
                 m_mapRace = new xParamDictionary { { "B", "AA" }, { "C", "CA" }, { "H", "H" }, { "I", "NA" }, { "O", "O" }, {"A","AS" } };

@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Net;
+using prineTia.Framework;
+
+namespace prineTia.Engine
+{
+    /// <summary>
+    /// The HTTP (REST) connector: each packet its translator writes is sent as one request, with
+    /// the packet's params: endpoint (a full URL, or a path under base_url), method (POST),
+    /// content_type and accept; the packet is the body. The answer's body comes back as
+    /// xmDataAvailable (with status_code in its params) and the packet as sent; an answer other
+    /// than 2xx, or none, is an xmTransportError on the resource. Connector params: base_url,
+    /// user_agent.
+    /// </summary>
+    public class cnRestClient : xConnectorBase
+    {
+        private Guid m_ResourceUid = Guid.Empty;
+
+        public cnRestClient(xModule module_, xParamDictionary params_, IPluginActivator activator_)
+            : base(module_, params_, activator_)
+        {
+        }
+
+        protected override void InitializeConnector()
+        {
+        }
+
+        protected override void DestroyConnector()
+        {
+        }
+
+        public override void ReceiveMessage(xmIMessage xm_)
+        {
+            HandleMessage((dynamic)xm_);
+        }
+
+        /// <summary>Requests need no connection: the resource is open at once.</summary>
+        private void HandleMessage(xmOpenResource xm_)
+        {
+            if (m_ResourceUid == Guid.Empty)
+                m_ResourceUid = Guid.NewGuid();
+            PostToParent(new xmResourceOpen(ModuleUid, m_ResourceUid));
+        }
+
+        private void HandleMessage(xmCloseResource xm_)
+        {
+            if (xm_.ResourceUid != m_ResourceUid)
+                return;
+            m_ResourceUid = Guid.Empty;
+            PostToParent(new xmResourceClosed(ModuleUid, xm_.ResourceUid));
+        }
+
+        private void HandleMessage(xmSendData xm_)
+        {
+            string method = Param(xm_, "method") ?? "POST";
+            try
+            {
+                var request = (HttpWebRequest)WebRequest.Create(Url(Param(xm_, "endpoint")));
+                request.Method = method;
+                if (Param(xm_, "content_type") != null)
+                    request.ContentType = Param(xm_, "content_type");
+                if (Param(xm_, "accept") != null)
+                    request.Accept = Param(xm_, "accept");
+                if (m_params.ParamString("user_agent", null) != null)
+                    request.UserAgent = m_params.ParamString("user_agent");
+                var body = xm_.Data.GetRangeCopy(0, xm_.Data.Length);
+                if (method != "GET" && method != "HEAD")
+                    using (var stream = request.GetRequestStream())
+                        stream.Write(body, 0, body.Length);
+                using (var response = (HttpWebResponse)request.GetResponse())
+                    Answered(xm_, response);
+            }
+            catch (WebException e_) when (e_.Response is HttpWebResponse response)
+            {
+                using (response)
+                    PostToParent(new xmTransportError(ModuleUid, xm_.ResourceUid, eTransportError.RemoteError,
+                        method + " answered " + (int)response.StatusCode + " " + response.StatusDescription + ": " + PacketEncoding.GetString(ReadBody(response))));
+            }
+            catch (Exception e_)
+            {
+                m_log.Debug1("{0} failed: {1}", method, e_.Message);
+                PostToParent(new xmTransportError(ModuleUid, xm_.ResourceUid, eTransportError.IoError, e_.Message));
+            }
+        }
+
+        private void Answered(xmSendData xm_, HttpWebResponse response_)
+        {
+            var pb = new PacketBuffer(ReadBody(response_), true);
+            var data = new xmDataAvailable(ModuleUid, xm_.ResourceUid, pb);
+            data.Params["status_code"] = ((int)response_.StatusCode).ToString();
+            PostToParent(data);
+            PostToParent(new xmPacketSent(ModuleUid, xm_.ResourceUid, xm_.PacketUid));
+        }
+
+        /// <summary>A packet's param; one that is absent or null is null.</summary>
+        private static string Param(xmSendData xm_, string key_)
+        {
+            return xm_.Params != null && xm_.Params.TryGetValue(key_, out var v) && v != null ? v : null;
+        }
+
+        /// <summary>The endpoint as given when it is a full URL, else under base_url.</summary>
+        private Uri Url(string endpoint_)
+        {
+            if (endpoint_ != null && Uri.TryCreate(endpoint_, UriKind.Absolute, out var abs) && (abs.Scheme == "http" || abs.Scheme == "https"))
+                return abs;
+            string baseUrl = m_params.ParamString("base_url", null);
+            if (baseUrl == null)
+                throw new InvalidOperationException("No base_url for the endpoint '" + endpoint_ + "'");
+            if (string.IsNullOrEmpty(endpoint_))
+                return new Uri(baseUrl);
+            return new Uri(baseUrl.TrimEnd('/') + "/" + endpoint_.TrimStart('/'));
+        }
+
+        private static byte[] ReadBody(HttpWebResponse response_)
+        {
+            using (var stream = response_.GetResponseStream())
+            using (var ms = new MemoryStream())
+            {
+                stream.CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
+    }
+}
