@@ -314,11 +314,11 @@ namespace prineTia.Tests
             using (var peer = new Hl7Peer())
             using (var h = new EngineHarness())
             {
-                h.Start(Hl7Kit.Module(uid, "dorrezo", Type, peer.Port, "param.Dorrezo_Timer = 1\n"));
+                h.Start(Hl7Kit.Module(uid, "dorrezo", Type, peer.Port, "param.Dorrezo_Timer = 4\n"));
                 peer.Send(Hl7OutKit.Order("C1", "ACC1", "20240105153000"));
                 peer.Send(Hl7OutKit.Order("C2", "ACC2", "20240105160000"));
                 // The pending order goes at once when an order of another admission comes.
-                Assert.Equal("ACC1", Assert.Single(Hl7Kit.Parse(Hl7Kit.Text(h.WaitFor<xwmOrder>(1))).Header.Patients[0].ORC).f02_PlacerOrderNumber);
+                Assert.Equal("ACC1", Assert.Single(Hl7Kit.Parse(Hl7Kit.Text(h.WaitFor<xwmOrder>(3))).Header.Patients[0].ORC).f02_PlacerOrderNumber);
                 Assert.Equal("ACC2", Assert.Single(Hl7Kit.Parse(Hl7Kit.Text(h.WaitFor<xwmOrder>())).Header.Patients[0].ORC).f02_PlacerOrderNumber);
                 // After the window an order of the same admission is an order of its own.
                 peer.Send(Hl7OutKit.Order("C3", "ACC3", "20240105160000"));
