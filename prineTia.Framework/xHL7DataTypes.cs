@@ -86,6 +86,7 @@ namespace prineTia.Framework
         public string c02_Name { get => Get(2); set => Set(2, value); }
         public string c02_Text { get => Get(2); set => Set(2, value); }
         public string c03_CodingSystem { get => Get(3); set => Set(3, value); }
+        public string c01_Code { get => Get(1); set => Set(1, value); }
     }
 
     /// <summary>PL: a location.</summary>
@@ -112,5 +113,15 @@ namespace prineTia.Framework
         public string c07_Degree { get => Get(7); set => Set(7, value); }
         public string c08_SourceTable { get => Get(8); set => Set(8, value); }
         public string c13_IdentifierTypeCode { get => Get(13); set => Set(13, value); }
+        public string c06_prefix { get => Get(6); set => Set(6, value); }
+    }
+
+    /// <summary>A medication of a list (MXO-2): its name and when it was last taken.</summary>
+    public class xHL7MedicationInfo : xHL7DataType
+    {
+        public xHL7MedicationInfo(xHL7Storage storage_) : base(storage_) { }
+
+        public string c02_MedicationName { get => Get(2); set => Set(2, value); }
+        public string c03_LastTaken { get => Get(3); set => Set(3, value); }
     }
 }

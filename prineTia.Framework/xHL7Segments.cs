@@ -294,13 +294,17 @@ namespace prineTia.Framework
 
         public List<xHL7DG1> DG1 = new List<xHL7DG1>();
 
-        protected override IEnumerable<xHL7SegmentBase> Children() => DG1 ?? new List<xHL7DG1>();
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(DG1, OBX, RXO, MXO);
 
         public string f02_PatientClass { get => GetField(2); set => SetField(2, value); }
         public xHL7LocationInfo f03_PatientLocation { get => GetType(3, s => new xHL7LocationInfo(s)); set => SetType(3, value); }
         public xHL7PhysicianInfo f08_ReferringDoc { get => GetType(8, s => new xHL7PhysicianInfo(s)); set => SetType(8, value); }
         public string f19_VisitId { get => GetField(19); set => SetField(19, value); }
         public DateTimeOffset f44_AdmitTimeStamp { get => GetTimestamp(44); set => SetTimestamp(44, value); }
+        public List<xHL7Result> OBX = new List<xHL7Result>();
+        public List<xHL7RXO> RXO = new List<xHL7RXO>();
+        /// <summary>The medication list a part builds (MXO), written after the visit's other segments.</summary>
+        public List<xHL7MXO> MXO = new List<xHL7MXO>();
     }
 
     /// <summary>IN1.</summary>
@@ -381,6 +385,9 @@ namespace prineTia.Framework
         public xHL7PhoneInfo f17_CallBackPhone { get => GetType(17, s => new xHL7PhoneInfo(s)); set => SetType(17, value); }
 
         public string f11_SpecimenActionCode { get => GetField(11); set => SetField(11, value); }
+        public DateTimeOffset f14_ReceivedTimeStamp { get => GetTimestamp(14); set => SetTimestamp(14, value); }
+        public string f15_SpecimenSource { get => GetField(15); set => SetField(15, value); }
+        public string f19_Fasting { get => GetField(19); set => SetField(19, value); }
     }
 
     /// <summary>OBX.</summary>
@@ -415,5 +422,24 @@ namespace prineTia.Framework
 
         public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_CodingMethod { get => GetField(2); set => SetField(2, value); }
+        public xHL7CWE f03_coding { get => GetType(3, s => new xHL7CWE(s)); set => SetType(3, value); }
+        public string f04_Description { get => GetField(4); set => SetField(4, value); }
+    }
+
+    /// <summary>RXO: a medication the patient takes (the visit's list, ahead of its orders).</summary>
+    public class xHL7RXO : xHL7SegmentBase
+    {
+        public xHL7RXO(xHL7Storage storage_) : base(storage_, "RXO") { }
+
+        public xHL7CWE f01_Medication { get => GetType(1, s => new xHL7CWE(s)); set => SetType(1, value); }
+    }
+
+    /// <summary>MXO: one entry of a medication list a part builds from the answers of an order.</summary>
+    public class xHL7MXO : xHL7SegmentBase
+    {
+        public xHL7MXO(xHL7Storage storage_) : base(storage_, "MXO") { }
+
+        public int f01_SequenceNr { get => int.TryParse(GetField(1), out var n) ? n : 0; set => SetField(1, value.ToString()); }
+        public xHL7MedicationInfo f02_Medications { get => GetType(2, s => new xHL7MedicationInfo(s)); set => SetType(2, value); }
     }
 }

@@ -49,6 +49,12 @@ namespace prineTia.Tests
         [InlineData("J047.3", "prineTia.Translator.BS480.QuaritoBS480, prineTia.Translator.BS480", kvDeviceType.Both)]
         [InlineData("J081.3", "prineTia.Translator.QIAstatDx.QuaritoQIAstatDx, prineTia.Translator.QIAstatDx", kvDeviceType.prineTiaTranslator)]
         [InlineData("J064.4", "prineTia.Translator.H60.QuaritoH60, prineTia.Translator.H60", kvDeviceType.Device, "param.service_host = 127.0.0.1", "param.service_port = {port}")]
+        [InlineData("J014.2", "prineTia.Translator.SelriMex.QuaritoSelriMex, prineTia.Translator.SelriMex", kvDeviceType.XLateHL7)]
+        [InlineData("J039.2", "prineTia.Translator.SDB2400.SDB2400, prineTia.Translator.SDB2400", kvDeviceType.Device)]
+        [InlineData("J058.2", "prineTia.Translator.pelroZa.TpmpelroZa, prineTia.Translator.pelroZa", kvDeviceType.HL7_APP)]
+        [InlineData("J059.2", "prineTia.Translator.dorreZoOrders.TpmeMdOrders, prineTia.Translator.dorreZoOrders", kvDeviceType.ITS_SIMPLE_GENERAL)]
+        [InlineData("J076.2", "prineTia.Translator.LanveNia.TmpLanveNia, prineTia.Translator.LanveNia", kvDeviceType.InterfaceEngine)]
+        [InlineData("J079.2", "prineTia.Translator.PgxOrders.QuaritoPgxOrders, prineTia.Translator.PgxOrders", kvDeviceType.Module)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();
