@@ -125,6 +125,8 @@ namespace prineTia.Framework
         }
 
         public string Message { get; set; }
+        /// <summary>The resource the error is about; Guid.Empty for the link as a whole.</summary>
+        public Guid ResourceUid { get; set; }
     }
 
     /// <summary>A connector reports a failure of the link or of one resource.</summary>
@@ -136,7 +138,6 @@ namespace prineTia.Framework
             TransportError = error;
         }
 
-        public Guid ResourceUid { get; set; }
         public eTransportError TransportError { get; set; }
     }
 

@@ -184,5 +184,17 @@ namespace prineTia.Framework
         public int GetPatternPosition(string pattern_, Encoding encoding_) => GetPatternPosition(0, pattern_, encoding_);
 
         public override string ToString() => GetRangeCopyAsString(0, m_len);
+
+        /// <summary>True when every byte has been read (reads take from the front).</summary>
+        public bool AtEndOfStream => m_len == 0;
+
+        /// <summary>The sum of count_ bytes from start_, modulo 256.</summary>
+        public byte CalculateChecksum(int start_, int count_)
+        {
+            int sum = 0;
+            foreach (byte b in GetRangeCopy(start_, count_))
+                sum += b;
+            return (byte)(sum & 0xFF);
+        }
     }
 }

@@ -34,7 +34,7 @@ namespace prineTia.Framework
         }
     }
 
-    public static class xAstmUtil
+    public static partial class xAstmUtil
     {
         /// <summary>The first queued entry with an order for the specimen id (or patient id), or null.</summary>
         public static xAstmQueueEntry makeQueue(string specimenId_, SyncList<xAstmQueueEntry> buffer_)

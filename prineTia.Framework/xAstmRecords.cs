@@ -70,6 +70,7 @@ namespace prineTia.Framework
         public string f11_Address = string.Empty;
         public string f13_Phone = string.Empty;
         public xAstmSerializableList<xAstmPhysicianInfo> f14_Physicians = new xAstmSerializableList<xAstmPhysicianInfo>();
+        public string f15_VisitId = string.Empty;
         public string f26_Location = string.Empty;
         public string f36x_PatientType = string.Empty;
 

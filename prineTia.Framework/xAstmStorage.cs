@@ -75,6 +75,9 @@ namespace prineTia.Framework
         /// <summary>The components after the last named one.</summary>
         public List<string> ExtraComps { get; set; } = new List<string>();
 
+        /// <summary>When true, empty components at the end of the field are left out.</summary>
+        public bool TrimBlankFields { get; set; } = true;
+
         internal virtual List<string> ToComponents()
         {
             var comps = new List<string>();
@@ -310,7 +313,7 @@ namespace prineTia.Framework
                 case List<string> comps:
                     return string.Join(ComponentDelimiter.ToString(), comps.Select(Escape));
                 case xAstmComponentBase c:
-                    return string.Join(ComponentDelimiter.ToString(), c.ToComponents()).TrimEnd(ComponentDelimiter);
+                    return c.TrimBlankFields ? string.Join(ComponentDelimiter.ToString(), c.ToComponents()).TrimEnd(ComponentDelimiter) : string.Join(ComponentDelimiter.ToString(), c.ToComponents());
                 case IList repeats:
                     return string.Join(RepeatDelimiter.ToString(), repeats.Cast<object>().Select(FormatField));
                 default:

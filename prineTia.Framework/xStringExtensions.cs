@@ -1,6 +1,6 @@
 namespace prineTia.Framework
 {
-    public static class xStringExtensions
+    public static class StringExtensions
     {
         /// <summary>The string cut to at most length_ characters.</summary>
         public static string Trunicate(this string s_, int length_)

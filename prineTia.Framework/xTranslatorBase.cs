@@ -55,6 +55,14 @@ namespace prineTia.Framework
             WriteDataToConnector(resourceUid_, Guid.NewGuid(), pb_);
         }
 
+        /// <summary>Writes the first length_ bytes of data_; the connector writes every packet at once, so fWait_ changes nothing here.</summary>
+        public void WriteDataToConnector(Guid resourceUid_, byte[] data_, int length_, bool fWait_)
+        {
+            var pb = new PacketBuffer();
+            pb.Write(data_, length_);
+            WriteDataToConnector(resourceUid_, pb);
+        }
+
         public void WriteDataToConnector(Guid resourceUid_, eAstmControlChar c_)
         {
             var pb = new PacketBuffer();

@@ -13,6 +13,11 @@ namespace prineTia.Tests
         [InlineData("J031.2", "prineTia.Translator.Coagsense.QuaritoCoagsense, prineTia.Translator.Coagsense", kvDeviceType.Instrument)]
         [InlineData("J034.2", "prineTia.Translator.Printer.QuaritoPrinter, prineTia.Translator.Printer", kvDeviceType.PRINTER)]
         [InlineData("J036.2", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", kvDeviceType.Analyzer)]
+        [InlineData("J006.3", "prineTia.Translator.Integra.QuaritoIntegra, prineTia.Translator.Integra", kvDeviceType.Analyzer)]
+        [InlineData("J019.3", "prineTia.Translator.ACL100.QuaritoACL100, prineTia.Translator.ACL100", kvDeviceType.Validator)]
+        [InlineData("J044.3", "prineTia.Translator.AU400e.QuaritoAU400e, prineTia.Translator.AU400e", kvDeviceType.DEV_TYPE_ANALYZER)]
+        [InlineData("J054.3", "prineTia.Translator.Dimension.QuaritoDimension, prineTia.Translator.Dimension", kvDeviceType.Translator)]
+        [InlineData("J070.3", "prineTia.Translator.Maglumi800.Maglumi800, prineTia.Translator.Maglumi800", kvDeviceType.LabController)]
         [InlineData("J087.2", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", kvDeviceType.Analyzer)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_)
         {

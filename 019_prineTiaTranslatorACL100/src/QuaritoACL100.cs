@@ -73,7 +73,10 @@ namespace prineTia.Translator.ACL100
                     xAstmResult ares = new xAstmResult(cmplMsg);
                     ares.f02_SequenceNr = resultCounter++;
                     ares.f03_TestIds.Add(new xAstmTestInfo(cmplMsg) { c04_TestCode = testId });
+                    order.Results.Add(ares);
                 }
+                PacketBuffer pb = cmplMsg.Serialize(new PacketBuffer());
+                PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, new xwmResults { SendingEntityUidType = kvKey.ModuleUid, SendingEntityUid = ModuleUid, SourceDeviceUid = ModuleUid, BlobType = kvKey.xAstmStorage, BinaryBlob = pb.RawUnsafeBuffer }));
             }
         }
 
@@ -176,7 +179,7 @@ namespace prineTia.Translator.ACL100
                     if (start < 0)
                         return;
                     LineStatus = eLineStatus.Protocol;
-                    m_pb.Write(pb_, start, pb_.Length);
+                    m_pb.Write(pb_, start, pb_.Length - start);
                     m_currentMsg = setProtocol(m_pb);
                     if(m_currentMsg != null)
                     {

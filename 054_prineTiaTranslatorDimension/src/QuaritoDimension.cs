@@ -78,6 +78,7 @@ namespace prineTia.Translator.Dimension
             m_ResourceUid = xm_.ResourceUid;
 
             LinkState = eLinkState.Active;
+            m_TimerBox.StartTimer( eEnvoyTimer.ReportRequest );
         }
 
         private void HandleMessage( xmResourceClosed xm_ )
@@ -157,6 +158,8 @@ namespace prineTia.Translator.Dimension
             m_TimerBox.Wait4AckTimeOut += Handle_Wait4AckTimeOut;
             m_TimerBox.Wait4ResponseTimeOut += Handle_Wait4ResponseTimeOut;
             m_TimerBox.Wait4ReportTimeOut += Handle_Wait4ReportTimeOut;
+            m_TimerBox.polling_period = params_.ParamInt( "polling_period", "30" );
+            m_TimerBox.Init();
 
             DimensionLineState = eDimensionLineStatus.Idle;
         }
@@ -622,9 +625,9 @@ namespace prineTia.Translator.Dimension
                     }
 
 
-                    // Checksum covers everything from STX, so it is taken before the hex text and
-                    // ETX are appended.
-                    byte PacketChecksum = CalculateChecksum8( m_QueryStorage,0, m_QueryStorage.Length);
+                    // Checksum covers the bytes after STX, as in every frame, so it is taken before
+                    // the hex text and ETX are appended.
+                    byte PacketChecksum = CalculateChecksum8( m_QueryStorage, 1, m_QueryStorage.Length - 1 );
                     string s3 = xAstmUtil.ByteToHexString( PacketChecksum );
                     AddData( m_QueryStorage, s3, false );
                     AddData( m_QueryStorage, eAstmControlChar.ETX ); //END of Line
@@ -818,7 +821,7 @@ namespace prineTia.Translator.Dimension
 
                 xAstmQueueEntry qe1 = new xAstmQueueEntry
                                      {
-                                         MessageUid = Guid.NewGuid(),
+                                         MessageUid = orders.MessageUid,
                                          Timestamp = DateTime.Now,
                                          ContainerXwmType = orders.GetType().AssemblyQualifiedName,
                                          Storage = storage
