@@ -211,5 +211,14 @@ namespace prineTia.Framework
         }
         /// <summary>What callers lock on when several threads fill or drain one buffer.</summary>
         public object SyncRoot { get; } = new object();
+
+        /// <summary>The sum of count_ bytes from start_, modulo 256.</summary>
+        public byte CalculateChecksum(int start_, int count_)
+        {
+            int sum = 0;
+            foreach (byte b in GetRangeCopy(start_, count_))
+                sum += b;
+            return (byte)(sum & 0xFF);
+        }
     }
 }
