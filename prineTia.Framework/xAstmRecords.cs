@@ -7,8 +7,15 @@ namespace prineTia.Framework
     /// <summary>H: the message header; the delimiters it declares stand in field 2.</summary>
     public class xAstmHeader : xAstmRecordBase
     {
-        public xAstmHeader(xAstmStorage storage_) : base(storage_) { }
+        public xAstmHeader(xAstmStorage storage_) : base(storage_)
+        {
+            f10_ReceiverID = new xAstmReceiverIdInfo(storage_);
+        }
+
         public override string RecordTypeId => "H";
+
+        /// <summary>The comment (field 11) is written as the parts build it, components and all (e.g. TSDWN^REPLY).</summary>
+        internal override bool IsRaw(int field_) => field_ == 11;
 
         public string f03_MessageControlId = string.Empty;
         public string f04_AccessPassword = string.Empty;

@@ -316,7 +316,8 @@ namespace prineTia.Framework
             switch (v_)
             {
                 case List<string> comps:
-                    return string.Join(ComponentDelimiter.ToString(), comps.Select(Escape));
+                    // an item may hold components of its own (parts set e.g. "xLab^P_1" as the sender id)
+                    return string.Join(ComponentDelimiter.ToString(), comps.Select(c => string.Join(ComponentDelimiter.ToString(), (c ?? string.Empty).Split(ComponentDelimiter).Select(Escape))));
                 case xAstmComponentBase c:
                     return string.Join(ComponentDelimiter.ToString(), c.ToComponents()).TrimEnd(ComponentDelimiter);
                 case IList repeats:
