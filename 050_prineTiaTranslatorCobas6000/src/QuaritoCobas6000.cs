@@ -532,7 +532,7 @@ namespace prineTia.Translator.Cobas6000
                 xAstmQueueEntry qe = xAstmUtil.makeQueue(bcode, m_RoutedMsgBuffer);
                 if (qe != null)
                 {
-                    string sender = storage_.Header.f05_SenderId[0];
+                    string sender = string.Join(storage_.ComponentDelimiter.ToString(), storage_.Header.f05_SenderId);
                     List<string> t1 = sender.Split(storage_.ComponentDelimiter).ToList();
                     m_DeviceMsgQue.Add(Translate(qe, query, t1));
                     isquery = true;
@@ -566,7 +566,7 @@ namespace prineTia.Translator.Cobas6000
                     // An empty message uid tells OnAstmMessageSent not to send a status message
                     // and not to remove anything from the routed buffer.
                     replyQe.MessageUid = Guid.Empty;
-                    replyQe.ContainerXwmType = typeof(xwmOrder).AssemblyQualifiedName;
+                    replyQe.ContainerXwmType = m_DummyQuery; // sent as built, with its "I"
                     replyQe.Storage = storage;
 
                     m_DeviceMsgQue.Add(replyQe);
