@@ -95,3 +95,140 @@ namespace prineTia.Tests
         }
     }
 }
+
+namespace prineTia.Tests
+{
+    /// <summary>015 CD1800 emulator: routed results go out on the link, test codes mapped.</summary>
+    public class EmuCD1800Tests
+    {
+        [Fact]
+        public void J015_1_RoutedResultsAreSentAsCD1800Astm()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "cd", "prineTia.Translator.EmuCD1800.quaritoEmuCD1800, prineTia.Translator.EmuCD1800", dev.Port, "param.map.GLU = 1001"));
+                string patient = "P|1" + new string('|', 34) + "00";
+                h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\r" + patient + "\rO|1|ACC5\rR|1|^^^GLU|5.4|mmol/L||H||F\rR|2|^^^UNMAPPED|1\rL|1|N\r") });
+                string sent = Astm1381Device.Receive(dev);
+                Assert.StartsWith("H|$!&|", sent);
+                Assert.Contains("\rO|1|ACC5|", sent);
+                Assert.Contains("\rR|1|!!!1001|5.4|mmol/L||H||F", sent);
+                Assert.DoesNotContain("UNMAPPED", sent);
+            }
+        }
+    }
+
+    /// <summary>018 AWAce: cleaned results to the DS; orders sent at once, or an "F" answer to a query.</summary>
+    public class AWAceTests
+    {
+        private static readonly Guid Uid = Guid.NewGuid();
+
+        private static EngineHarness Start(DevicePlayer dev_, string downloadType_)
+        {
+            var h = new EngineHarness();
+            h.Start(EngineHarness.Module(Uid, "aw", "prineTia.Translator.AWAce.QuaritoAWAce, prineTia.Translator.AWAce", dev_.Port, "param.download_type = " + downloadType_));
+            return h;
+        }
+
+        [Fact]
+        public void J018_1_CleanedResultsAreForwarded()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = Start(dev, "QueryBased"))
+            {
+                Astm1381Device.Send(dev, "H|\\^&\rP|1|PAT1\rO|1|ACC1||^^^K|||||||Q||||SRM\rR|1|^^^K|4.1|mmol/L\rR|2|^^^NA|N/A\rL|1|N\r");
+                var o = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0];
+                Assert.Equal("N", o.f12_ActionCode);
+                Assert.Equal("", o.f16_SpecimenDescriptor.c01_SpecimenType);
+                Assert.Equal("4.1", o.Results[0].f04_ResulValues[0]);
+                Assert.Empty(o.Results[1].f04_ResulValues);
+            }
+        }
+
+        [Fact]
+        public void J018_2_OrdersGoOutAtOnce_AndAQueryWithoutOrderGetsF()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = Start(dev, "Auto"))
+            {
+                h.SendFromDataServer(Uid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT2||||||19700102\rO|1|ACC2||^^^K|R||||||N||||SRM||||||||F\rL|1|N\r") });
+                string sent = Astm1381Device.Receive(dev);
+                Assert.Contains("\rP|1|PAT2||||||19700102\r", sent);
+                Assert.Contains("\rO|1|ACC2||^^^K|R||||||A\r", sent);
+                Assert.EndsWith("\rL|1|F\r", sent);
+
+                Astm1381Device.Send(dev, "H|\\^&\rQ|1|^NOSUCH||^^^ALL\rL|1|N\r");
+                Assert.Equal("H|\\^&\rL|1|F\r", Astm1381Device.Receive(dev));
+            }
+        }
+    }
+
+    /// <summary>024 Centaur: results one order per test; orders on query or at once, with their status.</summary>
+    public class CentaurTests
+    {
+        private static readonly Guid Uid = Guid.NewGuid();
+
+        [Fact]
+        public void J024_1_ResultsAreForwardedOneOrderPerTest()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(Uid, "cen", "prineTia.Translator.Centaur.QuaritoCentaur, prineTia.Translator.Centaur", dev.Port, "param.download_type = QueryBased"));
+                Astm1381Device.Send(dev, "H|\\^&\rP|1|PAT1\rO|1|ACC1||^^^TSH\\^^^FT4\rR|1|^^^TSH|2.1|mIU/L\rR|2|^^^FT4|No Value\rL|1|N\r");
+                var orders = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders;
+                Assert.Equal(new[] { "TSH", "FT4" }, orders.Select(o => o.f05_TestIds.Single().c04_TestCode));
+                Assert.Equal("2.1", orders[0].Results.Single().f04_ResulValues[0]);
+                Assert.Empty(orders[1].Results.Single().f04_ResulValues);
+            }
+        }
+
+        [Fact]
+        public void J024_2_QueryIsAnsweredWithTheOrder_OrI_AndTheDownloadReported()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(Uid, "cen", "prineTia.Translator.Centaur.QuaritoCentaur, prineTia.Translator.Centaur", dev.Port, "param.download_type = QueryBased"));
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT3\rO|1|ACC3||^^^TSH|R\rL|1|N\r") };
+                h.SendFromDataServer(Uid, order);
+                Thread.Sleep(500);
+                Astm1381Device.Send(dev, "H|\\^&\rQ|1|^NONE||^^^ALL\rL|1|N\r");
+                Assert.Equal("H|\\^&\rL|1|I\r", Astm1381Device.Receive(dev));
+                Astm1381Device.Send(dev, "H|\\^&\rQ|1|^ACC3||^^^ALL\rL|1|N\r");
+                Assert.Contains("\rO|1|ACC3||^^^TSH|R||||||A\r", Astm1381Device.Receive(dev));
+                var status = h.WaitFor<xwmStatus>();
+                Assert.Equal(order.MessageUid, status.RefMessageUid);
+                Assert.Equal(kvStatusCode.Success, status.StatusCode);
+            }
+        }
+    }
+
+    /// <summary>051 CT Advantus: its own E1381 receive; one transmission to the DS.</summary>
+    public class CtAdvantusTests
+    {
+        [Fact]
+        public void J051_1_TransmissionIsAckedAndForwarded()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "ct", "prineTia.Translator.CtAdvantus.QuaritoCtAdvantus, prineTia.Translator.CtAdvantus", dev.Port));
+                string header = string.Join("|", "H", "\\^&", "", "", "CTADV^1.0", "", "", "", "", "", "", "P", "1", "20261213101500");
+                Astm1381Device.Send(dev, header + "\rP|1|X|Y|CASE7\rR|1|x|GLU|y|5.4^mmol/L\rL|1|N\r");
+                var astm = Astm.Of(h.WaitFor<xwmResults>());
+                var o = astm.Header.Patients[0].Orders[0];
+                Assert.Equal(new[] { "CTADV", "1.0" }, astm.Header.f05_SenderId);
+                Assert.Equal("CASE7", o.f03_SpecimenIds[0]);
+                Assert.Equal("UA", o.f05_TestIds[0].c04_TestCode);
+                Assert.Equal("GLU", o.Results[0].f03_TestIds[0].c04_TestCode);
+                Assert.Equal("5.4", o.Results[0].f04_ResulValues[0]);
+                Assert.Equal("mmol/L", o.Results[0].f05_Units);
+                Assert.Equal(new DateTime(2026, 12, 13, 10, 15, 0), o.Results[0].f13_CompletedTimestamp);
+            }
+        }
+    }
+}

@@ -64,6 +64,10 @@ namespace prineTia.Tests
         [InlineData("J059.2", "prineTia.Translator.dorreZoOrders.TpmeMdOrders, prineTia.Translator.dorreZoOrders", kvDeviceType.ITS_SIMPLE_GENERAL)]
         [InlineData("J076.2", "prineTia.Translator.LanveNia.TmpLanveNia, prineTia.Translator.LanveNia", kvDeviceType.InterfaceEngine)]
         [InlineData("J079.2", "prineTia.Translator.PgxOrders.QuaritoPgxOrders, prineTia.Translator.PgxOrders", kvDeviceType.Module)]
+        [InlineData("J015.2", "prineTia.Translator.EmuCD1800.quaritoEmuCD1800, prineTia.Translator.EmuCD1800", kvDeviceType.PLUGIN_TRANSLATOR)]
+        [InlineData("J018.3", "prineTia.Translator.AWAce.QuaritoAWAce, prineTia.Translator.AWAce", kvDeviceType.Analyzer)]
+        [InlineData("J024.3", "prineTia.Translator.Centaur.QuaritoCentaur, prineTia.Translator.Centaur", kvDeviceType.Instrument)]
+        [InlineData("J051.2", "prineTia.Translator.CtAdvantus.QuaritoCtAdvantus, prineTia.Translator.CtAdvantus", kvDeviceType.Http)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();
