@@ -49,6 +49,8 @@ namespace prineTia.Framework
         private DateTime m_InFlightSince;
         private DateTime m_LastConnect = DateTime.MinValue;
         private ThreadProcImpl m_TickThread;
+        /// <summary>The link the inbound message in ProcessInBound came in on (its ACK goes there).</summary>
+        private Guid m_InboundResourceUid;
 
         /// <summary>Params handed to the connector with the message in the making (set by TranslateStorage).</summary>
         protected xParamDictionary m_tpmparams;
@@ -280,7 +282,10 @@ namespace prineTia.Framework
             }
             if (m_CreateAuditEntry)
                 CreateFileAuditEntry(text_, kvStatusCode.PENDING);
-            if (!ProcessInBound(storage))
+            m_InboundResourceUid = resourceUid_;
+            bool forward = ProcessInBound(storage);
+            m_InboundResourceUid = Guid.Empty;
+            if (!forward)
                 return;
             var translated = TranslateAndValidateStorage(storage);
             if (translated == null || translated.ErrorList.Count > 0)
@@ -318,6 +323,12 @@ namespace prineTia.Framework
         {
             var ack = m_xHL7Impl.MakeAck(in_, code_, text_);
             WriteDataToConnector(resourceUid_, m_xHL7Impl.Frame(ack.Serialize()));
+        }
+
+        /// <summary>A part's own ACK of storage_ (AA, or AE with text_ when error_), on the link it came in on.</summary>
+        protected void SendHL7Ack(xHL7Storage storage_, bool error_ = false, string text_ = null)
+        {
+            SendAck(m_InboundResourceUid != Guid.Empty ? m_InboundResourceUid : m_ResourceUid, storage_, error_ ? "AE" : "AA", text_);
         }
         #endregion Inbound
 
@@ -421,6 +432,20 @@ namespace prineTia.Framework
             if (m_CreateAuditEntry)
                 CreateAnAuditEntry(m_InFlightStorage, kvStatusCode.Success);
             SendStatusMessage(entry.MessageUid, kvStatusCode.NORMAL, "Message Successfully Sent");
+        }
+
+        /// <summary>The part finished the message in flight itself (m_MessageSent): reported sent, or failed with text_.</summary>
+        protected void OnMessageComplete(bool success_, string text_)
+        {
+            var entry = m_InFlight;
+            if (entry == null)
+                return;
+            m_InFlight = null;
+            m_AwaitPacketSent = false;
+            m_RoutedMsgBuffer.Remove(entry);
+            if (m_CreateAuditEntry)
+                CreateAnAuditEntry(m_InFlightStorage, success_ ? kvStatusCode.Success : kvStatusCode.Error);
+            SendStatusMessage(entry.MessageUid, success_ ? kvStatusCode.NORMAL : kvStatusCode.Error, text_, success_ ? kvErrorCode.NONE : kvErrorCode.DataError);
         }
 
         /// <summary>The outside system's answer to the message in flight: AA/CA sent, anything else refused.</summary>

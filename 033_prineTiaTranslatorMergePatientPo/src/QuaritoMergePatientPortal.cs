@@ -5,8 +5,8 @@ using System.Net.Sockets;
 using prineTia.Framework;
 using System.Xml.XPath;
 using prineTia.ReportPortal;
-using prineTia.ReportPortal.ToEmail;
-using prineTia.ReportPortal.ToSMS;
+using static prineTia.ReportPortal.ToEmail;
+using static prineTia.ReportPortal.ToSMS;
 
 namespace prineTia.Translator.MergePatientPortal
 {
@@ -43,7 +43,7 @@ namespace prineTia.Translator.MergePatientPortal
         protected override void InitializeHl7Translator()
         {
             // Sets the date/time pattern the HL7 layer uses for this translator.
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             // The log file is only set up when logfile_path is non-empty.
             if (!String.IsNullOrEmpty(m_params.ParamString("logfile_path", ""))) {
