@@ -68,6 +68,7 @@ namespace prineTia.Tests
         [InlineData("J018.3", "prineTia.Translator.AWAce.QuaritoAWAce, prineTia.Translator.AWAce", kvDeviceType.Analyzer)]
         [InlineData("J024.3", "prineTia.Translator.Centaur.QuaritoCentaur, prineTia.Translator.Centaur", kvDeviceType.Instrument)]
         [InlineData("J051.2", "prineTia.Translator.CtAdvantus.QuaritoCtAdvantus, prineTia.Translator.CtAdvantus", kvDeviceType.Http)]
+        [InlineData("J033.4", "prineTia.Translator.MergePatientPortal.QuaritoMergePatientPortal, prineTia.Translator.MergePatientPortal", kvDeviceType.Translator)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();
