@@ -181,27 +181,17 @@ namespace prineTia.Engine
         private void ReadLink(TcpClient client_)
         {
             var ps = new xWireParseState();
-            var buf = new byte[8192];
             try
             {
-                var stream = client_.GetStream();
-                int n;
-                while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+                ps.ReadAll(client_.GetStream(), xwm =>
                 {
-                    var pb = new PacketBuffer();
-                    pb.Write(buf, n);
-                    ps.AppendData(pb);
-                    while (ps.TryParseHeader())
-                    {
-                        var xwm = xWireMessageBase.Deserialize(ps);
-                        if (xwm == null)
-                            m_log.Warning("Wire message '{0}' from the data server is not mapped", ps.MessageType);
-                        else if (m_translators.TryGetValue(xwm.RecipientEntityUid, out var target))
-                            target.Post(new xmRoutedWireMessage(m_config.QuaritoDataServerUid, xwm.RecipientEntityUid, xwm));
-                        else
-                            m_log.Warning("{0} from the data server names no module here ({1})", xwm.GetType().Name, xwm.RecipientEntityUid);
-                    }
-                }
+                    if (xwm == null)
+                        m_log.Warning("Wire message '{0}' from the data server is not mapped", ps.MessageType);
+                    else if (m_translators.TryGetValue(xwm.RecipientEntityUid, out var target))
+                        target.Post(new xmRoutedWireMessage(m_config.QuaritoDataServerUid, xwm.RecipientEntityUid, xwm));
+                    else
+                        m_log.Warning("{0} from the data server names no module here ({1})", xwm.GetType().Name, xwm.RecipientEntityUid);
+                });
             }
             catch (Exception e_)
             {

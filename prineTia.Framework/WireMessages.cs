@@ -113,6 +113,21 @@ namespace prineTia.Framework
             m_pb.Write(data_);
         }
 
+        /// <summary>Reads wire messages from stream_ until it ends, handing each on (null for a type not mapped).</summary>
+        public void ReadAll(System.IO.Stream stream_, Action<xWireMessageBase> onMessage_)
+        {
+            var buf = new byte[8192];
+            int n;
+            while ((n = stream_.Read(buf, 0, buf.Length)) > 0)
+            {
+                var pb = new PacketBuffer();
+                pb.Write(buf, n);
+                AppendData(pb);
+                while (TryParseHeader())
+                    onMessage_(xWireMessageBase.Deserialize(this));
+            }
+        }
+
         /// <summary>True when a whole message (type, length and body) is buffered.</summary>
         public bool TryParseHeader()
         {

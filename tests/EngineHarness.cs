@@ -72,19 +72,9 @@ namespace prineTia.Tests
 
         private void ReadProc()
         {
-            var ps = new xWireParseState();
-            var buf = new byte[8192];
             try
             {
-                int n;
-                while ((n = m_link.GetStream().Read(buf, 0, buf.Length)) > 0)
-                {
-                    var pb = new PacketBuffer();
-                    pb.Write(buf, n);
-                    ps.AppendData(pb);
-                    while (ps.TryParseHeader())
-                        m_received.Add(xWireMessageBase.Deserialize(ps));
-                }
+                new xWireParseState().ReadAll(m_link.GetStream(), m_received.Add);
             }
             catch (Exception)
             {

@@ -58,25 +58,15 @@ namespace prineTia.Stubs.DataServer
         private static void ReadProc(TcpClient client_)
         {
             var ps = new xWireParseState();
-            var buf = new byte[8192];
             try
             {
-                var stream = client_.GetStream();
-                int n;
-                while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+                ps.ReadAll(client_.GetStream(), xwm =>
                 {
-                    var pb = new PacketBuffer();
-                    pb.Write(buf, n);
-                    ps.AppendData(pb);
-                    while (ps.TryParseHeader())
-                    {
-                        var xwm = xWireMessageBase.Deserialize(ps);
-                        if (xwm == null)
-                            Console.WriteLine("Unmapped wire message " + ps.MessageType);
-                        else
-                            Report(xwm);
-                    }
-                }
+                    if (xwm == null)
+                        Console.WriteLine("Unmapped wire message " + ps.MessageType);
+                    else
+                        Report(xwm);
+                });
             }
             catch (IOException)
             {
