@@ -42,6 +42,30 @@ namespace prineTia.Framework
         WakingUp,
     }
 
+    /// <summary>How messages to the device are framed: ALLOW_SPLIT lets a record continue in the next frame.</summary>
+    [Flags]
+    public enum eAstm1381FrameFlags
+    {
+        NONE = 0x0,
+        ALLOW_SPLIT = 0x1,
+    }
+
+    /// <summary>The text length of frames to the device: STANDARD (240), or CUSTOM.Bytes(n).</summary>
+    public enum eAstm1381FrameSize
+    {
+        STANDARD = 0,
+        CUSTOM = 0x10000,
+    }
+
+    public static class eAstm1381FrameSizeExtensions
+    {
+        /// <summary>A CUSTOM size of n_ characters of text per frame.</summary>
+        public static eAstm1381FrameSize Bytes(this eAstm1381FrameSize size_, int n_) => size_ | (eAstm1381FrameSize)(n_ & 0xFFFF);
+
+        public static int TextLength(this eAstm1381FrameSize size_) =>
+            (size_ & eAstm1381FrameSize.CUSTOM) != 0 && ((int)size_ & 0xFFFF) > 0 ? (int)size_ & 0xFFFF : xAstm1381Impl.MaxFrameText;
+    }
+
     [Flags]
     public enum eAstm1381ParseResult
     {
@@ -74,6 +98,9 @@ namespace prineTia.Framework
         };
 
         public const int MaxFrameText = 240;
+        /// <summary>The text length of frames sent (STANDARD: MaxFrameText) and whether records share frames.</summary>
+        public eAstm1381FrameSize FrameSize = eAstm1381FrameSize.STANDARD;
+        public eAstm1381FrameFlags FrameFlags = eAstm1381FrameFlags.NONE;
         public int AckTimeoutMs = 15000;
         public int ReceiveTimeoutMs = 30000;
         public int RetryDelayMs = 10000;
@@ -251,18 +278,26 @@ namespace prineTia.Framework
             return (sum % 256).ToString("X2");
         }
 
-        /// <summary>The frames of a message: each record in its own frames, a record longer than MaxFrameText split with ETB.</summary>
-        public static List<byte[]> MakeFrames(xAstmStorage storage_)
+        /// <summary>
+        /// The frames of a message: each record in its own frames, a record longer than the frame
+        /// text (MaxFrameText, or a CUSTOM size) split with ETB; with ALLOW_SPLIT the message's
+        /// records run on through full frames.
+        /// </summary>
+        public static List<byte[]> MakeFrames(xAstmStorage storage_, eAstm1381FrameSize size_ = eAstm1381FrameSize.STANDARD, eAstm1381FrameFlags flags_ = eAstm1381FrameFlags.NONE)
         {
             var frames = new List<byte[]>();
             int fn = 1;
+            int max = size_.TextLength();
             string text = storage_.Serialize(new PacketBuffer()).ToString();
-            foreach (var record in text.Split(new[] { storage_.RecordDelimiter }, StringSplitOptions.RemoveEmptyEntries))
+            var records = flags_.HasFlag(eAstm1381FrameFlags.ALLOW_SPLIT)
+                ? new[] { text.TrimEnd(storage_.RecordDelimiter) }
+                : text.Split(new[] { storage_.RecordDelimiter }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var record in records)
             {
                 string rest = record + storage_.RecordDelimiter;
                 while (rest.Length > 0)
                 {
-                    string piece = rest.Substring(0, Math.Min(MaxFrameText, rest.Length));
+                    string piece = rest.Substring(0, Math.Min(max, rest.Length));
                     rest = rest.Substring(piece.Length);
                     var body = PacketEncoding.GetBytes((char)('0' + fn) + piece + (char)(rest.Length > 0 ? eAstmControlChar.ETB : eAstmControlChar.ETX));
                     var frame = new List<byte> { (byte)eAstmControlChar.STX };
@@ -315,7 +350,7 @@ namespace prineTia.Framework
                         Abort(m_phase + " timed out");
                     else if (m_phase == ePhase.Idle && IsUp && m_queue.Count > 0 && DateTime.Now >= m_notBefore)
                     {
-                        m_outFrames = MakeFrames(m_queue.Peek());
+                        m_outFrames = MakeFrames(m_queue.Peek(), FrameSize, FrameFlags);
                         m_phase = ePhase.WaitEnqAck;
                         m_deadline = DateTime.Now.AddMilliseconds(AckTimeoutMs);
                         m_cb.SendToDevice(eAstmControlChar.ENQ);

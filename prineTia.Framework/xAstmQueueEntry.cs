@@ -45,7 +45,7 @@ namespace prineTia.Framework
         }
 
         /// <summary>Every queued entry, in queue order.</summary>
-        public static List<xAstmQueueEntry> makeQueueList(SyncList<xAstmQueueEntry> buffer_)
+        public static List<xAstmQueueEntry> makeQueueList(this SyncList<xAstmQueueEntry> buffer_)
         {
             return buffer_.Find(e => e.Storage != null);
         }

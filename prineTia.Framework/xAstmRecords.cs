@@ -17,8 +17,8 @@ namespace prineTia.Framework
         /// <summary>The comment (field 11) is written as the parts build it, components and all (e.g. TSDWN^REPLY).</summary>
         internal override bool IsRaw(int field_) => field_ == 11;
 
-        public string f03_MessageControlId = string.Empty;
-        public string f04_AccessPassword = string.Empty;
+        public string f03_Field3 = string.Empty;
+        public string f04_Field4 = string.Empty;
         public List<string> f05_SenderId = new List<string>();
         public string f06_SenderAddress = string.Empty;
         public string f08_SenderPhone = string.Empty;
@@ -84,6 +84,7 @@ namespace prineTia.Framework
         public string f26_Location = string.Empty;
         public string f35_DoseCat = string.Empty;
         public string f36x_PatientType = string.Empty;
+        public string f24_SpecimenRefNr = string.Empty;
 
         public List<xAstmOrder> Orders { get; set; } = new List<xAstmOrder>();
 
@@ -93,7 +94,7 @@ namespace prineTia.Framework
         /// <summary>When true, the visit id (field 15) is written as it is, its component delimiters kept.</summary>
         public bool componentVisit { get; set; }
 
-        internal override string FormatOf(int field_) => field_ == 8 ? FormatDateTime_f08 : null;
+        internal override string FormatOf(int field_) => field_ == 8 && FormatDateTime_f08 != null ? FormatDateTime_f08 : m_storage.DateTimeFormat_Patient;
         internal override bool IsRaw(int field_) => field_ == 15 && componentVisit;
 
         public xAstmPatient Clone(xAstmStorage storage_, bool deep_ = true)
@@ -129,6 +130,7 @@ namespace prineTia.Framework
         public xAstmSerializableList<xAstmPhysicianInfo> f17_OrderingPhysician = new xAstmSerializableList<xAstmPhysicianInfo>();
         public DateTime f23_ResultsReportTimestamp;
         public string f26_RecordType = string.Empty;
+        public string f13_RequestedTimestamp = string.Empty;
 
         public List<xAstmResult> Results { get; set; } = new List<xAstmResult>();
 

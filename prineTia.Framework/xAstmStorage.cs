@@ -238,6 +238,8 @@ namespace prineTia.Framework
         public char EscapeDelimiter = '&';
         public char RecordDelimiter = '\r';
         public string DateTimeFormat = "yyyyMMddHHmmss";
+        /// <summary>The format of the patients' dates, when it is not DateTimeFormat.</summary>
+        public string DateTimeFormat_Patient;
 
         public xAstmHeader Header { get; set; }
         public xAstmTerminator Terminator { get; set; }

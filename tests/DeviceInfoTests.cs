@@ -64,6 +64,20 @@ namespace prineTia.Tests
         [InlineData("J059.2", "prineTia.Translator.dorreZoOrders.TpmeMdOrders, prineTia.Translator.dorreZoOrders", kvDeviceType.ITS_SIMPLE_GENERAL)]
         [InlineData("J076.2", "prineTia.Translator.LanveNia.TmpLanveNia, prineTia.Translator.LanveNia", kvDeviceType.InterfaceEngine)]
         [InlineData("J079.2", "prineTia.Translator.PgxOrders.QuaritoPgxOrders, prineTia.Translator.PgxOrders", kvDeviceType.Module)]
+        [InlineData("J007.3", "prineTia.Translator.Ruby.Ruby, prineTia.Translator.Ruby", kvDeviceType.Instrument)]
+        [InlineData("J011.3", "prineTia.Translator.DxH800.DxH800, prineTia.Translator.DxH800", kvDeviceType.Instrument)]
+        [InlineData("J012.3", "prineTia.Translator.Cepheid.Cepheid, prineTia.Translator.Cepheid", kvDeviceType.Instrument)]
+        [InlineData("J013.2", "prineTia.Translator.IDNOW.IDNOW, prineTia.Translator.IDNOW", kvDeviceType.Instrument)]
+        [InlineData("J016.3", "prineTia.Translator.ErbaXL400.ErbaXL400, prineTia.Translator.ErbaXL400", kvDeviceType.Instrument)]
+        [InlineData("J017.2", "prineTia.Translator.SelneDor.SelneDor, prineTia.Translator.SelneDor", kvDeviceType.Instrument)]
+        [InlineData("J021.2", "prineTia.Translator.AbaxisAstm.AbaxisAstm, prineTia.Translator.AbaxisAstm", kvDeviceType.Instrument)]
+        [InlineData("J025.3", "prineTia.Translator.SysmexCA6XX.SysmexCA6XX, prineTia.Translator.SysmexCA6XX", kvDeviceType.Instrument)]
+        [InlineData("J032.2", "prineTia.Translator.TeldeTra.TeldeTra, prineTia.Translator.TeldeTra", kvDeviceType.Instrument)]
+        [InlineData("J057.3", "prineTia.Translator.Elite.Elite, prineTia.Translator.Elite", kvDeviceType.Instrument)]
+        [InlineData("J066.3", "prineTia.Translator.Indiko.Indiko, prineTia.Translator.Indiko", kvDeviceType.Instrument)]
+        [InlineData("J083.3", "prineTia.Translator.ToshoAIA.ToshoAIA, prineTia.Translator.ToshoAIA", kvDeviceType.Instrument)]
+        [InlineData("J085.3", "prineTia.Translator.VitrosX600.VitrosX600, prineTia.Translator.VitrosX600", kvDeviceType.Instrument)]
+        [InlineData("J086.3", "prineTia.Translator.VTwin.VTwin, prineTia.Translator.VTwin", kvDeviceType.Instrument)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();

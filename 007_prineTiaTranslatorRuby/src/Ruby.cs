@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Collections.Generic;
 using prineTia.Framework;
-using prineTia.Framework.ORM;
 
 namespace prineTia.Translator.Ruby
 {
