@@ -27,7 +27,7 @@ namespace prineTia.Framework
     {
         private const int ReconnectSeconds = 5;
 
-        protected xAstm1381Impl m_AstmImpl = new xAstm1381Impl();
+        private readonly xAstm1381Impl m_AstmImpl = new xAstm1381Impl();
         protected DiskBackedSyncList<xAstmQueueEntry> m_RoutedMsgBuffer;
         protected SyncList<xAstmQueueEntry> m_DeviceMsgQue = new SyncList<xAstmQueueEntry>();
         protected VarMutex<xAstmQueueEntry> vmMsg = new VarMutex<xAstmQueueEntry>();
@@ -36,7 +36,7 @@ namespace prineTia.Framework
         protected eAstm1381FrameFlags m_Astm1381FrameFlag = eAstm1381FrameFlags.NONE;
         protected eAstm1381FrameSize m_Astm1381FrameSize = eAstm1381FrameSize.STANDARD;
         /// <summary>The resource (connection) the device is on.</summary>
-        protected Guid m_ResourceUid = Guid.Empty;
+        private Guid m_ResourceUid = Guid.Empty;
 
         private DateTime m_LastConnect = DateTime.MinValue;
         private ThreadProcImpl m_TickThread;
@@ -61,7 +61,6 @@ namespace prineTia.Framework
 
         #region Hooks
         protected virtual void InitializeAstmTranslator() { }
-        protected virtual void DestroyAstmTranslator() { }
 
         /// <summary>Makes a queued entry ready for the device (its Storage is what is sent).</summary>
         protected abstract void ProcessDeviceQueDerived(xAstmQueueEntry msg_);
@@ -72,19 +71,6 @@ namespace prineTia.Framework
         /// <summary>A message from the device: what goes to the data server, or null for nothing.</summary>
         protected abstract xAstmStorage ProcessResult(xAstmStorage storage_);
 
-        protected virtual xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_)
-        {
-            return new xmDeviceInfoAvailable(ModuleUid)
-            {
-                DevInfo = new DeviceInfo
-                {
-                    DeviceUid = ModuleUid,
-                    DeviceType = kvDeviceType.Instrument,
-                    DeviceName = ModuleName,
-                    DeviceDesc = m_module.description
-                }
-            };
-        }
         #endregion Hooks
 
         #region Helpers
@@ -130,7 +116,6 @@ namespace prineTia.Framework
             m_TickThread?.Stop();
             m_TickThread?.WaitForExit(5000);
             m_AstmImpl.Destroy();
-            DestroyAstmTranslator();
             LinkState = eLinkState.Down;
         }
 
@@ -143,7 +128,13 @@ namespace prineTia.Framework
 
         private void HandleMessage(xmRun xm_) => ConnectToResource();
 
-        private void HandleMessage(xmDeviceInfoReq xm_) => PostToParent(ProcessDeviceInfoReq(xm_));
+        private void HandleMessage(xmDeviceInfoReq xm_)
+        {
+            PostToParent(new xmDeviceInfoAvailable(ModuleUid)
+            {
+                DevInfo = new DeviceInfo { DeviceUid = ModuleUid, DeviceType = kvDeviceType.Instrument, DeviceName = ModuleName, DeviceDesc = m_module.description }
+            });
+        }
 
         private void ConnectToResource()
         {
