@@ -61,6 +61,20 @@ namespace prineTia.Framework
             }, auditLimit_);
         }
 
+        public static void CreateAuditEntry(DiskBackedSyncList<AuditQueEntry> messageQ_, xAstmStorage storage_, string responseQName_,
+            string mrn_, string accNum_, string patientNmae_, int auditLimit_, kvStatusCode status_)
+        {
+            Add(messageQ_, new AuditQueEntry
+            {
+                Sender = responseQName_,
+                Mrn = mrn_,
+                AccessionNumber = accNum_,
+                PatientName = patientNmae_,
+                Message = storage_?.ToString(),
+                Status = status_
+            }, auditLimit_);
+        }
+
         public static void CreateAuditEntry(DiskBackedSyncList<AuditQueEntry> messageQ_, string message_, string sender_, int auditLimit_, kvStatusCode status_)
         {
             Add(messageQ_, new AuditQueEntry { Sender = sender_, Message = message_, Status = status_ }, auditLimit_);

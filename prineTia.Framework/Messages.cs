@@ -50,6 +50,9 @@ namespace prineTia.Framework
     public class xmOpenResource : xmMessageBase
     {
         public xmOpenResource(Guid sourceId) : base(sourceId) { }
+
+        /// <summary>What the connector needs for this resource (e.g. an HTTP connector's base_url).</summary>
+        public xParamDictionary Params { get; set; } = new xParamDictionary();
     }
 
     public abstract class xmResourceMessage : xmMessageBase

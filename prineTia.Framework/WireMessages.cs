@@ -16,6 +16,14 @@ namespace prineTia.Framework
         Fax,
         RpcRequest,
         RpcResponse,
+        InfoRequest,
+        InfoResponse,
+        PortalResults,
+        PortalOrder,
+        WebPortalInit,
+        License,
+        LicenseResponse,
+        AccessionBlock,
     }
 
     /// <summary>
@@ -35,6 +43,14 @@ namespace prineTia.Framework
             { kvMessageType.Fax, typeof(xwmFax) },
             { kvMessageType.RpcRequest, typeof(xwmRpcRequest) },
             { kvMessageType.RpcResponse, typeof(xwmRpcResponse) },
+            { kvMessageType.InfoRequest, typeof(xwmInfoRequest) },
+            { kvMessageType.InfoResponse, typeof(xwmInfoResponse) },
+            { kvMessageType.PortalResults, typeof(xwmPortalResults) },
+            { kvMessageType.PortalOrder, typeof(xwmPortalOrder) },
+            { kvMessageType.WebPortalInit, typeof(xwmWebPortalInit) },
+            { kvMessageType.License, typeof(xwmLicense) },
+            { kvMessageType.LicenseResponse, typeof(xwmLicenseResponse) },
+            { kvMessageType.AccessionBlock, typeof(xwmAccessionBlock) },
         };
 
         public Guid MessageUid { get; set; } = Guid.NewGuid();

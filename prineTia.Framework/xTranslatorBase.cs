@@ -16,6 +16,9 @@ namespace prineTia.Framework
         /// <summary>Raised with a packet's uid when the connector has written it.</summary>
         public event Action<Guid> OnPacketSent;
 
+        /// <summary>Raised with a packet's uid and where it went when the connector has uploaded it.</summary>
+        public event Action<Guid, xParamDictionary> OnFileSent;
+
         protected xTranslatorBase(xModule module_, xParamDictionary params_, IPluginActivator activator_)
             : base(module_, params_, activator_)
         {
@@ -41,6 +44,8 @@ namespace prineTia.Framework
         {
             if (xm_ is xmPacketSent sent)
                 OnPacketSent?.Invoke(sent.PacketUid);
+            else if (xm_ is xmFileSent file)
+                OnFileSent?.Invoke(file.PacketUid, file.Params);
             else
                 base.Dispatch(xm_);
         }
@@ -67,6 +72,12 @@ namespace prineTia.Framework
             var pb = new PacketBuffer();
             pb.Write(data_, length_);
             WriteDataToConnector(resourceUid_, pb);
+        }
+
+        /// <summary>Writes a wire message in its serialized form; the packet's uid is the message's.</summary>
+        public void WriteDataToConnector(Guid resourceUid_, xWireMessageBase xwm_)
+        {
+            WriteDataToConnector(resourceUid_, xwm_.MessageUid, new PacketBuffer(xwm_.Serialize(), true));
         }
 
         public void WriteDataToConnector(Guid resourceUid_, eAstmControlChar c_)

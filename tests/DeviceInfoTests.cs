@@ -64,6 +64,9 @@ namespace prineTia.Tests
         [InlineData("J059.2", "prineTia.Translator.dorreZoOrders.TpmeMdOrders, prineTia.Translator.dorreZoOrders", kvDeviceType.ITS_SIMPLE_GENERAL)]
         [InlineData("J076.2", "prineTia.Translator.LanveNia.TmpLanveNia, prineTia.Translator.LanveNia", kvDeviceType.InterfaceEngine)]
         [InlineData("J079.2", "prineTia.Translator.PgxOrders.QuaritoPgxOrders, prineTia.Translator.PgxOrders", kvDeviceType.Module)]
+        [InlineData("J037.3", "prineTia.Translator.xPortalServer.TpmxPortalServer, prineTia.Translator.xPortalServer", kvDeviceType.PORTALSERVER, "connector.listen = true")]
+        [InlineData("J041.3", "prineTia.Translator.SolmeNex.QuaritoSolmeNex, prineTia.Translator.SolmeNex", kvDeviceType.HostType)]
+        [InlineData("J071.2", "prineTia.Translator.JalreTo.QuaritoJalreTo, prineTia.Translator.JalreTo", kvDeviceType.DEV_GENERIC)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();

@@ -156,6 +156,15 @@ namespace prineTia.Stubs.DataServer
             xwm.RecipientEntityUid = module.module_uid;
             xwm.BlobType = Enum.TryParse(parts[parts.Length - 1], true, out kvKey blobType) ? blobType : kvKey.undefined;
             xwm.BinaryBlob = content_;
+            // A push to the portal server (037) names its client: "<module>.<kind>.<clientUid>.<ext>";
+            // an InfoResponse pushed is that client's compendium.
+            if (xwm is xwmPortalBlobMessage portal && parts.Length > 3 && Guid.TryParse(parts[2], out var client))
+            {
+                portal.ClientUid = client;
+                portal.StatusCode = kvStatusCode.SUCCESS;
+            }
+            if (xwm is xwmInfoResponse info)
+                info.ResponseCode = kvCommandCode.COMPENDIUM_QUERY;
             return xwm;
         }
     }
