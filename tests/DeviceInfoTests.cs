@@ -83,6 +83,9 @@ namespace prineTia.Tests
         [InlineData("J083.3", "prineTia.Translator.ToshoAIA.ToshoAIA, prineTia.Translator.ToshoAIA", kvDeviceType.Instrument)]
         [InlineData("J085.3", "prineTia.Translator.VitrosX600.VitrosX600, prineTia.Translator.VitrosX600", kvDeviceType.Instrument)]
         [InlineData("J086.3", "prineTia.Translator.VTwin.VTwin, prineTia.Translator.VTwin", kvDeviceType.Instrument)]
+        [InlineData("J037.3", "prineTia.Translator.xPortalServer.TpmxPortalServer, prineTia.Translator.xPortalServer", kvDeviceType.PORTALSERVER, "connector.listen = true")]
+        [InlineData("J041.3", "prineTia.Translator.SolmeNex.QuaritoSolmeNex, prineTia.Translator.SolmeNex", kvDeviceType.HostType)]
+        [InlineData("J071.2", "prineTia.Translator.JalreTo.QuaritoJalreTo, prineTia.Translator.JalreTo", kvDeviceType.DEV_GENERIC)]
         public void DeviceInfoReachesTheDataServer(string job_, string translatorType_, kvDeviceType deviceType_, params string[] lines_)
         {
             var uid = Guid.NewGuid();
