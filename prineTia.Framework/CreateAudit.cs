@@ -47,21 +47,8 @@ namespace prineTia.Framework
     /// <summary>Adds audit records to a disk-backed audit list, keeping only the newest auditLimit_.</summary>
     public static class CreateAudit
     {
-        public static void CreateAuditEntry(DiskBackedSyncList<AuditQueEntry> messageQ_, xHL7Storage storage_, string responseQName_,
-            string mrn_, string accNum_, string patientNmae_, int auditLimit_, kvStatusCode status_)
-        {
-            Add(messageQ_, new AuditQueEntry
-            {
-                Sender = responseQName_,
-                Mrn = mrn_,
-                AccessionNumber = accNum_,
-                PatientName = patientNmae_,
-                Message = storage_?.Serialize(),
-                Status = status_
-            }, auditLimit_);
-        }
-
-        public static void CreateAuditEntry(DiskBackedSyncList<AuditQueEntry> messageQ_, xAstmStorage storage_, string responseQName_,
+        /// <summary>An audit of a message (an xHL7Storage or xAstmStorage: its text is kept).</summary>
+        public static void CreateAuditEntry(DiskBackedSyncList<AuditQueEntry> messageQ_, object storage_, string responseQName_,
             string mrn_, string accNum_, string patientNmae_, int auditLimit_, kvStatusCode status_)
         {
             Add(messageQ_, new AuditQueEntry
