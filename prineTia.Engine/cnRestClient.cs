@@ -11,7 +11,7 @@ namespace prineTia.Engine
     /// content_type and accept; the packet is the body. The answer's body comes back as
     /// xmDataAvailable (with status_code in its params) and the packet as sent; an answer other
     /// than 2xx, or none, is an xmTransportError on the resource (ERROR_PATH_NOT_FOUND for 404,
-    /// ERROR_TIMEOUT, ERROR_EXCEPTION_IO when no answer came). After a 2xx answer the translator
+    /// ERROR_TIMEOUT when no answer came in time, else ERROR_EXCEPTION_IO). After a 2xx answer the translator
     /// also gets xmFileSent (URL, Port, uploaded_file: where the packet went). Connector params:
     /// base_url, user_agent; the translator's xmOpenResource may give others for the resource.
     /// </summary>
@@ -79,7 +79,7 @@ namespace prineTia.Engine
             {
                 using (response)
                     PostToParent(new xmTransportError(ModuleUid, xm_.ResourceUid,
-                        response.StatusCode == HttpStatusCode.NotFound ? eTransportError.ERROR_PATH_NOT_FOUND : eTransportError.RemoteError,
+                        response.StatusCode == HttpStatusCode.NotFound ? eTransportError.ERROR_PATH_NOT_FOUND : eTransportError.ERROR_EXCEPTION_IO,
                         method + " answered " + (int)response.StatusCode + " " + response.StatusDescription + ": " + PacketEncoding.GetString(ReadBody(response))));
             }
             catch (Exception e_)

@@ -17,6 +17,10 @@ namespace prineTia.Engine
     {
         private readonly Dictionary<Guid, TcpClient> m_conns = new Dictionary<Guid, TcpClient>();
         private TcpListener m_listener;
+        // As a client: the translator wants the link (from its open until it closes the resource),
+        // and a thread is trying to connect.
+        private bool m_wanted, m_connecting;
+        private readonly ManualResetEvent m_stop = new ManualResetEvent(false);
 
         public cnTcpStream(xModule module_, xParamDictionary params_, IPluginActivator activator_)
             : base(module_, params_, activator_)
@@ -31,6 +35,7 @@ namespace prineTia.Engine
 
         protected override void DestroyConnector()
         {
+            m_stop.Set();
             m_listener?.Stop();
             lock (m_conns)
             {
@@ -67,28 +72,73 @@ namespace prineTia.Engine
                 return;
             }
             lock (m_conns)
+            {
                 foreach (var uid in m_conns.Keys)
                 {
                     PostToParent(new xmResourceOpen(ModuleUid, uid));
                     return;
                 }
-            var client = new TcpClient();
-            try
-            {
-                var ar = client.BeginConnect(m_params.ParamString("host", "127.0.0.1"), port, null, null);
-                if (!ar.AsyncWaitHandle.WaitOne(m_params.ParamInt("connect_timeout", "5") * 1000))
-                    throw new TimeoutException("Connect timed out");
-                client.EndConnect(ar);
+                m_wanted = true;
+                StartConnecting(false);
             }
-            catch (Exception e_)
+        }
+
+        /// <summary>Starts the connecting thread unless one runs (called under the m_conns lock).</summary>
+        private void StartConnecting(bool waitFirst_)
+        {
+            if (m_connecting)
+                return;
+            m_connecting = true;
+            new Thread(() => ConnectProc(waitFirst_)) { IsBackground = true, Name = "Connect-" + ModuleName }.Start();
+        }
+
+        /// <summary>Connects to the device, trying every few seconds while the translator wants the link.</summary>
+        private void ConnectProc(bool waitFirst_)
+        {
+            int port = m_params.ParamInt("port", "0");
+            bool reported = false;
+            for (; ; )
             {
-                client.Close();
-                m_log.Debug1("Connect to port {0} failed: {1}", port, e_.Message);
-                PostToParent(new xmTransportError(ModuleUid, Guid.Empty, eTransportError.IoError, e_.Message));
+                if (waitFirst_ && m_stop.WaitOne(RetrySeconds * 1000))
+                    return;
+                waitFirst_ = true;
+                lock (m_conns)
+                    if (!m_wanted)
+                    {
+                        m_connecting = false;
+                        return;
+                    }
+                var client = new TcpClient();
+                try
+                {
+                    var ar = client.BeginConnect(m_params.ParamString("host", "127.0.0.1"), port, null, null);
+                    if (!ar.AsyncWaitHandle.WaitOne(m_params.ParamInt("connect_timeout", "5") * 1000))
+                        throw new TimeoutException("Connect timed out");
+                    client.EndConnect(ar);
+                }
+                catch (Exception e_)
+                {
+                    client.Close();
+                    m_log.Debug1("Connect to port {0} failed: {1}", port, e_.Message);
+                    // The translator hears of the first failure of a run; the tries go on.
+                    if (!reported)
+                        PostToParent(new xmTransportError(ModuleUid, Guid.Empty, eTransportError.IoError, e_.Message));
+                    reported = true;
+                    continue;
+                }
+                lock (m_conns)
+                {
+                    m_connecting = false;
+                    if (m_wanted)
+                        AddConnection(client);
+                    else
+                        client.Close();
+                }
                 return;
             }
-            AddConnection(client);
         }
+
+        private const int RetrySeconds = 3;
 
         private void AcceptProc()
         {
@@ -137,8 +187,12 @@ namespace prineTia.Engine
                     return; // closed by the translator, which has been told already
             client_.Close();
             PostToParent(new xmResourceClosed(ModuleUid, uid_));
-            if (!Listen)
-                PostToParent(new xmTransportError(ModuleUid, uid_, eTransportError.RemoteDisconnect, "Remote end closed the connection"));
+            if (Listen)
+                return;
+            PostToParent(new xmTransportError(ModuleUid, uid_, eTransportError.RemoteDisconnect, "Remote end closed the connection"));
+            lock (m_conns)
+                if (m_wanted)
+                    StartConnecting(true);
         }
 
         private void HandleMessage(xmCloseResource xm_)
@@ -146,6 +200,7 @@ namespace prineTia.Engine
             TcpClient client;
             lock (m_conns)
             {
+                m_wanted = false;
                 if (!m_conns.TryGetValue(xm_.ResourceUid, out client))
                     return;
                 m_conns.Remove(xm_.ResourceUid);

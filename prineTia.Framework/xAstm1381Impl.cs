@@ -344,17 +344,25 @@ namespace prineTia.Framework
         {
             while (!exitEvent_.WaitOne(100))
             {
-                lock (m_lock)
+                // A translator's callback that throws is logged; the link goes on with the next send.
+                try
                 {
-                    if (DateTime.Now > m_deadline)
-                        Abort(m_phase + " timed out");
-                    else if (m_phase == ePhase.Idle && IsUp && m_queue.Count > 0 && DateTime.Now >= m_notBefore)
+                    lock (m_lock)
                     {
-                        m_outFrames = MakeFrames(m_queue.Peek(), FrameSize, FrameFlags);
-                        m_phase = ePhase.WaitEnqAck;
-                        m_deadline = DateTime.Now.AddMilliseconds(AckTimeoutMs);
-                        m_cb.SendToDevice(eAstmControlChar.ENQ);
+                        if (DateTime.Now > m_deadline)
+                            Abort(m_phase + " timed out");
+                        else if (m_phase == ePhase.Idle && IsUp && m_queue.Count > 0 && DateTime.Now >= m_notBefore)
+                        {
+                            m_outFrames = MakeFrames(m_queue.Peek(), FrameSize, FrameFlags);
+                            m_phase = ePhase.WaitEnqAck;
+                            m_deadline = DateTime.Now.AddMilliseconds(AckTimeoutMs);
+                            m_cb.SendToDevice(eAstmControlChar.ENQ);
+                        }
                     }
+                }
+                catch (Exception e_)
+                {
+                    m_log?.Error("ASTM link timer: {0}", e_);
                 }
             }
         }

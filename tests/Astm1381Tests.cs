@@ -163,6 +163,21 @@ namespace prineTia.Tests
                 Assert.Equal("H|\\^&\rL|1|F\r", Astm1381Device.Receive(dev));
             }
         }
+
+        [Fact]
+        public void J018_2_AFrameNeverAcked_TheEngineGoesOnWithTheNextOrder()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = Start(dev, "Auto"))
+            {
+                foreach (var acc in new[] { "ACC4", "ACC5" })
+                    h.SendFromDataServer(Uid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT4\rO|1|" + acc + "||^^^K|R\rL|1|N\r") });
+                dev.TakeUntil(5);
+                dev.Send(new byte[] { 6 });
+                dev.TakeUntil(10); // the first frame, never ACKed: 018's failure callback throws on the link's timer
+                Assert.Contains("\rO|1|ACC5|", Astm1381Device.Receive(dev, 40));
+            }
+        }
     }
 
     /// <summary>024 Centaur: results one order per test; orders on query or at once, with their status.</summary>

@@ -128,6 +128,7 @@ namespace prineTia.Tests
         private readonly TcpListener m_listener;
         private readonly MemoryStream m_data = new MemoryStream();
         private TcpClient m_client;
+        private int m_connections;
 
         public DevicePlayer(int port_ = 0)
         {
@@ -145,6 +146,7 @@ namespace prineTia.Tests
                 {
                     var client = m_listener.AcceptTcpClient();
                     m_client = client;
+                    Interlocked.Increment(ref m_connections);
                     new Thread(() =>
                     {
                         var buf = new byte[4096];
@@ -172,6 +174,22 @@ namespace prineTia.Tests
         }
 
         public void Send(string text_) => Send(PacketEncoding.GetBytes(text_));
+
+        /// <summary>The device closes the link (the next Send waits for the connector's next connection).</summary>
+        public void Drop()
+        {
+            m_client?.Close();
+            m_client = null;
+        }
+
+        /// <summary>Whether the connector has connected count_ times (within the time).</summary>
+        public bool WaitForConnections(int count_, int seconds_ = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds_);
+            while (m_connections < count_ && DateTime.Now < until)
+                Thread.Sleep(50);
+            return m_connections >= count_;
+        }
 
         /// <summary>What has arrived, once at least count_ bytes are there (or the time is up).</summary>
         public byte[] WaitForBytes(int count_, int seconds_ = 20)

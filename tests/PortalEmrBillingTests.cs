@@ -134,11 +134,13 @@ namespace prineTia.Tests
             }
         }
 
-        [Fact]
-        public void J071_1_EndpointNotFound_ErrorReported_ResultsSentAgain()
+        [Theory]
+        [InlineData(404)]
+        [InlineData(500)]
+        public void J071_1_EndpointFails_ErrorReported_ResultsSentAgainAfterTheReconnectTime(int answerStatus_)
         {
             var uid = Guid.NewGuid();
-            using (var ep = new HttpEndpoint { AnswerStatus = 404 })
+            using (var ep = new HttpEndpoint { AnswerStatus = answerStatus_ })
             using (var h = new EngineHarness())
             {
                 h.Start(Module(uid, ep));
@@ -148,6 +150,11 @@ namespace prineTia.Tests
                 var status = h.WaitFor<xwmStatus>();
                 Assert.Equal(results.MessageUid, status.RefMessageUid);
                 Assert.Equal(kvStatusCode.STATUS_ERROR, status.StatusCode);
+                // sent again once a reconnect_timeout (500 ms), not at once
+                int again = 0;
+                for (var until = DateTime.Now.AddSeconds(2); DateTime.Now < until; again++)
+                    ep.Take(2);
+                Assert.InRange(again, 1, 5);
                 ep.AnswerStatus = 200;
                 Assert.Equal(Astm, PacketEncoding.GetString(ep.Take(30).Body));
             }
