@@ -62,8 +62,8 @@ namespace prineTia.Framework
             return dh;
         }
 
-        /// <summary>The field's text, trimmed.</summary>
-        public string Trim() => Serialize().Trim();
+        /// <summary>The namespace id, trimmed.</summary>
+        public string Trim() => NameSpaceID.Trim();
     }
 
     /// <summary>XPN: a person's name.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace prineTia.Framework
@@ -268,7 +269,10 @@ namespace prineTia.Framework
         public List<xHL7ObservationRequest> OBR = new List<xHL7ObservationRequest>();
         public List<xHL7CommonOrderSegment> ORC = new List<xHL7CommonOrderSegment>();
 
-        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { PV1 }, INX, new[] { GTX }, OBR, ORC, ZPS);
+        /// <summary>How many IN1 came before the GT1 when the message was read; the GT1 is written after that many.</summary>
+        internal int GuarantorAt = int.MaxValue;
+
+        protected override IEnumerable<xHL7SegmentBase> Children() => Join(new[] { PV1 }, INX.Take(GuarantorAt), new[] { GTX }, INX.Skip(GuarantorAt), OBR, ORC, ZPS);
 
         public string f01_SequenceNr { get => GetField(1); set => SetField(1, value); }
         public string f02_PatientIdExternal { get => GetField(2); set => SetField(2, value); }

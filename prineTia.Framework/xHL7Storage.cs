@@ -102,7 +102,10 @@ namespace prineTia.Framework
                     patient.INX.Add((xHL7Insurance)seg);
                 }
                 else if (id == "GT1" && patient != null && patient.GTX == null && orc == null && obr == null)
+                {
                     seg = patient.GTX = new xHL7Guarantor(this);
+                    patient.GuarantorAt = patient.INX.Count;
+                }
                 else if (id == "ORC" && patient != null && orc == null && obr != null && Header.f09_MessageType.StartsWith("OUL"))
                 {
                     // OUL^R22: the ORC follows its OBR, and the OBX after it belong to that OBR.

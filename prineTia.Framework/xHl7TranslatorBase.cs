@@ -93,6 +93,21 @@ namespace prineTia.Framework
             CreateAudit.CreateAuditEntry(m_AuditQueue, storage_, "AuditQueEntry", patient?.f03_PatientIdInternal, orc?.f02_PlacerOrderNumber, name, m_AuditLimit, status_);
         }
 
+        /// <summary>Audits a message through CreateAnAuditEntry (with create_audit_entry); an audit that fails does not stop the message's status.</summary>
+        private void Audit(xHL7Storage storage_, kvStatusCode status_)
+        {
+            if (!m_CreateAuditEntry)
+                return;
+            try
+            {
+                CreateAnAuditEntry(storage_, status_);
+            }
+            catch (Exception e_)
+            {
+                m_log.Error("Audit of message {0} failed: {1}", storage_?.Header?.f10_MessageControlId, e_.Message);
+            }
+        }
+
         /// <summary>Audits the text of a message as it went out or came in (only with create_audit_entry).</summary>
         protected virtual void CreateFileAuditEntry(string message_, kvStatusCode status_)
         {
@@ -154,8 +169,6 @@ namespace prineTia.Framework
                 for (int n = segment == storage_.Header ? 3 : 1; n < 1000; n++)
                 {
                     string raw = segment.GetField(n);
-                    if (raw.Length == 0 && segment.GetField(n + 1).Length == 0 && segment.GetField(n + 2).Length == 0)
-                        break;
                     string clean = new string(raw.Where(c => c >= ' ' && c != '\x7F').ToArray());
                     if (clean != raw)
                         segment.SetField(n, clean);
@@ -287,19 +300,26 @@ namespace prineTia.Framework
             m_InboundResourceUid = Guid.Empty;
             if (!forward)
                 return;
-            var translated = TranslateAndValidateStorage(storage);
+            xHL7Storage translated;
+            try
+            {
+                translated = TranslateAndValidateStorage(storage);
+            }
+            catch (Exception e_)
+            {
+                translated = storage;
+                storage.ErrorList.Add(e_.Message);
+            }
             if (translated == null || translated.ErrorList.Count > 0)
             {
                 string errors = translated == null ? "Message not translated" : string.Join("; ", translated.ErrorList);
                 m_log.Error("Inbound message {0} not sent: {1}", storage.Header.f10_MessageControlId, errors);
-                if (m_CreateAuditEntry)
-                    CreateAnAuditEntry(storage, kvStatusCode.Error);
+                Audit(storage, kvStatusCode.Error);
                 SendAck(resourceUid_, storage, "AE", errors);
                 return;
             }
             SendToDataServer(translated);
-            if (m_CreateAuditEntry)
-                CreateAnAuditEntry(translated, kvStatusCode.Success);
+            Audit(translated, kvStatusCode.Success);
             SendAck(resourceUid_, storage, "AA");
         }
 
@@ -400,8 +420,7 @@ namespace prineTia.Framework
             if (storage.ErrorList.Count > 0)
             {
                 m_RoutedMsgBuffer.Remove(entry);
-                if (m_CreateAuditEntry)
-                    CreateAnAuditEntry(storage, kvStatusCode.Error);
+                Audit(storage, kvStatusCode.Error);
                 SendStatusMessage(entry.MessageUid, kvStatusCode.Error, string.Join("; ", storage.ErrorList), kvErrorCode.DataError);
                 return;
             }
@@ -429,8 +448,7 @@ namespace prineTia.Framework
             m_InFlight = null;
             m_AwaitPacketSent = false;
             m_RoutedMsgBuffer.Remove(entry);
-            if (m_CreateAuditEntry)
-                CreateAnAuditEntry(m_InFlightStorage, kvStatusCode.Success);
+            Audit(m_InFlightStorage, kvStatusCode.Success);
             SendStatusMessage(entry.MessageUid, kvStatusCode.NORMAL, "Message Successfully Sent");
         }
 
@@ -443,8 +461,7 @@ namespace prineTia.Framework
             m_InFlight = null;
             m_AwaitPacketSent = false;
             m_RoutedMsgBuffer.Remove(entry);
-            if (m_CreateAuditEntry)
-                CreateAnAuditEntry(m_InFlightStorage, success_ ? kvStatusCode.Success : kvStatusCode.Error);
+            Audit(m_InFlightStorage, success_ ? kvStatusCode.Success : kvStatusCode.Error);
             SendStatusMessage(entry.MessageUid, success_ ? kvStatusCode.NORMAL : kvStatusCode.Error, text_, success_ ? kvErrorCode.NONE : kvErrorCode.DataError);
         }
 
@@ -462,8 +479,7 @@ namespace prineTia.Framework
             m_RoutedMsgBuffer.Remove(entry);
             string code = ack_.Header.MSA_Segment.f01_AcknowledgementCode;
             bool ok = code == "AA" || code == "CA";
-            if (m_CreateAuditEntry)
-                CreateAnAuditEntry(storage, ok ? kvStatusCode.Success : kvStatusCode.Error);
+            Audit(storage, ok ? kvStatusCode.Success : kvStatusCode.Error);
             if (ok)
                 SendStatusMessage(entry.MessageUid, kvStatusCode.NORMAL, "Message Successfully Sent");
             else

@@ -81,6 +81,14 @@ namespace prineTia.Tests
         }
 
         [Fact]
+        public void J022_1_MessageWithoutPatient_ErrorReportedThoughTheAuditFails()
+        {
+            var t = Outbound(Type, M.Msg(M.Msh, M.Orc, M.Obr), sent_: false);
+            Assert.Equal(kvStatusCode.Error, t.Status.StatusCode);
+            Assert.Empty(t.Audit);
+        }
+
+        [Fact]
         public void J022_1_SexMapOff_UnknownSexKept()
         {
             var t = Outbound(Type, M.Oru, params_: "param.xlate_sex = false\n");
@@ -117,6 +125,14 @@ namespace prineTia.Tests
         {
             var t = Outbound(Type, M.Oru.Replace("DOE^JANE", "DOE\t^JA\x7FNE"));
             Assert.Equal(M.Oru, t.Out);
+        }
+
+        [Fact]
+        public void J026_1_DftKeepsGuarantorBeforeInsurance_EveryFieldSanitised()
+        {
+            string dft = M.Msg(M.Msh.Replace("ORU^R01", "DFT^P03"), M.Pid, M.Pv1, "FT1|1||20240105", M.Gt1, M.In1, Seg("IN1|2|PLAN2", 16, "X"));
+            var t = Outbound(Type, dft.Replace("|X", "|X\x01"));
+            Assert.Equal(dft, t.Out);
         }
     }
 
@@ -221,6 +237,14 @@ namespace prineTia.Tests
         }
 
         [Fact]
+        public void J043_1_MessageWithoutOrder_SentReportedThoughTheAuditFails()
+        {
+            var t = Outbound(Type, M.Msg(M.Msh, M.Pid, M.Pv1));
+            Assert.Equal(kvStatusCode.NORMAL, t.Status.StatusCode);
+            Assert.Empty(t.Audit);
+        }
+
+        [Fact]
         public void J043_1_ExcludeDg1Off_DiagnosesKept()
         {
             var t = Outbound(Type, WithDiagnoses, params_: "param.exclude_dg1 = false\n");
@@ -253,6 +277,14 @@ namespace prineTia.Tests
             var t = Inbound(Type, M.Orm("PID|1||555||ROE^RICHARD||19700202|M||WHITE", "ORC|NW|ACC48|FIL48"));
             Assert.Equal("CLINIC", t.Pid.PV1.GetField(3));
             Assert.Equal("WHITE", t.Pid.GetField(10));
+        }
+
+        [Fact]
+        public void J048_1_MessageWithoutPatient_AnsweredAE()
+        {
+            var t = Inbound(Type, M.Msg(M.MshOrm, "ORC|NW|ACC48|FIL48"));
+            Assert.Equal("AE", t.Ack.MSA_Segment.f01_AcknowledgementCode);
+            Assert.Equal("ORD1", t.Ack.MSA_Segment.f02_MessageControlId);
         }
     }
 
@@ -440,10 +472,10 @@ namespace prineTia.Tests
         public void J073_1_PatientIdLocationAndNamesFixed_CodesMapped_Audited()
         {
             var t = Inbound(Type, M.Orm("PID|1||555||ROE^RICHARD^T||19700202|MALE||WHITE", "GT1|1||ROE^RITA||||||||2",
-                Seg("ORC|NW|ACC73|FIL73", 10, "SMITH^JOHN", 13, "OLD"), Seg("OBR|1|ACC73||CBC", 10, "JONES^MARY")));
+                Seg("ORC|NW|ACC73|FIL73", 10, "SMITH^JOHN", 13, "OLD"), Seg("OBR|1|ACC73||CBC", 10, "JONES^MARY")).Replace("|CLINIC|", "|NORTHCL^2.16.840.1^ISO|"));
             Assert.Equal("555", t.Pid.f02_PatientIdExternal);
             var orc = t.Pid.ORC[0];
-            Assert.Equal("CLINIC", orc.f13_EntersLocation.c01_PointOfCare);
+            Assert.Equal("NORTHCL", orc.GetField(13));
             Assert.Equal("^SMITH^JOHN", orc.GetField(10));
             Assert.Equal("^JONES^MARY", orc.OBR[0].GetField(10));
             Assert.Equal("M", t.Pid.f08_sex);
@@ -564,7 +596,7 @@ namespace prineTia.Tests
             Assert.Equal("", glu.GetField(17));
             Assert.Equal("C", glu.f25_ResultStatus);
             Assert.Equal("C", glu.OBX[0].f11_ResultStatus);
-            Assert.Equal("LAB1^Main Lab^1 Lab Rd^555-1000^Contact^JANESMITH^LAB1M^99D1234567", glu.f20_Filler1);
+            Assert.Equal("LAB1^Main Lab^1 Lab Rd^555-1000^Contact^JANE SMITH^LAB1M^99D1234567", glu.f20_Filler1);
             var report = orc.OBR[1].OBX[0];
             Assert.Equal("PDFReport^^", report.GetField(3));
             Assert.Equal("Clinical^multipart^PDF^Base64^" + pdf, report.f05_ResultValues);
@@ -573,6 +605,28 @@ namespace prineTia.Tests
             Assert.Equal("F", orc.OBR[1].f25_ResultStatus);
             Assert.DoesNotContain("ZEF", t.Out);
             Assert.DoesNotContain("ZPS", t.Out);
+        }
+    }
+
+    /// <summary>The parts that write HL7 timestamps in a 24-hour clock.</summary>
+    public class Hl7ClockTests
+    {
+        [Theory]
+        [InlineData("MitaLix.QuaritoMitaLix")]
+        [InlineData("SolraLio.QuaritoSolraLio")]
+        [InlineData("TalveNix.QuaritoTalveNix")]
+        [InlineData("CureMdResults.QuaritoCureMdResults")]
+        [InlineData("EpicResults.QuaritoEpicResults")]
+        [InlineData("CybeVia.QuaritoCybeVia")]
+        [InlineData("TelteTro.QuaritoTelteTro")]
+        [InlineData("TorroZa.QuaritoTorroZa")]
+        [InlineData("PgxOrders.QuaritoPgxOrders")]
+        public void AckTimestampInA24HourClock(string type_)
+        {
+            string ns = type_.Split('.')[0];
+            var t = Inbound($"prineTia.Translator.{type_}, prineTia.Translator.{ns}", "PID|1\r");
+            Assert.Equal("AR", t.Ack.MSA_Segment.f01_AcknowledgementCode);
+            Assert.Equal(DateTime.Now.ToString("yyyyMMddHH"), t.Ack.GetField(7).Substring(0, 10));
         }
     }
 

@@ -14,7 +14,7 @@ namespace prineTia.Translator.MitaLix
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             // translate the sex
             if (m_params.ParamBool("xlate_sex", "true"))

@@ -14,7 +14,7 @@ namespace prineTia.Translator.TalveNix
 		{
 			// Every flag below defaults to "true". When a flag is false, this method leaves that
 			// map field unassigned.
-			m_xHL7Impl.SetDateTimeFormat(formatDate_: "yyyyMMddhhmmss");
+			m_xHL7Impl.SetDateTimeFormat(formatDate_: "yyyyMMddHHmmss");
 
 			if (m_params.ParamBool(paramName_: "xlate_race", "true"))
 			{

@@ -12,7 +12,7 @@ namespace prineTia.Translator.CureMdResults
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             if (m_params.ParamBool("xlate_race", "false") == true)
             {

@@ -14,7 +14,7 @@ namespace prineTia.Translator.EpicResults
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             if (m_params.ParamBool("xlate_relationship", "true"))
             {

@@ -13,7 +13,7 @@ namespace prineTia.Translator.CybeVia
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
             // Son, daughter and child all map to relationship code "3". The map is built only when
             // xlate_relationship is true, which is the default.
             if (m_params.ParamBool("xlate_relationship", "true"))

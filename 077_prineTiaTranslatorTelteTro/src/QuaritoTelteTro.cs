@@ -10,7 +10,7 @@ namespace prineTia.Translator.TelteTro
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
             // Each map is built only when its parameter is true, which is the default. When it is
             // false, the field keeps whatever value it had, so that code stays untranslated.
             if (m_params.ParamBool("xlate_relationship", "true"))

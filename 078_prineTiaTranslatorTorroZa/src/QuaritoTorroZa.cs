@@ -12,7 +12,7 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 	
 	protected override void  InitializeHl7Translator()
 	{
-		m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmsszzzz");
+		m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmsszzzz");
 	}
 	
 	protected override xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_)
@@ -162,7 +162,7 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 		string sDirectorName = zps.f07_Director.c03_FirstName + " " + zps.f07_Director.c02_LastName;
 		if(!string.IsNullOrWhiteSpace(sDirectorName))
 		{
-			sb.Append(zps.f07_Director.c03_FirstName + zps.f07_Director.c02_LastName);	
+			sb.Append(sDirectorName);	
 		}
 		else
 		{

@@ -63,7 +63,7 @@ namespace prineTia.Translator.PgxOrders
 		// Methods
 		protected override void InitializeHl7Translator()
 		{
-			m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+			m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
 			if (m_params.ParamBool("xlate_race", "true"))
 			{
