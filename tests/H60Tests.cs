@@ -66,7 +66,10 @@ namespace prineTia.Tests
                     "PID|1||PAT60||Doe^Jane^Q||19800102|F",
                     "OBR|1||||R|20240105090000|20240105091500|||||||||||||SPEC60",
                     "OBX|1|NM|6690-2^WBC|WBC|7.5|10*3/uL|4.0-10.0|N|||F",
-                    "OBX|2|NM|789-8^RBC|RBC|4.80|10*6/uL|3.8-5.8|N|||F"));
+                    "OBX|2|NM|789-8^RBC|RBC|4.80|10*6/uL|3.8-5.8|N|||F",
+                    "PID|2||PAT62||Roe^Rick||19700203|M",
+                    "OBR|1||||S|20240105092000|20240105093000|||||||||||||SPEC62",
+                    "OBX|1|NM|718-7^HGB|HGB|13.9|g/dL|12-16|N|||F"));
                 Assert.StartsWith("ReceiveDSxxCmdRequest: 300, 60, 'MSH|", answer);
                 var ack = Hl7Kit.Parse(answer.Substring(answer.IndexOf('\'') + 1).TrimEnd('\''));
                 Assert.Equal("ACK", ack.Header.f09_MessageType);
@@ -84,7 +87,14 @@ namespace prineTia.Tests
                 Assert.Equal("CBC", order.f05_TestIds[0].c04_TestCode);
                 Assert.Equal(new[] { "WBC", "RBC" }, order.Results.Select(r => r.f03_TestIds[0].c04_TestCode));
                 Assert.Equal(new[] { "7.5", "4.80" }, order.Results.Select(r => r.f04_ResulValues[0]));
+                Assert.Equal(new[] { 1, 2 }, order.Results.Select(r => r.f02_SequenceNr));
                 Assert.Equal("10*3/uL", order.Results[0].f05_Units);
+
+                var second = new xAstmStorage();
+                Assert.True(second.Deserialize(new PacketBuffer(h.WaitFor<xwmResults>().BinaryBlob)));
+                order = second.Header.Patients.Single().Orders.Single();
+                Assert.Equal("SPEC62", order.f03_SpecimenIds[0]);
+                Assert.Equal("13.9", order.Results.Single().f04_ResulValues[0]);
             }
         }
 
@@ -92,17 +102,25 @@ namespace prineTia.Tests
         [InlineData("Auto")]
         [InlineData("Manual")]
         [InlineData("QueryBased")]
-        public void J064_3_OrdersAreQueuedOnDisk(string downloadType_)
+        public void J064_3_OrdersAreQueuedOnDisk_AndAnswerTheSampleQuery(string downloadType_)
         {
             int port = EngineHarness.FreePort();
             using (var h = Start(port, downloadType_))
             {
-                h.SendFromDataServer(Uid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&|||LIS\rP|1|PAT61\rO|1|SPEC61||^^^WBC|R\rL|1|N\r") });
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&|||LIS\rP|1|PAT61\rO|1|SPEC61||^^^WBC|R\rL|1|N\r") };
+                h.SendFromDataServer(Uid, order);
                 string queue = Path.Combine(h.Dir, "db", "h60-queue.db");
                 var until = DateTime.Now.AddSeconds(10);
                 while (!File.Exists(queue) && DateTime.Now < until)
                     System.Threading.Thread.Sleep(100);
                 Assert.Contains("O|1|SPEC61||^^^WBC|R", PacketEncoding.GetString(File.ReadAllBytes(queue)));
+
+                // the shaped order as ASTM text (XML reads its CRs as LFs)
+                Assert.Equal("ReceiveDSxxCmdRequest: 301, 60, 'H|\\^&|||LIS\nP|1|PAT61\nO|1|SPEC61||^^^CBC\nL|1|N\n'", Call(port, 301, "SPEC61"));
+                var status = h.WaitFor<xwmStatus>();
+                Assert.Equal(order.MessageUid, status.RefMessageUid);
+                Assert.Equal(kvStatusCode.COMPLETE, status.StatusCode);
+                Assert.Equal("ReceiveDSxxCmdRequest: 301, 60, 'Query Response Message'", Call(port, 301, "SPEC61"));
             }
         }
 

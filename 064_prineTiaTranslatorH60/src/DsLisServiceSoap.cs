@@ -48,7 +48,7 @@ namespace prineTia.Translator.H60
                     msg = CreateAck(request.Body.strInfo);
                     break;
                 case (int)eH60Commands.SampleQuery:
-                    msg = "Query Response Message";
+                    msg = m_quarito.ProcessQuery(request.Body.strInfo) ?? "Query Response Message";
                     break;
                 default:
                     msg = request.Body.strInfo;

@@ -148,9 +148,9 @@ namespace prineTia.Translator.H60
             }
         }
 
-        private void ProcessDeviceQue()
+        private void ProcessDeviceQue(xAstmQueueEntry nextItem_ = null)
         {
-            var nextItem = m_DeviceMsgQue.Peek();
+            var nextItem = nextItem_ ?? m_DeviceMsgQue.Peek();
 
             if (nextItem == null)
             {
@@ -182,6 +182,26 @@ namespace prineTia.Translator.H60
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// A sample query: the queued order for the sample, taken from the queue and shaped by
+        /// ProcessDeviceQue, is reported sent and answered as its ASTM text; null when none is queued.
+        /// </summary>
+        public string ProcessQuery(string sampleId_)
+        {
+            var msg = xAstmUtil.makeQueue(sampleId_, m_RoutedMsgBuffer);
+            if (msg == null)
+            {
+                return null;
+            }
+
+            ProcessDeviceQue(msg);
+            m_DeviceMsgQue.Remove(msg);
+            m_RoutedMsgBuffer.Remove(msg);
+            vmMsg.Value = null;
+            SendStatusMessage(msg.MessageUid, kvStatusCode.COMPLETE, "Download Complete");
+            return msg.Storage.ToString();
         }
 
         private void ToDeviceQueProc(ManualResetEvent exitEvent_)
@@ -329,10 +349,10 @@ namespace prineTia.Translator.H60
                     orderInfo.f05_TestIds = new xAstmSerializableList<xAstmTestInfo>();
                     orderInfo.f02_SequenceNr = 1;
                     orderInfo.f05_TestIds.Add(new xAstmTestInfo(storageAstm) { c04_TestCode = "CBC", c02_TestName = "Complete Blood Count" });
-                    orderInfo.f06_Priorities.Add(storage_.Header.Patients[0].OBR[0].f05_Priority);
-                    orderInfo.f03_SpecimenIds.Add(storage_.Header.Patients[0].OBR[0].f20_Filler1);
-                    orderInfo.f07_RequestedOrderedTimestamp = storage_.Header.Patients[0].OBR[0].f06_RequestedTimeStamp.LocalDateTime;
-                    orderInfo.f08_SpecimenCollectionTimestamp = storage_.Header.Patients[0].OBR[0].f07_CollectedTimeStamp.LocalDateTime;
+                    orderInfo.f06_Priorities.Add(patient.OBR[0].f05_Priority);
+                    orderInfo.f03_SpecimenIds.Add(patient.OBR[0].f20_Filler1);
+                    orderInfo.f07_RequestedOrderedTimestamp = patient.OBR[0].f06_RequestedTimeStamp.LocalDateTime;
+                    orderInfo.f08_SpecimenCollectionTimestamp = patient.OBR[0].f07_CollectedTimeStamp.LocalDateTime;
                     orderInfo.f26_RecordType = "F";
                     orderInfo.f23_ResultsReportTimestamp = DateTime.Now;
 
@@ -340,11 +360,11 @@ namespace prineTia.Translator.H60
 
                     var resultIndex = 1;
 
-                    foreach (var hl7Result in storage_.Header.Patients[0].OBR[0].OBX)
+                    foreach (var hl7Result in patient.OBR[0].OBX)
                     {
                         var result = new xAstmResult(storageAstm)
                         {
-                            f02_SequenceNr = resultIndex++
+                            f02_SequenceNr = resultIndex
                         };
 
                         var testValues = new List<string>();
