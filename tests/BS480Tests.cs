@@ -64,6 +64,7 @@ namespace prineTia.Tests
                 Assert.Equal(new[] { "GLU", "ALT" }, order.Results.Select(r => r.f03_TestIds[0].c04_TestCode));
                 // the analyser's "no value" marker goes on as "----"
                 Assert.Equal(new[] { "5.6", "----" }, order.Results.Select(r => r.f04_ResulValues[0]));
+                Assert.Equal(new[] { 1, 2 }, order.Results.Select(r => r.f02_SequenceNr));
             }
         }
 

@@ -70,12 +70,12 @@ namespace prineTia.Tests
         }
 
         [Fact]
-        public void J081_2_QueuedOrderAnswersTheQbpWithRspK11()
+        public void J081_2_QueuedOrderAnswersTheQbpWithRspK11_AckReported()
         {
             using (var qiastat = new Hl7Peer())
             using (var h = Start(qiastat))
             {
-                QueueOrder(h, "SPEC81");
+                var order = QueueOrder(h, "SPEC81");
                 qiastat.Send(Query("201", "SPEC81"));
                 var rsp = Hl7Kit.Parse(qiastat.Receive());
                 Assert.Equal("RSP^K11^RSP_K11", rsp.Header.f09_MessageType);
@@ -89,6 +89,29 @@ namespace prineTia.Tests
                 Assert.Equal("Green", patient.f05_Patient.c01_LastName);
                 Assert.Equal(new[] { "RP2", "GI" }, patient.ORC.Select(o => o.OBR.Single().f04_TestId.c01_TestId));
                 Assert.All(patient.ORC, o => Assert.Equal("SPEC81", o.OBR.Single().f02_PlacerOrderNumber));
+
+                qiastat.Send(Hl7Kit.Msg(@"MSH|^~\&|QIAstat-Dx|QIAGEN|LIS|LAB|20240105101113||ACK^K11^ACK|205|P|2.5", "MSA|AA|" + rsp.Header.f10_MessageControlId));
+                var status = h.WaitFor<xwmStatus>();
+                Assert.Equal(order.MessageUid, status.RefMessageUid);
+                Assert.Equal(kvStatusCode.Success, status.StatusCode);
+                qiastat.Send(Query("206", "SPEC81"));
+                Assert.Equal("NF", Hl7Kit.Parse(qiastat.Receive()).Header.QAK_Segment.f02_ResponseStatus);
+            }
+        }
+
+        [Fact]
+        public void J081_2_NoAckFromTheAnalyserIsReportedAfterTheTimeout()
+        {
+            using (var qiastat = new Hl7Peer())
+            using (var h = Start(qiastat))
+            {
+                var order = QueueOrder(h, "SPEC83");
+                qiastat.Send(Query("207", "SPEC83"));
+                Assert.Contains("RSP^K11", qiastat.Receive());
+                var status = h.WaitFor<xwmStatus>(20);
+                Assert.Equal(order.MessageUid, status.RefMessageUid);
+                Assert.Equal(kvStatusCode.Error, status.StatusCode);
+                Assert.Equal("Instrument failed to Ack Download", status.Message);
             }
         }
 

@@ -753,14 +753,13 @@ namespace prineTia.Translator.BS480
                 
                 astmPatient.Orders.Add(order);
 
-                // cnt is incremented both for the unused result object and for the added one, so
-                // results that are added get sequence numbers 2, 4, 6 and so on.
+                // Results that are added get sequence numbers 1, 2, 3 and so on.
                 int cnt = 1;
                 foreach (xHL7Result hl7r in patient.OBR[0].OBX)
                 {
                     xAstmResult result = new xAstmResult(storage)
                     {
-                        f02_SequenceNr = cnt++,
+                        f02_SequenceNr = cnt,
                     };
                     xAstmTestInfo testInfo = new xAstmTestInfo(storage)
                     {

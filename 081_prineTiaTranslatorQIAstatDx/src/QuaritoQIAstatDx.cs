@@ -295,6 +295,23 @@ namespace prineTia.Translator.QIAstatDx
                             }
                             break;
                         }
+
+                        case "ACK":
+                        {
+                            // the analyser acknowledged the order response: the wait ends, the
+                            // order is reported and leaves the queue
+                            m_TimerBox.StopTimer(eQIAstatDxTimer.Query);
+                            if (vmMutex.Value != null)
+                            {
+                                if (vmMutex.Value.MessageUid != Guid.Empty)
+                                {
+                                    SendStatusMessage(vmMutex.Value.MessageUid, kvStatusCode.Success, "Download Successful, Instrument Acked");
+                                    m_RoutedMsgBuffer.Remove(vmMutex.Value);
+                                }
+                                vmMutex.Value = null;
+                            }
+                            break;
+                        }
                     }
                 }
             }
@@ -339,7 +356,7 @@ namespace prineTia.Translator.QIAstatDx
                         kvStatusCode.Error,
                         "Instrument disconnected before sending an Ack",
                         kvErrorCode.AssertionFailed);
-                    // The entry leaves the disk-backed queue only here; after a normal reply or a
+                    // The entry leaves the disk-backed queue here and on the analyser's ACK; after a
                     // timeout it stays queued.
                     m_RoutedMsgBuffer.Remove(vmMutex.Value);
                 }
@@ -628,11 +645,12 @@ namespace prineTia.Translator.QIAstatDx
             ackNakDelay();
 
             m_log.Debug4("Sending Order Response to QIAstatDX Query request\n" + packet.GetRangeCopyAsString(0, packet.Length));
-            // The entry is recorded before the write so the timeout or disconnect handler can
-            // report a failure for it.
+            // The entry is recorded before the write and the timer starts after it, so the ACK,
+            // the timeout or the disconnect handler can report it.
             vmMutex.Value = qe;      //save Uid for use by timeout timer
             // send it off!
             WriteDataToConnector(m_ResourceUid, packet);
+            m_TimerBox.StartTimer(eQIAstatDxTimer.Query);
         }
 
 
