@@ -53,13 +53,21 @@ namespace prineTia.Tests
         }
 
         [Fact]
-        public void J002_1_FrameWithBadChecksumIsNaked()
+        public void J002_1_FrameWithBadChecksumIsNakedAndItsResendKeepsTheFramesBefore()
         {
             using (var g8 = new DevicePlayer())
             using (var h = Start(g8, "QueryBased"))
             {
-                g8.Send(Frame("00SPEC0001", goodChecksum_: false));
-                Assert.Equal(new byte[] { 0x15 }, g8.WaitForBytes(1));
+                string values = new string('1', 50);
+                g8.Send(Frame("00SPEC0004-----" + values));
+                Assert.Equal(new byte[] { 6 }, g8.TakeUntil(6));
+                g8.Send(Frame("00SPEC0005-----" + values, goodChecksum_: false));
+                Assert.Equal(new byte[] { 0x15 }, g8.TakeUntil(0x15));
+                g8.Send(Frame("00SPEC0005-----" + values));
+                Assert.Equal(new byte[] { 6 }, g8.TakeUntil(6));
+                g8.Send(new byte[] { 4 });
+                var astm = Astm.Of(h.WaitFor<xwmResults>());
+                Assert.Equal(new[] { "SPEC0004", "SPEC0005" }, astm.Header.Patients.Select(p => p.Orders[0].f03_SpecimenIds[0]));
             }
         }
 
@@ -76,6 +84,9 @@ namespace prineTia.Tests
                 g8.Send(new byte[] { 4 });
                 string answer = g8.TakeText("\u0003", 10);
                 Assert.Equal(PacketEncoding.GetString(Frame("A,SPEC0002            ,0001  ,01      ,        ")), answer.Substring(1));
+                // the ACK of the answer is met by EOT
+                g8.Send(new byte[] { 6 });
+                Assert.Equal(new byte[] { 4 }, g8.TakeUntil(4));
             }
         }
 

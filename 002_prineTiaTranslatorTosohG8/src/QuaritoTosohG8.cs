@@ -178,7 +178,8 @@ namespace prineTia.Translator.TosohG8
                             else
                             {
                                 m_cb.OnMessageError("Checksum Incorrect");
-                                lineState = eTosohG8LineState.Idle;
+                                buffer.Clear();
+                                lineState = eTosohG8LineState.WaitEOT;
                             }
                         }
                         else
@@ -202,7 +203,8 @@ namespace prineTia.Translator.TosohG8
                     else
                     {
                         m_cb.OnMessageError("Checksum Incorrect");
-                        lineState = eTosohG8LineState.Idle;
+                        buffer.Clear();
+                        lineState = eTosohG8LineState.WaitEOT;
                     }
                     break;
 
@@ -255,7 +257,7 @@ namespace prineTia.Translator.TosohG8
                                     else
                                     {
                                         m_cb.OnMessageError("Checksum Incorrect");
-                                        lineState = eTosohG8LineState.Idle;
+                                        buffer.Clear();
                                         return;
                                     }
                                 }
@@ -273,10 +275,12 @@ namespace prineTia.Translator.TosohG8
                     {
                         // EOT completes the message. All frames gathered since the last STX in
                         // Idle are converted together.
+                        // The line is Idle before the message is handled, so an answer frame sent
+                        // for a query leaves the line waiting for its ACK.
                         xAstmStorage msg = ProcessFrames();
-                        m_cb.OnCompleteMessageReceived(msg);
                         buffer.Clear();
                         lineState = eTosohG8LineState.Idle;
+                        m_cb.OnCompleteMessageReceived(msg);
                     }
                     break;
 
@@ -539,8 +543,8 @@ namespace prineTia.Translator.TosohG8
             if (strValidateCheckSum == "Yes" && cksmCalc != cksm)
             {
                 m_log.Debug4("Sending NAK");
-                // A NAK asks the analyzer to resend this frame. Callers then drop back to Idle and
-                // wait for a fresh STX.
+                // A NAK asks the analyzer to resend this frame. Callers keep the frames taken so
+                // far and wait in WaitEOT for the resent frame.
                 m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.NAK);
                 return false;
             }
