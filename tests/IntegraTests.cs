@@ -54,8 +54,10 @@ namespace prineTia.Tests
             {
                 // result requests always carry a checksum
                 string seq = NextBlock(dev, "09", true, "10 01");
+                // a line of an unknown code is passed over
                 dev.Send(Block("04", "1", true,
                     "53 " + "SPEC1".PadRight(15) + " 06/15/2026 SRM",
+                    "77 NEW LINE",
                     "55   7",
                     "00 " + "5.4".PadRight(13) + " mmol/L" + "    " + "    " + "    " + "    " + " " + new string(' ', 13)));
 
@@ -74,6 +76,9 @@ namespace prineTia.Tests
                 Assert.NotEqual(seq, seq2);
                 dev.Send(Block("00", "0", true));
                 Assert.Equal(seq, NextBlock(dev, "09", true, "10 01"));
+                // a result block that cannot be read leaves the line idle, and polling goes on
+                dev.Send(Block("04", "1", true));
+                NextBlock(dev, "09", true, "10 01");
             }
         }
 

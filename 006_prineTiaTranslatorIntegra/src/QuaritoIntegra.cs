@@ -126,6 +126,8 @@ namespace prineTia.Translator.Integra
                     PacketBuffer pblock = new PacketBuffer(data, true);
                     lTyped.Add(BlockInfoBase.Deserialize(pblock));
                 }
+                // A line with an unknown line code gives null; it is left out.
+                lTyped.RemoveAll(bib => bib == null);
 
                 // Only the first Block_Header is used, and without one the frame is dropped. In
                 // that case blockstatus is left unchanged, so only the watchdog (stopped just
@@ -359,6 +361,7 @@ namespace prineTia.Translator.Integra
             {
                 m_log.Error("Exception: " + ex.Message + " StactTrace " + ex.StackTrace);
                 // possible bad command received from LIS cancel operation.
+                this.blockstatus = eBlockStatus.Idle;
             }
         }
 
