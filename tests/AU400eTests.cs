@@ -40,9 +40,10 @@ namespace prineTia.Tests
             using (var au = new DevicePlayer())
             using (var h = Start(au))
             {
-                // 131 columns between the sample id and the first test
-                au.Send(Frame(Head("D ", 'U', "SPEC0001") + new string(' ', 131) + Test("010", "001.50", "H ") + Test("020", "7.25", "  ")));
-                Assert.Equal(new byte[] { 6 }, au.WaitForBytes(1));
+                // 131 columns between the sample id and the first test; each frame ends in CR LF, two in one read
+                au.Send(Frame(Head("D ", 'U', "SPEC0001") + new string(' ', 131) + Test("010", "001.50", "H ") + Test("020", "7.25", "  ")) + "\r\n" +
+                        Frame(Head("D ", ' ', "SPEC0002") + new string(' ', 131) + Test("030", "3", "  ")) + "\r\n");
+                Assert.Equal(new byte[] { 6, 6 }, au.WaitForBytes(2));
 
                 var p = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
                 Assert.Equal(2, p.Orders.Count);
@@ -54,6 +55,7 @@ namespace prineTia.Tests
                 Assert.Equal("020", p.Orders[1].Results[0].f03_TestIds[0].c04_TestCode);
                 Assert.Equal(7.25.ToString(), p.Orders[1].Results[0].f04_ResulValues[0]);
                 Assert.Empty(p.Orders[1].Results[0].f07_ResultAbnormal);
+                Assert.Equal("SPEC0002", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders.Single().f03_SpecimenIds[0]);
             }
         }
 

@@ -101,6 +101,7 @@ namespace prineTia.Translator.AU400e
         }
         public void HandleNewData(PacketBuffer pb_)
         {
+            PacketBuffer rest = new PacketBuffer();
             try
             {
                 m_log.Debug4("Data Received from AU:");
@@ -145,13 +146,16 @@ namespace prineTia.Translator.AU400e
                     m_pb.Clear();
                     return;
                 }
+                m_pb.RemoveRange(0, i);
                 int j = m_pb.GetPatternPosition((byte)eAstmControlChar.ETX);
                 if (j < 0) return;
 
-                // A frame is processed only when exactly one byte, the checksum, follows ETX. If
-                // more bytes arrived after it, the buffer is not cleared here and keeps growing.
-                if (m_pb.Length == j + 2)
+                // A frame is processed once its checksum byte, after ETX, is in. Bytes after it
+                // (CR LF, the next frame) are handled after this frame.
+                if (m_pb.Length >= j + 2)
                 {
+                    rest.Write(m_pb, j + 2, m_pb.Length - j - 2);
+                    m_pb.RemoveRange(j + 2, rest.Length);
                     // The two-character command follows STX at offset 1, for example "R " for a
                     // sample ID request.
                     int index = Array.IndexOf(auCommands.au_commands, m_pb.GetRangeCopyAsString(1, 2));
@@ -268,6 +272,14 @@ namespace prineTia.Translator.AU400e
                 // Errors are logged and swallowed so that one bad frame does not stop reception.
                 // The partial buffer stays in m_pb.
                 m_log.Error(ex.StackTrace);
+            }
+            finally
+            {
+                if (rest.Length > 0)
+                {
+                    m_pb.Clear();
+                    HandleNewData(rest);
+                }
             }
         }
         private void resendDataWithLog()
