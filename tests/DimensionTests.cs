@@ -88,10 +88,11 @@ namespace prineTia.Tests
             using (var dim = new DevicePlayer())
             using (var h = Start(dim))
             {
-                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT9\rO|1|SPEC9||^^^GLU\\^^^NA|R||||||||||SRM\rL|1|N\r") };
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT9\rO|1|SPEC9||^^^GLU|R||||||||||SRM\rO|2|SPEC9||^^^NA|R||||||||||SRM\rL|1|N\r") };
                 h.SendFromDataServer(DimUid, order);
                 Thread.Sleep(1000);
                 dim.Send(Frame("I", "SPEC9"));
+                // one D record with the tests of both O records
                 string request = Frame("D", "0", "0", "A", "PAT9", "SPEC9", "1", "", "0", "1", "**", "1", "2", "GLU", "NA");
                 Assert.Equal("\u0006" + request, dim.TakeText(request, 10));
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using prineTia.Framework;
@@ -565,7 +566,7 @@ namespace prineTia.Translator.Dimension
 
         /// <summary>
         /// Builds a D record per patient from the first order's patient, specimen and type fields;
-        /// the test count comes from the first order only.
+        /// the count and the tests are those of all its orders.
         /// </summary>
         private void SendQueryResponse( xAstmQueueEntry qe_ )
         {
@@ -613,7 +614,7 @@ namespace prineTia.Translator.Dimension
                 AddData( m_QueryStorage, "**" ); //count
                 AddData( m_QueryStorage, '1' ); //rack id
 
-                AddData( m_QueryStorage, astmPatient.Orders[ 0 ].f05_TestIds.Count.ToString() );
+                AddData( m_QueryStorage, astmPatient.Orders.Sum( o => o.f05_TestIds.Count ).ToString() );
 
                 foreach( var order in astmPatient.Orders )
                 {
@@ -623,21 +624,20 @@ namespace prineTia.Translator.Dimension
                         String testdrags = t.c04_TestCode.PadRight( 4 );
                             //Test Types 5 to 36 Byte = Test 1 to 6 - 6 single test types which are of use.
                     }
-
-
-                    // Checksum covers the bytes after STX, as in every frame, so it is taken before
-                    // the hex text and ETX are appended.
-                    byte PacketChecksum = CalculateChecksum8( m_QueryStorage, 1, m_QueryStorage.Length - 1 );
-                    string s3 = xAstmUtil.ByteToHexString( PacketChecksum );
-                    AddData( m_QueryStorage, s3, false );
-                    AddData( m_QueryStorage, eAstmControlChar.ETX ); //END of Line
-
-                    string s4 = m_QueryStorage.GetRangeCopyAsString( 0, m_QueryStorage.Length );
-                    m_log.Debug4( "Sending Query Response: " + s4 );
-                    // Marks this entry as waiting for the analyzer's accept or reject.
-                    vmMsg.Value = qe_;
-                    SendData( s4 );
                 }
+
+                // Checksum covers the bytes after STX, as in every frame, so it is taken before
+                // the hex text and ETX are appended.
+                byte PacketChecksum = CalculateChecksum8( m_QueryStorage, 1, m_QueryStorage.Length - 1 );
+                string s3 = xAstmUtil.ByteToHexString( PacketChecksum );
+                AddData( m_QueryStorage, s3, false );
+                AddData( m_QueryStorage, eAstmControlChar.ETX ); //END of Line
+
+                string s4 = m_QueryStorage.GetRangeCopyAsString( 0, m_QueryStorage.Length );
+                m_log.Debug4( "Sending Query Response: " + s4 );
+                // Marks this entry as waiting for the analyzer's accept or reject.
+                vmMsg.Value = qe_;
+                SendData( s4 );
             }
         }
 
