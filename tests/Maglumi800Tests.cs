@@ -21,18 +21,19 @@ namespace prineTia.Tests
         }
 
         /// <summary>Sends text_ as the analyser does, one step per ACK; what came back after the EOT is returned.</summary>
-        private static string Transfer(DevicePlayer mag_, string text_, string after_)
+        private static string Transfer(DevicePlayer mag_, string text_, string after_, bool etxInTheLastRead_ = false)
         {
             mag_.Send(ENQ);
             Assert.Equal(ACK, mag_.TakeText(ACK, 10));
             mag_.Send(STX);
             Assert.Equal(ACK, mag_.TakeText(ACK, 10));
-            // the records may come in several reads; ETX comes on its own
+            // the records may come in several reads; ETX on its own or with the last
             mag_.Send(text_.Substring(0, 20));
             Thread.Sleep(200);
-            mag_.Send(text_.Substring(20));
+            mag_.Send(text_.Substring(20) + (etxInTheLastRead_ ? ETX : ""));
             Thread.Sleep(200);
-            mag_.Send(ETX);
+            if (!etxInTheLastRead_)
+                mag_.Send(ETX);
             Assert.Equal(ACK, mag_.TakeText(ACK, 10));
             mag_.Send(EOT);
             return mag_.TakeText(after_, 10);
@@ -45,7 +46,7 @@ namespace prineTia.Tests
             using (var h = Start(mag))
             {
                 string text = "H|\\^&||PSWD|Maglumi 800|||||Lis||P|E1394-97|20260615\rP|1\rO|1|SPEC1||^^^TSH\rR|1|^^^TSH|1.23|uIU/mL|0.3 to 4.2|N||F||||20260615123456\rL|1|N\r";
-                Assert.Equal(ACK, Transfer(mag, text, ACK));
+                Assert.Equal(ACK, Transfer(mag, text, ACK, etxInTheLastRead_: true));
 
                 var results = h.WaitFor<xwmResults>();
                 Assert.Equal(MagUid, results.SourceDeviceUid);

@@ -499,9 +499,15 @@ namespace prineTia.Translator.Maglumi800
                     int mgpos = m_pb.GetPatternPosition(0, String.Format("L|1|N{0}", '\r'), PacketEncoding.StringEncoding);
                     if (mgpos > -1)
                     {
+                        // What follows the terminator record (the ETX, if it came in the same read)
+                        // is handled in WaitETX.
+                        PacketBuffer rest = new PacketBuffer(m_pb.GetRangeCopy(mgpos + 6, m_pb.Length - mgpos - 6), true);
+                        m_pb.RemoveRange(mgpos + 6, rest.Length);
                         m_TimerBox.StopTimer(eMaglumiTimer.Wait4Response);
                         m_TimerBox.StartTimer(eMaglumiTimer.Wait4Response);
                         MaglumiLineState = eMaglumiLineState.WaitETX;
+                        if (rest.Length > 0)
+                            HandleNewData(rest);
                         break;
                     }
                     m_MaglumiLineState = eMaglumiLineState.ProcessingMessage;
@@ -512,9 +518,13 @@ namespace prineTia.Translator.Maglumi800
                     int mprpos = m_pb.GetPatternPosition(0, String.Format("L|1|N{0}", '\r'), PacketEncoding.StringEncoding);
                     if (mprpos > -1)
                     {
+                        PacketBuffer rest = new PacketBuffer(m_pb.GetRangeCopy(mprpos + 6, m_pb.Length - mprpos - 6), true);
+                        m_pb.RemoveRange(mprpos + 6, rest.Length);
                         m_TimerBox.StopTimer(eMaglumiTimer.Wait4Response);
                         m_TimerBox.StartTimer(eMaglumiTimer.Wait4Response);
                         MaglumiLineState = eMaglumiLineState.WaitETX;
+                        if (rest.Length > 0)
+                            HandleNewData(rest);
                         break;
                     }
                     MaglumiLineState = eMaglumiLineState.ProcessingMessage;
