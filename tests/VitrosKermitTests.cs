@@ -148,7 +148,27 @@ namespace prineTia.Tests
             {
                 Assert.Equal('Y', Kermit.Exchange(dev, 0, 'S', "~% @-#").Type);
                 dev.Send(Kermit.Packet(1, 'F', "RESULTS.DAT", goodCheck_: false));
-                Assert.Equal('N', Kermit.Read(dev).Type);
+                var nak = Kermit.Read(dev);
+                Assert.Equal(('N', 1), (nak.Type, nak.Seq));
+                // the resent packet's Y, and those after it, carry their packets' numbers
+                Assert.Equal('Y', Kermit.Exchange(dev, 1, 'F', "RESULTS.DAT").Type);
+                Assert.Equal('Y', Kermit.Exchange(dev, 2, 'Z').Type);
+            }
+        }
+
+        [Fact]
+        public void J084_2_OrderOfOver30TestsIsNotSentAndReportedAsAFailure()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = Start(dev, "param.download_type = Auto"))
+            {
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT1\rO|1|SPEC85||" + string.Join("\\", Enumerable.Repeat("^^^A", 31)) + "\rL|1|N\r") };
+                h.SendFromDataServer(VitrosUid, order);
+                var status = h.WaitFor<xwmStatus>();
+                Assert.Equal(order.MessageUid, status.RefMessageUid);
+                Assert.Equal(kvStatusCode.Timeout, status.StatusCode);
+                Assert.Equal("Number of tests to download exceeds maximum of 30", status.Message);
+                Assert.DoesNotContain("\u0001", dev.TakeText("never", 2));
             }
         }
 

@@ -667,7 +667,8 @@ namespace prineTia.Translator.VitrosKermit
 
         private void SendNak()
         {
-            SendData("N");
+            // The NAK carries the number of the packet expected and does not advance the sequence.
+            m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), PreparePacket("N", m_Sequence));
         }
 
         #region out vitros handlers
@@ -743,7 +744,7 @@ namespace prineTia.Translator.VitrosKermit
                         if (store.Header.Patients[0].Orders[0].f05_TestIds.Count > 30)
                         {
                             m_log.Info("Number of tests to download exceeds maximum of 30");
-                            m_cb.OnCompleteMessageSent(false, "Number of tests to download exceeds maximum of 30", true);
+                            m_cb.OnCompleteMessageSent(true, "Number of tests to download exceeds maximum of 30", true);
                         }
                         else
                         {
