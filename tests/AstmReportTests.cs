@@ -41,7 +41,15 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(EngineHarness.Module(uid, "eden", "prineTia.Translator.EdenHXX.QuaritoEdenHXX, prineTia.Translator.EdenHXX", dev.Port));
-                string patient = Message("Normal", i => i == 7 ? "Sid;S100" : i == 8 ? "Pid;P200" : i == 12 ? "Dob;1970-01-02" : i >= 20 ? Result(i) : null);
+                string patient = Message("Normal", i => i == 7 ? "Sid;S100" : i == 8 ? "Pid;P200" : i == 12 ? "Dob;1970-01-02" : i == 20 ? "T20;20.5;g/dL;h;a;b;c;d" : i >= 20 ? Result(i) : null);
+                // an unknown mode, and a bad result line in two pieces, are not forwarded and hold nothing up
+                dev.Send(Message("Other", i => null));
+                Thread.Sleep(300);
+                string bad = Message("Normal", i => i >= 20 ? "T;1" : null);
+                dev.Send(bad.Substring(0, 100));
+                Thread.Sleep(300);
+                dev.Send(bad.Substring(100));
+                Thread.Sleep(300);
                 // sent in two pieces: the message is complete only at END_RESULT
                 dev.Send(patient.Substring(0, 100));
                 dev.Send(patient.Substring(100));
@@ -54,6 +62,7 @@ namespace prineTia.Tests
                 Assert.Equal(20, p.Orders[0].Results.Count);
                 Assert.Equal("T20", p.Orders[0].Results[0].f03_TestIds[0].c04_TestCode);
                 Assert.Equal(20.5.ToString(), p.Orders[0].Results[0].f04_ResulValues[0]);
+                Assert.Equal("H", p.Orders[0].Results[0].f07_ResultAbnormal[0]);
 
                 dev.Send(Message("QC", i => i == 7 ? "LotNo;LOT9" : i == 10 ? "Level;H" : i >= 16 && i < 36 ? Result(i) : null));
                 var qc = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
@@ -77,15 +86,20 @@ namespace prineTia.Tests
             {
                 h.Start(EngineHarness.Module(uid, "esr", "prineTia.Translator.StreckESR.QuaritoStreckESR, prineTia.Translator.StreckESR", dev.Port,
                     "param.run_date_format = dd/MM/yyyy", "param.run_time_format = HH:mm"));
-                string printout = "\n*\nSTRECK ESR-Auto Plus\n13/12/2026 09:41\n------\nSample ID:S555\n\nESR mm/hr:17\n";
-                dev.Send("\n");
-                Thread.Sleep(300);
-                dev.Send(new string(printout.Reverse().ToArray()));
+                Func<string, string> printout = id_ => new string(("\n*\nSTRECK ESR-Auto Plus\n13/12/2026 09:41\n------\nSample ID:" + id_ + "\n\nESR mm/hr:17\n").Reverse().ToArray());
+                // every printout is forwarded, one to a read or two in one
+                dev.Send(printout("S555"));
                 var o = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0];
                 Assert.Equal("S555", o.f03_SpecimenIds[0]);
                 Assert.Equal("ESR", o.Results[0].f03_TestIds[0].c04_TestCode);
                 Assert.Equal("17", o.Results[0].f04_ResulValues[0]);
                 Assert.Equal(new DateTime(2026, 12, 13, 9, 41, 0), o.Results[0].f13_CompletedTimestamp);
+                Thread.Sleep(300);
+                dev.Send(printout("S556"));
+                Thread.Sleep(300);
+                dev.Send(printout("S557") + printout("S558"));
+                foreach (var id in new[] { "S556", "S557", "S558" })
+                    Assert.Equal(id, Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].f03_SpecimenIds[0]);
             }
         }
     }
@@ -101,9 +115,11 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(EngineHarness.Module(uid, "hplc", "prineTia.Translator.WatersHPLC.QuaritoWatersHPLC, prineTia.Translator.WatersHPLC", dev.Port));
+                // the report comes in two reads
                 dev.Send("Printed Mon Dec 14 10:15:00 2026\r\n\tID\tName\tng/mL\r\n" +
-                         "Sample Name: Smith  Sample ID: S1\r\n1\tS1\tVitD\t25.4\r\n2\tS1\tVitB\t\r\n" +
-                         "Sample Name: Jones  Sample ID: S2\r\n1\tS2\tVitD\t31.0\r\n");
+                         "Sample Name: Smith  Sample ID: S1\r\n1\tS1\tVitD\t25.4\r\n2\tS1\tV");
+                Thread.Sleep(300);
+                dev.Send("itB\t\r\nSample Name: Jones  Sample ID: S2\r\n1\tS2\tVitD\t31.0\r\n");
                 var first = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
                 var second = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
                 Assert.Equal("Smith", first.f06_Patient.c01_LastName);
@@ -147,10 +163,14 @@ namespace prineTia.Tests
                 Assert.Equal("2.4", p.Orders[0].Results[0].f04_ResulValues[0]);
                 Assert.Equal(new DateTime(2026, 12, 13, 8, 30, 0), p.Orders[0].Results[0].f13_CompletedTimestamp);
 
+                // an OBS without interpretation_cd is ACKed and holds up nothing after it
+                dev.Send("<OBS.R01>" + Hdr("107") + "<SVC><PT><PT.patient_id V=\"PT78\"/><OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"2.0\" U=\"INR\"/></OBS></PT></SVC></OBS.R01>");
+                Assert.Contains("<ACK.ack_control_id V = \"107\"/>", dev.TakeText("</ACK.R01>"));
                 dev.Send("<OBS.R02>" + Hdr("104") +
                          "<SVC><SVC.observation_dttm V=\"2026-12-13T08:40:00\"/><CTC><CTC.name V=\"CTRL\"/><CTC.level_cd V=\"HIGH\"/>" +
                          "<OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"3.1\" U=\"INR\"/><OBS.qualitative_value V=\"PASS\"/></OBS></CTC>" +
                          "<RGT><RGT.lot_number V=\"LOT42\"/></RGT></SVC></OBS.R02>");
+                Assert.Contains("<ACK.ack_control_id V = \"104\"/>", dev.TakeText("</ACK.R01>"));
                 var qc = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
                 Assert.Equal("12", qc.f36x_PatientType);
                 Assert.Equal("LOT42", qc.f04_LabId);
@@ -158,6 +178,28 @@ namespace prineTia.Tests
 
                 dev.Send("<EOT.R01>" + Hdr("105") + "</EOT.R01>");
                 Assert.Contains("<END.R01>", dev.TakeText("</END.R01>"));
+            }
+        }
+
+        [Fact]
+        public void ANewHelloAfterALinkDroppedInAMessageIsAcked()
+        {
+            int port = EngineHarness.FreePort();
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(Guid.NewGuid(), "coag", "prineTia.Translator.Coagsense.QuaritoCoagsense, prineTia.Translator.Coagsense", port, "connector.listen = true"));
+                Thread.Sleep(1500);
+                using (var first = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                    first.GetStream().Write(PacketEncoding.GetBytes("<HEL.R01><HDR>"), 0, 14);
+                Thread.Sleep(500);
+                using (var second = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                {
+                    var hel = PacketEncoding.GetBytes("<HEL.R01>" + Hdr("201") + "</HEL.R01>");
+                    second.GetStream().Write(hel, 0, hel.Length);
+                    var buf = new byte[4096];
+                    second.ReceiveTimeout = 10000;
+                    Assert.Contains("<ACK.ack_control_id V = \"201\"/>", PacketEncoding.GetString(buf, 0, second.GetStream().Read(buf, 0, buf.Length)));
+                }
             }
         }
     }

@@ -38,11 +38,16 @@ namespace prineTia.Translator.EdenHXX
             // if complete message recieved
             if(IsCompleteMessage())
             {
+                // Returning to Idle means the next xmDataAvailable clears Buffer, so anything
+                // received after the terminating carriage return in the same chunk is discarded,
+                // and a message that fails below does not hold up the next one.
+                MessageState = eMessageState.Idle;
+
                 // generate out data
                 PacketBuffer outBuffer = Generate_xAstm(Buffer);
 
                 // check for fail
-                if(outBuffer == null)
+                if(outBuffer == null || outBuffer.Length == 0)
                     return false;
 
                 byte[] bytes = outBuffer.GetRangeCopy(0, outBuffer.Length);
@@ -62,10 +67,6 @@ namespace prineTia.Translator.EdenHXX
                 // Results are routed to the data server configured in ConfigDb, with this module
                 // as the source device.
                 PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, wm));
-
-                // Returning to Idle means the next xmDataAvailable clears Buffer, so anything
-                // received after the terminating carriage return in the same chunk is discarded.
-                MessageState = eMessageState.Idle;
                 return true;
             }
 
@@ -360,38 +361,38 @@ namespace prineTia.Translator.EdenHXX
 
                 string abnormalFlag = string.Empty;
 
-                // Every case continues to the next line, so the mapped flag is never stored on the
-                // result.
                 switch(components[3])
                 {
                     case " ":
 
-                        continue;
+                        break;
 
                     case "h":
 
                         abnormalFlag = "H";
 
-                        continue;
+                        break;
 
                     case "l":
 
                         abnormalFlag = "L";
 
-                        continue;
+                        break;
 
                     case "H":
 
                         abnormalFlag = "HH";
 
-                        continue;
+                        break;
 
                     case "L":
 
                         abnormalFlag = "LL";
 
-                        continue;
+                        break;
                 }
+
+                result.f07_ResultAbnormal.Add(abnormalFlag);
             }
 
             return storage;

@@ -354,52 +354,59 @@ namespace prineTia.Translator.Coagsense
 				string xMsg2 = m_poct.GetRangeCopyAsString(0, m_poct.Length);
 				m_log.Debug2("Message Received:"); m_log.Debug2(xMsg2);
 
-				switch (m_messageType.Substring(1, 3))
+				// The message is taken whatever its handling gives, so a throw does not hold up the next.
+				try
 				{
-					case m_MessageTypes.ACK:
-						if (MachineState == eMachineState.END_Sent)
-							MachineState = eMachineState.OffLine;
-						break;
+					switch (m_messageType.Substring(1, 3))
+					{
+						case m_MessageTypes.ACK:
+							if (MachineState == eMachineState.END_Sent)
+								MachineState = eMachineState.OffLine;
+							break;
 
-					case m_MessageTypes.HEL:
-						WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
-						MachineState = eMachineState.HEL_Received;
-						break;
+						case m_MessageTypes.HEL:
+							WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
+							MachineState = eMachineState.HEL_Received;
+							break;
 
-					case m_MessageTypes.DST:
-						WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
-						MachineState = eMachineState.DST_Received;
-						break;
+						case m_MessageTypes.DST:
+							WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
+							MachineState = eMachineState.DST_Received;
+							break;
 
-					case m_MessageTypes.OBS:
-						this.WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
-						switch (m_messageType.Substring(1, 7))
-						{
-							case "OBS.R01":
-								xAstmStorage storage = PoctToAstm(m_poct);
-								xAstmQueueEntry newRawItem = new xAstmQueueEntry() { MessageUid = Guid.NewGuid(), Timestamp = DateTime.Now, Status = kvStatusCode.MessageSent, Storage = storage };
-								m_ResultQueue.Add(newRawItem);
-								break;
+						case m_MessageTypes.OBS:
+							this.WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
+							switch (m_messageType.Substring(1, 7))
+							{
+								case "OBS.R01":
+									xAstmStorage storage = PoctToAstm(m_poct);
+									xAstmQueueEntry newRawItem = new xAstmQueueEntry() { MessageUid = Guid.NewGuid(), Timestamp = DateTime.Now, Status = kvStatusCode.MessageSent, Storage = storage };
+									m_ResultQueue.Add(newRawItem);
+									break;
 
-							case "OBS.R02":
-								xAstmStorage storage2 = PoctQcToAstm(m_poct);
-								xAstmQueueEntry newRawItem2 = new xAstmQueueEntry() { MessageUid = Guid.NewGuid(), Timestamp = DateTime.Now, Status = kvStatusCode.MessageSent, Storage = storage2 };
-								m_ResultQueue.Add(newRawItem2);
-								break;
-						}
-						break;
+								case "OBS.R02":
+									xAstmStorage storage2 = PoctQcToAstm(m_poct);
+									xAstmQueueEntry newRawItem2 = new xAstmQueueEntry() { MessageUid = Guid.NewGuid(), Timestamp = DateTime.Now, Status = kvStatusCode.MessageSent, Storage = storage2 };
+									m_ResultQueue.Add(newRawItem2);
+									break;
+							}
+							break;
 
-					case m_MessageTypes.EOT:
-						this.WriteDataToConnector(m_ResourceUid, this.CreateEnd());
-						MachineState = eMachineState.END_Sent;
-						break;
+						case m_MessageTypes.EOT:
+							this.WriteDataToConnector(m_ResourceUid, this.CreateEnd());
+							MachineState = eMachineState.END_Sent;
+							break;
 
-					default:
-						break;
+						default:
+							break;
+					}
 				}
-				m_poct.Clear();
-				m_messageType = string.Empty;
-				MessageState = eMessageState.Idle;
+				finally
+				{
+					m_poct.Clear();
+					m_messageType = string.Empty;
+					MessageState = eMessageState.Idle;
+				}
 			}
 		}
 
@@ -610,6 +617,7 @@ namespace prineTia.Translator.Coagsense
 		public void SetToIdle()
 		{
 			m_poct.Clear();
+			m_messageType = string.Empty;
 			DataState = eDataState.Idle;
 			MessageState = eMessageState.Idle;
 			MachineState = eMachineState.OffLine;

@@ -62,31 +62,32 @@ namespace prineTia.Translator.StreckESR
 
             m_ps.AppendData(xm_.Data);
 
-            prineTia.Framework.PacketBuffer pb = m_ps.GetFrame();
-            if (pb == null)
-                return;
-
-            // Null means the printout could not be converted; the parse state is then left as
-            // Receiving.
-            var out_bytes = Generate_xAstm(pb);
-
-            if (out_bytes == null)
-                return;
-
-            xwmResults wm = new xwmResults()
+            // Each printout in the buffer is handled in turn.
+            prineTia.Framework.PacketBuffer pb;
+            while ((pb = m_ps.GetFrame()) != null)
             {
-                SendingEntityUidType = kvKey.Module,
-                SendingEntityUid = ConfigDb.Instance.EngineUid,
-                RecipientEntityUidType = kvKey.All,
-                RecipientEntityUid = Guid.Empty,
-                SourceDeviceUid = ModuleUid,
-                BlobType = kvKey.xAstm,
-                BinaryBlob = out_bytes.GetRangeCopy(0, out_bytes.Length)
-            };
+                // Null means the printout could not be converted; the parse state is then left as
+                // Receiving.
+                var out_bytes = Generate_xAstm(pb);
 
-            PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, wm));
-            // Resetting to None makes the next frame wait for a newline before collecting again.
-            m_ps.parseState = xParseState.None;
+                if (out_bytes == null)
+                    continue;
+
+                xwmResults wm = new xwmResults()
+                {
+                    SendingEntityUidType = kvKey.Module,
+                    SendingEntityUid = ConfigDb.Instance.EngineUid,
+                    RecipientEntityUidType = kvKey.All,
+                    RecipientEntityUid = Guid.Empty,
+                    SourceDeviceUid = ModuleUid,
+                    BlobType = kvKey.xAstm,
+                    BinaryBlob = out_bytes.GetRangeCopy(0, out_bytes.Length)
+                };
+
+                PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, wm));
+                // Resetting to None makes the next frame wait for a newline before collecting again.
+                m_ps.parseState = xParseState.None;
+            }
 
         }
         void HandleMessage(xmError xm_)

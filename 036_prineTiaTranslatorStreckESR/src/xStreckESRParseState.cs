@@ -25,10 +25,6 @@ namespace prineTia.Translator.StreckESR
 
                 Buffer.RemoveRange(0, pos + 1);
                 parseState = xParseState.Receiving;
-
-                // Null is returned even after syncing; the caller only gets a frame from a later
-                // AppendData.
-                return null;
             }
 
 
@@ -39,12 +35,10 @@ namespace prineTia.Translator.StreckESR
                 return null;
 
             PacketBuffer packet = new PacketBuffer();
-            // The whole buffer is returned, including any bytes received after the terminator, and
-            // the buffer is then emptied.
-            packet.Write(Buffer.GetRangeCopy(0, Buffer.Length));
-
-            //clear buffer 
-            Buffer.Clear();
+            // The frame runs up to and including the terminator; the bytes after it stay in the
+            // buffer as the start of the next printout.
+            packet.Write(Buffer.GetRangeCopy(0, term_pos + 3));
+            Buffer.RemoveRange(0, term_pos + 3);
 
             return packet;
 

@@ -351,7 +351,13 @@ namespace prineTia.Translator.WatersHPLC
 
 		private void HandleMessage(xmDataAvailable xm_)
 		{
-			string Message = xm_.Data.GetRangeCopyAsString(0, xm_.Data.Length);
+			// A report may come in several reads; ProcessResult takes it once it stops growing.
+			lock (Buffer)
+				Buffer.Write(xm_.Data);
+		}
+
+		private void QueueReport(string Message)
+		{
 			m_log.Debug4("Results Received from the WatersHPLC, Raw");
 			m_log.Debug4(Message);
 			List<xAstmStorage> Records = ParseFile(Message);
@@ -411,12 +417,33 @@ namespace prineTia.Translator.WatersHPLC
 
 		/// <summary>
 		/// Checks the result queue about once a second until the exit event is set and sends one
-		/// entry per pass.
+		/// entry per pass; a report gathered in Buffer that has not grown since the last pass is
+		/// parsed and queued first.
 		/// </summary>
 		private void ProcessResult(ManualResetEvent exitEvent_)
 		{
+			int length = 0;
 			while (!exitEvent_.WaitOne(1000))
 			{
+				string report = null;
+				lock (Buffer)
+				{
+					if (Buffer.Length > 0 && Buffer.Length == length)
+					{
+						report = Buffer.GetRangeCopyAsString(0, Buffer.Length);
+						Buffer.Clear();
+					}
+					length = Buffer.Length;
+				}
+				try
+				{
+					if (report != null)
+						QueueReport(report);
+				}
+				catch (Exception e)
+				{
+					m_log.Error(e.Message);
+				}
 				if (!m_ResultQueue.isEmpty)
 				{
 					var entry = m_ResultQueue.Next();
