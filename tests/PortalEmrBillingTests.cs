@@ -25,28 +25,44 @@ namespace prineTia.Tests
                 catch (SocketException) when (DateTime.Now < until) { }
         }
 
-        private static T Ask<T>(TcpClient c_, xWireMessageBase xwm_) where T : xWireMessageBase
+        /// <summary>Writes the requests in one write and returns the last of their answers.</summary>
+        private static T Ask<T>(TcpClient c_, params xWireMessageBase[] xwm_) where T : xWireMessageBase => Answer<T>(c_, xwm_.SelectMany(x => x.Serialize()).ToArray(), xwm_.Length);
+
+        private static T Answer<T>(TcpClient c_, byte[] data_, int count_ = 1) where T : xWireMessageBase
         {
-            var data = xwm_.Serialize();
-            c_.GetStream().Write(data, 0, data.Length);
+            c_.GetStream().Write(data_, 0, data_.Length);
             var ps = new xWireParseState();
             var buf = new byte[8192];
             c_.ReceiveTimeout = 10000;
-            while (!ps.TryParseHeader())
-                ps.AppendData(new PacketBuffer(buf.Take(c_.GetStream().Read(buf, 0, buf.Length)).ToArray(), true));
-            return Assert.IsType<T>(xWireMessageBase.Deserialize(ps));
+            xWireMessageBase last = null;
+            for (int i = 0; i < count_; i++)
+            {
+                while (!ps.TryParseHeader())
+                    ps.AppendData(new PacketBuffer(buf.Take(c_.GetStream().Read(buf, 0, buf.Length)).ToArray(), true));
+                last = xWireMessageBase.Deserialize(ps);
+            }
+            return Assert.IsType<T>(last);
         }
 
-        private static xwmInfoRequest Query(kvCommandCode code_) => new xwmInfoRequest { CommandCode = code_, ClientUid = Client, RefMessageUid = Client };
+        private static xwmInfoRequest Query(kvCommandCode code_) => new xwmInfoRequest { CommandCode = code_, ClientUid = Client };
 
         [Fact]
         public void J037_1_ClientGetsCompendiumAndResultsTheDataServerPushed_LicenceQueryFails()
         {
             var uid = Guid.NewGuid();
+            int port = EngineHarness.FreePort();
             using (var h = new EngineHarness())
-            using (var client = Start(h, uid, EngineHarness.FreePort()))
+            using (var client = Start(h, uid, port))
+            using (var other = new TcpClient("127.0.0.1", port))
             {
+                // a request begun on another connection is no part of this one's
+                var request = Query(kvCommandCode.LICENSE_QUERY).Serialize();
+                other.GetStream().Write(request, 0, 8);
+                Thread.Sleep(300);
                 Assert.Equal("No Compendium Available", Ask<xwmInfoResponse>(client, Query(kvCommandCode.COMPENDIUM_QUERY)).StatusDescription);
+                Assert.Equal(Client, Answer<xwmLicenseResponse>(other, request.Skip(8).ToArray()).clientUid);
+                // two requests in one write are both answered; "no results" names the client
+                Assert.Equal(Client, Ask<xwmPortalResults>(client, Query(kvCommandCode.COMPENDIUM_QUERY), Query(kvCommandCode.PORTAL_RESULTS)).ClientUid);
                 h.SendFromDataServer(uid, new xwmInfoResponse { ClientUid = Client, ResponseCode = kvCommandCode.COMPENDIUM_QUERY, BinaryBlob = PacketEncoding.GetBytes("<compendium/>") });
                 h.SendFromDataServer(uid, new xwmPortalResults { ClientUid = Client, BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.Oru) });
                 Thread.Sleep(500);
@@ -127,6 +143,10 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(Module(uid, ep));
+                // a result whose order has no specimen id holds up none after it
+                string noSpecimen = Astm.Replace("SPEC77", "");
+                h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes(noSpecimen) });
+                Assert.Equal(noSpecimen, PacketEncoding.GetString(ep.Take().Body));
                 h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes(Astm) });
                 var request = ep.Take();
                 Assert.Equal("/upload/results.astm", request.Path);

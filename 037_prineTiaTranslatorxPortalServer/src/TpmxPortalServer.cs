@@ -7,7 +7,7 @@ using System.Linq;
 namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTranslatorBase{
 	private PacketBuffer m_pb = new PacketBuffer();
 
-	private xWireParseState m_ps = new xWireParseState();
+	private Dictionary<Guid, xWireParseState> m_ps = new Dictionary<Guid, xWireParseState>();
 
 	private List<LicenseInfo> licenses = new List<LicenseInfo>();
 
@@ -61,6 +61,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 		m_log.Info("Resource closed: {0}", xm_.ResourceUid);
 		m_ResourceUid = Guid.Empty;
 		m_clientList.Remove(xm_.ResourceUid);
+		m_ps.Remove(xm_.ResourceUid);
 	}
 
 	private void HandleMessage(xmError xm_)
@@ -83,19 +84,23 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 
 	private void HandleMessage(xmDataAvailable xm_)
 	{
-		m_ps.AppendData(xm_.Data);
-		if (!m_ps.TryParseHeader())
+		// Each client's connection has its own parse state, and every whole message in it is handled.
+		if (!m_ps.TryGetValue(xm_.ResourceUid, out xWireParseState ps))
 		{
-			return;
+			m_ps[xm_.ResourceUid] = ps = new xWireParseState();
 		}
-		xWireMessageBase xWireMessageBase = xWireMessageBase.Deserialize(m_ps);
-		if (xWireMessageBase == null)
+		ps.AppendData(xm_.Data);
+		while (ps.TryParseHeader())
 		{
-			m_log.Warning("Wire message '" + m_ps.MessageType.ToString() + "' is not mapped in xPluginBase::m_msgTypeMap.");
-		}
-		else
-		{
-			HandleWireMessage((dynamic)xWireMessageBase, xm_.ResourceUid);
+			xWireMessageBase xWireMessageBase = xWireMessageBase.Deserialize(ps);
+			if (xWireMessageBase == null)
+			{
+				m_log.Warning("Wire message '" + ps.MessageType.ToString() + "' is not mapped in xPluginBase::m_msgTypeMap.");
+			}
+			else
+			{
+				HandleWireMessage((dynamic)xWireMessageBase, xm_.ResourceUid);
+			}
 		}
 	}
 
@@ -142,7 +147,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 						SendingEntityUid = base.ModuleUid,
 						RecipientEntityUidType = kvKey.SERVERUID,
 						RecipientEntityUid = Guid.NewGuid(),
-						ClientUid = xm_.RefMessageUid,
+						ClientUid = xm_.ClientUid,
 						StatusCode = kvStatusCode.SUCCESS
 					};
 					if (vmHL7Result.Value != null)
