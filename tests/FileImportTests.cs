@@ -237,10 +237,12 @@ namespace prineTia.Tests
                 Assert.Equal(new[] { "C__25986767_70=A/G" }, Next(h)["Q2"]);
 
                 FileImport.Drop(h, "iq-in", "cnv.csv", Encoding.ASCII.GetBytes(
-                    "Q3,Hs00010001_cn,2\r\n" +
+                    "Sample Id,Assay Id,Copy Number\r\n" +
+                    "T3,Hs00010001_cn,2\r\n" +
                     "negative control,Hs00010001_cn,0\r\n" +
-                    "Q3,Hs04083572_cn,1\r\n"));
-                Assert.Equal(new[] { "Hs00010001_cn=2", "Hs04083572_cn=1" }, Next(h)["Q3"]);
+                    "T3,Hs04083572_cn,1\r\n"));
+                // the header line is no sample (it would sort before T3)
+                Assert.Equal(new[] { "Hs00010001_cn=2", "Hs04083572_cn=1" }, Next(h)["T3"]);
             }
         }
 
@@ -280,6 +282,8 @@ namespace prineTia.Tests
                 var hl7 = new xHL7Storage();
                 Assert.True(hl7.Deserialize(new PacketBuffer(results.BinaryBlob)));
                 Assert.Equal("ORU", hl7.Header.f09_MessageType);
+                Assert.Matches("^{[0-9a-f-]{36}}$", hl7.Header.f10_MessageControlId);
+                Assert.Empty(hl7.Header.f11_ProcessingId);
                 var orc = hl7.Header.Patients[0].ORC[0];
                 Assert.Equal("ACC123", orc.f02_PlacerOrderNumber);
                 Assert.Equal("ACC123", orc.f03_FillerOrderNumber);

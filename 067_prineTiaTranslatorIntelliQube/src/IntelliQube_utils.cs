@@ -143,9 +143,9 @@ namespace prineTia.Translator.IntelliQube
 
                     foreach (var item in results)
                     {
-                        // Case-sensitive match: any sample id containing "control" is dropped, but
-                        // the header group is not filtered here and becomes its own record.
-                        if (item.GroupID.Contains("control"))
+                        // Case-sensitive match: any sample id containing "control" is dropped, and
+                        // so is the header group, keyed "Sample Id".
+                        if (item.GroupID.Contains("control") || item.GroupID == "Sample Id")
                         {
                             continue;
                         }

@@ -331,8 +331,9 @@ namespace prineTia.Translator.PgxResults
                 f07_Timestamp = DateTime.Now,
                 f09_MessageType = "ORU"
             };
-            // The "B" format gives the GUID in braces, a fresh value for every message.
-            h.f11_ProcessingId = Guid.NewGuid().ToString("B");
+            // The message control id: the "B" format gives the GUID in braces, a fresh value for
+            // every message.
+            h.f10_MessageControlId = Guid.NewGuid().ToString("B");
             storage.Header = h;
 
             xHL7Patient p = new xHL7Patient(storage);
