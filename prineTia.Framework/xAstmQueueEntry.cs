@@ -14,6 +14,9 @@ namespace prineTia.Framework
         public string ContainerXwmType { get; set; } = string.Empty;
         public xAstmStorage Storage { get; set; }
 
+        /// <summary>A copy of the entry with a copy of its message, for a part to reshape.</summary>
+        public xAstmQueueEntry Clone() => new xAstmQueueEntry { MessageUid = MessageUid, Timestamp = Timestamp, Status = Status, ContainerXwmType = ContainerXwmType, Storage = Storage.Clone() };
+
         Guid IDiskQueueEntry.DQE_EntryUid { get; set; }
         DateTime IDiskQueueEntry.DQE_Timestamp { get; set; }
         public kvStatusCode DQE_Status { get; set; }

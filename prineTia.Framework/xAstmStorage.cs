@@ -335,7 +335,7 @@ namespace prineTia.Framework
         internal object ParseField(Type type_, string text_)
         {
             if (type_ == typeof(List<string>))
-                return text_.Length == 0 ? new List<string>() : text_.Split(ComponentDelimiter).Select(Unescape).ToList();
+                return text_.Split(ComponentDelimiter).Select(Unescape).ToList();
             if (typeof(xAstmComponentBase).IsAssignableFrom(type_))
             {
                 var c = (xAstmComponentBase)Activator.CreateInstance(type_, this);

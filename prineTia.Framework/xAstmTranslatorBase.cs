@@ -18,9 +18,11 @@ namespace prineTia.Framework
     /// device at once (and again at start), with QueryBased (the default) only when a query asks
     /// for them, with UploadOnly not kept. Entries of m_DeviceMsgQue are sent one at a time
     /// (vmMsg holds the one in flight), each made ready by ProcessDeviceQueDerived first unless it
-    /// has no patient (a reply to a query that matched nothing is sent as it is). When the device
-    /// has taken a routed order it is reported Download Complete and leaves m_RoutedMsgBuffer; when
-    /// the device refuses it (NAKs) it is reported and stays buffered for a later query.
+    /// has no patient (a reply to a query that matched nothing is sent as it is); a buffered order
+    /// is made ready on a copy, so that it stays as the data server sent it. When the device has
+    /// taken a routed order (or what a part queued under its uid) it is reported Download Complete
+    /// and leaves m_RoutedMsgBuffer; when the device refuses it (NAKs) it is reported and stays
+    /// buffered for a later query.
     /// Params: download_type (QueryBased).
     /// </summary>
     public abstract class xAstmTranslatorBase : xTranslatorBase, IAstm1381Callback
@@ -239,24 +241,25 @@ namespace prineTia.Framework
             if (entry == null)
                 return;
             vmMsg.Value = entry;
-            if (entry.Storage.Header.Patients.Count > 0)
+            var msg = m_RoutedMsgBuffer.Find(e => e == entry).Count > 0 ? entry.Clone() : entry;
+            if (msg.Storage.Header.Patients.Count > 0)
             {
                 try
                 {
-                    ProcessDeviceQueDerived(entry);
+                    ProcessDeviceQueDerived(msg);
                 }
                 catch (Exception e_)
                 {
                     m_log.Error("Message {0} not sent: {1}", entry.MessageUid, e_.Message);
                     m_DeviceMsgQue.Remove(entry);
                     vmMsg.Value = null;
-                    if (entry.MessageUid != Guid.Empty && m_RoutedMsgBuffer.Remove(entry))
+                    if (entry.MessageUid != Guid.Empty && m_RoutedMsgBuffer.Remove(xAstmUtil.findQueueEntry(entry.MessageUid, m_RoutedMsgBuffer)))
                         SendStatusMessage(entry.MessageUid, kvStatusCode.Error, "Order not translated: " + e_.Message, kvErrorCode.DataError);
                     return;
                 }
             }
-            m_log.Debug1("Queuing ASTM message:\n{0}", AstmToString(entry.Storage));
-            m_AstmImpl.QueMessageToDevice(entry.Storage);
+            m_log.Debug1("Queuing ASTM message:\n{0}", AstmToString(msg.Storage));
+            m_AstmImpl.QueMessageToDevice(msg.Storage);
         }
 
         private void HandleMessage(xmAstmSendDone xm_)
@@ -266,11 +269,12 @@ namespace prineTia.Framework
                 return;
             m_DeviceMsgQue.Remove(entry);
             vmMsg.Value = null;
-            if (entry.MessageUid != Guid.Empty && m_RoutedMsgBuffer.Find(e => e == entry).Count > 0)
+            var buffered = xAstmUtil.findQueueEntry(entry.MessageUid, m_RoutedMsgBuffer);
+            if (entry.MessageUid != Guid.Empty && buffered != null)
             {
                 if (xm_.Sent)
                 {
-                    m_RoutedMsgBuffer.Remove(entry);
+                    m_RoutedMsgBuffer.Remove(buffered);
                     SendStatusMessage(entry.MessageUid, kvStatusCode.COMPLETE, "Download Complete");
                 }
                 else

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using prineTia.Framework;
 using Xunit;
@@ -68,6 +69,26 @@ namespace prineTia.Tests
         /// <summary>The message the host sends next.</summary>
         public xAstmStorage Received() => Parse(Astm1381Device.Receive(Dev));
 
+        /// <summary>The device takes the host's next message but NAKs its frame with the terminator until the host gives up; the message's text.</summary>
+        public string Refused()
+        {
+            Assert.Equal(5, Dev.TakeUntil(5, 30).Last());
+            Dev.Send(new byte[] { 6 });
+            var text = new StringBuilder();
+            for (bool last = false; Dev.WaitForBytes(1, 30).FirstOrDefault() != 4; )
+            {
+                var chunk = Dev.TakeUntil(10, 30);
+                int stx = Array.IndexOf(chunk, (byte)2);
+                string frame = Encoding.ASCII.GetString(chunk, stx + 2, chunk.Length - stx - 7);
+                if (!last)
+                    text.Append(frame);
+                last = ("\r" + frame).Contains("\rL|");
+                Dev.Send(new byte[] { (byte)(last ? 0x15 : 6) });
+            }
+            Dev.TakeUntil(4);
+            return text.ToString();
+        }
+
         private static xAstmStorage Parse(string text_)
         {
             var s = new xAstmStorage();
@@ -113,17 +134,20 @@ namespace prineTia.Tests
     public class RubyTests
     {
         public static string Res(string type_) => H1 + R("P", (2, "1"), (3, "PID7")) + R("O", (2, "1"), (3, "SPEC7"), (5, "CBC"), (16, type_)) +
-            R("R", (2, "1"), (3, "^^^1^WBC^x^WBC"), (4, "7.5")) + R("R", (2, "2"), (3, "^^^2^RBC^x^RBC"), (4, "4.5")) + L1;
-        public static readonly string Order = Ord("PID7", "ACC7", "^^^CBC", "BLD", lab_: "LAB7");
+            R("R", (2, "1"), (3, "^^^1^WBC^x^WBC"), (4, "7.5")) + R("R", (2, "2"), (3, "^^^2^RBC^x^RBC"), (4, "4.5")) +
+            R("O", (2, "2"), (3, "SPEC7"), (5, "CBC"), (16, type_)) + R("R", (2, "1"), (3, "^^^3^PLT^x^PLT"), (4, "250")) + L1;
+        public static readonly string Order = Ord("PID7", "ACC7", "^^^CBC", "BLD", "LOVELACE-BYRON-KING^AUGUSTA ADA", "LAB7").Replace("^SMITH^JOHN", "^SMITHSONIAN-WARDEN^JONATHAN");
 
         [Fact]
         public void J007_1_PatientAndWholeBloodQcResultsAreForwarded()
         {
             using (var a = new AstmPart("Ruby.Ruby"))
             {
-                var o = a.Result(Res("Patient^Human")).Header.Patients[0].Orders[0];
+                var os = a.Result(Res("Patient^Human")).Header.Patients[0].Orders;
+                var o = os[0];
                 Assert.Equal("CBC", o.f05_TestIds[0].c04_TestCode);
-                Assert.Equal(new[] { "WBC", "RBC" }, o.Results.Select(r => r.f03_TestIds[0].c04_TestCode));
+                Assert.Equal(new[] { "WBC", "RBC", "PLT" }, o.Results.Select(r => r.f03_TestIds[0].c04_TestCode));
+                Assert.Empty(os[1].Results);
                 Assert.Equal("4.5", o.Results[1].f04_ResulValues[0]);
                 Assert.Equal("Whole Blood", a.Result(Res("QC^Whole Blood")).Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c02_SpecimenSource);
             }
@@ -137,8 +161,8 @@ namespace prineTia.Tests
                 var uid = a.Order(Order);
                 var p = a.Query(H1 + R("Q", (2, "1"), (3, "^ACC7"), (5, "^^^ALL")) + L1).Header.Patients[0];
                 a.Status(uid, kvStatusCode.COMPLETE);
-                Assert.Equal("DOE, JANE", p.f06_Patient.c01_LastName);
-                Assert.Equal("SMITH,JOHN", p.f14_Physicians[0].c01_ID);
+                Assert.Equal("LOVELACE-BYRON-KING, AUGUSTA", p.f06_Patient.c01_LastName);
+                Assert.Equal("SMITHSONIAN-WARDEN,JON", p.f14_Physicians[0].c01_ID);
                 Assert.Equal("", p.f03_PracticeId);
                 Assert.Equal("CBC", p.Orders[0].f05_TestIds[0].c04_TestCode);
                 Assert.Equal(new[] { "0", "0" }, p.Orders[0].f05_TestIds[0].ExtraComps);
@@ -179,10 +203,15 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart("DxH800.DxH800"))
             {
-                var o = a.Result(Hd + R("P", (2, "1")) + R("O", (2, "1"), (3, "LAB11"), (5, "!!!CBC")) + R("R", (2, "1"), (3, "!!!WBC"), (4, "7.5"), (7, "N")) +
-                                 R("O", (2, "2"), (3, "LAB11"), (5, "!!!DIFF")) + R("R", (2, "1"), (3, "!!!NE"), (4, "60"), (7, "H")) + L1).Header.Patients[0].Orders;
-                Assert.Equal(new[] { "WBC", "NE" }, o[0].Results.Select(r => r.f03_TestIds[0].c04_TestCode));
+                var p = a.Result(Hd + R("P", (2, "1")) + R("O", (2, "1"), (3, "LAB11!LEVEL 1!TUBE7"), (5, "!!!CBC"), (12, "Q")) + R("R", (2, "1"), (3, "!!!WBC"), (4, "7.5"), (7, "N")) +
+                                 R("O", (2, "2"), (3, "LAB11"), (5, "!!!DIFF")) + R("R", (2, "1"), (3, "!!!NE"), (4, "60"), (7, "H")) + R("R", (2, "2"), (3, "!!!LY"), (4, "30")) + L1).Header.Patients[0];
+                var o = p.Orders;
+                Assert.Equal(new[] { "WBC", "NE", "LY" }, o[0].Results.Select(r => r.f03_TestIds[0].c04_TestCode));
                 Assert.Equal("H", o[0].Results[1].f06_ReferenceRanges[0].c01_Hi);
+                Assert.Empty(o[0].Results[2].f06_ReferenceRanges); // no flag
+                Assert.Empty(o[1].Results);
+                Assert.Equal(("10", "LAB11", "TUBE7"), (p.f36x_PatientType, p.f04_LabId, p.f24_SpecimenRefNr));
+                Assert.EndsWith("LAB11", Assert.Single(o[0].f03_SpecimenIds));
             }
         }
     }
@@ -312,7 +341,8 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart("Elite.Elite"))
             {
-                var p = a.Result(H1 + R("P", (2, "1")) + R("O", (2, "1"), (3, "ACC57")) + R("R", (2, "1"), (3, "^^^GLU"), (4, "98"), (5, "mg/dL")) + R("R", (2, "2"), (3, "^^^NA"), (4, "140")) + L1).Header.Patients[0];
+                var p = a.Result(H1 + R("P", (2, "1")) + R("O", (2, "1"), (3, "ACC57")) + R("R", (2, "1"), (3, "^^^GLU"), (4, "98"), (5, "mg/dL")) + R("R", (2, "2"), (3, "^^^NA"), (4, "140")) +
+                                 R("O", (2, "2"), (12, "Q")) + L1).Header.Patients[0];
                 Assert.Equal("00", p.f36x_PatientType);
                 Assert.Equal(new[] { "GLU-mg/dL", "NA" }, p.Orders[0].Results.Select(r => r.f03_TestIds[0].c04_TestCode));
             }
@@ -327,10 +357,10 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart("Indiko.Indiko", "param.download_type = Auto"))
             {
-                var uid = a.Order(Ord("PID66", "ACC66", "^^^GLU", "PLA", lab_: "LAB66"));
+                var uid = a.Order(Ord("PID66", "ACC66", "^^^GLU", "PLA", "LOVELACE-BYRON-KING^AUGUSTA ADA", "LAB66").Replace("^SMITH^JOHN", "^SMITHSONIAN-WARDEN^JONATHAN"));
                 var p = a.Received().Header.Patients[0];
                 a.Status(uid, kvStatusCode.COMPLETE);
-                Assert.Equal(("LAB66", "", "DOE, JANE", "SMITH,JOHN"), (p.f03_PracticeId, p.f04_LabId, p.f06_Patient.c01_LastName, p.f26_Location));
+                Assert.Equal(("LAB66", "", "LOVELACE-BYRON-KING, AUG", "SMITHSONIAN-WARDEN,JONAT"), (p.f03_PracticeId, p.f04_LabId, p.f06_Patient.c01_LastName, p.f26_Location));
                 Assert.Equal(("2", "Q", "N"), (p.Orders[0].f16_SpecimenDescriptor.c01_SpecimenType, p.Orders[0].f26_RecordType, p.Orders[0].f12_ActionCode));
 
                 var s = a.Query(H1 + R("Q", (2, "1"), (3, "^NOPE")) + L1);
@@ -344,11 +374,13 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart("Indiko.Indiko"))
             {
-                var o = a.Result(H1 + R("P", (2, "1")) + R("O", (2, "1"), (3, "ACC66"), (16, "1")) + R("R", (2, "1"), (3, "^^^GLU"), (4, "98"), (5, "mg/dL"), (7, "H"), (9, "F")) +
-                                 R("R", (2, "2"), (3, "^^^NA"), (4, "140"), (7, "A")) + L1).Header.Patients[0].Orders[0];
+                var os = a.Result(H1 + R("P", (2, "1")) + R("O", (2, "1"), (3, "ACC66"), (16, "1")) + R("R", (2, "1"), (3, "^^^GLU"), (4, "98"), (5, "mg/dL"), (7, "H"), (9, "F")) +
+                                 R("R", (2, "2"), (3, "^^^NA"), (4, "140"), (7, "A")) + R("O", (2, "2"), (3, "ACC66")) + R("R", (2, "1"), (3, "^^^K"), (4, "4.1")) + L1).Header.Patients[0].Orders;
+                var o = os[0];
                 Assert.Equal("SRM", o.f16_SpecimenDescriptor.c01_SpecimenType);
                 Assert.Equal(new[] { "H" }, o.Results[0].f07_ResultAbnormal);
-                Assert.Empty(o.Results[1].f07_ResultAbnormal);
+                Assert.Equal(new[] { "", "" }, o.Results.Skip(1).Select(r => r.f07_ResultAbnormal.Single()));
+                Assert.Empty(os[1].Results);
                 Assert.Equal("", o.Results[0].f09_ResultStatus);
             }
         }
@@ -378,10 +410,12 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart("VitrosX600.VitrosX600"))
             {
-                var uid = a.Order(Ord("PID85", "ACC85", "^^^GLU\\^^^NA", "SRM"));
+                var uid = a.Order(Ord("PID85", "ACC85", "^^^GLU\\^^^NA", "SRM").Replace(L1, R("O", (2, "2"), (3, "ACC85"), (5, "^^^LIP"), (16, "SRM")) + L1));
                 string text = a.QueryText(H1 + R("Q", (2, "1"), (3, "^ACC85")) + L1);
                 a.Status(uid, kvStatusCode.COMPLETE);
                 Assert.Contains("\rP|1|PID85|||DOE^JANE||19800101|F|||||^SMITH^JOHN|V1\rO|1|ACC85||^^^1.0+GLU+1.0\\NA+1.0|R||||||||||5|", text);
+                Assert.Contains("\rO|2|ACC85||^^^1.0+LIP+1.0|", text);
+                Assert.Empty(a.Dev.WaitForBytes(1, 2)); // sent once
             }
         }
 
@@ -458,6 +492,31 @@ namespace prineTia.Tests
             {
                 Astm1381Device.Send(a.Dev, RubyTests.Res("QC^Commercial"));
                 Assert.Equal("Patient", a.Result(RubyTests.Res("Patient^Human")).Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c01_SpecimenType);
+            }
+        }
+
+        [Theory]
+        [InlineData("Ruby.Ruby", "^ACC")]
+        [InlineData("DxH800.DxH800", "!ACC")]
+        [InlineData("Cepheid.Cepheid", "^ACC")]
+        [InlineData("ErbaXL400.ErbaXL400", "^ACC")]
+        [InlineData("SysmexCA6XX.SysmexCA6XX", "R1^02^ACC^B")]
+        [InlineData("Indiko.Indiko", "^ACC")]
+        [InlineData("VitrosX600.VitrosX600", "^ACC")]
+        [InlineData("VTwin.VTwin", "^ACC")]
+        public void AnOrderRefusedAndAskedForAgainIsSentTheSame(string type_, string range_)
+        {
+            using (var a = new AstmPart(type_))
+            {
+                var uid = a.Order(Ord("PID", "ACC", "^^^GLU\\^^^NA\\^^^LIP", "BLD", "LOVELACE^ADA"));
+                string query = (range_[0] == '!' ? "H|\\!~\r" : H1) + R("Q", (2, "1"), (3, range_)) + L1;
+                Astm1381Device.Send(a.Dev, query);
+                string refused = a.Refused();
+                a.Status(uid, kvStatusCode.NotAcknowledged);
+                string again = a.QueryText(query);
+                a.Status(uid, kvStatusCode.COMPLETE);
+                Assert.Contains("GLU", refused);
+                Assert.Equal(Regex.Replace(refused, @"\d{14}", ""), Regex.Replace(again, @"\d{14}", ""));
             }
         }
 

@@ -70,14 +70,14 @@ namespace prineTia.Translator.Ruby
 			msg_.Storage.Header.f12_ProcessingID = "P";
 
 			string Name_f05 = msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName + ", " + msg_.Storage.Header.Patients[0].f06_Patient.c02_FirstName;
-			Name_f05.Trunicate(28);
+			Name_f05 = Name_f05.Trunicate(28);
 
 			string phyId = string.Format(
 				"{0},{1}"
 				, msg_.Storage.Header.Patients[0].f14_Physicians[0].c02_LastName
 				, msg_.Storage.Header.Patients[0].f14_Physicians[0].c03_FirstName
 				);
-			phyId.Trunicate(22);
+			phyId = phyId.Trunicate(22);
 
 			msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName = Name_f05;
 			msg_.Storage.Header.Patients[0].f03_PracticeId = string.Empty;
@@ -215,8 +215,8 @@ namespace prineTia.Translator.Ruby
 				}
 
 				// Results from every patient and order are flattened onto the first order of the
-				// clone, which starts empty.
-				storage.Header.Patients[0].Orders[0].Results = new List<xAstmResult>();
+				// clone, whose orders all start empty.
+				storage.Header.Patients.ForEach(p => p.Orders.ForEach(o => o.Results = new List<xAstmResult>()));
 
 				foreach (xAstmPatient patient in storage_.Header.Patients)
 				{

@@ -95,7 +95,7 @@ namespace prineTia.Translator.DxH800
             // A queued order is looked up by the specimen id in the query's starting range. Only a
             // match is answered through the device queue.
             xAstmQueueEntry outStorage =
-                xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer);
+                xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
             if (outStorage != null)
             {
                 outStorage.Storage = createQueryResponse(outStorage);
@@ -131,11 +131,11 @@ namespace prineTia.Translator.DxH800
                 }
 
                 s = storage_.Clone();
-                // The clone's result list is emptied so it can collect the rebuilt results of
-                // every patient and order into the first order alone.
-                s.Header.Patients[0].Orders[0].Results = new List<xAstmResult>();
+                // The clone's orders are edited and give up their results, which are rebuilt and
+                // collected into the first order alone.
+                var results = new List<xAstmResult>();
 
-                foreach (xAstmPatient p in storage_.Header.Patients)
+                foreach (xAstmPatient p in s.Header.Patients)
                 {
                     foreach (xAstmOrder o in p.Orders)
                     {
@@ -222,10 +222,12 @@ namespace prineTia.Translator.DxH800
                             // default value.
                             DateTime.TryParseExact(r.f14_InstrumentId, s.DateTimeFormat, null, System.Globalization.DateTimeStyles.None, out nr.f13_CompletedTimestamp);
 
-                            s.Header.Patients[0].Orders[0].Results.Add(nr);
+                            results.Add(nr);
                         }
+                        o.Results = new List<xAstmResult>();
                     }
                 }
+                s.Header.Patients[0].Orders[0].Results = results;
             }
             catch (Exception e)
             {

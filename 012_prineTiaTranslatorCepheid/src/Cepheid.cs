@@ -13,7 +13,7 @@ namespace prineTia.Translator.Cepheid
             // The match is case-insensitive, so "all" also selects every queued sample.
             if (query_.f03_StartingRangeId.c01_PatientId.ToUpper() == "ALL")
             {
-                var queueList = xAstmUtil.makeQueueList(m_RoutedMsgBuffer);
+                var queueList = xAstmUtil.makeQueueList(m_RoutedMsgBuffer).ConvertAll(e => e.Clone());
                 foreach (var routingEntry in queueList)
                 {
                     routingEntry.Storage = createQueryResponse(routingEntry, query_);
@@ -23,7 +23,7 @@ namespace prineTia.Translator.Cepheid
             }
             else
             {
-                var entry = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer);
+                var entry = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
                 if (entry != null)
                 {
                     entry.Storage = createQueryResponse(entry, query_);

@@ -75,11 +75,11 @@ namespace prineTia.Translator.ErbaXL400
             // ToUpper makes "all" match in any case; a null specimen id would throw here.
             if (query_.f03_StartingRangeId.c02_SpecimenId.ToUpper() == "ALL")
             {
-                List<xAstmQueueEntry> list = xAstmUtil.makeQueueList(m_RoutedMsgBuffer);
+                List<xAstmQueueEntry> list = xAstmUtil.makeQueueList(m_RoutedMsgBuffer).ConvertAll(e => e.Clone());
                 foreach (xAstmQueueEntry item in list)
                 {
-                    // Replaces the entry's storage in place, so the routed content is read before
-                    // it is overwritten.
+                    // Replaces the copy's storage, so the routed content is read before it is
+                    // overwritten.
                     item.Storage = createQueryResponse(item);
                     m_DeviceMsgQue.Add(item);
                     flag = true;
@@ -87,7 +87,7 @@ namespace prineTia.Translator.ErbaXL400
             }
             else
             {
-                xAstmQueueEntry xAstmQueueEntry = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer);
+                xAstmQueueEntry xAstmQueueEntry = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
                 if (xAstmQueueEntry != null)
                 {
                     xAstmQueueEntry.Storage = createQueryResponse(xAstmQueueEntry);

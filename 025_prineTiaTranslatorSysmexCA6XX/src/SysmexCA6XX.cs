@@ -105,7 +105,7 @@ namespace prineTia.Translator.SysmexCA6XX
             bool SampleFound = false;
             // The query's first extra component, trimmed, is the sample key looked up among the
             // routed messages. A null result means no order is queued for that sample.
-            xAstmQueueEntry qmsg = xAstmUtil.makeQueue(query_.f03_StartingRangeId.ExtraComps[0].Trim(), m_RoutedMsgBuffer);
+            xAstmQueueEntry qmsg = xAstmUtil.makeQueue(query_.f03_StartingRangeId.ExtraComps[0].Trim(), m_RoutedMsgBuffer)?.Clone();
             if (qmsg != null)
             {
                 m_log.Debug("Queuing: " + query_.f03_StartingRangeId.ExtraComps[0]);

@@ -72,7 +72,7 @@ namespace prineTia.Translator.Elite
             // ToUpper makes "ALL" match in any case. A null patient id throws here.
             if (query_.f03_StartingRangeId.c01_PatientId.ToUpper() == "ALL")
             { 
-                var list = xAstmUtil.makeQueueList( m_RoutedMsgBuffer );
+                var list = xAstmUtil.makeQueueList( m_RoutedMsgBuffer ).ConvertAll(e => e.Clone());
                 foreach ( var item in list)
                 { 
                     item.Storage = createQueryResponse(item);
@@ -82,7 +82,7 @@ namespace prineTia.Translator.Elite
             }
             else
             {
-                var item = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId,   m_RoutedMsgBuffer);
+                var item = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId,   m_RoutedMsgBuffer)?.Clone();
                 if (item != null)
                 {
                     item.Storage = createQueryResponse(item);

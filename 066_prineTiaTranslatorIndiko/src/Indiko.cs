@@ -22,9 +22,9 @@ namespace prineTia.Translator.Indiko {
       // Built as "Last, First", e.g. "Doe, Jane". The physician name below has no space after the
       // comma.
       string lastName = msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName + ", " + msg_.Storage.Header.Patients[0].f06_Patient.c02_FirstName;
-      lastName.Trunicate( 24 );
+      lastName = lastName.Trunicate( 24 );
       string phyName = msg_.Storage.Header.Patients[0].f14_Physicians[0].c02_LastName + "," + msg_.Storage.Header.Patients[0].f14_Physicians[0].c03_FirstName;
-      phyName.Trunicate( 24 );
+      phyName = phyName.Trunicate( 24 );
 
       msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName = lastName;
       // The lab id must be copied into the practice id before the next line clears it.
@@ -117,8 +117,8 @@ namespace prineTia.Translator.Indiko {
           }
         RetMsg = storage_.Clone( );
         // All results from every patient and order are gathered under the first order of the first
-        // patient in the clone.
-        RetMsg.Header.Patients[0].Orders[0].Results = new List<xAstmResult>( );
+        // patient in the clone, whose orders all start empty.
+        RetMsg.Header.Patients.ForEach( p => p.Orders.ForEach( o => o.Results = new List<xAstmResult>( ) ) );
 
         foreach ( xAstmPatient pat in storage_.Header.Patients ) {
           foreach ( xAstmOrder ord in pat.Orders ) {

@@ -120,7 +120,7 @@ namespace prineTia.Translator.ToshoAIA
         {
            bool foundResults = false;
 
-           xAstmQueueEntry qe = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer);
+           xAstmQueueEntry qe = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
            if (qe != null)
            {   
                qe.Storage = createQueryResponse(qe);

@@ -92,13 +92,14 @@ namespace prineTia.Translator.VitrosX600
                 {
                     foreach ( xAstmOrder o in p.Orders )
                     {
-                        // fAll matches every order. An entry is queued once for each of its orders
-                        // that matches.
+                        // fAll matches every order. An entry is queued once, however many of its
+                        // orders match.
                         if ( query_.f03_StartingRangeId.fAll == true || o.ContainsSpecimen( query_.f03_StartingRangeId.c02_SpecimenId ) )
                         {
                             found = true;
 
-                            m_DeviceMsgQue.Add( qe );
+                            if ( m_DeviceMsgQue.Find( e => e == qe ).Count == 0 )
+                                m_DeviceMsgQue.Add( qe );
                         }
                     }
                 }

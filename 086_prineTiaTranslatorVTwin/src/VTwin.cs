@@ -76,7 +76,7 @@ namespace prineTia.Translator.VTwin
       // is looked up as a single specimen id.
       if ( query_.f03_StartingRangeId.c02_SpecimenId.ToUpper() == "ALL" )
       {
-        List<xAstmQueueEntry> queue_list_o = xAstmUtil.makeQueueList( m_RoutedMsgBuffer );
+        List<xAstmQueueEntry> queue_list_o = xAstmUtil.makeQueueList( m_RoutedMsgBuffer ).ConvertAll( e => e.Clone() );
 
         foreach ( xAstmQueueEntry item_o in queue_list_o )
         {
@@ -106,7 +106,7 @@ namespace prineTia.Translator.VTwin
       }
       else
       {
-        xAstmQueueEntry item_o = xAstmUtil.makeQueue( query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer );
+        xAstmQueueEntry item_o = xAstmUtil.makeQueue( query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer )?.Clone();
         if ( item_o != null )
         {
           item_o.Storage.Header.f05_SenderId.Clear();
