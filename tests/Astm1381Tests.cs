@@ -51,9 +51,10 @@ namespace prineTia.Tests
             using (var dev = new DevicePlayer())
             using (var h = Start(dev))
             {
-                Astm1381Device.Send(dev, "H|\\^&|||CLC800\rP|1|PAT1\rO|1|ACC1||^^^GLU\rR|1|^^^GLU|5.4|mmol/L||N||F\rL|1|N\r");
+                Astm1381Device.Send(dev, "H|\\^&|||CLC800\rP|1|PAT1\rO|1|ACC1||^^^GLU\\^^^CHOL\rR|1|^^^GLU|5.4|mmol/L||N||F\rR|2|^^^CHOL|4.2\rL|1|N\r");
                 var o = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0];
                 Assert.Equal("ACC1", o.f03_SpecimenIds[0]);
+                Assert.Equal(new[] { "GLU", "CHOL" }, o.f05_TestIds.Select(t => t.c04_TestCode));
                 Assert.Equal("5.4", o.Results[0].f04_ResulValues[0]);
                 Assert.Equal("mmol/L", o.Results[0].f05_Units);
             }
@@ -143,7 +144,20 @@ namespace prineTia.Tests
                 Assert.Equal("N", o.f12_ActionCode);
                 Assert.Equal("", o.f16_SpecimenDescriptor.c01_SpecimenType);
                 Assert.Equal("4.1", o.Results[0].f04_ResulValues[0]);
-                Assert.Empty(o.Results[1].f04_ResulValues);
+                Assert.Equal("", o.Results[1].f04_ResulValues.Single());
+            }
+        }
+
+        [Fact]
+        public void J018_2_QueriedOrderWaitsForItsQuery()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = Start(dev, "QueryBased"))
+            {
+                h.SendFromDataServer(Uid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT2\rO|1|ACC2||^^^K|R\rL|1|N\r") });
+                Assert.Empty(dev.WaitForBytes(1, 2));
+                Astm1381Device.Send(dev, "H|\\^&\rQ|1|^ACC2||^^^ALL\rL|1|N\r");
+                Assert.Contains("\rO|1|ACC2||^^^K|R||||||A\r", Astm1381Device.Receive(dev));
             }
         }
 
@@ -177,11 +191,13 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(EngineHarness.Module(Uid, "cen", "prineTia.Translator.Centaur.QuaritoCentaur, prineTia.Translator.Centaur", dev.Port, "param.download_type = QueryBased"));
-                Astm1381Device.Send(dev, "H|\\^&\rP|1|PAT1\rO|1|ACC1||^^^TSH\\^^^FT4\rR|1|^^^TSH|2.1|mIU/L\rR|2|^^^FT4|No Value\rL|1|N\r");
-                var orders = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders;
+                Astm1381Device.Send(dev, "H|\\^&\rP|1|PAT1\rO|1|ACC1||^^^TSH\\^^^FT4\rR|1|^^^TSH|2.1|mIU/L\rR|2|^^^FT4|No Value\rP|2|PAT2\rO|1|ACC2||^^^TSH\rR|1|^^^TSH|3.3\rL|1|N\r");
+                var patients = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients;
+                var orders = patients[0].Orders;
                 Assert.Equal(new[] { "TSH", "FT4" }, orders.Select(o => o.f05_TestIds.Single().c04_TestCode));
                 Assert.Equal("2.1", orders[0].Results.Single().f04_ResulValues[0]);
-                Assert.Empty(orders[1].Results.Single().f04_ResulValues);
+                Assert.Equal("", orders[1].Results.Single().f04_ResulValues.Single());
+                Assert.Equal(("ACC2", "3.3"), (patients[1].Orders.Single().f03_SpecimenIds[0], patients[1].Orders[0].Results.Single().f04_ResulValues[0]));
             }
         }
 
@@ -218,13 +234,15 @@ namespace prineTia.Tests
             {
                 h.Start(EngineHarness.Module(uid, "ct", "prineTia.Translator.CtAdvantus.QuaritoCtAdvantus, prineTia.Translator.CtAdvantus", dev.Port));
                 string header = string.Join("|", "H", "\\^&", "", "", "CTADV^1.0", "", "", "", "", "", "", "P", "1", "20261213101500");
-                Astm1381Device.Send(dev, header + "\rP|1|X|Y|CASE7\rR|1|x|GLU|y|5.4^mmol/L\rL|1|N\r");
+                Astm1381Device.Send(dev, header + "\rP|1|X|Y|CASE7\rR|1|x|GLU|y|5.4^mmol/L\rP|2|X|Y|CASE8\rR|1|x|PRO|y|30\rL|1|N\r");
                 var astm = Astm.Of(h.WaitFor<xwmResults>());
-                var o = astm.Header.Patients[0].Orders[0];
+                var o = astm.Header.Patients[0].Orders.Single();
+                var o2 = astm.Header.Patients[1].Orders.Single();
+                Assert.Equal(("CASE8", "PRO"), (o2.f03_SpecimenIds[0], o2.Results.Single().f03_TestIds[0].c04_TestCode));
                 Assert.Equal(new[] { "CTADV", "1.0" }, astm.Header.f05_SenderId);
                 Assert.Equal("CASE7", o.f03_SpecimenIds[0]);
                 Assert.Equal("UA", o.f05_TestIds[0].c04_TestCode);
-                Assert.Equal("GLU", o.Results[0].f03_TestIds[0].c04_TestCode);
+                Assert.Equal("GLU", o.Results.Single().f03_TestIds[0].c04_TestCode);
                 Assert.Equal("5.4", o.Results[0].f04_ResulValues[0]);
                 Assert.Equal("mmol/L", o.Results[0].f05_Units);
                 Assert.Equal(new DateTime(2026, 12, 13, 10, 15, 0), o.Results[0].f13_CompletedTimestamp);

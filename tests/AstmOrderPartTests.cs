@@ -67,18 +67,20 @@ namespace prineTia.Tests
             using (var rig = new LinkRig(Type, "QueryBased"))
             {
                 Astm1381Device.Send(rig.Dev, "H|\\^&|||BiOLiS50i^System1|||||Host^P_1||P|1\rP|1|PAT1\r" +
-                    "O|1|SPEC1|0^1^1|^^^GLU^1\\^^^ALT^2|R||||||N||||Serum\r" +
+                    "O|1|SPEC1|0^1^1|^^^GLU^1\\^^^CRE^1|R||||||N||||Serum\r" +
                     "R|1|^^^GLU^1|5.5|mg/dL|1.0 to 10.0|PH||F\rC|1|I|P|G\r" +
-                    "R|2|^^^ALT^2|40|U/L||N||I\rL|1|N\r");
-                var p = Astm.Of(rig.H.WaitFor<xwmResults>()).Header.Patients[0];
-                Assert.Equal(new[] { "GLU:1", "ALT:2" }, p.Orders.Select(o => o.f05_TestIds[0].c04_TestCode));
+                    "R|2|^^^CRE^1|40|U/L||N||I\rP|2|PAT2\rO|1|SPEC2|0^1^2|^^^GLU^1|R\rR|1|^^^GLU^1|7.5||||||F\rL|1|N\r");
+                var ps = Astm.Of(rig.H.WaitFor<xwmResults>()).Header.Patients;
+                var p = ps[0];
+                Assert.Equal(new[] { "GLU:1", "CRE:1" }, p.Orders.Select(o => o.f05_TestIds[0].c04_TestCode));
+                Assert.Equal("7.5", ps[1].Orders.Single().Results.Single().f04_ResulValues[0]);
                 Assert.Equal("SRM", p.Orders[0].f16_SpecimenDescriptor.c01_SpecimenType);
                 var r = p.Orders[0].Results.Single();
                 Assert.Equal("GLU:1", r.f03_TestIds[0].c04_TestCode);
                 Assert.Equal("5.5", r.f04_ResulValues[0]);
                 Assert.Equal("HH", r.f07_ResultAbnormal[0]);
                 Assert.Equal("The value exceeded the upper limit/the lower limit by prozone check.", r.Comments[0].f04c2_CommentText);
-                Assert.Empty(p.Orders[1].Results); // the incomplete ALT result is dropped
+                Assert.Empty(p.Orders[1].Results); // the incomplete CRE result is dropped
             }
         }
 
@@ -303,8 +305,13 @@ namespace prineTia.Tests
             {
                 Astm1381Device.Send(rig.Dev, "H|\\^&|||cobas-e411^1|||||host|RSUPL^REAL|P|1\rP|1\r" +
                     "O|1|123456 |0^1^2|^^^1234/1\\^^^5678/1|R||||||N\r" +
-                    "R|1|^^^1234/1|2.1|mIU/L||N||F\rR|2|^^^5678/1|15|pmol/L||H||F\rL|1|N\r");
-                var p = Astm.Of(rig.H.WaitFor<xwmResults>()).Header.Patients.Single();
+                    "R|1|^^^1234/1|2.1|mIU/L||N||F\rR|2|^^^5678/1|15|pmol/L||H||F\r" +
+                    "P|2\rO|1|654321|0^1^3|^^^1234/1|R\rR|1|^^^1234/1|3.3|||||F\rL|1|N\r");
+                var xwm = rig.H.WaitFor<xwmResults>();
+                Assert.Single(PacketEncoding.GetString(xwm.BinaryBlob).Split('\r'), l => l.StartsWith("L|"));
+                var ps = Astm.Of(xwm).Header.Patients;
+                var p = ps[0];
+                Assert.Equal(("654321", "3.3"), (ps[1].Orders.Single().f03_SpecimenIds[0], ps[1].Orders[0].Results[0].f04_ResulValues[0]));
                 Assert.Equal(new[] { "1234", "5678" }, p.Orders.Select(o => o.f05_TestIds[0].c04_TestCode));
                 Assert.All(p.Orders, o => Assert.Equal("123456", o.f03_SpecimenIds[0]));
                 var r = p.Orders[1].Results.Single();
@@ -319,10 +326,14 @@ namespace prineTia.Tests
         {
             using (var rig = new LinkRig(Type, "QueryBased"))
             {
-                rig.Order(LisOrder);
-                Astm1381Device.Send(rig.Dev, "H|\\^&|||cobas-e411^1|||||host|TSREQ^REAL|P|1\rQ|1|^^123456^0^1^2^^S1^SC||ALL||||||||O\rL|1|N\r");
+                var order = rig.Order(LisOrder);
+                string query = "H|\\^&|||cobas-e411^1|||||host|TSREQ^REAL|P|1\rQ|1|^^123456^0^1^2^^S1^SC||ALL||||||||O\rL|1|N\r";
+                Astm1381Device.Send(rig.Dev, query);
                 Assert.Equal("H|\\^&|||host^1|||||cobas-e411|TSDWN^REPLY|P|1\rP|1\r" +
                     "O|1|123456|0^1^2^^S1^SC|^^^TSH^1\\^^^FT4^1|R||||||A||||1||||||||||Q\rL|1|N\r", Astm1381Device.Receive(rig.Dev));
+                Assert.Equal(kvStatusCode.Success, rig.StatusOf(order).StatusCode);
+                Astm1381Device.Send(rig.Dev, query); // downloaded, so no longer stored
+                Assert.Contains("O|1|123456|0^1^2^^S1^SC||R|", Astm1381Device.Receive(rig.Dev));
             }
         }
 

@@ -292,10 +292,11 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(Hl7Kit.Module(uid, "dorrezo", Type, peer.Port, "param.Dorrezo_Timer = 2\n"));
-                peer.Send(Hl7OutKit.Order("C1", "ACC1", "20240105153000"));
+                peer.Send(Hl7OutKit.Order("C1", "ACC1", "20240105153000").Replace("CLIN^201^", "CLIN^201-EAST-WING^"));
                 peer.Send(Hl7OutKit.Order("C2", "ACC2", "20240105153000"));
                 var order = Hl7Kit.Parse(Hl7Kit.Text(h.WaitFor<xwmOrder>()));
                 var patient = Assert.Single(order.Header.Patients);
+                Assert.Equal("201-EAST", patient.PV1.f03_PatientLocation.c02_Room);
                 Assert.Equal("555^^^EMR", patient.f02_PatientIdExternal);
                 Assert.Equal("V77", patient.PV1.f19_VisitId);
                 Assert.Equal(new[] { "ACC1", "ACC2" }, patient.ORC.Select(o => o.f02_PlacerOrderNumber));

@@ -148,10 +148,9 @@ namespace prineTia.Translator.CLC800
                             xAstmOrder ord = ord_temp.Clone(ret, false);
                             ord.f05_TestIds = new xAstmSerializableList<xAstmTestInfo>();
 
-                            // This appends to the source order ord_temp, not to the clone ord,
-                            // whose test list was just reset. It uses only the first test id of
-                            // the result.
-                            ord_temp.f05_TestIds.Add(new xAstmTestInfo(ret) { c04_TestCode = rec.f03_TestIds[0].c04_TestCode });                            //need code, index 4 of testcode
+                            // This appends to the clone ord, whose test list was just reset. It
+                            // uses only the first test id of the result.
+                            ord.f05_TestIds.Add(new xAstmTestInfo(ret) { c04_TestCode = rec.f03_TestIds[0].c04_TestCode });                            //need code, index 4 of testcode
                             ord.Results.Add(rec.Clone(ret));
                             pat.Orders.Add(ord);
                         }

@@ -468,9 +468,9 @@ namespace prineTia.Translator
                     if (exitEvent_.WaitOne(100) == true)
                         break;
 
-                    // Buffered entries are moved only while the link is Active; while it is down
-                    // they stay in the disk-backed buffer.
-                    if (LinkState == eLinkState.Active)
+                    // Buffered entries are moved only while the link is Active and orders are not
+                    // query based; otherwise they stay in the disk-backed buffer.
+                    if (LinkState == eLinkState.Active && m_params.ParamString("download_type") != "QueryBased")
                     {
                         if (!m_RoutedMsgBuffer.isEmpty)
                         {

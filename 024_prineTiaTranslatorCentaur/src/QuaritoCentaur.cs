@@ -152,10 +152,9 @@ namespace prineTia.Translator.Centaur
             {
                 //send back the results
                 xAstmStorage astm_out = storage_.Clone();
-                // The clone keeps the header and the first patient, and its orders are rebuilt
-                // below. Every result is then placed under that first patient, whichever patient
-                // it came from.
-                astm_out.Header.Patients[0].Orders.Clear();
+                // The clone keeps the header and the patients, and their orders are rebuilt
+                // below. Every result is then placed under the patient it came from.
+                astm_out.Header.Patients.ForEach(p_ => p_.Orders.Clear());
                 astm_out.Terminator = new xAstmTerminator(astm_out);
                 astm_out.Terminator.f02_SequenceNr = 1;
 
@@ -201,7 +200,7 @@ namespace prineTia.Translator.Centaur
                                 o_.Results.Add(r);
                                 // An order is added only when a matching result exists, so tests
                                 // without results are dropped from the upload.
-                                astm_out.Header.Patients[0].Orders.Add(o_);
+                                astm_out.Header.Patients[storage_.Header.Patients.IndexOf(p)].Orders.Add(o_);
                             }
                         }
                     }

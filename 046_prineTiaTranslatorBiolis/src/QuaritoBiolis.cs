@@ -474,7 +474,7 @@ namespace prineTia.Translator.Biolis
 
         /// <summary>
         /// Converts an analyzer upload into the engine's form. Each test becomes its own order.
-        /// Results are matched to it by the component after the test code, and codes become
+        /// Results are matched to it by the test code and the component after it, and codes become
         /// "code:component".
         /// </summary>
         public void xResults(xAstmStorage storage_)
@@ -523,11 +523,10 @@ namespace prineTia.Translator.Biolis
             foreach (var pat in storage_.Header.Patients)
             {
                 
-                var p = new xAstmPatient(final);
-                final.Header.Patients.Add(pat.Clone(final, true));
-                // All converted orders are collected under the first patient of the outgoing
-                // message.
-                final.Header.Patients[0].Orders.Clear();
+                var p = pat.Clone(final, true);
+                final.Header.Patients.Add(p);
+                // The converted orders replace the patient's own in the outgoing message.
+                p.Orders.Clear();
 
                 xAstmOrder ord = null;
                 int j = 1;
@@ -579,7 +578,7 @@ namespace prineTia.Translator.Biolis
                         ord.f16_SpecimenDescriptor = new xAstmSpecimenInfo(final) { c01_SpecimenType = type };
                         //store order with one test code - grouping can be only one test
 
-                        final.Header.Patients[0].Orders.Add(ord);
+                        p.Orders.Add(ord);
 
                         var results = getResults4Order(ordr, tc);
                         var i = 1;
@@ -704,14 +703,14 @@ namespace prineTia.Translator.Biolis
         }
 
         /// <summary>
-        /// Results belong to a test when their first extra component equals the test's. The test
-        /// code itself is not compared.
+        /// Results belong to a test when their test code and first extra component equal the
+        /// test's.
         /// </summary>
         List<xAstmResult> getResults4Order(xAstmOrder order, xAstmTestInfo tc)
         {
            var result =  order.Results.FindAll((xr) =>
             {
-                if (xr.f03_TestIds[0].ExtraComps[0] == tc.ExtraComps[0])
+                if (xr.f03_TestIds[0].c04_TestCode == tc.c04_TestCode && xr.f03_TestIds[0].ExtraComps[0] == tc.ExtraComps[0])
                     return true;
                 else return false;
             });

@@ -152,12 +152,11 @@ namespace prineTia.Translator.CtAdvantus
                             var patient = new xAstmPatient(xastm);
                             patient.f36x_PatientType = "00"; //External Patient
                             patient.f04_LabId = flds2[4]; //case id
-                            // Every order is attached to Patients[0] and takes its specimen id
-                            // from it, whichever patient line produced it.
+                            // Each patient line gets its own order, with the case id as specimen id.
                             xastm.Header.Patients.Add(patient);
                             var order = new xAstmOrder(xastm);
                             order.f03_SpecimenIds = new List<string>() {
-                                xastm.Header.Patients[0].f04_LabId
+                                patient.f04_LabId
                             };
                             order.f05_TestIds = new xAstmSerializableList<xAstmTestInfo>()
                             {
@@ -175,13 +174,13 @@ namespace prineTia.Translator.CtAdvantus
                                 c01_SpecimenType = "URN",
                             };
                             order.f26_RecordType = "F";
-                            xastm.Header.Patients[0].Orders.Add(order);
+                            patient.Orders.Add(order);
                         }
                         break;
                     case 'R':
-                        // Results always go to the first order of the first patient. Without one
-                        // the whole frame is skipped.
-                        if (pb.Length < 8 || xastm.Header.Patients.Count == 0 || xastm.Header.Patients[0].Orders.Count == 0)
+                        // Results go to the first order of the last patient. Without one the whole
+                        // frame is skipped.
+                        if (pb.Length < 8 || xastm.Header.Patients.Count == 0 || xastm.Header.Patients.Last().Orders.Count == 0)
                         {
                             break;
                         }
@@ -210,7 +209,7 @@ namespace prineTia.Translator.CtAdvantus
                             }
                             zresult.f13_CompletedTimestamp = xastm.Header.f14_Timestamp;
                             zresult.f09_ResultStatus = "F";
-                            xastm.Header.Patients[0].Orders[0].Results.Add(zresult);
+                            xastm.Header.Patients.Last().Orders[0].Results.Add(zresult);
                         }
                         break;
 

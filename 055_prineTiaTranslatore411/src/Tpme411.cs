@@ -154,7 +154,7 @@ namespace prineTia.Translator.e411
                 if (vmMsg.Value.MessageUid != System.Guid.Empty)
                 {
                     SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.Success, "Download Complete");
-                    m_RoutedMsgBuffer.Remove(vmMsg.Value);
+                    m_RoutedMsgBuffer.Remove(xAstmUtil.findQueueEntry(vmMsg.Value.MessageUid, m_RoutedMsgBuffer));
                 }
 
                 vmMsg.Value = null;
@@ -259,10 +259,10 @@ namespace prineTia.Translator.e411
                     pb = storage.Serialize(pb);
                     m_log.Debug1("Content:\n " + Environment.NewLine + pb.GetRangeCopyAsString(0, pb.Length));
 
-                    // An empty MessageUid tells OnAstmMessageSent not to report status or touch
-                    // the disk buffer for this reply.
+                    // The stored order's MessageUid makes OnAstmMessageSent report it and drop it
+                    // from the disk buffer.
                     xAstmQueueEntry que = new xAstmQueueEntry();
-                    que.MessageUid = System.Guid.Empty;
+                    que.MessageUid = entry.MessageUid;
                     que.ContainerXwmType = typeof(xwmOrder).AssemblyQualifiedName;
                     que.Storage = storage;
                     m_DeviceMsgQue.Add(que);
@@ -283,19 +283,18 @@ namespace prineTia.Translator.e411
             {
                 foreach (xAstmPatient patient in storage_.Header.Patients)
                 {
-                    // The header is rebuilt for every patient, but the terminator and all result
-                    // orders accumulate into the same _storage. For results from several patients,
-                    // the last header is the one sent, with a single patient record.
+                    // The header is built for the first patient; the terminator and the result
+                    // orders of every patient accumulate into the same _storage.
                     xAstmHeader header = new xAstmHeader(_storage) { f05_SenderId = storage_.Header.f05_SenderId,
                         f10_ReceiverID = storage_.Header.f10_ReceiverID,
                         f11_Comment = _storage.Header.f11_Comment,
                         f12_ProcessingID = _storage.Header.f12_ProcessingID,
                         f13_Version = _storage.Header.f13_Version};
 
-                    _storage.Header = header;
+                    if (_storage.Header.Patients.Count == 0)
+                        _storage.Header = header;
 
                     xAstmPatient _patient = new xAstmPatient(_storage);
-                    _patient.f02_SequenceNr = 1;
 
                     _storage.Header.Patients.Add(_patient);
 
@@ -362,7 +361,7 @@ namespace prineTia.Translator.e411
                     RecipientEntityUid = System.Guid.Empty,
                     SourceDeviceUid = ModuleUid,
                     BlobType = kvKey.ASTM1381_DATA,
-                    BinaryBlob = _storage.Serialize(pb).GetRangeCopy(0, pb.Length)
+                    BinaryBlob = pb.GetRangeCopy(0, pb.Length)
                 };
 
                 PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDbBase<ConfigDb>.Instance.QuaritoDataServerUid, xwm));

@@ -105,7 +105,7 @@ namespace prineTia.Translator.dorreZoOrders
                  // Keeps only the first component of the visit id. With '^' as the component
                  // delimiter, "123^A" becomes "123".
                  first.PV1.f19_VisitId = first.PV1.f19_VisitId.Split(storage_.ComponentDelimiter)[0];
-                 first.PV1.f03_PatientLocation.c02_Room.Trunicate(8);
+                 first.PV1.f03_PatientLocation.c02_Room = first.PV1.f03_PatientLocation.c02_Room.Trunicate(8);
                  // The admit timestamp becomes the transaction time, the requested time and the
                  // filler order number for every ORC and OBR. This gives all orders of one
                  // admission the same filler number.
