@@ -53,7 +53,7 @@ namespace prineTia.Tests
                 Assert.Equal("H", p.Orders[0].Results[0].f07_ResultAbnormal[0]);
                 Assert.Equal("020", p.Orders[1].Results[0].f03_TestIds[0].c04_TestCode);
                 Assert.Equal(7.25.ToString(), p.Orders[1].Results[0].f04_ResulValues[0]);
-                Assert.Empty(p.Orders[1].Results[0].f07_ResultAbnormal);
+                Assert.Equal("", p.Orders[1].Results[0].f07_ResultAbnormal.Single()); // no flag
             }
         }
 
