@@ -63,23 +63,23 @@ namespace prineTia.Tests
         [Fact]
         public void J008_2_QueryIsAnsweredWithTheQueuedOrder_AndTheDownloadReported()
         {
-            using (var dev = new DevicePlayer())
-            using (var h = Start(dev))
+            using (var rig = new LinkRig("prineTia.Translator.CLC800.QuaritoCLC800, prineTia.Translator.CLC800", "QueryBased"))
             {
-                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT8|||DOE^JANE||19800101|F\rO|1|ACC8||^^^GLU\\^^^NA|R||||||||||SRM\rL|1|N\r") };
-                h.SendFromDataServer(Uid, order);
-                Thread.Sleep(500);
-                Astm1381Device.Send(dev, "H|\\^&\rQ|1|PAT8^ACC8||^^^ALL\rL|1|N\r");
-                string answer = Astm1381Device.Receive(dev);
-                var status = h.WaitFor<xwmStatus>();
-                Assert.Equal(order.MessageUid, status.RefMessageUid);
-                Assert.Equal(kvStatusCode.OPERATION_SUCCESS, status.StatusCode);
+                var order = rig.Order("H|\\^&\rP|1|PAT8|||DOE^JANE||19800101|F\rO|1|ACC8||^^^GLU\\^^^NA|R||||||||||SRM\rL|1|N\r");
+                // the first answer is refused; the order is asked for again
+                string query = "H|\\^&\rQ|1|PAT8^ACC8||^^^ALL\rL|1|N\r";
+                Astm1381Device.Send(rig.Dev, query);
+                rig.Refuse();
+                Assert.Equal(kvStatusCode.INSTRUMENT_NAKED_MESSAGE, rig.StatusOf(order).StatusCode);
+                Astm1381Device.Send(rig.Dev, query);
+                string answer = Astm1381Device.Receive(rig.Dev);
+                Assert.Equal(kvStatusCode.OPERATION_SUCCESS, rig.StatusOf(order).StatusCode);
                 var sent = new xAstmStorage();
                 Assert.True(sent.Deserialize(new PacketBuffer(PacketEncoding.GetBytes(answer))));
                 var p = sent.Header.Patients[0];
                 Assert.Equal("DOE,JANE", p.f06_Patient.c01_LastName);
                 Assert.Equal(new[] { "GLU", "NA" }, p.Orders.Select(o => o.f05_TestIds[0].c04_TestCode));
-                Assert.Equal(new[] { "ACC8", "1", "1" }, p.Orders[0].f03_SpecimenIds);
+                Assert.Equal(new[] { "ACC8", "2", "1" }, p.Orders[0].f03_SpecimenIds);
                 Assert.Equal("1", p.Orders[0].f16_SpecimenDescriptor.c01_SpecimenType);
             }
         }

@@ -67,13 +67,16 @@ namespace prineTia.Tests
             using (var rig = new LinkRig(Type, "QueryBased"))
             {
                 Astm1381Device.Send(rig.Dev, "H|\\^&|||BiOLiS50i^System1|||||Host^P_1||P|1\rP|1|PAT1\r" +
-                    "O|1|SPEC1|0^1^1|^^^GLU^1\\^^^CRE^1|R||||||N||||Serum\r" +
+                    "O|1|SPEC1|0^1^1|^^^GLU^1\\^^^CRE^1|R||||||Q||||Serum\r" +
                     "R|1|^^^GLU^1|5.5|mg/dL|1.0 to 10.0|PH||F\rC|1|I|P|G\r" +
-                    "R|2|^^^CRE^1|40|U/L||N||I\rP|2|PAT2\rO|1|SPEC2|0^1^2|^^^GLU^1|R\rR|1|^^^GLU^1|7.5||||||F\rL|1|N\r");
+                    "R|2|^^^CRE^1|40|U/L||N||I\rP|2|PAT2\rO|1|SPEC2|0^1^2|^^^GLU^1|R||||||A\rR|1|^^^GLU^1|7.5||||||F\rL|1|N\r");
                 var ps = Astm.Of(rig.H.WaitFor<xwmResults>()).Header.Patients;
                 var p = ps[0];
                 Assert.Equal(new[] { "GLU:1", "CRE:1" }, p.Orders.Select(o => o.f05_TestIds[0].c04_TestCode));
                 Assert.Equal("7.5", ps[1].Orders.Single().Results.Single().f04_ResulValues[0]);
+                // a QC order (action Q) marks its patient 12; any other action goes out as N
+                Assert.Equal("12", p.f36x_PatientType);
+                Assert.Equal("N", ps[1].Orders[0].f12_ActionCode);
                 Assert.Equal("SRM", p.Orders[0].f16_SpecimenDescriptor.c01_SpecimenType);
                 var r = p.Orders[0].Results.Single();
                 Assert.Equal("GLU:1", r.f03_TestIds[0].c04_TestCode);
@@ -90,6 +93,10 @@ namespace prineTia.Tests
             using (var rig = new LinkRig(Type, "QueryBased"))
             {
                 var order = rig.Order(LisOrder);
+                // the first answer is refused; the order is asked for again and sent as the first time
+                Astm1381Device.Send(rig.Dev, "H|\\^&|||BiOLiS50i\rQ|1|^SPEC1||^^^ALL\rL|1|N\r");
+                rig.Refuse();
+                Assert.Equal(kvStatusCode.TSSC_FAILURE, rig.StatusOf(order).StatusCode);
                 Astm1381Device.Send(rig.Dev, "H|\\^&|||BiOLiS50i\rQ|1|^SPEC1||^^^ALL\rL|1|N\r");
                 string sent = Astm1381Device.Receive(rig.Dev);
                 Assert.StartsWith("H|\\^&|||xLab^P_1|||||BIOLIS50i^System1|||1\rP|1|PAT1||", sent);
@@ -244,6 +251,10 @@ namespace prineTia.Tests
             using (var rig = new LinkRig(Type, "QueryBased"))
             {
                 var order = rig.Order(LisOrder);
+                // the first answer is refused; the order is asked for again and sent as the first time
+                Astm1381Device.Send(rig.Dev, Query);
+                rig.Refuse();
+                Assert.Equal(kvStatusCode.INFORMATION, rig.StatusOf(order).StatusCode);
                 Astm1381Device.Send(rig.Dev, Query);
                 string sent = Astm1381Device.Receive(rig.Dev);
                 Assert.StartsWith("H|\\^&|||host|||||H7600^1|TSDWN^REPLY|P|1\rP|1||100234||Doe^Ann|||F\r", sent);

@@ -59,6 +59,7 @@ namespace prineTia.Tests
                         var ctx = m_listener.GetContext();
                         var ms = new MemoryStream();
                         ctx.Request.InputStream.CopyTo(ms);
+                        int status = AnswerStatus; // read before the test can take the request and change it
                         m_requests.Add(new Request
                         {
                             Method = ctx.Request.HttpMethod,
@@ -67,8 +68,8 @@ namespace prineTia.Tests
                             Accept = ctx.Request.Headers["Accept"],
                             Body = ms.ToArray()
                         });
-                        ctx.Response.StatusCode = AnswerStatus;
-                        var answer = PacketEncoding.GetBytes(AnswerStatus == 200 ? "OK" : "refused");
+                        ctx.Response.StatusCode = status;
+                        var answer = PacketEncoding.GetBytes(status == 200 ? "OK" : "refused");
                         ctx.Response.OutputStream.Write(answer, 0, answer.Length);
                         ctx.Response.Close();
                     }

@@ -106,6 +106,25 @@ namespace prineTia.Tests
         }
 
         [Fact]
+        public void J070_2_ANakedDownloadIsReportedFailed_AndResultsAreTakenAfter()
+        {
+            using (var mag = new DevicePlayer())
+            using (var h = Start(mag))
+            {
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1\rO|1|SPEC3||^^^TSH\rL|1|N\r") };
+                h.SendFromDataServer(MagUid, order);
+                Thread.Sleep(1000);
+                Assert.Equal(ACK + ENQ, Transfer(mag, "H|\\^&\rQ|1|^SPEC3||ALL\rL|1|N\r", ENQ));
+                mag.Send("\u0015");
+                var status = h.WaitFor<xwmStatus>();
+                Assert.Equal(order.MessageUid, status.RefMessageUid);
+                Assert.Equal(kvStatusCode.Failure, status.StatusCode);
+                Assert.Equal(ACK, Transfer(mag, "H|\\^&\rP|1\rO|1|SPEC3||^^^TSH\rR|1|^^^TSH|1.5\rL|1|N\r", ACK));
+                Assert.Equal("1.5", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].Results[0].f04_ResulValues[0]);
+            }
+        }
+
+        [Fact]
         public void J070_2_QueryWithoutOrderGetsAnEmptyTransfer()
         {
             using (var mag = new DevicePlayer())

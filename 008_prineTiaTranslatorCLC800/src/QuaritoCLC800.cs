@@ -181,7 +181,7 @@ namespace prineTia.Translator.CLC800
                 m_log.Debug("Processing Instrument Query: " + query.f03_StartingRangeId.c01_PatientId);
                 // A null return means no buffered order matched this patient id, so the query is
                 // skipped.
-                xAstmQueueEntry queEntry = xAstmUtil.makeQueue(query.f03_StartingRangeId.c01_PatientId, m_RoutedMsgBuffer);
+                xAstmQueueEntry queEntry = xAstmUtil.makeQueue(query.f03_StartingRangeId.c01_PatientId, m_RoutedMsgBuffer)?.Clone();
                 if (queEntry != null)
                 {
                     // Only the first patient and its first order of the matched entry are

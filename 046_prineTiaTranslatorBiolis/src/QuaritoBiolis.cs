@@ -231,7 +231,10 @@ namespace prineTia.Translator.Biolis
             // replies are already built in that form and go out as they are.
             if (msg.ContainerXwmType == typeof(xwmOrder).AssemblyQualifiedName)
             {
-                foreach (var pat in msg.Storage.Header.Patients)
+                // The order is shaped on a copy, so the buffered order stays as routed for a
+                // later query or a resend.
+                var storage = msg.Storage.Clone();
+                foreach (var pat in storage.Header.Patients)
                 {
                     // Dates in these patient records are written as yyyyMMdd, e.g. 20240131.
                     pat.FormatDateTime_f08 = "yyyyMMdd";
@@ -247,11 +250,11 @@ namespace prineTia.Translator.Biolis
                     }
                 }
 
-                msg.Storage = xLateOrder(msg.Storage);
+                storage = xLateOrder(storage);
                 pb = new PacketBuffer();
-                pb = msg.Storage.Serialize(pb);
+                pb = storage.Serialize(pb);
                 m_log.Debug1("Queing ASTM Message:\n" + pb.GetRangeCopyAsString(0, pb.Length));                
-                m_AstmImpl.QueMessageToDevice(msg.Storage);
+                m_AstmImpl.QueMessageToDevice(storage);
             }
             else if (msg.ContainerXwmType == m_DummyQuery)
             {
@@ -546,6 +549,17 @@ namespace prineTia.Translator.Biolis
                     }
                     
                     
+                    // Query-originated orders ("Q") mark the outgoing patient type as "12". All
+                    // other action codes are normalised to "N" before the outgoing orders copy it.
+                    if (ordr.f12_ActionCode == "Q")
+                    {
+                        p.f36x_PatientType = "12";
+                    }
+                    else
+                    {
+                        ordr.f12_ActionCode = "N";
+                    }
+
                     foreach (var tc in ordr.f05_TestIds)
                     {
                         // Rebuilds the engine's test code syntax "code:component", e.g. "GLU" with
@@ -658,17 +672,6 @@ namespace prineTia.Translator.Biolis
                             }
                         }
                     }
-                    // Query-originated orders ("Q") mark the patient type as "12". All other
-                    // action codes are normalised to "N".
-                    if (ordr.f12_ActionCode == "Q")
-                    {
-                        pat.f36x_PatientType = "12";
-                    }
-                    else
-                    {
-                        ordr.f12_ActionCode = "N";
-                    }
-
                     foreach (var com in ordr.Comments)
                     {
                         var c = new xAstmComment(storage_) { f02_SequenceNr = com.f02_SequenceNr, f03_CommentSource = com.f03_CommentSource, f04c1_CommentCode = com.f04c1_CommentCode, f04c2_CommentText = com.f04c2_CommentText, f05_CommentType = com.f05_CommentType };

@@ -502,7 +502,7 @@ namespace prineTia.Translator.Cobas6000
                 if (vmMsg.Value.MessageUid != Guid.Empty)
                 {
                     SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.COMPLETE, "Download Complete");
-                    m_RoutedMsgBuffer.Remove(vmMsg.Value);
+                    m_RoutedMsgBuffer.Remove(xAstmUtil.findQueueEntry(vmMsg.Value.MessageUid, m_RoutedMsgBuffer));
                 }
                 vmMsg.Value = null;
             }
@@ -529,7 +529,7 @@ namespace prineTia.Translator.Cobas6000
                 // The barcode is the first extra component of the query's starting range id and is
                 // trimmed before it is matched against the buffered orders.
                 string bcode = query.f03_StartingRangeId.ExtraComps[0].Trim();
-                xAstmQueueEntry qe = xAstmUtil.makeQueue(bcode, m_RoutedMsgBuffer);
+                xAstmQueueEntry qe = xAstmUtil.makeQueue(bcode, m_RoutedMsgBuffer)?.Clone();
                 if (qe != null)
                 {
                     string sender = string.Join(storage_.ComponentDelimiter.ToString(), storage_.Header.f05_SenderId);

@@ -37,13 +37,11 @@ namespace prineTia.Translator.Maglumi800
             if (vmMsg.Value != null)
             {
                 m_ToDeviceMsgQue.Remove(vmMsg.Value);
-                // Only entries that carry a host MessageUid get a status reply to the host and are
-                // dropped from the disk-backed buffer.
-                if (vmMsg.Value.MessageUid != Guid.Empty)
+                // Only entries that carry a host MessageUid are dropped from the disk-backed buffer,
+                // and the host gets one status reply when the buffered order leaves it.
+                if (vmMsg.Value.MessageUid != Guid.Empty && m_RoutedMsgBuffer.Remove(xAstmUtil.findQueueEntry(vmMsg.Value.MessageUid, m_RoutedMsgBuffer)))
                 {
                     SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.Complete, "Download Complete", kvErrorCode.None, null);
-
-                    m_RoutedMsgBuffer.Remove(vmMsg.Value);
                 }
                 vmMsg.Value = null;
             }
@@ -64,9 +62,9 @@ namespace prineTia.Translator.Maglumi800
             bool matched = false;
             if (qry != null)
             {
-                // Looks up a stored host order by the specimen id from the query record. A match
-                // is rewritten by xLate and queued for the device thread.
-                xAstmQueueEntry qe = xAstmUtil.makeQueue(qry.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer);
+                // Looks up a stored host order by the specimen id from the query record. A copy of
+                // a match is rewritten by xLate and queued for the device thread.
+                xAstmQueueEntry qe = xAstmUtil.makeQueue(qry.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
                 if (qe != null)
                 {
                     m_log.Debug4("Queing Query Response");
@@ -126,7 +124,7 @@ namespace prineTia.Translator.Maglumi800
                 {
                     SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.Failure, msg_, kvErrorCode.None, null);
 
-                    m_RoutedMsgBuffer.Remove(vmMsg.Value);
+                    m_RoutedMsgBuffer.Remove(xAstmUtil.findQueueEntry(vmMsg.Value.MessageUid, m_RoutedMsgBuffer));
                 }
                 vmMsg.Value = null;
             }
@@ -716,9 +714,13 @@ namespace prineTia.Translator.Maglumi800
                             break;
                     }
                     break;
+                case eMessageStatus.NakReceived:
+                    // A NAK ends the exchange as a timeout does: the status goes out and the line
+                    // is Idle again.
+                    m_cb.OnMesageError(eMessageStatus.NakReceived, "Instrument Nak'ed message");
+                    break;
                 case eMessageStatus.Failure:
                 case eMessageStatus.Complete:
-                case eMessageStatus.NakReceived:
                     break;
             }
         }
