@@ -98,10 +98,8 @@ namespace prineTia.Tests
                 Assert.Equal(kvStatusCode.COMPLETE_NOERROR, status.StatusCode);
                 Assert.Equal("Download Complete", status.Message);
 
-                // the order is gone: the same request now gets SE
-                au.Send("\u0006");
-                Thread.Sleep(300);
-                au.Send(Frame("R 000101 0042SPEC0002"));
+                // the order is gone: the same request, in the read of the ACK, now gets SE
+                au.Send("\u0006" + Frame("R 000101 0042SPEC0002"));
                 Assert.Equal("\u0006" + Frame("SE"), au.TakeText(Frame("SE"), 10));
             }
         }

@@ -88,13 +88,14 @@ namespace prineTia.Tests
             using (var dim = new DevicePlayer())
             using (var h = Start(dim))
             {
-                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT9\rO|1|SPEC9||^^^GLU|R||||||||||SRM\rO|2|SPEC9||^^^NA|R||||||||||SRM\rL|1|N\r") };
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT9\rO|1|SPEC9||^^^GLU|R||||||||||SRM\rO|2|SPEC9||^^^NA|R||||||||||SRM\rP|2|PAT10\rO|1|SPEC10||^^^K|R||||||||||URN\rL|1|N\r") };
                 h.SendFromDataServer(DimUid, order);
                 Thread.Sleep(1000);
                 dim.Send(Frame("I", "SPEC9"));
-                // one D record with the tests of both O records
+                // one D record with the tests of both O records, then one of its own for the second patient
                 string request = Frame("D", "0", "0", "A", "PAT9", "SPEC9", "1", "", "0", "1", "**", "1", "2", "GLU", "NA");
-                Assert.Equal("\u0006" + request, dim.TakeText(request, 10));
+                string second = Frame("D", "0", "0", "A", "PAT10", "SPEC10", "3", "", "0", "1", "**", "1", "1", "K");
+                Assert.Equal("\u0006" + request + second, dim.TakeText(second, 10));
 
                 dim.Send("\u0006");
                 dim.Send(Frame("M", "A", ""));

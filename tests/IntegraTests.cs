@@ -79,6 +79,9 @@ namespace prineTia.Tests
                 // a result block that cannot be read leaves the line idle, and polling goes on
                 dev.Send(Block("04", "1", true));
                 NextBlock(dev, "09", true, "10 01");
+                // so does a block without its header line
+                dev.Send("\u0001\n\u0002\n\u0003\n0\n  0\n\u0004\n");
+                NextBlock(dev, "09", true, "10 01");
             }
         }
 

@@ -106,7 +106,7 @@ namespace prineTia.Tests
         }
 
         [Fact]
-        public void J070_2_ANakedDownloadIsReportedFailed_AndResultsAreTakenAfter()
+        public void J070_2_ANakedDownloadIsReportedFailed_J070_1_ResultsInOneWriteAreTakenAfter()
         {
             using (var mag = new DevicePlayer())
             using (var h = Start(mag))
@@ -119,7 +119,12 @@ namespace prineTia.Tests
                 var status = h.WaitFor<xwmStatus>();
                 Assert.Equal(order.MessageUid, status.RefMessageUid);
                 Assert.Equal(kvStatusCode.Failure, status.StatusCode);
-                Assert.Equal(ACK, Transfer(mag, "H|\\^&\rP|1\rO|1|SPEC3||^^^TSH\rR|1|^^^TSH|1.5\rL|1|N\r", ACK));
+                mag.Send(ENQ);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                // STX, the records and ETX in one write
+                mag.Send(STX + "H|\\^&\rP|1\rO|1|SPEC3||^^^TSH\rR|1|^^^TSH|1.5\rL|1|N\r" + ETX);
+                Assert.Equal(ACK + ACK, mag.TakeText(ACK + ACK, 10));
+                mag.Send(EOT);
                 Assert.Equal("1.5", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].Results[0].f04_ResulValues[0]);
             }
         }

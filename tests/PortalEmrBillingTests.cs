@@ -143,10 +143,12 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(Module(uid, ep));
-                // a result whose order has no specimen id holds up none after it
-                string noSpecimen = Astm.Replace("SPEC77", "");
-                h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes(noSpecimen) });
-                Assert.Equal(noSpecimen, PacketEncoding.GetString(ep.Take().Body));
+                // a result whose order has no specimen id, or with no patient, holds up none after it
+                foreach (string incomplete in new[] { Astm.Replace("SPEC77", ""), "H|\\^&|||LIS\rL|1|N\r" })
+                {
+                    h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes(incomplete) });
+                    Assert.Equal(incomplete, PacketEncoding.GetString(ep.Take().Body));
+                }
                 h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes(Astm) });
                 var request = ep.Take();
                 Assert.Equal("/upload/results.astm", request.Path);

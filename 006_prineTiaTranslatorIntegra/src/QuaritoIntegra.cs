@@ -129,14 +129,14 @@ namespace prineTia.Translator.Integra
                 // A line with an unknown line code gives null; it is left out.
                 lTyped.RemoveAll(bib => bib == null);
 
-                // Only the first Block_Header is used, and without one the frame is dropped. In
-                // that case blockstatus is left unchanged, so only the watchdog (stopped just
-                // above) or another frame can move it again.
+                // Only the first Block_Header is used, and without one the frame is dropped and
+                // the line left Idle, so polling goes on.
                 BlockInfoBase bitem = lTyped.Find(bib => { return bib.GetType() == typeof(Block_Header); });
 
                 if (bitem == null)
                 {
                     m_log.Error("Integra missing Block Header");
+                    this.blockstatus = eBlockStatus.Idle;
                     return;
                 }
 

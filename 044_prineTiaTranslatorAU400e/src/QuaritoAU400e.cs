@@ -117,7 +117,10 @@ namespace prineTia.Translator.AU400e
                         m_log.Debug("Received Ack");
                         lineStatus = eauLineStatus.Idle;
                         m_resendCount = -1;
-                        return;
+                        // A frame in the same read as the ACK is handled below.
+                        pb_.ReadByte();
+                        if (pb_.Length == 0)
+                            return;
                     }
                     else if (first == (byte)eAstmControlChar.NAK)
                     {

@@ -572,9 +572,9 @@ namespace prineTia.Translator.Dimension
         {
             xAstmStorage storage = qe_.Storage;
 
-            var m_QueryStorage = new PacketBuffer();
             foreach( var astmPatient in storage.Header.Patients )
             {
+                var m_QueryStorage = new PacketBuffer();
                 AddData( m_QueryStorage, eAstmControlChar.STX );
 
                 AddData( m_QueryStorage, 'D' );  // Record Header D

@@ -481,6 +481,9 @@ namespace prineTia.Translator.Maglumi800
                         m_TimerBox.StartTimer(eMaglumiTimer.Wait4Response);
                         WriteData(eAstmControlChar.ACK);
                         MaglumiLineState = eMaglumiLineState.WaitForMessage;
+                        // Records in the same read as the STX are the start of the message.
+                        if (pb_.Length > 0)
+                            HandleNewData(pb_);
                         break;
                     }
                     //else ignore trash

@@ -130,11 +130,11 @@ namespace prineTia.Translator.JalreTo
                 // transport error has cleared the slot is ignored.
                 if (vmMsg.Value != null)
                 {
-                    // Reads the first patient, first order and first specimen id (none if the order
-                    // has none); a message with no patients or orders throws here, is only logged,
-                    // and the entry stays queued and in flight.
+                    // Reads the first patient, first order and first specimen id; one the message
+                    // lacks is audited empty.
+                    var patient = vmMsg.Value.Storage.Header.Patients.FirstOrDefault() ?? new xAstmPatient(vmMsg.Value.Storage);
                     CreateAudit.CreateAuditEntry(m_WeltevikSent, vmMsg.Value.Storage, vmMsg.Value.ContainerXwmType,
-                       vmMsg.Value.Storage.Header.Patients[0].f03_PracticeId, vmMsg.Value.Storage.Header.Patients[0].Orders[0].f03_SpecimenIds.FirstOrDefault(), vmMsg.Value.Storage.Header.Patients[0].f06_Patient.c01_LastName + "," + vmMsg.Value.Storage.Header.Patients[0].f06_Patient.c02_FirstName + " " + vmMsg.Value.Storage.Header.Patients[0].f06_Patient.c03_Initial, m_AuditLimit , kvStatusCode.STATUS_OK);
+                       patient.f03_PracticeId, patient.Orders.FirstOrDefault()?.f03_SpecimenIds.FirstOrDefault(), patient.f06_Patient.c01_LastName + "," + patient.f06_Patient.c02_FirstName + " " + patient.f06_Patient.c03_Initial, m_AuditLimit , kvStatusCode.STATUS_OK);
 
                     // Removal from both lists happens only after the audit entry is written, so if
                     // auditing throws the entry is neither dropped nor released for another send.
