@@ -87,6 +87,7 @@ namespace prineTia.Stubs.BillingService
                     Console.WriteLine($"{ctx.Request.Url.AbsolutePath}: {answer}");
                     var body = Encoding.UTF8.GetBytes(new XDocument(new XElement("PPMDResults", answer)).ToString());
                     ctx.Response.ContentType = "text/xml";
+                    ctx.Response.KeepAlive = false;
                     ctx.Response.OutputStream.Write(body, 0, body.Length);
                     ctx.Response.Close();
                 }
