@@ -57,17 +57,18 @@ namespace prineTia.Framework
         public bool fAll => c01_PatientId.Trim().ToUpperInvariant() == "ALL" || c02_SpecimenId.Trim().ToUpperInvariant() == "ALL";
     }
 
-    /// <summary>Reference range: "lo to hi" in the first component, a description in the second.</summary>
+    /// <summary>Reference range: "lo to hi" (or "lo-hi" as read) in the first component, a description in the second.</summary>
     public class xAstmRefRange : xAstmComponentBase
     {
         public xAstmRefRange(xAstmStorage storage_) : base(storage_) { }
         public string c01_Lo = string.Empty;
         public string c01_Hi = string.Empty;
         public string c02_Description = string.Empty;
+        private string m_separator = " to ";
 
         internal override List<string> ToComponents()
         {
-            var comps = new List<string> { c01_Lo.Length + c01_Hi.Length == 0 ? string.Empty : m_storage.Escape(c01_Lo + " to " + c01_Hi), m_storage.Escape(c02_Description) };
+            var comps = new List<string> { m_storage.Escape(c01_Lo + (c01_Hi.Length > 0 ? m_separator : string.Empty) + c01_Hi), m_storage.Escape(c02_Description) };
             comps.AddRange(ExtraComps.ConvertAll(m_storage.Escape));
             return comps;
         }
@@ -79,6 +80,7 @@ namespace prineTia.Framework
             int dash = range.IndexOf('-', 1);
             c01_Lo = to >= 0 ? range.Substring(0, to).Trim() : dash > 0 ? range.Substring(0, dash).Trim() : range.Trim();
             c01_Hi = to >= 0 ? range.Substring(to + 4).Trim() : dash > 0 ? range.Substring(dash + 1).Trim() : string.Empty;
+            m_separator = to < 0 && dash > 0 ? "-" : " to ";
             c02_Description = comps_.Count > 1 ? m_storage.Unescape(comps_[1]) : string.Empty;
             ExtraComps = comps_.Count > 2 ? comps_.GetRange(2, comps_.Count - 2).ConvertAll(m_storage.Unescape) : new List<string>();
         }

@@ -43,8 +43,9 @@ namespace prineTia.Framework
         public static xAstmQueueEntry makeQueue(string specimenId_, SyncList<xAstmQueueEntry> buffer_)
         {
             string id = (specimenId_ ?? string.Empty).Trim();
-            return buffer_.Find(e => e.Storage != null && e.Storage.Header.Patients.Any(p =>
-                p.f03_PracticeId.Trim() == id && id.Length > 0 || p.Orders.Any(o => o.ContainsSpecimen(id)))).FirstOrDefault();
+            var entries = buffer_.Find(e => e.Storage != null);
+            return entries.FirstOrDefault(e => e.Storage.Header.Patients.Any(p => p.Orders.Any(o => o.ContainsSpecimen(id))))
+                ?? entries.FirstOrDefault(e => id.Length > 0 && e.Storage.Header.Patients.Any(p => p.f03_PracticeId.Trim() == id));
         }
 
         /// <summary>Every queued entry, in queue order.</summary>

@@ -267,8 +267,10 @@ namespace prineTia.Framework
             var entry = vmMsg.Value;
             if (entry == null)
                 return;
-            m_DeviceMsgQue.Remove(entry);
             vmMsg.Value = null;
+            if (!xm_.Sent && m_ResourceUid == Guid.Empty)
+                return; // the link went down: the entry stays queued and goes out on the next link
+            m_DeviceMsgQue.Remove(entry);
             var buffered = xAstmUtil.findQueueEntry(entry.MessageUid, m_RoutedMsgBuffer);
             if (entry.MessageUid != Guid.Empty && buffered != null)
             {

@@ -303,7 +303,7 @@ namespace prineTia.Framework
             xHL7Storage translated;
             try
             {
-                translated = TranslateAndValidateStorage(storage);
+                translated = TranslateAndValidateStorage(Copy(storage));
             }
             catch (Exception e_)
             {
@@ -374,6 +374,14 @@ namespace prineTia.Framework
             ProcessDeviceQue();
         }
 
+        /// <summary>A copy of a message, for a translation that must leave the message itself as it is.</summary>
+        private xHL7Storage Copy(xHL7Storage storage_)
+        {
+            var copy = new xHL7Storage { DateTimeFormat = storage_.DateTimeFormat };
+            copy.Deserialize(storage_.Serialize());
+            return copy;
+        }
+
         /// <summary>Sends the oldest queued message when the link is up and nothing waits for an ACK.</summary>
         private void ProcessDeviceQue()
         {
@@ -398,7 +406,7 @@ namespace prineTia.Framework
             m_InFlightStorage = entry.Storage;
             try
             {
-                storage = ProcessDeviceQueDerived(entry);
+                storage = ProcessDeviceQueDerived(new xHL7LogEntry { MessageUid = entry.MessageUid, Timestamp = entry.Timestamp, ContainerXwmType = entry.ContainerXwmType, Storage = Copy(entry.Storage) });
             }
             catch (Exception e_)
             {

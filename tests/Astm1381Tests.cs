@@ -149,15 +149,16 @@ namespace prineTia.Tests
         }
 
         [Fact]
-        public void J018_2_QueriedOrderWaitsForItsQuery()
+        public void J018_2_QueriedOrderWaitsForItsQuery_AMessageOfTwoOrdersGoesOutOnce()
         {
             using (var dev = new DevicePlayer())
             using (var h = Start(dev, "QueryBased"))
             {
-                h.SendFromDataServer(Uid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT2\rO|1|ACC2||^^^K|R\rL|1|N\r") });
+                h.SendFromDataServer(Uid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT2\rO|1|ACC2||^^^K|R\rO|2|ACC3||^^^NA|R\rL|1|N\r") });
                 Assert.Empty(dev.WaitForBytes(1, 2));
-                Astm1381Device.Send(dev, "H|\\^&\rQ|1|^ACC2||^^^ALL\rL|1|N\r");
+                Astm1381Device.Send(dev, "H|\\^&\rQ|1|^ALL||^^^ALL\rL|1|N\r");
                 Assert.Contains("\rO|1|ACC2||^^^K|R||||||A\r", Astm1381Device.Receive(dev));
+                Assert.Empty(dev.WaitForBytes(1, 2)); // a message of two orders goes out once
             }
         }
 

@@ -154,6 +154,7 @@ namespace prineTia.Tests
                 dev.Send("<OBS.R01>" + Hdr("103") +
                          "<SVC><SVC.observation_dttm V=\"2026-12-13T08:30:00\"/><PT><PT.patient_id V=\"PT77\"/>" +
                          "<OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"2.4\" U=\"INR\"/><OBS.interpretation_cd V=\"N\"/></OBS>" +
+                         "<OBS><OBS.observation_id V=\"PT\" DN=\"PT\"/><OBS.value V=\"13.2\" U=\"sec\"/><OBS.interpretation_cd V=\"N\"/></OBS>" +
                          "</PT></SVC></OBS.R01>");
                 Assert.Contains("<ACK.ack_control_id V = \"103\"/>", dev.TakeText("</ACK.R01>"));
                 var p = Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0];
@@ -162,6 +163,7 @@ namespace prineTia.Tests
                 Assert.Equal("INR", p.Orders[0].Results[0].f03_TestIds[0].c04_TestCode);
                 Assert.Equal("2.4", p.Orders[0].Results[0].f04_ResulValues[0]);
                 Assert.Equal(new DateTime(2026, 12, 13, 8, 30, 0), p.Orders[0].Results[0].f13_CompletedTimestamp);
+                Assert.Equal(new[] { 1, 2 }, p.Orders.Select(o => o.f02_SequenceNr)); // one order an observation, numbered on
 
                 // an OBS without interpretation_cd is ACKed and holds up nothing after it
                 dev.Send("<OBS.R01>" + Hdr("107") + "<SVC><PT><PT.patient_id V=\"PT78\"/><OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"2.0\" U=\"INR\"/></OBS></PT></SVC></OBS.R01>");

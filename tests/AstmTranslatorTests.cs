@@ -124,7 +124,7 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart(type_))
             {
-                string msg = "H|\\^&|||IDNOW^1.0\rP|1|PAT13\rO|1|ACC13||^^^FLUAB|R\rR|1|^^^FLUA|NEG|||N||F\rL|1|N\r";
+                string msg = "H|\\^&|||IDNOW^1.0\rP|1|PAT13\rO|1|ACC13||^^^FLUAB|R\rR|1|^^^FLUA|NEG||NEG|N||F\rR|2|^^^GLU|98|mg/dL|70-110|N||F\rR|3|^^^CRP|3|mg/L|<5|N||F\rL|1|N\r";
                 Assert.Equal(msg, a.Result(msg).ToString());
             }
         }
@@ -220,10 +220,11 @@ namespace prineTia.Tests
     public class CepheidTests
     {
         [Fact]
-        public void J012_1_QueryIsAnsweredWithOneOrderPerTest()
+        public void J012_1_QueryIsAnsweredWithOneOrderPerTest_OfTheSampleAskedFor()
         {
             using (var a = new AstmPart("Cepheid.Cepheid"))
             {
+                a.Order(H1 + R("P", (2, "1"), (3, "ACC12")) + R("O", (2, "1"), (3, "OTHER12"), (5, "^^^HIV")) + L1); // a patient id that is the sample id asked for
                 var uid = a.Order(H1 + R("P", (2, "1"), (3, "PID12")) + R("O", (2, "1"), (3, "ACC12"), (5, "^^^FLU\\^^^RSV")) + L1);
                 var s = a.Query("H|\\^&|||GeneXpert\r" + R("Q", (2, "1"), (3, "^ACC12"), (5, "^^^ALL")) + L1);
                 a.Status(uid, kvStatusCode.COMPLETE);
@@ -353,11 +354,15 @@ namespace prineTia.Tests
     public class IndikoTests
     {
         [Fact]
-        public void J066_1_OrdersAreSentInIndikoForm_AndAnUnknownQueryGetsI()
+        public void J066_1_OrdersAreSentInIndikoForm_AgainAfterALinkDrop_AndAnUnknownQueryGetsI()
         {
             using (var a = new AstmPart("Indiko.Indiko", "param.download_type = Auto"))
             {
                 var uid = a.Order(Ord("PID66", "ACC66", "^^^GLU", "PLA", "LOVELACE-BYRON-KING^AUGUSTA ADA", "LAB66").Replace("^SMITH^JOHN", "^SMITHSONIAN-WARDEN^JONATHAN"));
+                a.Dev.TakeUntil(5);
+                a.Dev.Send(new byte[] { 6 });
+                a.Dev.TakeUntil(10);
+                a.Dev.Drop(); // in the middle of the order: it goes out whole on the next link
                 var p = a.Received().Header.Patients[0];
                 a.Status(uid, kvStatusCode.COMPLETE);
                 Assert.Equal(("LAB66", "", "LOVELACE-BYRON-KING, AUG", "SMITHSONIAN-WARDEN,JONAT"), (p.f03_PracticeId, p.f04_LabId, p.f06_Patient.c01_LastName, p.f26_Location));

@@ -31,17 +31,25 @@ namespace prineTia.Tests
         {
             try
             {
-                m_client = m_listener.AcceptTcpClient();
-                m_connected.Set();
-                var impl = new xHL7Impl();
-                var buf = new byte[4096];
-                int n;
-                while ((n = m_client.GetStream().Read(buf, 0, buf.Length)) > 0)
+                for (; ; )
                 {
-                    var pb = new PacketBuffer();
-                    pb.Write(buf, n);
-                    foreach (var text in impl.Append(Guid.Empty, pb))
-                        m_received.Add(text);
+                    var client = m_listener.AcceptTcpClient();
+                    m_client = client;
+                    m_connected.Set();
+                    var impl = new xHL7Impl();
+                    var buf = new byte[4096];
+                    int n;
+                    try
+                    {
+                        while ((n = client.GetStream().Read(buf, 0, buf.Length)) > 0)
+                        {
+                            var pb = new PacketBuffer();
+                            pb.Write(buf, n);
+                            foreach (var text in impl.Append(Guid.Empty, pb))
+                                m_received.Add(text);
+                        }
+                    }
+                    catch (Exception) { }
                 }
             }
             catch (Exception) { }
@@ -73,6 +81,9 @@ namespace prineTia.Tests
             Send(new xHL7Impl().MakeAck(msg, code_, code_ == "AA" ? null : "refused").Serialize());
             return text;
         }
+
+        /// <summary>Closes the module's connection; the next one is taken when the module connects again.</summary>
+        public void Drop() => m_client.Close();
 
         public void Dispose()
         {

@@ -195,7 +195,7 @@ namespace prineTia.Tests
         private const string Type = "prineTia.Translator.ObmelorOrders.QuaritoObmelorOrders, prineTia.Translator.ObmelorOrders";
 
         [Fact]
-        public void J042_1_PatientIdFacilityInsuranceAndCodesTranslated()
+        public void J042_1_PatientIdFacilityInsuranceAndCodesTranslated_AckedToTheSender()
         {
             var t = Inbound(Type, M.Orm("PID|1|X|555||ROE^RICHARD||19700202|2||B^Black", "PV1|1|O|12D4^1",
                 Seg("IN1|1|PLAN1|ABC^XYZ|ACME", 17, "1"), "GT1|1||ROE^RITA||||||||5", "ORC|NW|ACC200", "OBR|1|ACC200||CBC"));
@@ -207,6 +207,7 @@ namespace prineTia.Tests
             Assert.Equal("OTH", t.Pid.GTX.GetField(11));
             Assert.Equal("M", t.Pid.f08_sex);
             Assert.Equal("AA^Black", t.Pid.GetField(10));
+            Assert.Equal("CLINIC", t.Ack.GetField(6));
         }
 
         [Fact]
@@ -500,10 +501,10 @@ namespace prineTia.Tests
         private const string Type = "prineTia.Translator.ObdeLin.QuaritoObdeLin, prineTia.Translator.ObdeLin";
 
         [Fact]
-        public void J074_1_FacilitiesOrdersAndProducerRewritten()
+        public void J074_1_FacilitiesOrdersAndProducerRewritten_AlsoWhenSentAgainAfterALinkDrop()
         {
             var t = Outbound(Type, M.Msg(M.Msh, M.Pid, M.Pv1, Seg(M.Orc, 12, "DOC1^HOUSE^GREG^^^^^NPPES"), M.Obr,
-                Seg(M.Obx, 15, "LAB1^Main Lab^1 Lab Rd^^Labtown^ST^54321^555-1000^Dr Smith")));
+                Seg(M.Obx, 15, "LAB1^Main Lab^1 Lab Rd^^Labtown^ST^54321^555-1000^Dr Smith")), dropFirst_: true);
             Assert.Equal("ACCT77", t.Msg.GetField(4));
             Assert.Equal("MAINFAC", t.Msg.GetField(6));
             var orc = t.Pid.ORC[0];

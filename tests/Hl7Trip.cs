@@ -29,13 +29,18 @@ namespace prineTia.Tests
         public xHL7Header Msg => Hl7Kit.Parse(Out).Header;
         public xHL7Patient Pid => Msg.Patients[0];
 
-        /// <summary>Sends hl7_ from the data server; with sent_ the outside system receives and acknowledges it.</summary>
-        public static Hl7Trip Outbound(string type_, string hl7_, bool sent_ = true, string params_ = "")
+        /// <summary>Sends hl7_ from the data server; with sent_ the outside system receives and acknowledges it (with dropFirst_, the second time, after it dropped the link at the first).</summary>
+        public static Hl7Trip Outbound(string type_, string hl7_, bool sent_ = true, string params_ = "", bool dropFirst_ = false)
         {
             var trip = new Hl7Trip();
             Run(type_, params_, (h, peer, uid) =>
             {
                 h.SendFromDataServer(uid, new xwmResults { BinaryBlob = PacketEncoding.GetBytes(hl7_) });
+                if (dropFirst_)
+                {
+                    peer.Receive();
+                    peer.Drop();
+                }
                 if (sent_)
                     trip.Out = peer.ReceiveAndAck();
                 trip.Status = h.WaitFor<xwmStatus>();

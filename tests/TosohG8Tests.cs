@@ -29,11 +29,14 @@ namespace prineTia.Tests
         }
 
         [Fact]
-        public void J002_1_ResultFrameIsAckedAndForwardedAsAstm()
+        public void J002_1_ResultFrameIsAckedAndForwardedAsAstm_AlsoAfterAShortFrame()
         {
             using (var g8 = new DevicePlayer())
             using (var h = Start(g8, "QueryBased"))
             {
+                g8.Send(Frame("00SPEC0000-----" + new string('1', 20))); // too short to read: the message after it still goes on
+                Assert.Equal(new byte[] { 6 }, g8.TakeUntil(6));
+                g8.Send(new byte[] { 4 });
                 // mode 0 (STD), flag, 8-character specimen id, 5 unused columns, ten 5-character values
                 string values = string.Concat(Enumerable.Range(1, 10).Select(i => (i + 0.5).ToString("0.0").PadLeft(5)));
                 g8.Send(Frame("00SPEC0001-----" + values));

@@ -277,9 +277,9 @@ namespace prineTia.Translator.TosohG8
                         // Idle are converted together.
                         // The line is Idle before the message is handled, so an answer frame sent
                         // for a query leaves the line waiting for its ACK.
-                        xAstmStorage msg = ProcessFrames();
                         buffer.Clear();
                         lineState = eTosohG8LineState.Idle;
+                        xAstmStorage msg = ProcessFrames();
                         m_cb.OnCompleteMessageReceived(msg);
                     }
                     break;

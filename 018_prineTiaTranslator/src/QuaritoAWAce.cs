@@ -129,15 +129,14 @@ namespace prineTia.Translator
                             foreach (xAstmOrder ord in p.Orders)
                             {
                                 // An "all" range in the query releases every buffered order,
-                                // whatever its specimen ids.
-                                if (qry.f03_StartingRangeId.fAll
-                                    || ord.ContainsSpecimen(qry.f03_StartingRangeId.c02_SpecimenId))
+                                // whatever its specimen ids; a message is queued once.
+                                if ((qry.f03_StartingRangeId.fAll
+                                    || ord.ContainsSpecimen(qry.f03_StartingRangeId.c02_SpecimenId)) && m_RoutedMsgBuffer.Remove(qe))
                                 {
                                     // The log reads the first specimen id, so a matching order is
                                     // expected to carry at least one.
                                     m_log.Debug("Queing: " + ord.f03_SpecimenIds[0]);
                                     m_DeviceMsgQue.Add(qe);
-                                    m_RoutedMsgBuffer.Remove(qe);
                                     queuedMessage = true;
                                 }
                             }

@@ -91,18 +91,18 @@ namespace prineTia.Translator.Coagsense
 			{
 				foreach (JToken obs in jtoken_OBS)
 				{
-					storage = HandleObs(storage, astmPatient, obs, orderSeq);
+					storage = HandleObs(storage, astmPatient, obs, ref orderSeq);
 				}
 			}
 			else
 			{
-				storage = HandleObs(storage, astmPatient, jtoken_OBS, orderSeq);
+				storage = HandleObs(storage, astmPatient, jtoken_OBS, ref orderSeq);
 			}
 
 			return storage;
 		}
 
-		public xAstmStorage HandleObs(xAstmStorage storage, xAstmPatient patient, JToken obs, int orderSeq) {
+		public xAstmStorage HandleObs(xAstmStorage storage, xAstmPatient patient, JToken obs, ref int orderSeq) {
 
 			xAstmOrder astmOrder = new xAstmOrder(storage);
 			astmOrder.f02_SequenceNr = orderSeq++; // SampleProcessingOrder
