@@ -43,13 +43,20 @@ namespace prineTia.Engine
         {
             foreach (var module in m_config.Modules)
             {
-                var translator = (xTranslatorBase)CreatePlugin(module.translator_type, module, module.translator_params);
-                if (!string.IsNullOrEmpty(module.connector_type))
+                try
                 {
-                    translator.m_Connector = (xConnectorBase)CreatePlugin(module.connector_type, module, module.connector_params);
-                    m_owners[translator.m_Connector] = translator;
+                    var translator = (xTranslatorBase)CreatePlugin(module.translator_type, module, module.translator_params);
+                    if (!string.IsNullOrEmpty(module.connector_type))
+                    {
+                        translator.m_Connector = (xConnectorBase)CreatePlugin(module.connector_type, module, module.connector_params);
+                        m_owners[translator.m_Connector] = translator;
+                    }
+                    m_translators[module.module_uid] = translator;
                 }
-                m_translators[module.module_uid] = translator;
+                catch (Exception e_)
+                {
+                    m_log.Error("Module {0} not started: {1}", module.module_name, e_.Message);
+                }
             }
             foreach (var translator in m_translators.Values)
             {

@@ -216,11 +216,15 @@ namespace prineTia.Framework
                         m_phase = ePhase.Idle;
                         m_deadline = DateTime.MaxValue;
                         var text = string.Concat(m_frames);
+                        var pb = new PacketBuffer(PacketEncoding.GetBytes(text), true);
                         var storage = new xAstmStorage();
-                        if (storage.Deserialize(new PacketBuffer(PacketEncoding.GetBytes(text), true)))
-                            m_cb.OnAstmMessageReceived(storage);
-                        else
+                        if (!storage.Deserialize(pb, true))
                             m_log.Error("Received ASTM without a header record:\n{0}", text);
+                        // each message of the transfer (H through L) on its own
+                        else
+                            do
+                                m_cb.OnAstmMessageReceived(storage);
+                            while (pb.Length > 0 && (storage = new xAstmStorage()).Deserialize(pb, true));
                     }
                     break;
                 case ePhase.WaitFrameAck:

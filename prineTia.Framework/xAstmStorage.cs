@@ -240,6 +240,8 @@ namespace prineTia.Framework
         public string DateTimeFormat = "yyyyMMddHHmmss";
         /// <summary>The format of the patients' dates, when it is not DateTimeFormat.</summary>
         public string DateTimeFormat_Patient;
+        /// <summary>The text the message was read from, H through L (null for a message built here).</summary>
+        internal string ReadText;
 
         public xAstmHeader Header { get; set; }
         public xAstmTerminator Terminator { get; set; }
@@ -465,6 +467,7 @@ namespace prineTia.Framework
                 if (rec is xAstmTerminator)
                     break;
             }
+            ReadText = text.Substring(start, pos - start);
             if (advanceBufferCursor_)
                 pb_.RemoveRange(0, Math.Min(pos, pb_.Length));
             return true;

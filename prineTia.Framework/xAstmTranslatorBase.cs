@@ -289,7 +289,8 @@ namespace prineTia.Framework
         #region From the device
         private void OnMessage(xAstmStorage storage_)
         {
-            m_log.Debug1("ASTM message received:\n{0}", AstmToString(storage_));
+            string asRead = AstmToString(storage_);
+            m_log.Debug1("ASTM message received:\n{0}", asRead);
             if (storage_.Header.Queries.Count > 0)
             {
                 foreach (var query in storage_.Header.Queries)
@@ -306,6 +307,7 @@ namespace prineTia.Framework
                 m_log.Debug1("Message not sent on (the translator dropped it)");
                 return;
             }
+            string text = AstmToString(result);
             var xwm = new xwmResults
             {
                 SendingEntityUidType = kvKey.Module,
@@ -313,7 +315,8 @@ namespace prineTia.Framework
                 RecipientEntityUid = ConfigDb.Instance.QuaritoDataServerUid,
                 SourceDeviceUid = ModuleUid,
                 BlobType = kvKey.xAstm,
-                BinaryBlob = PacketEncoding.GetBytes(AstmToString(result))
+                // a message the part left as it was goes on as the device sent it
+                BinaryBlob = PacketEncoding.GetBytes(text == asRead ? storage_.ReadText ?? text : text)
             };
             PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, xwm));
         }

@@ -20,7 +20,7 @@ namespace prineTia.Framework
             pb_.Write(Timestamp);
             pb_.WriteStringWithLen(ContainerXwmType);
             pb_.WriteStringWithLen(Storage?.DateTimeFormat);
-            pb_.WriteStringWithLen(Storage?.Serialize());
+            pb_.WriteStringWithLen(Storage?.Text());
         }
 
         public void DQE_Deserialize(PacketBuffer pb_)

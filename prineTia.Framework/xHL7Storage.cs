@@ -10,8 +10,8 @@ namespace prineTia.Framework
     /// (PID) holds its visit, insurances, guarantor, orders (ORC) and the OBRs met before any ORC;
     /// an ORC holds its OBRs, an OBR its results (OBX) and diagnoses (DG1); the visit (PV1) holds
     /// the answers (OBX) and medications (RXO) that come before any order. A segment the tree has
-    /// no place for is kept, in order, after the segment it followed (Others), so a message comes
-    /// out as it came in. Fields hold the text as it stands on the wire (escape sequences and
+    /// no place for is kept, in order, after the segment it followed (Others); a message left as
+    /// it was goes out as it came in (Text). Fields hold the text as it stands on the wire (escape sequences and
     /// delimiters as sent); the components of data types are read and written unescaped.
     /// </summary>
     public class xHL7Storage
@@ -32,6 +32,9 @@ namespace prineTia.Framework
 
         /// <summary>What went wrong with the message while it was translated; a message with errors is not sent.</summary>
         public List<string> ErrorList = new List<string>();
+
+        /// <summary>The text the message was read from, and the tree written out right after it was read.</summary>
+        private string m_readText, m_readWritten;
 
         public xHL7Storage()
         {
@@ -180,6 +183,8 @@ namespace prineTia.Framework
                 seg.SetRaw(rec);
                 last = seg;
             }
+            m_readText = text_.TrimStart((char)xHL7Impl.StartBlock);
+            m_readWritten = Serialize();
             return true;
         }
         #endregion Parse
@@ -190,6 +195,14 @@ namespace prineTia.Framework
         {
             pb_.WriteString(Serialize());
             return pb_;
+        }
+
+        /// <summary>The text the message came in as, while the tree still says what it said then (segments the tree
+        /// moves, lines before MSH, line ends); else the tree written out.</summary>
+        public string Text()
+        {
+            string written = Serialize();
+            return m_readText != null && written == m_readWritten ? m_readText : written;
         }
 
         public string Serialize()

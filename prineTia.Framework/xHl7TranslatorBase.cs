@@ -326,7 +326,7 @@ namespace prineTia.Framework
         /// <summary>Sends a message to the data server: results as xwmInboundResults, all else as xwmOrder.</summary>
         private void SendToDataServer(xHL7Storage storage_)
         {
-            var blob = PacketEncoding.GetBytes(storage_.Serialize());
+            var blob = PacketEncoding.GetBytes(storage_.Text());
             string type = storage_.Header.f09_MessageType;
             xwmBlobMessage xwm = type.StartsWith("ORU") || type.StartsWith("OUL")
                 ? new xwmInboundResults { BlobType = kvKey.PacketBuffer_ID }
@@ -378,7 +378,7 @@ namespace prineTia.Framework
         private xHL7Storage Copy(xHL7Storage storage_)
         {
             var copy = new xHL7Storage { DateTimeFormat = storage_.DateTimeFormat };
-            copy.Deserialize(storage_.Serialize());
+            copy.Deserialize(storage_.Text());
             return copy;
         }
 
@@ -432,7 +432,7 @@ namespace prineTia.Framework
                 SendStatusMessage(entry.MessageUid, kvStatusCode.Error, string.Join("; ", storage.ErrorList), kvErrorCode.DataError);
                 return;
             }
-            string text = storage.Serialize();
+            string text = storage.Text();
             m_InFlight = entry;
             m_InFlightStorage = storage;
             m_InFlightSince = DateTime.Now;

@@ -124,8 +124,13 @@ namespace prineTia.Tests
         {
             using (var a = new AstmPart(type_))
             {
-                string msg = "H|\\^&|||IDNOW^1.0\rP|1|PAT13\rO|1|ACC13||^^^FLUAB|R\rR|1|^^^FLUA|NEG||NEG|N||F\rR|2|^^^GLU|98|mg/dL|70-110|N||F\rR|3|^^^CRP|3|mg/L|<5|N||F\rL|1|N\r";
-                Assert.Equal(msg, a.Result(msg).ToString());
+                // fields and records the model does not hold, escapes and a date as the device writes them
+                string msg = "H|\\^&|||IDNOW^1.0\rP|1|PAT13||||||19800101\rO|1|ACC13||^^^FLUAB|R\rR|1|^^^FLUA|NEG||NEG|N|NAT|F|NORM\rM|1|CURVE|1^2^3\r" +
+                    "R|2|^^^GLU|98|mg^SI|70-110|N||F\rR|3|^^^CRP|a&S&b|mg/L|<5|N||F||||20240315101112+0100\rL|1|N\r";
+                string second = "H|\\^&|||IDNOW^1.0\rP|1|PAT14\rO|1|ACC14||^^^FLUAB|R\rR|1|^^^FLUB|POS|||A||F\rL|1|N\r";
+                Astm1381Device.Send(a.Dev, msg + second); // two messages in one transfer
+                Assert.Equal(msg, PacketEncoding.GetString(a.H.WaitFor<xwmResults>().BinaryBlob));
+                Assert.Equal(second, PacketEncoding.GetString(a.H.WaitFor<xwmResults>().BinaryBlob));
             }
         }
     }
@@ -275,12 +280,17 @@ namespace prineTia.Tests
     public class AbaxisAstmTests
     {
         [Fact]
-        public void J021_1_TestCodesAreTrimmed()
+        public void J021_1_TestCodesAreTrimmed_RangesKept()
         {
             using (var a = new AstmPart("AbaxisAstm.AbaxisAstm"))
             {
-                var o = a.Result(H1 + R("P", (2, "1"), (3, "PR21")) + R("O", (2, "1"), (3, "X"), (5, "^^^CHEM")) + R("R", (2, "1"), (3, "^^^GLU mg/dL"), (4, "*98 "), (9, "R")) + L1)
-                    .Header.Patients[0].Orders[0];
+                Astm1381Device.Send(a.Dev, H1 + R("P", (2, "1"), (3, "PR21")) + R("O", (2, "1"), (3, "X"), (5, "^^^CHEM")) + R("R", (2, "1"), (3, "^^^GLU mg/dL"), (4, "*98 "), (6, "70-110"), (9, "R")) +
+                    R("R", (2, "2"), (3, "^^^CRP mg/L"), (4, "3"), (6, "<5")) + L1);
+                var results = a.H.WaitFor<xwmResults>();
+                string text = PacketEncoding.GetString(results.BinaryBlob);
+                Assert.Contains("|70-110|", text);
+                Assert.Contains("|<5|", text);
+                var o = Astm.Of(results).Header.Patients[0].Orders[0];
                 Assert.Equal("PR21", o.f03_SpecimenIds[0]);
                 Assert.Equal(("GLU", "98", "F"), (o.Results[0].f03_TestIds[0].c04_TestCode, o.Results[0].f04_ResulValues[0], o.Results[0].f09_ResultStatus));
             }

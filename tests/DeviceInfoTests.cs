@@ -101,5 +101,17 @@ namespace prineTia.Tests
                 Assert.Equal("dev under test", info.DeviceDesc);
             }
         }
+
+        [Fact]
+        public void AModuleThatCannotBeMadeLeavesTheOthersRunning()
+        {
+            var uid = Guid.NewGuid();
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(Guid.NewGuid(), "bad", "prineTia.Translator.NoSuch.Thing, prineTia.Translator.NoSuch", EngineHarness.FreePort()) +
+                    EngineHarness.Module(uid, "dev", "prineTia.Translator.TosohG8.QuaritoTosohG8, prineTia.Translator.TosohG8", EngineHarness.FreePort(), "param.download_type = QueryBased"));
+                Assert.Equal(uid, h.WaitFor<xwmDeviceInfo>().DevInfo.DeviceUid);
+            }
+        }
     }
 }

@@ -49,6 +49,10 @@ namespace prineTia.Tests
             @"OBX|1|NM|GLU^Glucose^L||105|mg/dL|70-99|H|||F",
             @"NTE|1||fasting \T\ rested");
 
+        /// <summary>An order the tree would write otherwise: a batch header, GT1 before PV1, DG1 before the visit's OBX, LF line ends.</summary>
+        public static readonly string OrmAsSent = ("FHS|^~\\&|EMR\r" + Msg(@"MSH|^~\&|EMR|CLINIC|LIS|LAB|20240105101500||ORM^O01|ORD0002|P|2.3",
+            "PID|1||555^^^EMR||ROE^RICHARD", "GT1|1||ROE^RITA", "PV1|1|O|CLIN", "DG1|1|I10|R05", "OBX|1|ST|AOE||yes", "ORC|NW|ACC200", "OBR|1|ACC200||CBC")).Replace("\r", "\n");
+
         public static readonly string Orm = Msg(
             @"MSH|^~\&|EMR|CLINIC|LIS|LAB|20240105101500||ORM^O01|ORD0001|P|2.3",
             "PID|1||555^^^EMR||ROE^RICHARD||19700202|MALE||WHITE",
@@ -72,9 +76,9 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(Hl7Kit.Module(uid, "out", Type, peer.Port));
-                var order = new xwmOrder { BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.Orm) };
+                var order = new xwmOrder { BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.OrmAsSent) };
                 h.SendFromDataServer(uid, order);
-                Assert.Equal(Hl7Kit.Orm, peer.ReceiveAndAck());
+                Assert.Equal(Hl7Kit.OrmAsSent, peer.ReceiveAndAck());
                 var status = h.WaitFor<xwmStatus>();
                 Assert.Equal(order.MessageUid, status.RefMessageUid);
                 Assert.Equal(kvStatusCode.NORMAL, status.StatusCode);
@@ -156,6 +160,9 @@ namespace prineTia.Tests
 
                 h.SendFromDataServer(uid, new xwmResults { BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.Oru) });
                 Assert.Equal(Hl7Kit.Oru, peer.ReceiveAndAck());
+
+                peer.Send(Hl7Kit.OrmAsSent);
+                Assert.Equal(Hl7Kit.OrmAsSent, Hl7Kit.Text(h.WaitFor<xwmOrder>()));
             }
         }
 
