@@ -146,7 +146,10 @@ namespace prineTia.Tests
             using (var h = new EngineHarness())
             {
                 h.Start(EngineHarness.Module(uid, "coag", "prineTia.Translator.Coagsense.QuaritoCoagsense, prineTia.Translator.Coagsense", dev.Port));
-                dev.Send("<HEL.R01>" + Hdr("101") + "</HEL.R01>");
+                // a first read shorter than the message type
+                dev.Send("<HEL");
+                Thread.Sleep(300);
+                dev.Send(".R01>" + Hdr("101") + "</HEL.R01>");
                 Assert.Contains("<ACK.ack_control_id V = \"101\"/>", dev.TakeText("</ACK.R01>"));
                 dev.Send("<DST.R01>" + Hdr("102") + "</DST.R01>");
                 Assert.Contains("<ACK.ack_control_id V = \"102\"/>", dev.TakeText("</ACK.R01>"));
@@ -177,6 +180,23 @@ namespace prineTia.Tests
                 Assert.Equal("12", qc.f36x_PatientType);
                 Assert.Equal("LOT42", qc.f04_LabId);
                 Assert.Equal("3.1", qc.Orders[0].Results[0].f04_ResulValues[0]);
+                // a control with two observations: an order for each
+                dev.Send("<OBS.R02>" + Hdr("108") + "<SVC><SVC.observation_dttm V=\"2026-12-13T08:50:00\"/><CTC><CTC.name V=\"CTRL\"/><CTC.level_cd V=\"LOW\"/>" +
+                         "<OBS><OBS.observation_id V=\"INR\" DN=\"INR\"/><OBS.value V=\"1.1\" U=\"INR\"/><OBS.qualitative_value V=\"PASS\"/></OBS>" +
+                         "<OBS><OBS.observation_id V=\"PT\" DN=\"PT\"/><OBS.value V=\"12.0\" U=\"sec\"/><OBS.qualitative_value V=\"PASS\"/></OBS></CTC>" +
+                         "<RGT><RGT.lot_number V=\"LOT43\"/></RGT></SVC></OBS.R02>");
+                Assert.Contains("<ACK.ack_control_id V = \"108\"/>", dev.TakeText("</ACK.R01>"));
+                Assert.Equal(new[] { "INR=1.1", "PT=12.0" }, FileImport.ByLabId(Astm.Of(h.WaitFor<xwmResults>()))["LOT43"]);
+
+                // an order from the data server is kept in the module's order queue
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PT79\rO|1|S79||^^^INR\rL|1|N\r") };
+                h.SendFromDataServer(uid, order);
+                string queue = System.IO.Path.Combine(h.Config.DatabaseDir, "coag-queue.db");
+                for (int i = 0; i < 50 && !System.IO.File.Exists(queue); i++)
+                    Thread.Sleep(200);
+                var orders = new DiskBackedSyncList<xAstmQueueEntry>(h.Translator(uid).Log, queue);
+                orders.ReadFromDisk();
+                Assert.Equal(order.MessageUid, Assert.Single(orders.Find(e => true)).MessageUid);
 
                 dev.Send("<EOT.R01>" + Hdr("105") + "</EOT.R01>");
                 Assert.Contains("<END.R01>", dev.TakeText("</END.R01>"));

@@ -116,16 +116,18 @@ namespace prineTia.Tests
                 Sample("S1", 24.1, 30.2);
                 Sample("S2", "Undetermined", 28.0);
                 Sample("S3", 37.5, 29.0);
+                Sample("S4", null, 28.0); // a blank cell is no number
                 string path = FileImport.Drop(h, "abi-in", "run1.xlsx", FileImport.Xlsx(("Results", rows.ToArray())));
 
                 var results = h.WaitFor<xwmResults>();
                 Assert.Equal(uid, results.SourceDeviceUid);
                 var astm = Astm.Of(results);
                 var got = FileImport.ByLabId(astm);
-                Assert.Equal(new[] { "S1", "S2", "S3" }, got.Keys);
+                Assert.Equal(new[] { "S1", "S2", "S3", "S4" }, got.Keys);
                 Assert.Equal(new[] { "VIC=30.2", "FAM=24.1", "INTERP=DETECTED" }, got["S1"]);
                 Assert.Equal(new[] { "VIC=28", "FAM=Undetermined", "INTERP=NOT DETECTED" }, got["S2"]);
                 Assert.Equal(new[] { "VIC=29", "FAM=37.5", "INTERP=Invalid-Retest" }, got["S3"]);
+                Assert.Equal(new[] { "VIC=28", "FAM=", "INTERP=Invalid-Retest" }, got["S4"]);
                 Assert.Equal("COVID", astm.Header.Patients[0].Orders[0].f05_TestIds[0].c04_TestCode);
                 Assert.Equal("S1", astm.Header.Patients[0].Orders[0].f03_SpecimenIds[0]);
                 Assert.False(File.Exists(path)); // taken from the folder once handed on

@@ -41,8 +41,8 @@ namespace prineTia.Translator.Coagsense
 		void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
 		{
 			MessageUid = pb_.ReadGuid();
-			int ContainerXwmType1 = pb_.ReadInt32();
-			Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
+			ContainerXwmType = pb_.ReadStringWithLen();
+			Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
 		}
 	}
 }

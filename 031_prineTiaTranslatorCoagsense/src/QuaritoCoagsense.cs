@@ -183,13 +183,13 @@ namespace prineTia.Translator.Coagsense
 
 		public xAstmStorage HandleQcSVC(xAstmStorage storage, JToken svc) {
 			string LotNo = string.Empty;
-			int resultSeq = 1;
 			int orderSeq = 1;
 
 			JToken jCtc = svc["CTC"];
 			JToken jRgt = svc["RGT"];
 
-			JToken jOBs = jCtc["OBS"];
+			// OBS is an array when the control has several observations: one order for each
+			JArray jOBsList = jCtc["OBS"] as JArray ?? new JArray(jCtc["OBS"]);
 			
 			xAstmPatient astmPatient = new xAstmPatient(storage);
 			JToken jLevel = jCtc["CTC.level_cd"]["@V"];
@@ -216,32 +216,36 @@ namespace prineTia.Translator.Coagsense
 			// 여기선 SampleProcessingOrder 할당 안해도 됨.
 			// 다른 Qc Level에서 다른 Result 결과가 왔을 때 new QC(Astm Iselab에서 신규 Scan) 하려면, 1만 되면 됨
 
-			xAstmOrder astmOrder = new xAstmOrder(storage);
-			astmOrder.f02_SequenceNr = orderSeq++; // SampleProcessingOrder
+			foreach (JToken jOBs in jOBsList)
+			{
+				int resultSeq = 1;
+				xAstmOrder astmOrder = new xAstmOrder(storage);
+				astmOrder.f02_SequenceNr = orderSeq++; // SampleProcessingOrder
 			
-			string time = DateTime.Now.ToString("MMddhhmmss") + LotNo.Trunicate(10);
-			astmOrder.f03_SpecimenIds.Add(time); // ScanResult
+				string time = DateTime.Now.ToString("MMddhhmmss") + LotNo.Trunicate(10);
+				astmOrder.f03_SpecimenIds.Add(time); // ScanResult
 
-			xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
-			xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
-			{
-				c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
-			};
-			astmOrder.f05_TestIds.Add(astmTestInfo);
-			astmPatient.Orders.Add(astmOrder);
+				xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
+				xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
+				{
+					c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
+				};
+				astmOrder.f05_TestIds.Add(astmTestInfo);
+				astmPatient.Orders.Add(astmOrder);
 
-			xAstmResult astmResult = new xAstmResult(storage);
-			astmResult.f02_SequenceNr = resultSeq++;
-			astmResult.f03_TestIds.Add(new xAstmTestInfo(storage)
-			{
-				c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
-			});
-			astmResult.f04_ResulValues.Add(((JToken)jOBs["OBS.value"]["@V"]).ToString());
-			astmResult.f05_Units = ((JToken)jOBs["OBS.value"]["@U"]).ToString();
-			astmResult.f07_ResultAbnormal.Add(((JToken)jOBs["OBS.qualitative_value"]["@V"]).ToString());
-			astmResult.f09_ResultStatus = "F"; // "F" or "X"
-			astmResult.f13_CompletedTimestamp = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
-			astmOrder.Results.Add(astmResult);
+				xAstmResult astmResult = new xAstmResult(storage);
+				astmResult.f02_SequenceNr = resultSeq++;
+				astmResult.f03_TestIds.Add(new xAstmTestInfo(storage)
+				{
+					c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
+				});
+				astmResult.f04_ResulValues.Add(((JToken)jOBs["OBS.value"]["@V"]).ToString());
+				astmResult.f05_Units = ((JToken)jOBs["OBS.value"]["@U"]).ToString();
+				astmResult.f07_ResultAbnormal.Add(((JToken)jOBs["OBS.qualitative_value"]["@V"]).ToString());
+				astmResult.f09_ResultStatus = "F"; // "F" or "X"
+				astmResult.f13_CompletedTimestamp = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+				astmOrder.Results.Add(astmResult);
+			}
 			return storage;
 		}
 
@@ -324,7 +328,8 @@ namespace prineTia.Translator.Coagsense
 						}
 						MessageState = eMessageState.Receiving;
 
-						if (m_poct.GetPatternPosition(0, m_Terminator) == -1) return;
+						// A first read shorter than the message type waits for the rest.
+						if (m_Terminator.Length == 0 || m_poct.GetPatternPosition(0, m_Terminator) == -1) return;
 
 						DataState = eDataState.Complete;
 					}
@@ -339,8 +344,13 @@ namespace prineTia.Translator.Coagsense
 					break;
 				case eMessageState.Receiving:
 					m_poct.Write(xm_.Data.GetRangeCopy(0, xm_.Data.Length), xm_.Data.Length);
+					if (m_Terminator.Length == 0 && m_poct.Length >= 9)
+					{
+						m_messageType = m_poct.GetRangeCopyAsString(0, 9);
+						m_Terminator = m_messageType.Insert(1, "/");
+					}
 
-					if (m_poct.GetPatternPosition(0, m_Terminator) == -1) return;
+					if (m_Terminator.Length == 0 || m_poct.GetPatternPosition(0, m_Terminator) == -1) return;
 
 					DataState = eDataState.Complete;
 					break;
@@ -585,12 +595,14 @@ namespace prineTia.Translator.Coagsense
 
 		public QuaritoCoagsense(xModule module_, xParamDictionary params_, IPluginActivator activator_) : base(module_, params_, activator_)
 		{
+			m_RoutedMsgBuffer = new DiskBackedSyncList<xAstmQueueEntry>(m_log, Path.Combine(ConfigDb.Instance.DatabaseDir, ModuleName + "-queue.db"));
 			m_ResultQueue = new DiskBackedSyncList<xAstmQueueEntry>(m_log, Path.Combine(ConfigDb.Instance.DatabaseDir, ModuleName + "-Rqueue.db"));
 		}
 
 		protected override void InitializeTranslator()
 		{
 			SetToIdle();
+			m_RoutedMsgBuffer.ReadFromDisk();
 			m_ResultQueue.ReadFromDisk();
 
 			m_ThreadProcessResult = ThreadProcImpl.CreateThread(ProcessResult);

@@ -85,10 +85,9 @@ namespace prineTia.Translator.ABI7500
         string fam = entry.FamValue;
         string vic = entry.VicValue;
 
-        // decimal.TryParse sets the out value to 0 on failure, so a non-numeric cell is compared
-        // as 0, not -1.
-        decimal.TryParse(fam, out famval);
-        decimal.TryParse(vic, out vicval);
+        // A cell that is not a number (blank, or text other than Undetermined) cannot be judged,
+        // so the sample is reported invalid below.
+        bool parsed = decimal.TryParse(fam, out famval) && decimal.TryParse(vic, out vicval);
 
         xAstmPatient patient = new xAstmPatient(ret);
         // Patient sequence runs across the whole file; each patient gets a single order numbered
@@ -126,13 +125,13 @@ namespace prineTia.Translator.ABI7500
         result.f02_SequenceNr = 3;
         result.f03_TestIds.Add(new xAstmTestInfo(ret) { c04_TestCode = "INTERP", c02_TestName = "INTERPRETATION" });
 
-        // Order of tests matters: UNDETERMINED in either dye gives NOT DETECTED; otherwise VIC at
-        // or above 35, or FAM at or above 37, gives invalid; both below gives DETECTED. Example:
-        // FAM 24.1 and VIC 30.2 give DETECTED, while FAM 37.0 gives Invalid-Retest. Labels can be
-        // overridden by parameters.
+        // Order of tests matters: UNDETERMINED in either dye gives NOT DETECTED; otherwise a value
+        // that is no number, VIC at or above 35, or FAM at or above 37, gives invalid; both below
+        // gives DETECTED. Example: FAM 24.1 and VIC 30.2 give DETECTED, while FAM 37.0 gives
+        // Invalid-Retest. Labels can be overridden by parameters.
         if( entry.FamValue.ToUpper() == "UNDETERMINED" || entry.VicValue.ToUpper() == "UNDETERMINED" )
         result.f04_ResulValues.Add(m_params.ParamString("neg_value", "NOT DETECTED"));
-        else if(                       vicval >= 35      ||                       famval >= 37) 
+        else if( !parsed            || vicval >= 35      ||                       famval >= 37) 
         result.f04_ResulValues.Add(m_params.ParamString("invalid_value", "Invalid-Retest"));
         else if(                       vicval < 35       &&                       famval < 37 )
             result.f04_ResulValues.Add(m_params.ParamString("pos_value", "DETECTED"));

@@ -59,8 +59,8 @@ namespace prineTia.Translator.ABI7500
     void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
     {
       MessageUid = pb_.ReadGuid();
-      int len = pb_.ReadInt32();
-      Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
+      ContainerXwmType = pb_.ReadStringWithLen();
+      Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
     }
     #endregion
   }

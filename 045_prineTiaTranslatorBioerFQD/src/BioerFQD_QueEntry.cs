@@ -37,8 +37,8 @@ namespace prineTia.Translator.BioerFQD
         void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
         {
             MessageUid = pb_.ReadGuid();
-            Int32 ctLen = pb_.ReadInt32();
-            Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
+            ContainerXwmType = pb_.ReadStringWithLen();
+            Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
         }
     }
 }

@@ -38,9 +38,8 @@ namespace prineTia.Translator.IntelliQube
         void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
         {
             MessageUid = pb_.ReadGuid();
-            int containerXwmType;
-            containerXwmType = pb_.ReadInt32();
-            Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
+            ContainerXwmType = pb_.ReadStringWithLen();
+            Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
         }
     }
 }

@@ -46,8 +46,8 @@ namespace prineTia.Translator.PgxResults
         void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
         {
             MessageUid = pb_.ReadGuid();
-            int phase = pb_.ReadInt32();
-            Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
+            ContainerXwmType = pb_.ReadStringWithLen();
+            Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
         }
 
         #endregion

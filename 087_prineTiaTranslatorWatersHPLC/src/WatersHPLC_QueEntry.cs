@@ -54,10 +54,8 @@ namespace prineTia.Translator.WatersHPLC
 		void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
 		{
 			MessageUid = pb_.ReadGuid();
-			// Skips the length prefix of the type string, so ContainerXwmType is not restored, and
-			// Storage must already exist before this runs.
-			pb_.ReadInt32();
-			Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
+			ContainerXwmType = pb_.ReadStringWithLen();
+			Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
 		}
 		#endregion IDiskBackedQueueItem implementing ------------------------------------------------
 	}
