@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using prineTia.Framework;
@@ -101,6 +102,66 @@ namespace prineTia.Tests
                 // the order is gone: the same request, in the read of the ACK, now gets SE
                 au.Send("\u0006" + Frame("R 000101 0042SPEC0002"));
                 Assert.Equal("\u0006" + Frame("SE"), au.TakeText(Frame("SE"), 10));
+            }
+        }
+
+        [Fact]
+        public void J044_1_UnreadableFramesHoldUpNothing()
+        {
+            using (var au = new DevicePlayer())
+            using (var h = Start(au))
+            {
+                // a result and a request too short to read are ACKed and dropped
+                au.Send(Frame("D 000101"));
+                Assert.Equal("\u0006", au.TakeText("\u0006", 10));
+                au.Send(Frame("R 0001"));
+                Assert.Equal("\u0006", au.TakeText("\u0006", 10));
+                au.Send(Frame("R 000101 0042NOSUCH"));
+                Assert.Equal("\u0006" + Frame("SE"), au.TakeText(Frame("SE"), 10));
+                au.Send("\u0006" + Frame(Head("D ", ' ', "SPEC0003") + new string(' ', 131) + Test("030", "3", "  ")));
+                Assert.Equal("SPEC0003", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].f03_SpecimenIds[0]);
+            }
+        }
+
+        [Fact]
+        public void J044_1_2_ValuesAndDatesAreTheSameUnderACommaCulture()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var au = new DevicePlayer())
+                using (var h = Start(au))
+                {
+                    au.Send(Frame(Head("D ", ' ', "SPEC0004") + new string(' ', 131) + Test("020", "001.50", "  ")));
+                    Assert.Equal("1.5", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].Results[0].f04_ResulValues[0]);
+                    h.SendFromDataServer(AuUid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT7|||||19800102\rO|1|SPEC0004||^^^001\rL|1|N\r") });
+                    Thread.Sleep(1000);
+                    au.Send(Frame("R 000101 0042SPEC0004"));
+                    Assert.Contains("01/02/1980", au.TakeText("\u0003", 10));
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void J044_2_LongPracticeIdIsCutAndALongTestCodeReported()
+        {
+            using (var au = new DevicePlayer())
+            using (var h = Start(au))
+            {
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PRACTICE-ID-OF-24-CHARS|||Doe^Jane^Q||19800102|F\rO|1|SPEC0005||^^^001\\^^^0021\rL|1|N\r") };
+                h.SendFromDataServer(AuUid, order);
+                Thread.Sleep(1000);
+                au.Send(Frame("R 000101 0042SPEC0005"));
+                string expected = "S 000101 0042SPEC0005" + "    E" + "F" + "     " + "PRACTICE-ID-OF-24-CH" + "Doe,Jane Q".PadRight(20) + "01/02/1980".PadRight(20) + new string(' ', 60) + "001";
+                Assert.Equal("\u0006" + Frame(expected), au.TakeText(Frame(expected), 10));
+                var status = h.WaitFor<xwmStatus>();
+                Assert.Equal(kvStatusCode.WARNING, status.StatusCode);
+                Assert.Equal("Invalid Test Code for AU400e/640: 0021", status.Message);
             }
         }
 

@@ -215,8 +215,12 @@ namespace prineTia.Translator.AU400e
                                             // The order is reported complete and removed as soon
                                             // as the reply is written, before the analyzer ACKs
                                             // it. A later NAK resends from m_pb_last, but the
-                                            // queue entry is already gone.
-                                            SendStatusMessage(item.MessageUid, kvStatusCode.COMPLETE_NOERROR, "Download Complete");
+                                            // queue entry is already gone. Tests left out of the
+                                            // frame are named in a warning instead.
+                                            if (Norder.errorlist.Count > 0)
+                                                SendStatusMessage(item.MessageUid, kvStatusCode.WARNING, string.Join(Environment.NewLine, Norder.errorlist));
+                                            else
+                                                SendStatusMessage(item.MessageUid, kvStatusCode.COMPLETE_NOERROR, "Download Complete");
                                             m_RoutedMsgBuffer.Remove(item);
                                             m_pb.Clear();
                                             return;
@@ -250,7 +254,9 @@ namespace prineTia.Translator.AU400e
                             // Test codes are "test_digits" characters wide (default 3). That width
                             // also sets the per-test stride used when parsing results.
                             xwmResults auResult = Nresult.auMakeResult(m_pb, this, m_params.ParamInt("test_digits", "3"), m_params, m_log);
-                            PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, auResult));
+                            // A frame that could not be read gives no result to post.
+                            if (auResult != null)
+                                PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, auResult));
                             m_pb.Clear();
                             break;
 
@@ -258,7 +264,8 @@ namespace prineTia.Translator.AU400e
                             // QC Curve Result Received
                             auResults Nqc = new auResults();
                             xwmResults auqc = Nqc.auMakeResult(m_pb, this, m_params.ParamInt("test_digits", "3"), m_params, m_log);
-                            PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, auqc));
+                            if (auqc != null)
+                                PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, auqc));
                             m_pb.Clear();
                             break;
 
@@ -273,8 +280,9 @@ namespace prineTia.Translator.AU400e
             catch (Exception ex)
             {
                 // Errors are logged and swallowed so that one bad frame does not stop reception.
-                // The partial buffer stays in m_pb.
+                // The frame that failed is dropped, so it is not handled again with the next data.
                 m_log.Error(ex.StackTrace);
+                m_pb.Clear();
             }
             finally
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using prineTia.Framework;
 
@@ -38,14 +39,14 @@ namespace prineTia.Translator.AU400e
             else pbAnalyzerMessage.WriteString(patient.f09_Sex); // sex is one char
             pbAnalyzerMessage.WriteString("   "); // 3 byte comments - routine comment will not be left-padded
             pbAnalyzerMessage.WriteString("  "); // 2 bytes urine percipitate as kind of comment
-            pbAnalyzerMessage.WriteString(patient.f03_PracticeId.PadRight(20,' '));
+            pbAnalyzerMessage.WriteString(patient.f03_PracticeId.PadRight(20,' ').Substring(0, 20));
             // Write the patient name
             string next = patient.f06_Patient.c01_LastName + "," + patient.f06_Patient.c02_FirstName + " " + patient.f06_Patient.c03_Initial;
             // Name is "Last,First Initial", padded or cut to exactly 20 characters so that later
             // fields stay at fixed offsets.
             if (next.Length < 20) pbAnalyzerMessage.WriteString(next.PadRight(20, ' '));
             else pbAnalyzerMessage.WriteString(next.Substring(0, 20));
-            pbAnalyzerMessage.WriteString(patient.f08_DOB.ToString("MM/dd/yyyy").PadRight(20, ' '));// birthday will beval align left, align in bracket
+            pbAnalyzerMessage.WriteString(patient.f08_DOB.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture).PadRight(20, ' '));// birthday will beval align left, align in bracket
             pbAnalyzerMessage.WriteString(" ".PadRight(20, ' '));
             pbAnalyzerMessage.WriteString(" ".PadRight(20, ' '));
             pbAnalyzerMessage.WriteString(" ".PadRight(20, ' '));
@@ -60,10 +61,10 @@ namespace prineTia.Translator.AU400e
                     testCode = testCode.Replace("U", "");
                     m_log.Debug2("Modified Test Code: " + testCode);
                 }
-                // Codes longer than 3 characters are left out of the frame. The error goes to a
-                // list on a separate auOrder instance, so it is not returned to the caller.
+                // Codes longer than 3 characters are left out of the frame. The error goes to this
+                // instance's list, which the caller reports with the download.
                 if (testCode.Length > 3)
-                    auMsg.errorlist.Add("Invalid Test Code for AU400e/640: " + test_id.c04_TestCode);
+                    errorlist.Add("Invalid Test Code for AU400e/640: " + test_id.c04_TestCode);
                 else
                     pbAnalyzerMessage.WriteString(testCode);
             }

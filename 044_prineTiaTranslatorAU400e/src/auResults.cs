@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using prineTia.Framework;
 
@@ -13,8 +14,8 @@ namespace prineTia.Translator.AU400e
         private xParamDictionary parms;
 
         /// <summary>
-        /// Returns null for an unhandled command or a parsing exception. The caller still wraps and
-        /// posts the result.
+        /// Returns null for an unhandled command or a parsing exception. The caller then posts
+        /// nothing.
         /// </summary>
         public xwmResults auMakeResult(PacketBuffer pb_, QuaritoAU400e au_, int testDigits, xParamDictionary params_, ILogger m_log)
         {
@@ -163,9 +164,9 @@ namespace prineTia.Translator.AU400e
                 double r = 0.00;
                 // Numeric results are normalized, for example "  001.50 " becomes "1.5".
                 // Non-numeric text is kept as it is.
-                if (Double.TryParse(testResult, out r))
+                if (Double.TryParse(testResult, NumberStyles.Float, CultureInfo.InvariantCulture, out r))
                 {
-                    testResult = r.ToString();
+                    testResult = r.ToString(CultureInfo.InvariantCulture);
                 }
 
                 result.f04_ResulValues.Add(testResult);
@@ -221,9 +222,9 @@ namespace prineTia.Translator.AU400e
                 result.f02_SequenceNr = resultSequenceNr;
                 result.f03_TestIds.Add(new xAstmTestInfo(storage) { c04_TestCode = test_ID });
                 double r = 0.00;
-                if (Double.TryParse(testResult, out r))
+                if (Double.TryParse(testResult, NumberStyles.Float, CultureInfo.InvariantCulture, out r))
                 {
-                    testResult = r.ToString();
+                    testResult = r.ToString(CultureInfo.InvariantCulture);
                 }
                 result.f04_ResulValues.Add(testResult);
                 switch (msg_eq)
