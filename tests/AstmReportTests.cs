@@ -72,6 +72,27 @@ namespace prineTia.Tests
                 Assert.Equal("T16", qc.Orders[0].Results[0].f03_TestIds[0].c04_TestCode);
             }
         }
+
+        [Fact]
+        public void J005_1_ValuesAreTheSameUnderACommaCulture()
+        {
+            var culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var dev = new DevicePlayer())
+                using (var h = new EngineHarness())
+                {
+                    h.Start(EngineHarness.Module(Guid.NewGuid(), "eden", "prineTia.Translator.EdenHXX.QuaritoEdenHXX, prineTia.Translator.EdenHXX", dev.Port));
+                    dev.Send(Message("Normal", i => i >= 20 ? Result(i) : null));
+                    Assert.Equal("20.5", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].Results[0].f04_ResulValues[0]);
+                }
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+        }
     }
 
     /// <summary>036 Streck ESR: a printout, sent bottom line first and reversed, ended by a "*" line.</summary>

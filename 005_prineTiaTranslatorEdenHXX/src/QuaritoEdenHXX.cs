@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 using prineTia.Framework;
@@ -347,11 +348,11 @@ namespace prineTia.Translator.EdenHXX
 
                 double valueAsNumeric = 0;
 
-                // Values that parse as numbers are reformatted with the current culture's default
-                // formatting; anything else is stored as received.
-                if(double.TryParse(valueAsString, out valueAsNumeric))
+                // Values that parse as numbers are reformatted in the invariant culture, whatever
+                // the host's; anything else is stored as received.
+                if(double.TryParse(valueAsString, NumberStyles.Float, CultureInfo.InvariantCulture, out valueAsNumeric))
                 {
-                    result.f04_ResulValues.Add(valueAsNumeric.ToString());
+                    result.f04_ResulValues.Add(valueAsNumeric.ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
