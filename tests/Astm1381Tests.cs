@@ -26,6 +26,11 @@ namespace prineTia.Tests
 
                 Astm1381Device.Send(dev, "H|\\^&|||Sofia\rP|1|QC7\rO|1|X||FluA^FluA|||||||||||Q\rR|1|FluA|Positive\rL|1|N\r");
                 Assert.Equal("11", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].f36x_PatientType);
+
+                // a patient of another specimen type and an order without results are left out, the rest goes on
+                Astm1381Device.Send(dev, "H|\\^&|||Sofia\rP|1|CAL1\rO|1|X||FluA^FluA|||||||||||C\rR|1|FluA|Positive\r" +
+                    "P|2|ACC200\rO|1|X||FluB^FluB|||||||||||P\rP|3|ACC300\rO|1|X||FluA^FluA|||||||||||P\rR|1|FluA|Negative\rL|1|N\r");
+                Assert.Equal("ACC300", Assert.Single(Astm.Of(h.WaitFor<xwmResults>()).Header.Patients).f03_PracticeId);
             }
         }
     }

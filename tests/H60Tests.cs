@@ -50,8 +50,8 @@ namespace prineTia.Tests
             int port = EngineHarness.FreePort();
             using (var h = Start(port))
             {
-                Assert.Equal("ReceiveDSxxCmdRequest: 1, 60, 'AA'", Call(port, 1));
-                Assert.Equal("ReceiveDSxxCmdRequest: 301, 60, 'Query Response Message'", Call(port, 301, "SPEC60"));
+                Assert.Equal("AA", Call(port, 1));
+                Assert.Equal("Query Response Message", Call(port, 301, "SPEC60"));
             }
         }
 
@@ -67,11 +67,11 @@ namespace prineTia.Tests
                     "OBR|1||||R|20240105090000|20240105091500|||||||||||||SPEC60",
                     "OBX|1|NM|6690-2^WBC|WBC|7.5|10*3/uL|4.0-10.0|N|||F",
                     "OBX|2|NM|789-8^RBC|RBC|4.80|10*6/uL|3.8-5.8|N|||F",
-                    "PID|2||PAT62||Roe^Rick||19700203|M",
+                    "PID|2||PAT61||Poe^Ann||19700204|F",
+                    "PID|3||PAT62||Roe^Rick||19700203|M",
                     "OBR|1||||S|20240105092000|20240105093000|||||||||||||SPEC62",
                     "OBX|1|NM|718-7^HGB|HGB|13.9|g/dL|12-16|N|||F"));
-                Assert.StartsWith("ReceiveDSxxCmdRequest: 300, 60, 'MSH|", answer);
-                var ack = Hl7Kit.Parse(answer.Substring(answer.IndexOf('\'') + 1).TrimEnd('\''));
+                var ack = Hl7Kit.Parse(answer);
                 Assert.Equal("ACK", ack.Header.f09_MessageType);
                 Assert.Equal("AA", ack.Header.MSA_Segment.f01_AcknowledgementCode);
                 Assert.Equal("MSG0001", ack.Header.MSA_Segment.f02_MessageControlId);
@@ -116,11 +116,11 @@ namespace prineTia.Tests
                 Assert.Contains("O|1|SPEC61||^^^WBC|R", PacketEncoding.GetString(File.ReadAllBytes(queue)));
 
                 // the shaped order as ASTM text (XML reads its CRs as LFs)
-                Assert.Equal("ReceiveDSxxCmdRequest: 301, 60, 'H|\\^&|||LIS\nP|1|PAT61\nO|1|SPEC61||^^^CBC\nL|1|N\n'", Call(port, 301, "SPEC61"));
+                Assert.Equal("H|\\^&|||LIS\nP|1|PAT61\nO|1|SPEC61||^^^CBC\nL|1|N\n", Call(port, 301, "SPEC61"));
                 var status = h.WaitFor<xwmStatus>();
                 Assert.Equal(order.MessageUid, status.RefMessageUid);
                 Assert.Equal(kvStatusCode.COMPLETE, status.StatusCode);
-                Assert.Equal("ReceiveDSxxCmdRequest: 301, 60, 'Query Response Message'", Call(port, 301, "SPEC61"));
+                Assert.Equal("Query Response Message", Call(port, 301, "SPEC61"));
             }
         }
 

@@ -273,11 +273,12 @@ namespace prineTia.Tests
         }
 
         [Fact]
-        public void J048_1_MessageWithoutVisit_GetsOne_MapsOffByDefault()
+        public void J048_1_MessageWithoutVisit_GetsOne_MapsOnByDefault_DateFormatFromParam()
         {
-            var t = Inbound(Type, M.Orm("PID|1||555||ROE^RICHARD||19700202|M||WHITE", "ORC|NW|ACC48|FIL48"));
+            var t = Inbound(Type, M.Orm("PID|1||555||ROE^RICHARD||19700202|M||WHITE", "ORC|NW|ACC48|FIL48"), "param.date_format = yyyyMMdd\n");
             Assert.Equal("CLINIC", t.Pid.PV1.GetField(3));
-            Assert.Equal("WHITE", t.Pid.GetField(10));
+            Assert.Equal("CA", t.Pid.GetField(10));
+            Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), t.Ack.GetField(7));
         }
 
         [Fact]
@@ -606,6 +607,13 @@ namespace prineTia.Tests
             Assert.Equal("F", orc.OBR[1].f25_ResultStatus);
             Assert.DoesNotContain("ZEF", t.Out);
             Assert.DoesNotContain("ZPS", t.Out);
+        }
+
+        [Fact]
+        public void J078_1_RequestWithoutResults_ReportedAsErrorNotSent()
+        {
+            var t = Outbound(Type, M.Msg(M.Msh, M.Pid, M.Pv1, "ORC|RE|ACC78|FIL78", "OBR|1|ACC78|FIL78|NA^Sodium^L", M.Obr, M.Obx), sent_: false);
+            Assert.Equal(kvStatusCode.Error, t.Status.StatusCode);
         }
     }
 

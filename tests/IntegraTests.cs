@@ -38,11 +38,11 @@ namespace prineTia.Tests
             return seq;
         }
 
-        private static EngineHarness Start(DevicePlayer dev_, int resultPoll_, int tubePoll_, bool checksum_ = false)
+        private static EngineHarness Start(DevicePlayer dev_, int resultPoll_, int tubePoll_, bool checksum_ = false, string more_ = "")
         {
             var h = new EngineHarness();
             h.Start(EngineHarness.Module(IntUid, "integra", Type, dev_.Port, "param.download_type = QueryBased",
-                "param.result_timeout = " + resultPoll_, "param.request_timeout = " + tubePoll_, "param.validate_checksum = " + checksum_));
+                "param.result_timeout = " + resultPoll_, "param.request_timeout = " + tubePoll_, "param.validate_checksum = " + checksum_, more_));
             return h;
         }
 
@@ -54,8 +54,8 @@ namespace prineTia.Tests
             {
                 // result requests always carry a checksum
                 string seq = NextBlock(dev, "09", true, "10 01");
-                // a line of an unknown code is passed over
-                dev.Send(Block("04", "1", true,
+                // a line of an unknown code is passed over; the type selector line is read to its end
+                dev.Send(Block("04", "1", true, "10 01",
                     "53 " + "SPEC1".PadRight(15) + " 06/15/2026 SRM",
                     "77 NEW LINE",
                     "55   7",
@@ -89,14 +89,15 @@ namespace prineTia.Tests
         public void J006_2_TubesArePolledAndTheirOrdersDownloaded()
         {
             using (var dev = new DevicePlayer())
-            using (var h = Start(dev, 3600, 1, checksum_: true))
+            using (var h = Start(dev, 3600, 1, checksum_: true, more_: "param.sampletype_enabled = true"))
             {
-                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT2\rO|1|SPEC2||^^^7\\^^^12\rL|1|N\r") };
+                var order = new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1|PAT2\rO|1|SPEC2||^^^7\\^^^12|R||||||||||SRM\rL|1|N\r") };
                 h.SendFromDataServer(IntUid, order);
 
                 NextBlock(dev, "60", true, "40 1");
                 dev.Send(Block("62", "1", true, "42   1  1 S " + "OTHER".PadRight(15) + " SRM", "42   1  2 S " + "SPEC2".PadRight(15) + " SRM"));
-                NextBlock(dev, "10", true, "53_" + "SPEC2".PadRight(15) + "_00/00/00", "54_000_00_A", "55   7", "55  12");
+                // the date takes its 10 characters, so the sample type stands where the analyser reads it
+                NextBlock(dev, "10", true, "53 " + "SPEC2".PadRight(15) + " 00/00/00   SRM", "54_000_00_A", "55   7", "55  12");
                 dev.Send(Block("19", "0", true, "96 00"));
 
                 var status = h.WaitFor<xwmStatus>();

@@ -217,5 +217,32 @@ namespace prineTia.Tests
                 Assert.Equal("1", charge.Units);
             }
         }
+
+        [Fact]
+        public void J041_1_ConfiguredDefaultDiagnosisCharged_J041_2_TransportErrorFailsOnlyItsResult()
+        {
+            var uid = Guid.NewGuid();
+            int port = EngineHarness.FreePort();
+            var billing = new BillingService(port, new[] { "DR1=Greg House" });
+            using (var h = new EngineHarness())
+            {
+                h.Start(Hl7OutKit.Module(uid, "billing", "prineTia.Translator.SolmeNex.QuaritoSolmeNex, prineTia.Translator.SolmeNex", Hl7OutKit.Rest,
+                    $"param.base_url = http://127.0.0.1:{port}/login/\nparam.res1_endpoint = xmlrpc/processrequest.aspx\nparam.default_dg1 = Z00.00\n" +
+                    "param.auth_username = lab1\nparam.auth_password = secret\nparam.auth_office_code = 991\nparam.auth_app_name = prineTia"));
+                xwmResults Result(string chart_) => new xwmResults { BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.Msg(
+                    @"MSH|^~\&|LIS|LAB|BILL|CLINIC|20240105153000||ORU^R01|MSG" + chart_ + "|P|2.4", "PID|1||" + chart_ + "||DOE^JANE||19800101|F",
+                    "ORC|RE|ACC9||||||||||DR1^HOUSE^GREG", "OBR|1|ACC9|ACC9|CBC^Blood count^L")) };
+                h.SendFromDataServer(uid, Result("CH1"));
+                Assert.Equal(kvStatusCode.CompletedSuccess, h.WaitFor<xwmStatus>(120).StatusCode);
+                Assert.StartsWith("diag", Assert.Single(Assert.Single(billing.Visits).Charges).DiagCodes);
+
+                // the service stops answering: each result fails on its own, the next is still tried
+                billing.Dispose();
+                h.SendFromDataServer(uid, Result("CH2"));
+                h.SendFromDataServer(uid, Result("CH3"));
+                Assert.Equal(kvStatusCode.CompletedUnsuccessful, h.WaitFor<xwmStatus>(30).StatusCode);
+                Assert.Equal(kvStatusCode.CompletedUnsuccessful, h.WaitFor<xwmStatus>(30).StatusCode);
+            }
+        }
     }
 }

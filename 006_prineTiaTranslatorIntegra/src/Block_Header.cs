@@ -243,8 +243,8 @@ namespace prineTia.Translator.Integra {
         #region Class Method
 
         /// <summary>
-        /// The date is always created as "00/00/00", which is eight characters. The reader takes
-        /// Orderdatelen (10) characters for it.
+        /// The date is always created as "00/00/00", which is eight characters; it is written
+        /// padded to Orderdatelen (10), the width the reader takes for it.
         /// </summary>
         public static Order_ID Create(bool fsampletype_ = true, string orderNumber_ = "", string sampleType_ = "") {
             return new Order_ID {
@@ -270,7 +270,7 @@ namespace prineTia.Translator.Integra {
                 f = string.Join(" ",
                               Fields.ParamString(LineCode),
                               Fields.ParamString(OrderNumber).PadRight(Ordernumberlen),
-                              Fields.ParamString(OrderDate),
+                              Fields.ParamString(OrderDate).PadRight(Orderdatelen),
                               Fields.ParamString(SampleType).PadRight(Sampletypelen)
                           );
             }
@@ -438,8 +438,7 @@ namespace prineTia.Translator.Integra {
         protected override bool DeserializeDerived(string lineCode_, PacketBuffer pb_) {
             SetLineCode(pb_, lineCode_);
 
-            // Unlike the other readers, this final field is not read with the last-field flag.
-            ReadField(pb_, "ResultSelector", Typeelectorlen);
+            ReadField(pb_, "ResultSelector", Typeelectorlen, true);
 
             return true;
         }

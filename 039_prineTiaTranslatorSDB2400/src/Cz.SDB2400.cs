@@ -119,6 +119,12 @@ namespace prineTia.Translator.SDB2400
             {
                 foreach (var patient in storage_.Header.Patients)
                 {
+                    // A patient without an order has no results to forward.
+                    if (patient.OBR.Count == 0)
+                    {
+                        continue;
+                    }
+
                     // The ASTM output reuses the incoming field, component, repeat and escape
                     // delimiters.
                     var astmo = new xAstmStorage
@@ -224,8 +230,8 @@ namespace prineTia.Translator.SDB2400
                     rvs.Add(pb);
                 }
 
-                // Returns one ASTM packet per patient. An empty patient list gives an empty list,
-                // so nothing is posted.
+                // Returns one ASTM packet per patient with an order. An empty patient list gives an
+                // empty list, so nothing is posted.
                 return rvs;
             }
             catch (Exception e)

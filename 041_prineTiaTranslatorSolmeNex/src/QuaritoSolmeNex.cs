@@ -387,8 +387,9 @@ namespace prineTia.Translator.SolmeNex
 
                     if (procedureresult == null)
                     {
-                        m_DataState = eDataState.None;
-                        m_DialogState = eDialogState.None;
+                        // A code the service does not know has no list: nothing is added, and the
+                        // lookups go on with the next code.
+                        m_DialogState = eDialogState.LookUpProcedure;
                         return;
                     }
                     foreach (XElement el in procedureresult)
@@ -423,8 +424,9 @@ namespace prineTia.Translator.SolmeNex
 
                     if (lookupDiagresult == null)
                     {
-                        m_DataState = eDataState.None;
-                        m_DialogState = eDialogState.None;
+                        // A code the service does not know has no list: nothing is added, and the
+                        // lookups go on with the next code.
+                        m_DialogState = eDialogState.LookUpDiagCodes;
                         return;
                     }
                     foreach (XElement el in lookupDiagresult)
@@ -461,31 +463,32 @@ namespace prineTia.Translator.SolmeNex
         private void HandleMessage(xmTransportError xm_)
         {
             m_log.Error("Rest Transport Error" + xm_.Message);
-            LinkState = eLinkState.Fault;
-            if (m_DataState == eDataState.WaitResultsAck)
+            if (vmHL7Log.Value != null)
             {
-                // Only a send that is waiting on an API reply is reported as failed. Transport
-                // errors during login or lookups only mark the link as faulted.
-                onMessageComplete(false, "Message Transport Error:\n" + xm_.Message);
-                m_DataState = eDataState.None;
+                // A result waiting on an API reply, a call or a lookup, is reported as failed and
+                // both state machines are reset, so the next result starts on the same session.
+                // Transport errors during login mark the link as faulted.
+                Fail("Message Transport Error:\n" + xm_.Message);
+                return;
             }
+            LinkState = eLinkState.Fault;
         }
 
         private void ApplicationRegistration()
         {
         }
 
-        private void PushXml(XDocument xml_)
+        private void PushXml(XDocument xml_, eDataState state_ = eDataState.WaitResultsAck)
         {
             xParamDictionary parms = new xParamDictionary();
             parms.Add("endpoint", m_params.ParamString("res1_endpoint"));
             parms.Add("method", m_params.ParamString("res1_method"));
             parms.Add("content_type", m_params.ParamString("res1_content_type"));
             parms.Add("accept", m_params.ParamString("res1_accept"));
-            // PushXml always sets WaitResultsAck, so the reply is stored in m_Response for the
-            // worker thread. The lookup callers overwrite the state right after this call so their
-            // replies are parsed into lists instead.
-            m_DataState = eDataState.WaitResultsAck;
+            // The state is set before the write, so even a reply that comes at once is parsed for
+            // this call: WaitResultsAck stores it in m_Response for the worker thread, and the
+            // lookup callers pass their own state so their replies are parsed into lists instead.
+            m_DataState = state_;
             WriteDataToConnector(m_ResourceUid,
             new PacketBuffer(
                     PacketEncoding.GetBytes(AddDeclaration(xml_)), false)
@@ -523,10 +526,8 @@ namespace prineTia.Translator.SolmeNex
                                             new XAttribute("nocookie", "1"),
                                             new XElement(m_context),
                                             new XElement(m_Variation)));
-            PushXml(xmlLookUpProcedure);
-            // This must come after PushXml, which has just set WaitResultsAck. It routes the reply
-            // into m_ListProcedures rather than m_Response.
-            m_DataState = eDataState.LookUpProcedure;
+            // The reply goes into m_ListProcedures rather than m_Response.
+            PushXml(xmlLookUpProcedure, eDataState.LookUpProcedure);
         }
         private void LookUpDiagCodes(string code_)
         {
@@ -540,10 +541,8 @@ namespace prineTia.Translator.SolmeNex
                                             new XAttribute("nocookie", "1"),
                                             new XElement(m_context),
                                             new XElement(m_Variation)));
-            PushXml(xmlLookUpDiagCode);
-            // This must come after PushXml, so the reply fills m_listDiagCodes instead of landing
-            // in m_Response.
-            m_DataState = eDataState.LookUpDiagCodes;
+            // The reply fills m_listDiagCodes instead of landing in m_Response.
+            PushXml(xmlLookUpDiagCode, eDataState.LookUpDiagCodes);
 
         }
         private void LookUpProvider()
@@ -559,10 +558,9 @@ namespace prineTia.Translator.SolmeNex
                     new XElement(m_context),
                     new XElement(m_Variation))
                     );
-            PushXml(xLookUpProvider);
-            // This must come after PushXml, so the profile reply fills m_listProfiled. Finishing
-            // that list is what sets the link Active.
-            m_DataState = eDataState.LookupProfile;
+            // The profile reply fills m_listProfiled. Finishing that list is what sets the link
+            // Active.
+            PushXml(xLookUpProvider, eDataState.LookupProfile);
         }
 
         private void LookupPatient(string ChartNo)
@@ -676,6 +674,12 @@ namespace prineTia.Translator.SolmeNex
                     // and 22 give "11 22".
                     foreach (xHL7DG1 dg in obr.DG1)
                     {
+                        // A diagnosis the service does not know fails the result.
+                        if (GetAmdDiagCode(dg.f03_coding.c01_Code) == null)
+                        {
+                            Fail("Diagnosis code " + dg.f03_coding.c01_Code + " was not found in GarbeVex");
+                            return;
+                        }
                         if (diagcode == String.Empty)
                         {
                             diagcode = GetAmdDiagCode(dg.f03_coding.c01_Code);
@@ -690,6 +694,11 @@ namespace prineTia.Translator.SolmeNex
                     if (diagcode == String.Empty)
                     {
                         diagcode = GetAmdDiagCode(m_params.ParamString("default_dg1", "D00.00"));
+                        if (diagcode == null)
+                        {
+                            Fail("Diagnosis code " + m_params.ParamString("default_dg1", "D00.00") + " was not found in GarbeVex");
+                            return;
+                        }
                     }
                     //Check if the testcode is in the list
                     string sProcCode = GetAmdProcCode(obr.f04_TestId.c01_TestId);
@@ -1124,9 +1133,10 @@ namespace prineTia.Translator.SolmeNex
                                 m_diagList = new List<string>();
                                 m_testListCount = 0;
                                 m_diagListCount = 0;
-                                // "D00.00" is always looked up first, so the default diagnosis
-                                // used by AddCharges can be resolved even when no DG1 is present.
-                                m_diagList.Add("D00.00");
+                                // The default_dg1 parameter (default "D00.00") is always looked up
+                                // first, so the default diagnosis used by AddCharges can be
+                                // resolved even when no DG1 is present.
+                                m_diagList.Add(m_params.ParamString("default_dg1", "D00.00"));
                                 foreach (xHL7CommonOrderSegment o in e.Storage.Header.Patients[0].ORC)
                                 {
                                     

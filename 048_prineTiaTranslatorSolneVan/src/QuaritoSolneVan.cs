@@ -34,13 +34,13 @@ namespace prineTia.Translator.SolneVan
         /// </summary>
         protected override void InitializeHl7Translator()
         {
-            // The output date/time format is set here as a 14-character pattern running from the
-            // four-digit year down to seconds.
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
+            // The output date/time format is the date_format parameter, by default a 14-character
+            // pattern running from the four-digit year down to seconds.
+            m_xHL7Impl.SetDateTimeFormat(m_params.ParamString("date_format", "yyyyMMddHHmmss"));
 
-            // A missing parameter counts as false, so the race map is left unassigned unless the
-            // parameter is set to true. The same applies to the relationship and sex maps below.
-            if (m_params.ParamBool("xlate_race", "false"))
+            // A missing parameter counts as true, so the race map is assigned unless the parameter
+            // is set to false. The same applies to the relationship and sex maps below.
+            if (m_params.ParamBool("xlate_race", "true"))
             {
                 // As per framework Reference Data
                 m_mapRace = new xParamDictionary
@@ -56,7 +56,7 @@ namespace prineTia.Translator.SolneVan
             }
 
             // Relationship codes 1 to 4 become self, spouse, child and other.
-            if (m_params.ParamBool("xlate_relationship", "false"))
+            if (m_params.ParamBool("xlate_relationship", "true"))
             {
                 // As per framework Reference Data
                 m_mapRelationship = new xParamDictionary
@@ -68,7 +68,7 @@ namespace prineTia.Translator.SolneVan
                     };
             }
 
-            if (m_params.ParamBool("xlate_sex", "false"))
+            if (m_params.ParamBool("xlate_sex", "true"))
             {
                 // As per framework Reference Data
                 m_mapSex = new xParamDictionary

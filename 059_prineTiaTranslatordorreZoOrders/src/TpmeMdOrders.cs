@@ -18,6 +18,8 @@ namespace prineTia.Translator.dorreZoOrders
         public bool m_timeout                             = false;
         public xHL7Storage ConsolidateStorage;
         public TimerState m_TimerState                    = TimerState.Idle;
+        // Taken by the inbound thread and the timer's thread, so neither sees the other's work half done.
+        private readonly object m_lock                    = new object();
 
         //====================================================================
         public TpmeMdOrders(xModule module_, xParamDictionary params_, IPluginActivator activator_) : base(module_, params_, activator_) { }
@@ -61,6 +63,7 @@ namespace prineTia.Translator.dorreZoOrders
             // The timer state chooses the path. When Idle, this message opens a new consolidation.
             // When Running, it is merged if its admit time matches, otherwise the pending order is
             // posted first. Other states do nothing here.
+            lock (m_lock)
             switch  (m_TimerState)
             {
                 case TimerState.Idle:
@@ -213,9 +216,17 @@ namespace prineTia.Translator.dorreZoOrders
         {
            // This runs on a thread-pool thread when the one-shot timer fires. The state is set to
            // Idle before posting so that the next inbound message opens a fresh consolidation.
-           m_TimerState = TimerState.Idle;
-           m_log.Debug4("Consolidation Timer Timed Out, Posting Message");
-           PostMessage();
+           // A firing that waited for the lock while the inbound thread merged or replaced the
+           // consolidation posts the one now pending; the timer restarted there then finds it
+           // posted (Idle) and does nothing.
+           lock (m_lock)
+           {
+              if (m_TimerState != TimerState.Running)
+                 return;
+              m_TimerState = TimerState.Idle;
+              m_log.Debug4("Consolidation Timer Timed Out, Posting Message");
+              PostMessage();
+           }
         }
         
         //===============================================================

@@ -59,10 +59,7 @@ namespace prineTia.Translator.H60
             {
                 Body = new ReceiveDSxxCmdResponseBody()
                 {
-                    ReceiveDSxxCmdResult = string.Format(
-                            "ReceiveDSxxCmdRequest: {0}, {1}, '{2}'", 
-                            request.Body.CMD, request.Body.Device,
-                            msg)
+                    ReceiveDSxxCmdResult = msg
                 }
             };
 

@@ -310,6 +310,12 @@ namespace prineTia.Translator.H60
             {
                 foreach (var patient in storage_.Header.Patients)
                 {
+                    // A patient without an order has no results to forward.
+                    if (patient.OBR.Count == 0)
+                    {
+                        continue;
+                    }
+
                     // default logic for converting HL7 PID.3 into ASTM PID.2. This should be done in Script/EMR configuration file instead.
                     var storageAstm = new xAstmStorage()
                     {

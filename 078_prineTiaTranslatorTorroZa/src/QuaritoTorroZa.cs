@@ -38,7 +38,7 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 			xHL7Header hd = storage_.Header;
 			
 			// Only the first patient is read. An empty patient list throws here, so nothing is
-			// rewritten, but the storage is still sanitized and returned.
+			// rewritten and the message is reported as an error.
 			xHL7LocationInfo locationInfo = storage_.Header.Patients[0].PV1.f03_PatientLocation;
 			
 			hd.f06_ReceivingFacility	= new xHL7DH(storage_);
@@ -78,8 +78,8 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 					f.f02_PlacerOrderNumber = f.f03_FillerOrderNumber;
 					f.f17_CallBackPhone	= new xHL7PhoneInfo(storage_);
 					
-					// Every request must carry at least one OBX; a missing one throws and ends
-					// translation of the remaining requests.
+					// Every request must carry at least one OBX; a missing one throws, and the
+					// message is reported as an error.
 					xHL7Result result = f.OBX[0];
 					
 					if(f.f04_TestId.c01_TestId.Contains("PDFReport"))
@@ -110,9 +110,10 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 		}
 		catch(Exception ex)
 		{
-			// The exception is logged and not rethrown. Changes already made stay in place and the
-			// message is still returned.
+			// The exception is logged and recorded in the message, so the partly rewritten message
+			// is reported as an error and not sent.
 			m_log.Error("Exception in TranslateStorage:\r\n"+ex.StackTrace);
+			storage_.ErrorList.Add("TorroZa Exception:\n" + ex.Message);
 		}
 			
 		SanitizeAll(storage_, false);

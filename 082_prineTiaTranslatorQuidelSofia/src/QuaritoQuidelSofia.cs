@@ -24,12 +24,16 @@ namespace prineTia.Translator.QuidelSofia
         void IAstm1381Callback.OnAstmMessageReceived(xAstmStorage storage_)
         {
              
-            foreach (xAstmPatient patient in storage_.Header.Patients)
+            // A patient or order that is tossed is taken out of the storage; the others go on.
+            foreach (xAstmPatient patient in storage_.Header.Patients.ToArray())
             {
 
                 //Translate and package each result
                 if (patient.Orders.Count == 0)//Toss if no results... HOST ASKED
-                    return;
+                {
+                    storage_.Header.Patients.Remove(patient);
+                    continue;
+                }
                  
                 // Only the first order's specimen type classifies the patient. ToUpper lets a
                 // lowercase "p" or "q" match as well.
@@ -42,12 +46,11 @@ namespace prineTia.Translator.QuidelSofia
                         patient.f36x_PatientType = "11"; //QC Sample
                         break;
                     default: // Toss if not "P" or "Q"
-                        // Any other specimen type also ends the callback, so every patient in the
-                        // storage is dropped along with it.
-                        return;
+                        storage_.Header.Patients.Remove(patient);
+                        continue;
                 }
 
-                foreach (var order in patient.Orders)
+                foreach (var order in patient.Orders.ToArray())
                 {
                     // This replaces whatever specimen IDs the device sent with the single practice
                     // ID. The error log below therefore reports the practice ID.
@@ -64,11 +67,18 @@ namespace prineTia.Translator.QuidelSofia
                     if (order.Results.Count == 0)//NOTHING TO TRANSLATE
                     {
                         m_log.Error($"Sample received with no results: {order.f03_SpecimenIds[0]}");
-                        // An order without results also ends the callback, and no packet is posted
-                        // for any patient.
-                        return;
+                        patient.Orders.Remove(order);
                     }
                 }
+                if (patient.Orders.Count == 0)
+                {
+                    storage_.Header.Patients.Remove(patient);
+                }
+            }
+            // With every patient tossed no packet is posted.
+            if (storage_.Header.Patients.Count == 0)
+            {
+                return;
             }
             var buffer = new PacketBuffer();
 
