@@ -264,5 +264,27 @@ namespace prineTia.Tests
                 Assert.Equal(new DateTime(2026, 12, 13, 10, 15, 0), o.Results[0].f13_CompletedTimestamp);
             }
         }
+
+        [Fact]
+        public void J051_1_ACorruptedFrameIsNakedAndTakenWhenSentAgain()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(Guid.NewGuid(), "ct", "prineTia.Translator.CtAdvantus.QuaritoCtAdvantus, prineTia.Translator.CtAdvantus", dev.Port));
+                dev.Send(new byte[] { 5 });
+                dev.TakeUntil(6);
+                var r = Astm1381Device.Frame(3, "R|1|x|GLU|y|5.4\r");
+                var bad = (byte[])r.Clone();
+                bad[16] = (byte)'9'; // 5.9
+                foreach (var f in new[] { Astm1381Device.Frame(1, "H|\\^&\r"), Astm1381Device.Frame(2, "P|1|X|Y|CASE9\r"), bad, r, Astm1381Device.Frame(4, "L|1|N\r") })
+                {
+                    dev.Send(f);
+                    Assert.Equal(f == bad ? "\u0015" : "\u0006", dev.TakeText(f == bad ? "\u0015" : "\u0006", 10));
+                }
+                dev.Send(new byte[] { 4 });
+                Assert.Equal("5.4", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients.Single().Orders.Single().Results.Single().f04_ResulValues[0]);
+            }
+        }
     }
 }

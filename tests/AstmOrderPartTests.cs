@@ -126,6 +126,18 @@ namespace prineTia.Tests
         }
 
         [Fact]
+        public void J046_2_AReplyWithoutCommentIsReported()
+        {
+            using (var rig = new LinkRig(Type, "Auto"))
+            {
+                var order = rig.Order(LisOrder);
+                Astm1381Device.Receive(rig.Dev);
+                Astm1381Device.Send(rig.Dev, "H|\\^&|||BiOLiS50i\rP|1\rO|1|SPEC1|0^1^1|^^^GLU^1\rL|1|N\r");
+                Assert.Equal(kvStatusCode.TSSC_STARTED, rig.StatusOf(order).StatusCode);
+            }
+        }
+
+        [Fact]
         public void J046_2_QueryWithoutOrderGetsAnEmptyReply()
         {
             using (var rig = new LinkRig(Type, "UploadOnly"))

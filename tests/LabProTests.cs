@@ -20,6 +20,17 @@ namespace prineTia.Tests
             return new byte[] { 2 }.Concat(body).Concat(PacketEncoding.GetBytes((body.Sum(b => b) % 256).ToString("X2"))).ToArray();
         }
 
+        /// <summary>ENQ, then a frame with a byte changed on the way, which must be NAKed.</summary>
+        public static void SendCorrupted(DevicePlayer dev_)
+        {
+            dev_.Send(new byte[] { 5 });
+            Assert.Equal("\u0006", dev_.TakeText("\u0006", 10));
+            var frame = Frame("H|\\^&|||LabPro");
+            frame[3] = (byte)'X';
+            dev_.Send(frame);
+            Assert.Equal("\u0015", dev_.TakeText("\u0015", 10));
+        }
+
         /// <summary>ENQ, a frame per record and EOT; each of ENQ and the frames must be ACKed.</summary>
         public static void Play(DevicePlayer dev_, string report_)
         {
@@ -76,6 +87,23 @@ namespace prineTia.Tests
                 Assert.Equal("\u0006", dev.TakeText("\u0006", 10));
                 dev.Send(LabProDevice.Frame("L|1|N"));
                 dev.TakeText("\u0006", 10);
+                dev.Send(new byte[] { 4 });
+                Assert.Equal("H|\\^&|||LabPro\rL|1|N\r", PacketEncoding.GetString(h.WaitFor<xwmResults>().BinaryBlob));
+            }
+        }
+
+        [Fact]
+        public void J068_1_ACorruptedFrameIsNakedAndTakenWhenSentAgain()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = Start(dev))
+            {
+                LabProDevice.SendCorrupted(dev);
+                foreach (var record in new[] { "H|\\^&|||LabPro", "L|1|N" })
+                {
+                    dev.Send(LabProDevice.Frame(record));
+                    Assert.Equal("\u0006", dev.TakeText("\u0006", 10));
+                }
                 dev.Send(new byte[] { 4 });
                 Assert.Equal("H|\\^&|||LabPro\rL|1|N\r", PacketEncoding.GetString(h.WaitFor<xwmResults>().BinaryBlob));
             }
@@ -139,6 +167,17 @@ namespace prineTia.Tests
             finally
             {
                 Logger.Options = saved;
+            }
+        }
+
+        [Fact]
+        public void J069_1_ACorruptedFrameIsNaked()
+        {
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(Guid.NewGuid(), "labprot", "prineTia.Translator.LabProt.QuaritoLabProt, prineTia.Translator.LabProt", dev.Port, "param.ack_delay = 0"));
+                LabProDevice.SendCorrupted(dev);
             }
         }
     }

@@ -130,6 +130,64 @@ namespace prineTia.Tests
         }
 
         [Fact]
+        public void J070_1_ATransferCutShortEndsAfterTheWait()
+        {
+            using (var mag = new DevicePlayer())
+            using (var h = Start(mag))
+            {
+                mag.Send(ENQ);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                mag.Send(STX);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                mag.Send("H|\\^&\rP|1\rO|1|SPEC4"); // and no more
+                Thread.Sleep(11000);
+                Assert.Equal(ACK, Transfer(mag, "H|\\^&\rP|1\rO|1|SPEC5||^^^TSH\rR|1|^^^TSH|2.5\rL|1|N\r", ACK));
+                Assert.Equal("SPEC5", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients.Single().Orders.Single().f03_SpecimenIds[0]);
+            }
+        }
+
+        [Fact]
+        public void J070_2_AQueuedAnswerWaitsWhileTheAnalyzerSends()
+        {
+            using (var mag = new DevicePlayer())
+            using (var h = Start(mag))
+            {
+                foreach (var spec in new[] { "SPEC6", "SPEC7" })
+                    h.SendFromDataServer(MagUid, new xwmOrder { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1\rO|1|" + spec + "||^^^TSH\rL|1|N\r") });
+                Thread.Sleep(1000);
+                // the engine looks at its queue every 500 ms; the ENQ of SPEC6's answer shows when
+                Assert.Equal(ACK + ENQ, Transfer(mag, "H|\\^&\rQ|1|^SPEC6||ALL\rL|1|N\r", ENQ));
+                var pass = DateTime.Now;
+                mag.Send(ACK);
+                mag.TakeText(STX, 10);
+                mag.Send(ACK);
+                mag.TakeText(ETX, 10);
+                mag.Send(ACK);
+                mag.TakeText(EOT, 10);
+                mag.Send(ACK);
+                // SPEC7 is asked for between two looks, and the analyzer's results follow at once
+                Thread.Sleep(Math.Max(0, 700 - (int)(DateTime.Now - pass).TotalMilliseconds));
+                mag.Send(ENQ);
+                mag.TakeText(ACK, 10);
+                mag.Send(STX + "H|\\^&\rQ|1|^SPEC7||ALL\rL|1|N\r" + ETX);
+                mag.TakeText(ACK + ACK, 10);
+                Thread.Sleep(Math.Max(0, 1200 - (int)(DateTime.Now - pass).TotalMilliseconds));
+                mag.Send(EOT);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                mag.Send(ENQ);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                Thread.Sleep(700); // past the next look
+                mag.Send(STX);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                mag.Send("H|\\^&\rP|1\rO|1|SPEC7||^^^TSH\rR|1|^^^TSH|3.5\rL|1|N\r" + ETX);
+                Assert.Equal(ACK, mag.TakeText(ACK, 10));
+                mag.Send(EOT);
+                Assert.Equal("3.5", Astm.Of(h.WaitFor<xwmResults>()).Header.Patients[0].Orders[0].Results[0].f04_ResulValues[0]);
+                Assert.Equal(ACK + ENQ, mag.TakeText(ENQ, 10)); // then SPEC7's answer
+            }
+        }
+
+        [Fact]
         public void J070_2_QueryWithoutOrderGetsAnEmptyTransfer()
         {
             using (var mag = new DevicePlayer())

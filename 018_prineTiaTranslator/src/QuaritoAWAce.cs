@@ -271,8 +271,10 @@ namespace prineTia.Translator
                 // exchange from an earlier link is not resumed.
                 m_AstmImpl.AstmLinkState = eAstmLinkState.Initialize;
 
-                // A new sender thread is started each time the resource opens.
-                m_ThreadToDevice = ThreadProcImpl.CreateThread("AccessOut-" + ModuleName, ToDeviceQueProc);
+                // The sender thread is started when the resource first opens; it waits while the
+                // link is not Active, so it serves every later open as well.
+                if (m_ThreadToDevice == null)
+                    m_ThreadToDevice = ThreadProcImpl.CreateThread("AccessOut-" + ModuleName, ToDeviceQueProc);
             }
 
             //------------------------------------------------------------------------

@@ -489,7 +489,7 @@ namespace prineTia.Translator.Biolis
                 return;
             }
             // A reply with no results answers a downloaded order. It ends the response wait early
-            // and reports the analyzer's comment code as text with status STARTED.
+            // and reports the analyzer's comment code, if it sent one, as text with status STARTED.
             if (storage_.Header.Patients[0].Orders[0].Results.Count == 0)
             {
                 m_log.Debug4("Message Received with no Results");
@@ -501,7 +501,7 @@ namespace prineTia.Translator.Biolis
                 }
                 if (vmMsg.Value != null && vmMsg.Value.MessageUid != System.Guid.Empty)
                 {
-                    SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.TSSC_STARTED, getError(storage_.Header.Patients[0].Orders[0].Comments[0].f04c1_CommentCode));
+                    SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.TSSC_STARTED, storage_.Header.Patients[0].Orders[0].Comments.Count > 0 ? getError(storage_.Header.Patients[0].Orders[0].Comments[0].f04c1_CommentCode) : string.Empty);
                     m_RoutedMsgBuffer.Remove(vmMsg.Value);
                 }
               

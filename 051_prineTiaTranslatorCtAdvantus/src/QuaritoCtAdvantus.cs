@@ -257,8 +257,23 @@ namespace prineTia.Translator.CtAdvantus
         }
 
         /// <summary>
+        /// NAKs and drops the frame in m_FramePb, to be sent again, unless the two hex digits before
+        /// its CR LF are its E1381 checksum: the byte sum from the frame number through ETX or ETB.
+        /// </summary>
+        bool RefuseBadFrame()
+        {
+            int end = m_FramePb.GetPatternPosition(0, 13, 10) - 3;
+            if (end >= 2 && m_FramePb.GetRangeCopyAsString(end + 1, 2) == xAstm1381Impl.Checksum(m_FramePb.RawUnsafeBuffer, 1, end))
+                return false;
+            m_trans.WriteDataToConnector(m_ResourceUid, eAstmControlChar.NAK);
+            m_FramePb.Clear();
+            return true;
+        }
+
+        /// <summary>
         /// ASTM E1381 receive side. ENQ (0x05) is acknowledged, STX (0x02) starts a frame, and CR
-        /// LF ends one. Each complete frame is ACKed and queued. An 'L' frame moves to Received.
+        /// LF ends one. Each complete frame whose checksum matches is ACKed and queued, any other
+        /// NAKed to be sent again. An 'L' frame moves to Received.
         /// </summary>
         public eAstm1381ParseResult GetFrame(PacketBuffer pb_)
         {
@@ -289,6 +304,8 @@ namespace prineTia.Translator.CtAdvantus
                     // it is queued at once instead of waiting for the next chunk.
                     if (m_FramePb.GetPatternPosition(0, 13, 10) > 0)
                     {
+                        if (RefuseBadFrame())
+                            return eAstm1381ParseResult.Incomplete;
                         // A copy is queued because m_FramePb is cleared for the next frame.
                         m_FrameQueue.Add(new PacketBuffer(m_FramePb));
                         m_trans.WriteDataToConnector(m_ResourceUid, eAstmControlChar.ACK);
@@ -322,6 +339,8 @@ namespace prineTia.Translator.CtAdvantus
                     // queued only once it is whole.
                     if (m_FramePb.GetPatternPosition(0, 13, 10) > 0)
                     {
+                        if (RefuseBadFrame())
+                            return eAstm1381ParseResult.Incomplete;
                         m_FrameQueue.Add(new PacketBuffer(m_FramePb));
                         m_trans.WriteDataToConnector(m_ResourceUid, eAstmControlChar.ACK);
                         m_log.Debug4("Segment Received:\n" + m_FramePb.GetRangeCopyAsString(0, m_FramePb.Length));

@@ -134,11 +134,13 @@ namespace prineTia.Translator.LabPro
             switch (LabProLineState)
             {
                 case eLabProLineStatus.Idle:
+                case eLabProLineStatus.AckIn:
                     // In Idle, only an ENQ starts a transfer; any other bytes received are
-                    // dropped.
+                    // dropped. An ENQ while the report request waits for its ACK ends that wait.
                     int pos = pb_.GetPatternPosition((byte)eAstmControlChar.ENQ);
                     if (pos == -1)
                         return;
+                    m_TimerBox.StopTimer(eEnvoyTimer.Wait4Ack);
                     // Fresh buffers per transfer so frames from a previous report cannot leak into
                     // this one.
                     Buffer = new PacketBuffer();
@@ -157,9 +159,16 @@ namespace prineTia.Translator.LabPro
                     if (pb_.GetPatternPosition((byte)eAstmControlChar.ETX) > -1)
                     {
                         m_log.Debug4(m_pb.GetRangeCopyAsString(0, m_pb.Length));
-                        // The checksum value is computed here but nothing compares it with the
-                        // frame, so a corrupt frame is still acknowledged.
-                        byte csum = xAstmUtil.ChecksumMod256(m_pb.RawUnsafeBuffer, 0, m_pb.Length - 1);
+                        // The checksum is the byte sum from after STX through ETX, sent after ETX
+                        // as two hex digits; a frame it does not match is refused, to be sent
+                        // again.
+                        byte csum = xAstmUtil.ChecksumMod256(m_pb.RawUnsafeBuffer, 1, m_pb.Length - 3);
+                        if (m_pb.Length >= 4 && m_pb.GetRangeCopyAsString(m_pb.Length - 2, 2) != csum.ToString("X2"))
+                        {
+                            SendData(eAstmControlChar.NAK);
+                            m_pb.Clear();
+                            break;
+                        }
                         // Skips the leading byte and drops three bytes at the end; e.g. a 20-byte
                         // frame adds 16 bytes (indexes 1 to 16) to the report.
                         if (m_pb.Length >= 4)

@@ -146,12 +146,15 @@ namespace prineTia.Translator.LabProt {
         public void HandleNewData(PacketBuffer pb_) {
             switch (LabProtLineState) {
             // Bytes before an ENQ are dropped. An ENQ resets the frame, message and storage
-            // buffers for a new transfer.
+            // buffers for a new transfer; one that comes while the report request waits for its
+            // ACK ends that wait.
             case eLabProtLineStatus.Idle:
+            case eLabProtLineStatus.AckIn:
                 int p = pb_.GetPatternPosition((byte)eAstmControlChar.ENQ);
                 if (-1 == p) {
                     return;
                 }
+                m_TimerBox.StopTimer(eEnvoyTimer.Wait4Ack);
                 Buffer = new PacketBuffer();
                 m_pb = new PacketBuffer();
                 m_Storage = new xMicroStorage();
@@ -171,9 +174,14 @@ namespace prineTia.Translator.LabProt {
                         m_pb.Clear();
                         break;
                     }
-                    // The sum covers every byte except the last.
-                    var cs = xAstmUtil.ChecksumMod256(m_pb.RawUnsafeBuffer, 0, m_pb.Length - 1);
-                    
+                    // The sum runs from after STX through ETX and is sent after ETX as two hex
+                    // digits; a frame it does not match is refused, to be sent again.
+                    var cs = xAstmUtil.ChecksumMod256(m_pb.RawUnsafeBuffer, 1, m_pb.Length - 3);
+                    if (m_pb.GetRangeCopyAsString(m_pb.Length - 2, 2) != cs.ToString("X2")) {
+                        SendData(eAstmControlChar.NAK);
+                        m_pb.Clear();
+                        break;
+                    }
                     // Drops the first byte and the last three. For example, a 10-byte frame adds
                     // bytes 1 to 6 (6 bytes) to the message.
                     Buffer.Write(m_pb.RawUnsafeBuffer, 1, m_pb.Length - 4);

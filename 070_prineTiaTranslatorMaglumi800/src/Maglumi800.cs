@@ -528,6 +528,8 @@ namespace prineTia.Translator.Maglumi800
                             HandleNewData(rest);
                         break;
                     }
+                    // Each chunk gives the analyzer the full wait again for the next one.
+                    m_TimerBox.StartTimer(eMaglumiTimer.Wait4Response);
                     MaglumiLineState = eMaglumiLineState.ProcessingMessage;
                     break;
 
@@ -611,9 +613,9 @@ namespace prineTia.Translator.Maglumi800
         }
 
         /// <summary>
-        /// Maps the state at timeout to an error. Idle and ProcessingMessage are not listed, so a
-        /// timeout in them does nothing. The ENQ and EOT reply states use OnResponseError, which
-        /// leaves the outgoing queue untouched.
+        /// Maps the state at timeout to an error. Idle is not listed, so a timeout in it does
+        /// nothing. The ENQ and EOT reply states use OnResponseError, which leaves the outgoing
+        /// queue untouched.
         /// </summary>
         public void Handle_Wait4ResponseTimeOut(object sender, EventArgs e)
         {
@@ -629,6 +631,7 @@ namespace prineTia.Translator.Maglumi800
                     m_cb.OnMesageError(eMessageStatus.Timeout, "Timed out waiting for ETX");
                     break;
                 case eMaglumiLineState.WaitForMessage:
+                case eMaglumiLineState.ProcessingMessage:
                     m_cb.OnMesageError(eMessageStatus.Timeout, "Timed out waiting for ACK");
                     break;
                 case eMaglumiLineState.WaitEOT:
@@ -753,8 +756,9 @@ namespace prineTia.Translator.Maglumi800
                 if (this.LinkState == eLinkState.Connected)
                 {
                     // A non-null vmMsg means a send is in progress, so only one outgoing message
-                    // is on the line at a time.
-                    if (vmMsg.Value == null)
+                    // is on the line at a time; a line not Idle is busy with the analyzer's own
+                    // transfer or the empty reply, and the entry waits for it to end.
+                    if (vmMsg.Value == null && MaglumiLineState == eMaglumiLineState.Idle)
                     {
                         if (!(m_ToDeviceMsgQue.isEmpty))
                         {
