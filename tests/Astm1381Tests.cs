@@ -119,6 +119,21 @@ namespace prineTia.Tests
                 Assert.DoesNotContain("UNMAPPED", sent);
             }
         }
+
+        [Fact]
+        public void J015_1_ResultsCutOffByALinkDrop_AreSentOnTheNextLinkWithoutWaitingOutTheOldOne()
+        {
+            var uid = Guid.NewGuid();
+            using (var dev = new DevicePlayer())
+            using (var h = new EngineHarness())
+            {
+                h.Start(EngineHarness.Module(uid, "cd", "prineTia.Translator.EmuCD1800.quaritoEmuCD1800, prineTia.Translator.EmuCD1800", dev.Port));
+                h.SendFromDataServer(uid, new xwmResults { BlobType = kvKey.xAstm, BinaryBlob = PacketEncoding.GetBytes("H|\\^&\rP|1\rO|1|ACC6\rR|1|^^^GLU|5.4\rL|1|N\r") });
+                dev.TakeUntil(5);
+                dev.Drop(); // before it answers the ENQ
+                Assert.StartsWith("H|$!&|", Astm1381Device.Receive(dev, 18)); // not after the old ENQ's 15 s and the 10 s retry delay
+            }
+        }
     }
 
     /// <summary>018 AWAce: cleaned results to the DS; orders sent at once, or an "F" answer to a query.</summary>

@@ -192,6 +192,7 @@ namespace prineTia.Tests
                 var uid = a.Order(Ord("PID11", "ACC11", "^^^CBC", "BLD^ARM"));
                 var s = a.Query(Hd + R("Q", (2, "1"), (3, "!ACC11"), (5, "!!!ALL")) + L1);
                 a.Status(uid, kvStatusCode.COMPLETE);
+                Assert.Equal(H1 + L1, a.QueryText(Hd + R("Q", (2, "1"), (3, "!ACC11"), (5, "!!!ALL")) + L1)); // no order left
                 Assert.Equal('!', s.ComponentDelimiter);
                 Assert.Equal("LIS2-2A", s.Header.f13_Version);
                 var p = s.Header.Patients[0];
@@ -412,6 +413,7 @@ namespace prineTia.Tests
                 var uid = a.Order(Ord("PID83", "ACC83", "^^^TSH", "SRM", name_: "VERYLONGLASTNAMEXX^JANE"));
                 string text = a.QueryText(H1 + R("Q", (2, "1"), (3, "^ACC83")) + L1);
                 a.Status(uid, kvStatusCode.COMPLETE);
+                Assert.Equal(H1 + L1, a.QueryText(H1 + R("Q", (2, "1"), (3, "^ACC83")) + L1)); // no order left
                 Assert.StartsWith("H|\\!~||||||||||P|LIS2-2A\rP|1|PID83|||VERYLONGLASTNAME!JANE||19800101|F\rO|1|ACC83||!!!TSH|R||||||N|", text);
             }
         }

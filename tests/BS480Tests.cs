@@ -93,10 +93,12 @@ namespace prineTia.Tests
                 Assert.Equal("ALT", lines[30]);
                 Assert.NotNull(dsr.Header.Dsc);
 
-                bs480.Send(Hl7Kit.Msg(@"MSH|^~\&|Mindray|BS-480|||20240105101113||ACK^Q03|103|P|2.3.1||||0||ASCII|||", "MSA|AA|102|Message accepted|||0|", "ERR|0|"));
+                // the ACK and the next query in one write
+                bs480.Send(Hl7Kit.Msg(@"MSH|^~\&|Mindray|BS-480|||20240105101113||ACK^Q03|103|P|2.3.1||||0||ASCII|||", "MSA|AA|102|Message accepted|||0|", "ERR|0|") + "\x1c\r\x0b" + Query("105", "SPEC48"));
                 var status = h.WaitFor<xwmStatus>();
                 Assert.Equal(order.MessageUid, status.RefMessageUid);
                 Assert.Equal(kvStatusCode.Success, status.StatusCode);
+                Assert.Equal("NF", Hl7Kit.Parse(bs480.Receive()).Header.QAK_Segment.f02_ResponseStatus);
             }
         }
 

@@ -64,6 +64,7 @@ namespace prineTia.Tests
                 // two requests in one write are both answered; "no results" names the client
                 Assert.Equal(Client, Ask<xwmPortalResults>(client, Query(kvCommandCode.COMPENDIUM_QUERY), Query(kvCommandCode.PORTAL_RESULTS)).ClientUid);
                 h.SendFromDataServer(uid, new xwmInfoResponse { ClientUid = Client, ResponseCode = kvCommandCode.COMPENDIUM_QUERY, BinaryBlob = PacketEncoding.GetBytes("<compendium/>") });
+                h.SendFromDataServer(uid, new xwmWebPortalInit { ClientUid = Client, BinaryBlob = PacketEncoding.GetBytes("<init/>") });
                 h.SendFromDataServer(uid, new xwmPortalResults { ClientUid = Client, BinaryBlob = PacketEncoding.GetBytes(Hl7Kit.Oru) });
                 Thread.Sleep(500);
 

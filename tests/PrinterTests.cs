@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using prineTia.Framework;
 using Xunit;
@@ -54,6 +55,24 @@ namespace prineTia.Tests
                 h.Start(Module(port));
                 Assert.Equal(job.MessageUid, h.WaitFor<xwmStatus>(30).RefMessageUid);
                 Assert.Equal(job.BinaryBlob, printer.WaitForBytes(job.BinaryBlob.Length));
+            }
+        }
+
+        [Fact]
+        public void J034_1_JobWhoseWriteFailed_IsSentAgain()
+        {
+            using (var h = new EngineHarness())
+            {
+                var job = Job(PacketEncoding.GetBytes("to a folder\r\n"));
+                string file = Path.Combine(h.Dir, "out", job.MessageUid.ToString("N"));
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, "in the way"); // the file output connector does not overwrite it
+                h.Start(Module(0).Replace("cnTcpStream", "cnFileOutput"));
+                h.SendFromDataServer(PrinterUid, job);
+                Assert.Equal(kvStatusCode.ERROR, h.WaitFor<xwmStatus>(30).StatusCode);
+                File.Delete(file);
+                Assert.Equal(kvStatusCode.NORMAL, h.WaitFor<xwmStatus>(30).StatusCode);
+                Assert.Equal(job.BinaryBlob, File.ReadAllBytes(file));
             }
         }
     }

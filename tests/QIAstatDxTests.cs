@@ -90,11 +90,11 @@ namespace prineTia.Tests
                 Assert.Equal(new[] { "RP2", "GI" }, patient.ORC.Select(o => o.OBR.Single().f04_TestId.c01_TestId));
                 Assert.All(patient.ORC, o => Assert.Equal("SPEC81", o.OBR.Single().f02_PlacerOrderNumber));
 
-                qiastat.Send(Hl7Kit.Msg(@"MSH|^~\&|QIAstat-Dx|QIAGEN|LIS|LAB|20240105101113||ACK^K11^ACK|205|P|2.5", "MSA|AA|" + rsp.Header.f10_MessageControlId));
+                // the ACK and the next query in one write
+                qiastat.Send(Hl7Kit.Msg(@"MSH|^~\&|QIAstat-Dx|QIAGEN|LIS|LAB|20240105101113||ACK^K11^ACK|205|P|2.5", "MSA|AA|" + rsp.Header.f10_MessageControlId) + "\x1c\r\x0b" + Query("206", "SPEC81"));
                 var status = h.WaitFor<xwmStatus>();
                 Assert.Equal(order.MessageUid, status.RefMessageUid);
                 Assert.Equal(kvStatusCode.Success, status.StatusCode);
-                qiastat.Send(Query("206", "SPEC81"));
                 Assert.Equal("NF", Hl7Kit.Parse(qiastat.Receive()).Header.QAK_Segment.f02_ResponseStatus);
             }
         }

@@ -92,8 +92,8 @@ namespace prineTia.Translator.DxH800
         protected override void ProcessQuery(xAstmQuery query_)
         {
             bool haveResponse_ = false;
-            // A queued order is looked up by the specimen id in the query's starting range. Only a
-            // match is answered through the device queue.
+            // A queued order is looked up by the specimen id in the query's starting range. A match
+            // is answered with its order, no match with a message that ends "N".
             xAstmQueueEntry outStorage =
                 xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
             if (outStorage != null)
@@ -112,6 +112,7 @@ namespace prineTia.Translator.DxH800
                 qe_.MessageUid = Guid.Empty;
                 qe_.ContainerXwmType = typeof (xwmOrder).AssemblyQualifiedName;
                 qe_.Storage = query_response_s;
+                m_DeviceMsgQue.Add(qe_);
             }
         }
 

@@ -114,8 +114,12 @@ namespace prineTia.Translator.EmuCD1800
 		{
 			m_log.Debug4("Disconnected");
 
-			// Clearing the ID makes later writes target Guid.Empty.
+			// Without a resource the link and the ASTM layer go offline (a transfer under way is
+			// ended), so queued messages wait for the next resource.
 			m_ResourceUid = Guid.Empty;
+			LinkState = eLinkState.IDLE;
+
+			m_AstmImpl.AstmLinkState = eAstmLinkState.OFFLINE;
 		}
 
 		private void HandleMessage(xmDataAvailable xm_)

@@ -180,9 +180,9 @@ namespace prineTia.Translator.Printer{
 
 					        var err = "IoError: " + this.LinkState.ToString();
 					        m_log.Error(err);
-					        // A write error moves the link to Cts instead of Down. The worker
-					        // skips Cts, so it does not reconnect from this state by itself.
-					        LinkState = eLinkState.Cts;
+					        // As on an IoError the link is marked down, so the worker reconnects
+					        // and sends the entry again.
+					        LinkState = eLinkState.Down;
 					        break;
 					    }
                 }

@@ -118,7 +118,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 		{
 			case kvCommandCode.COMPENDIUM_QUERY:
 				{
-					List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry ir) => ir.MessageUid == xm_.ClientUid);
+					List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry ir) => ir.MessageUid == xm_.ClientUid && ir.ContainerXwmType == typeof(xwmInfoResponse).ToString());
 					if (list.Count == 0)
 					{
 						xwmInfoResponse xWireMessageBase2 = new xwmInfoResponse
@@ -259,7 +259,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 	private void HandleMessage(xwmWebPortalInit xm_)
 	{
 		m_log.Debug3("Received WebPortalInit from DataServer for Client: " + xm_.ClientUid.ToString());
-		List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry i) => i.MessageUid == xm_.ClientUid);
+		List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry i) => i.MessageUid == xm_.ClientUid && i.ContainerXwmType == typeof(xwmWebPortalInit).ToString());
 		if (list.Count != 0)
 		{
 			m_ResponseQue.Remove(list[0]);
@@ -279,7 +279,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 		if (xm_.ResponseCode == kvCommandCode.COMPENDIUM_QUERY)
 		{
 			m_log.Debug3("Received Compendium from DataServer for Client: " + xm_.ClientUid.ToString());
-			List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry ir) => ir.MessageUid == xm_.ClientUid);
+			List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry ir) => ir.MessageUid == xm_.ClientUid && ir.ContainerXwmType == typeof(xwmInfoResponse).ToString());
 			if (list.Count != 0)
 			{
 				m_ResponseQue.Remove(list[0]);

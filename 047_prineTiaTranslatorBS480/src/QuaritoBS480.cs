@@ -143,12 +143,12 @@ namespace prineTia.Translator.BS480
                     Buffer.RemoveRange(end, 2);
 
                     PacketBuffer pb = new PacketBuffer();
-                    pb.Write(Buffer,0, Buffer.Length);
+                    pb.Write(Buffer,0, end);
 
                     m_log.Debug4("Clearing Buffer");
-                    // The whole buffer is cleared after copying, so only one frame is produced per
-                    // data chunk.
-                    Buffer.Clear();
+                    // Only the frame leaves the buffer; bytes after its terminator are kept as the
+                    // start of the next frame.
+                    Buffer.RemoveRange(0, end);
 
                     m_DataState = eDataState.Complete;
                     return pb;
@@ -173,10 +173,10 @@ namespace prineTia.Translator.BS480
                     Buffer.RemoveRange(end, 2);
 
                     PacketBuffer pb = new PacketBuffer();
-                    pb.Write(Buffer, 0, Buffer.Length);
+                    pb.Write(Buffer, 0, end);
 
                     m_log.Debug4("Clearing Buffer");
-                    Buffer.Clear();
+                    Buffer.RemoveRange(0, end);
 
                     m_DataState = eDataState.Complete;
                     return pb;
@@ -221,12 +221,10 @@ namespace prineTia.Translator.BS480
             {
                 Buffer.Write(xm_.Data, 0, xm_.Data.Length);
 
-                PacketBuffer pb = getFrame();
-
-                // getFrame returns a packet only when it has also set the state to Complete.
-                // Resetting to Idle first means the next call starts by searching for a new
-                // start-of-block byte.
-                if (m_DataState == eDataState.Complete)
+                // Each whole frame in the buffer is handled in turn. getFrame returns a packet only
+                // when it has also set the state to Complete. Resetting to Idle first means the
+                // next call starts by searching for a new start-of-block byte.
+                for (PacketBuffer pb = getFrame(); m_DataState == eDataState.Complete; pb = getFrame())
                 {
                     m_DataState = eDataState.Idle;
 
@@ -240,7 +238,7 @@ namespace prineTia.Translator.BS480
                     if (!ascii.Contains("ACK") && !ascii.Contains("ORU") && !ascii.Contains("QRY"))
                     {
                         m_log.Error("Invalid Message Type");
-                        return;
+                        continue;
                     }
 
                     xHL7Storage storage = new xHL7Storage();

@@ -177,12 +177,12 @@ namespace prineTia.Translator.Cobas6000
                         LinkState = eLinkState.DISCONNECTED;
                         m_AstmImpl.AstmLinkState = eAstmLinkState.DISCONNECTED;
                         // If a message was in flight when the port dropped, it is released and
-                        // reported. The reconnect is only started in the branch where nothing was
-                        // in flight.
+                        // reported. A reconnect is started in both branches.
                         if (vmMsg.Value != null)
                         {
                             SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.INFORMATION, "Cobas 600 disconnected preventing an upload or order " + xte.Message + " prineTia will attempt to reconnect and send this message");
                             vmMsg.Value = null;
+                            ConnectToResource();
                         }
                         else
                         {

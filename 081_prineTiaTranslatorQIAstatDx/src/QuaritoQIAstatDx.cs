@@ -138,12 +138,12 @@ namespace prineTia.Translator.QIAstatDx
                     Buffer.RemoveRange(end, 2);
 
                     PacketBuffer frame = new PacketBuffer();
-                    frame.Write(Buffer, 0, Buffer.Length);
+                    frame.Write(Buffer, 0, end);
 
                     m_log.Debug4("Clearing Buffer");
-                    // The whole buffer is cleared, so any bytes that arrived after the end marker
-                    // in the same write are dropped, not kept for the next frame.
-                    Buffer.Clear();
+                    // Only the frame leaves the buffer; bytes that arrived after the end marker in
+                    // the same write are kept as the start of the next frame.
+                    Buffer.RemoveRange(0, end);
                     // Complete is the signal HandleMessage checks; getFrame itself never sets the
                     // state back to Idle, the caller must.
                     m_DataState = eDataState.Complete;
@@ -168,10 +168,10 @@ namespace prineTia.Translator.QIAstatDx
                     Buffer.RemoveRange(end, 2);
 
                     PacketBuffer frame = new PacketBuffer();
-                    frame.Write(Buffer, 0, Buffer.Length);
+                    frame.Write(Buffer, 0, end);
 
                     m_log.Debug4("Clearing Buffer");
-                    Buffer.Clear();
+                    Buffer.RemoveRange(0, end);
                     m_DataState = eDataState.Complete;
                     return frame;
                 }
@@ -210,12 +210,12 @@ namespace prineTia.Translator.QIAstatDx
             lock (Buffer.SyncRoot)
             {
                 Buffer.Write(xm_.Data, 0, xm_.Data.Length);
-                PacketBuffer packet = getFrame();
-                // The state, not a null check on the packet, decides whether a frame is ready;
-                // with no complete frame getFrame returns null and this branch is skipped.
-                if (m_DataState == eDataState.Complete)
+                // Each whole frame in the buffer is handled in turn. The state, not a null check on
+                // the packet, decides whether a frame is ready; with no complete frame getFrame
+                // returns null and the loop ends.
+                for (PacketBuffer packet = getFrame(); m_DataState == eDataState.Complete; packet = getFrame())
                 {
-                    // Reset to Idle straight away so the next chunk starts a new search for the
+                    // Reset to Idle straight away so the next frame starts a new search for the
                     // start byte.
                     m_DataState = eDataState.Idle;
 

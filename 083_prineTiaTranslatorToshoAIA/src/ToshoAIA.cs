@@ -128,7 +128,7 @@ namespace prineTia.Translator.ToshoAIA
                foundResults = true;
            }
 
-           // When nothing is waiting, a stub entry is built but never added to the device queue.
+           // When nothing is waiting, a stub entry answers the query.
            if (!foundResults)
            {
                // create a stub (empty) response
@@ -138,6 +138,7 @@ namespace prineTia.Translator.ToshoAIA
                newentry.MessageUid = System.Guid.Empty;
                newentry.ContainerXwmType = typeof(xwmOrder).AssemblyQualifiedName;
                newentry.Storage = storage;
+               m_DeviceMsgQue.Add(newentry);
            }
         }
 
