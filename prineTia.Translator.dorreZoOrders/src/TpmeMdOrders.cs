@@ -212,7 +212,7 @@ namespace prineTia.Translator.dorreZoOrders
         }
         
         //================================================================
-        private void DorrezoTimerCallBack(object stateInto)
+        private void DorrezoTimerCallBack(object state)
         {
            // This runs on a thread-pool thread when the one-shot timer fires. The state is set to
            // Idle before posting so that the next inbound message opens a fresh consolidation.
@@ -233,9 +233,9 @@ namespace prineTia.Translator.dorreZoOrders
         public void DorrezoTimerStart(int secs_ = 30)
         {
             m_log.Debug4(string.Format("Starting Timer {0} Secs", secs_));
-            // Seconds are converted to milliseconds, and a period of -1 makes the timer fire once.
+            // Seconds are converted to milliseconds, and an infinite period makes the timer fire once.
             // For example, the default Dorrezo_Timer of "3" gives 3000 ms.
-            m_timer.Change(secs_ * 1000, -1);
+            m_timer.Change(secs_ * 1000, Timeout.Infinite);
             m_TimerState = TimerState.Running;
         }
 
@@ -243,7 +243,7 @@ namespace prineTia.Translator.dorreZoOrders
         public void DorrezoTimerStop()
         {
             m_log.Debug4("Stoping Timer");
-            m_timer.Change(-1, Timeout.Infinite);
+            m_timer.Change(Timeout.Infinite, Timeout.Infinite);
             m_TimerState = TimerState.Idle;
         }
         
