@@ -107,7 +107,7 @@ namespace prineTia.Translator.EmrDataServer
         xwmResults msg = (xm_.xwmMessage as xwmResults);
         // The stored blob is the re-serialized results message, and the timestamp is local time at
         // receipt, not when the device sent it.
-        xresult r = new xresult()
+        xresult result = new xresult()
         {
           uid = Guid.NewGuid(),
           source_device_uid = xm_.xwmMessage.SendingEntityUid,
@@ -117,7 +117,7 @@ namespace prineTia.Translator.EmrDataServer
 
         // Each routed result gets a fresh uid, so delivering the same result twice stores two
         // rows.
-        m_emrDb.InsertResult(r);
+        m_emrDb.InsertResult(result);
         return;
       }
 
@@ -125,7 +125,7 @@ namespace prineTia.Translator.EmrDataServer
       if (xm_.xwmMessage is xwmOrder)
       {
         xwmOrder msg = (xm_.xwmMessage as xwmOrder);
-        xorders r = new xorders()
+        xorders order = new xorders()
         {
           uid = Guid.NewGuid(),
           source_device_uid = xm_.xwmMessage.SendingEntityUid,
@@ -133,7 +133,7 @@ namespace prineTia.Translator.EmrDataServer
           blob = msg.Serialize()
         };
 
-        m_emrDb.InsertOrder(r);
+        m_emrDb.InsertOrder(order);
         return;
       }
     }
