@@ -47,7 +47,7 @@ namespace prineTia.Translator.EpicOrders
         /// </summary>
         protected override xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_)
         {
-            var ret_xm_ = new xmDeviceInfoAvailable(ModuleUid)
+            return new xmDeviceInfoAvailable(ModuleUid)
             {
                 DevInfo = new DeviceInfo()
                 {
@@ -57,8 +57,6 @@ namespace prineTia.Translator.EpicOrders
                     DeviceDesc = m_module.description
                 }
             };
-            
-            return ret_xm_;
         }
 
         protected override xHL7Storage TranslateStorage(xHL7Storage storage_)
