@@ -30,7 +30,7 @@ namespace prineTia.Translator.H60
             m_quarito = quaritoInstance;
         }
 
-        public prineTia.Translator.H60.ReceiveDSxxCmdResponse ReceiveDSxxCmd(prineTia.Translator.H60.ReceiveDSxxCmdRequest request)
+        public ReceiveDSxxCmdResponse ReceiveDSxxCmd(ReceiveDSxxCmdRequest request)
         {
             LogRequest(request);
 
@@ -111,15 +111,13 @@ namespace prineTia.Translator.H60
 
             PacketBuffer ackReplyBuffer = new PacketBuffer();
             ackReplyBuffer = storage.Serialize(ackReplyBuffer);
-            string hl7Response = ackReplyBuffer.GetRangeCopyAsString(0, ackReplyBuffer.Length);
             
             if (request != null)
             {
                 m_quarito.HandleMessage(request);
             }
 
-            string response = ackReplyBuffer.GetRangeCopyAsString(0, ackReplyBuffer.Length);
-            return response;
+            return ackReplyBuffer.GetRangeCopyAsString(0, ackReplyBuffer.Length);
         }
 
         private void LogResponse(ReceiveDSxxCmdResponse resp)

@@ -22,8 +22,7 @@ namespace prineTia.Translator.H60
         {
             get
             {
-                var result = base.DefaultCloseTimeout;
-                return result;
+                return base.DefaultCloseTimeout;
             }
         }
 
@@ -31,8 +30,7 @@ namespace prineTia.Translator.H60
         {
             get
             {
-                var result = base.DefaultOpenTimeout;
-                return result;
+                return base.DefaultOpenTimeout;
             }
         }
 

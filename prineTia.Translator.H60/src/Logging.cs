@@ -24,6 +24,6 @@ namespace prineTia.Translator.H60
 
         public string CallerName { get { return "SoapServer"; } }
         public string LogDirectory { get { return "SoapServer"; } }
-        LL IProvideLoggerContext.MaxLogLevel { get { LL max = (LL)10; return max; } }
+        LL IProvideLoggerContext.MaxLogLevel { get { return (LL)10; } }
     }
 }

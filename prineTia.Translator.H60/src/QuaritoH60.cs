@@ -287,7 +287,7 @@ namespace prineTia.Translator.H60
                 if (m_ThreadToDevice != null)
                 {
                     m_ThreadToDevice.Stop();
-                    m_ThreadToDevice.WaitForExit(-1);
+                    m_ThreadToDevice.WaitForExit(Timeout.Infinite);
                 }
                 
                 if (m_host != null)
@@ -305,7 +305,7 @@ namespace prineTia.Translator.H60
         {
             m_log.Debug2("Converting HL7 to ASTM");
 
-            var providers = new List<PacketBuffer>();
+            var astmBuffers = new List<PacketBuffer>();
             try
             {
                 foreach (var patient in storage_.Header.Patients)
@@ -368,15 +368,10 @@ namespace prineTia.Translator.H60
 
                     foreach (var hl7Result in patient.OBR[0].OBX)
                     {
-                        var result = new xAstmResult(storageAstm)
-                        {
-                            f02_SequenceNr = resultIndex
-                        };
-
                         var testValues = new List<string>();
                         testValues.Add(hl7Result.f05_ResultValues);
                         
-                        var result2 = new xAstmResult(storageAstm)
+                        var result = new xAstmResult(storageAstm)
                         {
                             f02_SequenceNr = resultIndex++,
                             f04_ResulValues = testValues,
@@ -386,16 +381,16 @@ namespace prineTia.Translator.H60
                             f03_TestIds = new xAstmSerializableList<xAstmTestInfo>() {new xAstmTestInfo(storageAstm) { c04_TestCode = hl7Result.f04_ObservationSubIn, c02_TestName = hl7Result.f04_ObservationSubIn} }
                         };
                         
-                        orderInfo.Results.Add(result2);
+                        orderInfo.Results.Add(result);
                     }
 
                     PacketBuffer buffer = new PacketBuffer();
                     storageAstm.Serialize(buffer);
 
-                    providers.Add(buffer);
+                    astmBuffers.Add(buffer);
                 }
 
-                return providers;
+                return astmBuffers;
             }
             catch (Exception ex)
             {
@@ -408,9 +403,9 @@ namespace prineTia.Translator.H60
         {
             if (storage.Header.f09_MessageType.Contains("ORU"))
             {
-                var providers = HL7toAstmResults(storage);
+                var astmBuffers = HL7toAstmResults(storage);
 
-                foreach (var provider in providers)
+                foreach (var astmBuffer in astmBuffers)
                 {
                     var replyResults = new xwmResults()
                     {
@@ -420,7 +415,7 @@ namespace prineTia.Translator.H60
                         RecipientEntityUid = Guid.Empty,
                         SourceDeviceUid = ModuleUid,
                         BlobType = kvKey.BinaryBlobTypeAstmStorage,
-                        BinaryBlob = provider.GetRangeCopy(0, provider.Length),
+                        BinaryBlob = astmBuffer.GetRangeCopy(0, astmBuffer.Length),
                     };
 
                     // Post results to the Data Server   
