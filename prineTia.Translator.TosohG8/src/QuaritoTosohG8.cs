@@ -343,11 +343,11 @@ namespace prineTia.Translator.TosohG8
         //
         private void AddFrame()
         {
-            string ss = PacketEncoding.GetString(buffer.GetRangeCopyUpto(1, this.buffer.Length - 2));
+            string frameText = PacketEncoding.GetString(buffer.GetRangeCopyUpto(1, this.buffer.Length - 2));
             // Control characters are removed, so the stored frame holds only the printable record
             // text used for fixed-offset parsing.
-            ss = new string(ss.Where(c => !char.IsControl(c)).ToArray());
-            m_Frames.Add(ss);
+            frameText = new string(frameText.Where(c => !char.IsControl(c)).ToArray());
+            m_Frames.Add(frameText);
         }
 
         //=====================================================================================
@@ -404,7 +404,7 @@ namespace prineTia.Translator.TosohG8
                 // The mode byte is an ASCII digit, so subtracting 0x30 maps '0', '1' and '2' to
                 // STD, VAR and Thalassemia. Any other character throws and aborts the whole
                 // message.
-                switch ((eG8OperationalMode)OperationalMode-0x30)
+                switch ((eG8OperationalMode)OperationalMode - '0')
                 {
                     case eG8OperationalMode.STD:
                         defs = G8ResultsStd;
@@ -483,7 +483,7 @@ namespace prineTia.Translator.TosohG8
                 string SpecimenId = f.Substring(2, 8).Trim();
                 List<G8ResultsDef> defs = new List<G8ResultsDef>();
 
-                switch ((eG8OperationalMode)OperationalMode - 0x30)
+                switch ((eG8OperationalMode)OperationalMode - '0')
                 {
                     case eG8OperationalMode.STD:
                         defs = G8ResultsStd;
@@ -763,8 +763,7 @@ namespace prineTia.Translator.TosohG8
             if (xm_ is xmTransportError)
             {
                 xmTransportError xme = xm_ as xmTransportError;
-                prineTia.Framework.eTransportError x = xme.TransportError;
-                switch (x)
+                switch (xme.TransportError)
                 {
                     case eTransportError.ClosedByServer:
                         LinkState = eLinkState.Closed;
@@ -897,8 +896,7 @@ namespace prineTia.Translator.TosohG8
 
                 // Append entry onto Routed Msg Buffer - this may not be needed but keeping in case it is
                 //
-                string zz = m_params["download_type"];
-                switch (zz)
+                switch (m_params["download_type"])
                 {
                     // Query-based orders wait only in the disk buffer until the analyzer asks for
                     // that specimen.
