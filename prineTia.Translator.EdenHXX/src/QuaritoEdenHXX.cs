@@ -420,9 +420,7 @@ namespace prineTia.Translator.EdenHXX
         {
             // dynamic dispatch selects the HandleMessage overload matching the runtime message
             // type; a type with no matching overload throws a RuntimeBinderException.
-            dynamic xm = xm_;
-
-            HandleMessage(xm);
+            HandleMessage((dynamic)xm_);
         }
 
 
@@ -432,7 +430,7 @@ namespace prineTia.Translator.EdenHXX
 
             xm.DevInfo = new DeviceInfo()
             {
-                DeviceUid = (Guid)ModuleUid,
+                DeviceUid = ModuleUid,
                 DeviceType = kvDeviceType.Datastore,
                 DeviceName = ModuleName,
                 DeviceDesc = m_module.description
@@ -506,11 +504,11 @@ namespace prineTia.Translator.EdenHXX
         {
             // Only transport errors get a specific log entry and audit; every error message is
             // logged below regardless.
-            xmTransportError xmError = xm_ as xmTransportError;
+            xmTransportError transportError = xm_ as xmTransportError;
 
-            if(xmError != null)
+            if(transportError != null)
             {
-                switch(xmError.TransportError)
+                switch(transportError.TransportError)
                 {
                     case eTransportError.Timeout:
 
@@ -566,7 +564,7 @@ namespace prineTia.Translator.EdenHXX
 
             if(endPos > -1)
             {
-                int crPos = Buffer.GetPatternPosition(endPos, 13);
+                int crPos = Buffer.GetPatternPosition(endPos, (byte)'\r');
 
                 if(crPos > -1)
                     result = true;
@@ -608,7 +606,7 @@ namespace prineTia.Translator.EdenHXX
         {
             // Values are zero-based line indexes into the message split on '\r'. QC messages reuse
             // some of these lines with other meanings, such as LotNo at 7 and Level at 10.
-            xParamDictionary XGEM_Fields = new xParamDictionary
+            m_Fields = new xParamDictionary
             {
                 { "RecordType", "1" },
                 { "Date", "2" },
@@ -633,8 +631,6 @@ namespace prineTia.Translator.EdenHXX
                 { "Level", "10" },
                 { "QcResultStart", "16" }
             };
-
-            m_Fields = XGEM_Fields;
 
             Buffer = new PacketBuffer();
 
