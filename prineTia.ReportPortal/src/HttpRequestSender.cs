@@ -26,14 +26,14 @@ namespace prineTia.ReportPortal {
                 using (var http = new HttpClient { BaseAddress = new Uri(url_), Timeout = TimeSpan.FromSeconds(999) }) {
                     var content = new StringContent(JsonConvert.SerializeObject(data_), Encoding.UTF8, "application/json");
                     content.Headers.Add("X-WPDS-TOKEN", "token");
-                    var ret = await http.PostAsync(requestUri_, content);
-                    using (var streamReader = new StreamReader(await ret.Content.ReadAsStreamAsync())) {
+                    var response = await http.PostAsync(requestUri_, content);
+                    using (var streamReader = new StreamReader(await response.Content.ReadAsStreamAsync())) {
                         using (JsonReader reader = new JsonTextReader(streamReader)) {
                             var serializer = new JsonSerializer();
                             // The body is parsed before the status check, so error answers must
                             // also be JSON or the catch below handles them.
                             var json = serializer.Deserialize<JToken>(reader);
-                            if (ret.IsSuccessStatusCode) {
+                            if (response.IsSuccessStatusCode) {
                                 return new ApiResult { Success = true, Message = json.ToString(), json = json };
                             }
                             // On failure the message is built from the "title" and "detail" fields
