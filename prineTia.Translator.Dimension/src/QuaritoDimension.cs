@@ -6,8 +6,6 @@ using System.Text;
 using System.Threading;
 using prineTia.Framework;
 
-using BitConverter = System.BitConverter;
-
 namespace prineTia.Translator.Dimension
 {
     /// <summary>
@@ -419,14 +417,13 @@ namespace prineTia.Translator.Dimension
         /// <summary>
         /// Turns the readable tags into control bytes before ASCII encoding.
         /// </summary>
-        private byte[] Create( string s1 )
+        private byte[] Create( string data_ )
         {
-            s1 = s1.Replace( "<FS>", "\u001C" );
-            s1 = s1.Replace( "<STX>", "\u0002" );
-            s1 = s1.Replace( "<ETX>", "\u0003" );
-            byte[] Txt = Encoding.ASCII.GetBytes( s1 );
+            data_ = data_.Replace( "<FS>", "\u001C" );
+            data_ = data_.Replace( "<STX>", "\u0002" );
+            data_ = data_.Replace( "<ETX>", "\u0003" );
 
-            return Txt;
+            return Encoding.ASCII.GetBytes( data_ );
         }
 
         private void SendDataCk( string s_ )
@@ -447,8 +444,8 @@ namespace prineTia.Translator.Dimension
             var pb = new PacketBuffer( Txt, false );
 
             byte PacketChecksum = pb.CalculateChecksum( 0, pb.Length );
-            string s3 = xAstmUtil.ByteToHexString( PacketChecksum );
-            pb.WriteString( s3 );
+            string checksumHex = xAstmUtil.ByteToHexString( PacketChecksum );
+            pb.WriteString( checksumHex );
             pb.Write( eAstmControlChar.FS );
             pb.Write( eAstmControlChar.ETX );
 
@@ -629,15 +626,15 @@ namespace prineTia.Translator.Dimension
                 // Checksum covers the bytes after STX, as in every frame, so it is taken before
                 // the hex text and ETX are appended.
                 byte PacketChecksum = CalculateChecksum8( m_QueryStorage, 1, m_QueryStorage.Length - 1 );
-                string s3 = xAstmUtil.ByteToHexString( PacketChecksum );
-                AddData( m_QueryStorage, s3, false );
+                string checksumHex = xAstmUtil.ByteToHexString( PacketChecksum );
+                AddData( m_QueryStorage, checksumHex, false );
                 AddData( m_QueryStorage, eAstmControlChar.ETX ); //END of Line
 
-                string s4 = m_QueryStorage.GetRangeCopyAsString( 0, m_QueryStorage.Length );
-                m_log.Debug4( "Sending Query Response: " + s4 );
+                string frame = m_QueryStorage.GetRangeCopyAsString( 0, m_QueryStorage.Length );
+                m_log.Debug4( "Sending Query Response: " + frame );
                 // Marks this entry as waiting for the analyzer's accept or reject.
                 vmMsg.Value = qe_;
-                SendData( s4 );
+                SendData( frame );
             }
         }
 
@@ -815,7 +812,7 @@ namespace prineTia.Translator.Dimension
 
                 if( !storage.Deserialize( ptb, true ) )
                 {
-                    m_log.Error( $"Unable to deserilize ASTM from {((Object)orders).GetType()?.ToString()}, {orders.MessageUid.ToString()}" );
+                    m_log.Error( $"Unable to deserilize ASTM from {orders.GetType()?.ToString()}, {orders.MessageUid.ToString()}" );
                     return;
                 }
 
