@@ -34,7 +34,7 @@ namespace prineTia.Translator.e411
 
             // Entries restored from disk are sent straight away in every mode except query-based.
             // In query-based mode they wait until the analyser asks for that sample.
-            if(((Dictionary<string, string>)m_params)["download_type"] != "QueryBased")
+            if(m_params["download_type"] != "QueryBased")
             {
                 // If it not query based put everything on the order uploads on the que.
                 var entries = m_RoutedMsgBuffer.Find((itm) => itm.ContainerXwmType == typeof(xwmOrder).AssemblyQualifiedName);
@@ -186,7 +186,7 @@ namespace prineTia.Translator.e411
             pb = storage_.Serialize(pb);
             m_log.Debug1("Astm Message Received: " + Environment.NewLine + pb.GetRangeCopyAsString(0, pb.Length));
 
-            bool nak = false;
+            bool orderQueued = false;
             xAstmStorage _storage = new xAstmStorage();
 
             if (query != null)
@@ -239,10 +239,10 @@ namespace prineTia.Translator.e411
                     _order.f16_SpecimenDescriptor.c01_SpecimenType = "1";
                     _order.f26_RecordType = "O";
 
-                    foreach (xAstmTestInfo order in entry.Storage.Header.Patients[0].Orders[0].f05_TestIds)
+                    foreach (xAstmTestInfo storedTest in entry.Storage.Header.Patients[0].Orders[0].f05_TestIds)
                     {
                         xAstmTestInfo _test = new xAstmTestInfo(storage);
-                        _test.c04_TestCode = order.c04_TestCode;
+                        _test.c04_TestCode = storedTest.c04_TestCode;
                         _test.ExtraComps = new List<string>();
                         _test.ExtraComps.Add("1");
                         _order.f05_TestIds.Add(_test);
@@ -267,12 +267,12 @@ namespace prineTia.Translator.e411
                     que.Storage = storage;
                     m_DeviceMsgQue.Add(que);
 
-                    // Despite its name, this flag marks that an order reply was queued. False
+                    // This flag marks that an order reply was queued. False
                     // means no stored order was found.
-                    nak = true;
+                    orderQueued = true;
                 }
 
-                if (nak == false)
+                if (orderQueued == false)
                 {
                     NoOrder(query);
                     
@@ -447,8 +447,7 @@ namespace prineTia.Translator.e411
         /// </summary>
         public override void ReceiveMessage(xmIMessage xm_)
         {
-            dynamic foo = xm_;
-            HandleMessage(foo);
+            HandleMessage((dynamic)xm_);
         }
 
         
@@ -506,7 +505,7 @@ namespace prineTia.Translator.e411
                 // Every mode except UploadOnly persists the order for later queries. Only Auto and
                 // Manual also push it for immediate sending. Any other value drops the order
                 // without logging.
-                switch (((Dictionary<string, string>)m_params)["download_type"])
+                switch (m_params["download_type"])
                 {
                     case "QueryBased":
                         m_RoutedMsgBuffer.Add(que);
