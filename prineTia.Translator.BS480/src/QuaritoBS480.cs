@@ -111,7 +111,7 @@ namespace prineTia.Translator.BS480
                 if (m_DataState == eDataState.Idle)
                 {
                     // start of block (VT)
-                    int start = Buffer.GetPatternPosition((byte)0x0B);
+                    int start = Buffer.GetPatternPosition(xHL7Impl.StartBlock);
                     if (start < 0)
                     {
                         return null;
@@ -128,7 +128,7 @@ namespace prineTia.Translator.BS480
 
                         // Two-byte end-of-block sequence. A frame is complete only when both bytes
                         // appear together.
-                        byte[] terminator = {28,13};
+                        byte[] terminator = { xHL7Impl.EndBlock, xHL7Impl.CarriageReturn };
 
                        int end = Buffer.GetPatternPosition(0, terminator);
 
@@ -158,7 +158,7 @@ namespace prineTia.Translator.BS480
                 // arrives. Until then, null is returned and the state stays Receiving.
                 if (m_DataState == eDataState.Receiving)
                 {
-                   byte[] terminator = {28,13};
+                   byte[] terminator = { xHL7Impl.EndBlock, xHL7Impl.CarriageReturn };
                    int end = Buffer.GetPatternPosition(0, terminator);
 
 
@@ -292,8 +292,7 @@ namespace prineTia.Translator.BS480
                                         }
                                     }
                                 }
-                                List<PacketBuffer> wireList = HL7toAstmResults(storage);
-                                foreach (PacketBuffer item in wireList)
+                                foreach (PacketBuffer item in HL7toAstmResults(storage))
                                 {
                                     xwmResults w = new xwmResults()
                                     {
@@ -392,8 +391,7 @@ namespace prineTia.Translator.BS480
             int delay = 500;
             if (m_params.ContainsKey("ack_delay"))
             {
-                string temp = m_params["ack_delay"];
-                if (int.TryParse(temp, out delay) == false)
+                if (int.TryParse(m_params["ack_delay"], out delay) == false)
                     delay = 500;
             }
             Thread.Sleep(delay);
@@ -671,8 +669,7 @@ namespace prineTia.Translator.BS480
             int delay = 500;
             if (m_params.ContainsKey("ack_delay"))
             {
-                string temp = m_params["ack_delay"];
-                if (int.TryParse(temp, out delay) == false)
+                if (int.TryParse(m_params["ack_delay"], out delay) == false)
                     delay = 500;
             }
             Thread.Sleep(delay);
@@ -767,7 +764,7 @@ namespace prineTia.Translator.BS480
                     List<string> resulValues = new List<string>();
                     resulValues.Add(hl7r.f05_ResultValues);
                     
-                    xAstmResult hlResult1 = new xAstmResult(storage)
+                    xAstmResult astmResult = new xAstmResult(storage)
                     {
                         f02_SequenceNr = cnt++,
                         f03_TestIds = new xAstmSerializableList<xAstmTestInfo>()
@@ -783,7 +780,7 @@ namespace prineTia.Translator.BS480
                         f11_PerformingTech = hl7r.f16_ObserverId.c03_FirstName,
                         f13_CompletedTimestamp = order.f23_ResultsReportTimestamp
                     };
-                    order.Results.Add(hlResult1);
+                    order.Results.Add(astmResult);
                 }
 
                 PacketBuffer outgoingPb = new PacketBuffer();
