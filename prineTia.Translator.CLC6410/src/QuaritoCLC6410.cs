@@ -245,7 +245,7 @@ namespace prineTia.Translator.CLC6410
         {
             if (xm_ is xmTransportError)
             {
-                xmTransportError errMsg = (xmTransportError)(xm_ as xmTransportError);
+                xmTransportError errMsg = xm_ as xmTransportError;
 
                 switch (errMsg.TransportError)
                 {
@@ -334,10 +334,9 @@ namespace prineTia.Translator.CLC6410
                 };
                 
                 
-                string String_Ref_To_Download_Type = m_params["download_type"];
                 // The order is always kept in the buffer so that if the device asks for it, we can send it.
                 // In the Auto and Manual cases the order is also queued for sending to the instrument right away.
-                switch (String_Ref_To_Download_Type)
+                switch (m_params["download_type"])
                 {
                     case "QueryBased":
                         {
