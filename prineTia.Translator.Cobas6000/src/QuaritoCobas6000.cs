@@ -522,7 +522,7 @@ namespace prineTia.Translator.Cobas6000
             PacketBuffer temp = new PacketBuffer();
             temp = storage_.Serialize(temp);
             m_log.Debug1("Astm Message Received: " + Environment.NewLine + temp.GetRangeCopyAsString(0, temp.Length));
-            bool isquery = false;
+            bool foundOrder = false;
             //If message received is a "QUERY" i.e. queryBase case
             if (query != null)
             {
@@ -533,14 +533,14 @@ namespace prineTia.Translator.Cobas6000
                 if (qe != null)
                 {
                     string sender = string.Join(storage_.ComponentDelimiter.ToString(), storage_.Header.f05_SenderId);
-                    List<string> t1 = sender.Split(storage_.ComponentDelimiter).ToList();
-                    m_DeviceMsgQue.Add(Translate(qe, query, t1));
-                    isquery = true;
+                    List<string> senderComps = sender.Split(storage_.ComponentDelimiter).ToList();
+                    m_DeviceMsgQue.Add(Translate(qe, query, senderComps));
+                    foundOrder = true;
                 }
                 // When no buffered order matches the barcode, a reply with one empty order and
                 // termination code "I" is still queued, so the instrument gets an answer to its
                 // query.
-                if (isquery == false)
+                if (foundOrder == false)
                 {
                     xAstmStorage storage = new xAstmStorage();
                     storage.Header = new xAstmHeader(storage);
@@ -557,8 +557,7 @@ namespace prineTia.Translator.Cobas6000
                     }
                     tempOrd.f04_InstumentSpecimenIds.RemoveAt(0);
                     xAstmSerializableList<xAstmTestInfo> universaltests = new xAstmSerializableList<xAstmTestInfo>();
-                    xAstmTestInfo ati1 = new xAstmTestInfo(storage) { c01_TestId = string.Empty, ExtraComps = new List<string> { "1" } };
-                    universaltests.Add(ati1);
+                    universaltests.Add(new xAstmTestInfo(storage) { c01_TestId = string.Empty, ExtraComps = new List<string> { "1" } });
                     storage.Header.Patients[0].Orders.Add(tempOrd);
                     storage.Terminator.f03_TerminationCode = "I";
 
@@ -645,19 +644,19 @@ namespace prineTia.Translator.Cobas6000
                                 // code must parse as a whole number; "12" maps to "Standard
                                 // Solution 1 Absorbance Abnormal".
                                 string alarmcode = result.Comments[0].f04c1_CommentCode; // like 12
-                                int x;
-                                // A code that fails to parse leaves x at 0, which the check below
+                                int alarmNumber;
+                                // A code that fails to parse leaves alarmNumber at 0, which the check below
                                 // treats as "no alarm", so non-numeric or empty codes never change
                                 // the comment text or the status.
-                                Int32.TryParse(alarmcode, out x);
+                                Int32.TryParse(alarmcode, out alarmNumber);
 
-                                string t1;
+                                string alarmText;
                                 // A known alarm replaces the comment text and downgrades the
                                 // result status from "F" to "W". Codes missing from the table (for
                                 // example 47 to 50) keep their original text and status.
-                                if (x != 0 && ErrorCode.TryGetValue(x, out t1))
+                                if (alarmNumber != 0 && ErrorCode.TryGetValue(alarmNumber, out alarmText))
                                 {
-                                    result.Comments[0].f04c2_CommentText = t1;
+                                    result.Comments[0].f04c2_CommentText = alarmText;
                                     result.f09_ResultStatus = "W";
                                 }
                             }
@@ -665,7 +664,7 @@ namespace prineTia.Translator.Cobas6000
                     }
                 }
                 //send data packet.
-                PacketBuffer p1 = new PacketBuffer();
+                PacketBuffer pb = new PacketBuffer();
                 // Results are always forwarded to the data server after conversion, even when some
                 // codes could not be mapped.
                 xwmResults resultsw = new xwmResults()
@@ -677,7 +676,7 @@ namespace prineTia.Translator.Cobas6000
                     RecipientEntityUid = Guid.Empty,
                     SourceDeviceUid = ModuleUid,
                     BlobType = kvKey.ASTM_MESSAGE,
-                    BinaryBlob = storage_.Serialize(p1).GetRangeCopy(0, p1.Length)
+                    BinaryBlob = storage_.Serialize(pb).GetRangeCopy(0, pb.Length)
                 };
                 PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, resultsw));
             }
