@@ -190,8 +190,8 @@ namespace prineTia.Translator.CtAdvantus
                         {
                             var flds2 = line.Split('|');
                             if (flds2.Length < 6) continue;
-                            var zresult = new xAstmResult(xastm);
-                            zresult.f03_TestIds = new xAstmSerializableList<xAstmTestInfo>()
+                            var astmResult = new xAstmResult(xastm);
+                            astmResult.f03_TestIds = new xAstmSerializableList<xAstmTestInfo>()
                             {
                                 new xAstmTestInfo(xastm)
                                 {
@@ -201,24 +201,24 @@ namespace prineTia.Translator.CtAdvantus
                             // Component 1 is the value and component 2 the units. A value with no
                             // '^' leaves f05_Units unset.
                             var vals = flds2[5].Split('^');
-                            zresult.f04_ResulValues = new List<string>();
-                            zresult.f04_ResulValues.Add(vals[0]);
+                            astmResult.f04_ResulValues = new List<string>();
+                            astmResult.f04_ResulValues.Add(vals[0]);
                             if(vals.Length > 1)
                             {
-                                zresult.f05_Units = vals[1];
+                                astmResult.f05_Units = vals[1];
                             }
-                            zresult.f13_CompletedTimestamp = xastm.Header.f14_Timestamp;
-                            zresult.f09_ResultStatus = "F";
-                            xastm.Header.Patients.Last().Orders[0].Results.Add(zresult);
+                            astmResult.f13_CompletedTimestamp = xastm.Header.f14_Timestamp;
+                            astmResult.f09_ResultStatus = "F";
+                            xastm.Header.Patients.Last().Orders[0].Results.Add(astmResult);
                         }
                         break;
 
                 }
             }
-            PacketBuffer pb2 = new PacketBuffer();
-            pb2 = xastm.Serialize(pb2);
-            m_log.Debug4("ASTM: " + pb2.GetRangeCopyAsString(0, pb2.Length));
-            var wm2 = new xwmResults()
+            PacketBuffer outPb = new PacketBuffer();
+            outPb = xastm.Serialize(outPb);
+            m_log.Debug4("ASTM: " + outPb.GetRangeCopyAsString(0, outPb.Length));
+            var wm = new xwmResults()
             {
                 SendingEntityUidType = kvKey.UidQuarito,
                 SendingEntityUid = ConfigDb.Instance.EngineUid,
@@ -226,10 +226,10 @@ namespace prineTia.Translator.CtAdvantus
                 RecipientEntityUid = System.Guid.Empty,
                 SourceDeviceUid = ModuleUid,
                 BlobType = kvKey.CtAdvantusResult,
-                BinaryBlob = pb2.GetRangeCopy(0, pb2.Length),
+                BinaryBlob = outPb.GetRangeCopy(0, outPb.Length),
             };
             
-            PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, wm2));
+            PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, wm));
             // Resetting both lets the next transmission start from ENQ with an empty queue.
             parseState = xParseState.None;
             m_FrameQueue = new List<PacketBuffer>();
@@ -241,15 +241,15 @@ namespace prineTia.Translator.CtAdvantus
         /// </summary>
         string[] GetFields(PacketBuffer pb_, int start_)
         {
-            var c = pb_.ReadBytes(start_);
-            var f = string.Empty;
+            pb_.ReadBytes(start_);
+            var record = string.Empty;
             while(!pb_.AtEndOfStream)
             {
-                if (pb_.PeekByte() == 13)
+                if (pb_.PeekByte() == (byte)eAstmControlChar.CR)
                     break;
-                f += pb_.ReadStringWithLen(1);
+                record += pb_.ReadStringWithLen(1);
             }
-            return f.Split('|');
+            return record.Split('|');
         }
         private void HandleMessage(xmError xm_)
         {
@@ -262,7 +262,7 @@ namespace prineTia.Translator.CtAdvantus
         /// </summary>
         bool RefuseBadFrame()
         {
-            int end = m_FramePb.GetPatternPosition(0, 13, 10) - 3;
+            int end = m_FramePb.GetPatternPosition(0, (byte)eAstmControlChar.CR, (byte)eAstmControlChar.LF) - 3;
             if (end >= 2 && m_FramePb.GetRangeCopyAsString(end + 1, 2) == xAstm1381Impl.Checksum(m_FramePb.RawUnsafeBuffer, 1, end))
                 return false;
             m_trans.WriteDataToConnector(m_ResourceUid, eAstmControlChar.NAK);
@@ -282,7 +282,7 @@ namespace prineTia.Translator.CtAdvantus
             switch (parseState)
             {
                 case xParseState.None:
-                    if (pb_.PeekByte() == 0x05)
+                    if (pb_.PeekByte() == (byte)eAstmControlChar.ENQ)
                     {
                         m_trans.WriteDataToConnector(m_ResourceUid, eAstmControlChar.ACK);
                         break;
@@ -290,7 +290,7 @@ namespace prineTia.Translator.CtAdvantus
                     else
                     {
                         // Chunks without STX are ignored while idle.
-                        int ndx = pb_.GetPatternPosition((byte)2);
+                        int ndx = pb_.GetPatternPosition((byte)eAstmControlChar.STX);
                         if (ndx < 0)
                         {
                             break;
@@ -302,7 +302,7 @@ namespace prineTia.Translator.CtAdvantus
                     }
                     // The first chunk may already hold the whole frame up to CR LF. In that case
                     // it is queued at once instead of waiting for the next chunk.
-                    if (m_FramePb.GetPatternPosition(0, 13, 10) > 0)
+                    if (m_FramePb.GetPatternPosition(0, (byte)eAstmControlChar.CR, (byte)eAstmControlChar.LF) > 0)
                     {
                         if (RefuseBadFrame())
                             return eAstm1381ParseResult.Incomplete;
@@ -324,7 +324,7 @@ namespace prineTia.Translator.CtAdvantus
                 case xParseState.Receiving:
                     // An ENQ in the middle of a transmission restarts it. It is ACKed, and the
                     // partial frame and all queued frames are discarded.
-                    if (pb_.PeekByte() == (byte)0x05)
+                    if (pb_.PeekByte() == (byte)eAstmControlChar.ENQ)
                     {
                         m_trans.WriteDataToConnector(m_ResourceUid, eAstmControlChar.ACK);
                         parseState = xParseState.None;
@@ -337,7 +337,7 @@ namespace prineTia.Translator.CtAdvantus
                     m_FramePb.Write(pb_.RawUnsafeBuffer);
                     // Chunks are appended until CR LF appears. A frame split across reads is
                     // queued only once it is whole.
-                    if (m_FramePb.GetPatternPosition(0, 13, 10) > 0)
+                    if (m_FramePb.GetPatternPosition(0, (byte)eAstmControlChar.CR, (byte)eAstmControlChar.LF) > 0)
                     {
                         if (RefuseBadFrame())
                             return eAstm1381ParseResult.Incomplete;
@@ -358,7 +358,7 @@ namespace prineTia.Translator.CtAdvantus
                 case xParseState.Received:
                     // Any byte after the 'L' frame completes the transmission. A missing EOT is
                     // only logged.
-                    if (pb_.PeekByte() == (byte)0x04)
+                    if (pb_.PeekByte() == (byte)eAstmControlChar.EOT)
                     {
                         return eAstm1381ParseResult.Complete;
                     }
@@ -371,17 +371,17 @@ namespace prineTia.Translator.CtAdvantus
             return eAstm1381ParseResult.Incomplete;
         }
         /// <summary>
-        /// offset is where the value starts in a printout line. isQual selects how getField reads
+        /// offset is where the value starts in a printout line. resultType selects how getField reads
         /// it.
         /// </summary>
         private class SUResult
         {
             public int offset;
-            public eResType isQual;
-            public SUResult(int offset_, eResType isQual_)
+            public eResType resultType;
+            public SUResult(int offset_, eResType resultType_)
             {
                 offset = offset_;
-                isQual = isQual_;
+                resultType = resultType_;
             }
         }
 
@@ -433,7 +433,7 @@ namespace prineTia.Translator.CtAdvantus
             {
                 if (!string.IsNullOrEmpty(line))
                 {
-                    switch (res.Value.isQual)
+                    switch (res.Value.resultType)
                     {
                         case eResType.Qualatative:
                             f.name = res.Key;
@@ -529,10 +529,8 @@ namespace prineTia.Translator.CtAdvantus
                 }
                 if (line.Substring(0, 1) == "#")
                 {
-                    var hdt = line.Substring(6, 8);
-                    DateTime.TryParse(hdt, out dt);
-                    var tm = DateTime.Now.TimeOfDay;
-                    dt = dt.Date + tm;
+                    DateTime.TryParse(line.Substring(6, 8), out dt);
+                    dt = dt.Date + DateTime.Now.TimeOfDay;
                 }
             }
             return dt;
@@ -559,7 +557,6 @@ namespace prineTia.Translator.CtAdvantus
         /// </summary>
         private PacketBuffer Generate_xAstm(List<string> list)
         {
-            var l = list.ToArray();
             try
             {
                 var xastm = new xAstmStorage();
@@ -651,9 +648,9 @@ namespace prineTia.Translator.CtAdvantus
                     }
                 }
 
-                var pb2 = new PacketBuffer();
-                pb2 = xastm.Serialize(pb2);
-                return pb2;
+                var pb = new PacketBuffer();
+                pb = xastm.Serialize(pb);
+                return pb;
             }
             catch (Exception ex)
             {
