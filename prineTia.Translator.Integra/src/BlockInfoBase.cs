@@ -161,8 +161,7 @@ namespace prineTia.Translator.Integra {
         protected void ReadField(PacketBuffer pb_, string fieldName_, int fieldLen_, bool fLast_ = false) {
             // Reads exactly fieldLen_ bytes regardless of content, so the widths must match the
             // block layout or every later field shifts.
-            string method = PacketEncoding.GetString(pb_.ReadBytes(fieldLen_));
-            Fields[fieldName_] = method;
+            Fields[fieldName_] = PacketEncoding.GetString(pb_.ReadBytes(fieldLen_));
 
             // The last field of a line has no trailing GS, so pass fLast_ to avoid eating the next
             // byte.

@@ -133,8 +133,7 @@ namespace prineTia.Translator.Integra {
         protected override bool DeserializeDerived(string lineCode_, PacketBuffer pb_) {
             SetLineCode(pb_, lineCode_);
 
-            // This literal 3 must stay equal to TestNoLen.
-            ReadField(pb_, TestNo, 3, true);
+            ReadField(pb_, TestNo, TestNoLen, true);
 
             return true;
         }
@@ -393,7 +392,7 @@ namespace prineTia.Translator.Integra {
         protected override void SerializeDerived(PacketBuffer pb_) {
             string f = string.Join(" ",
                 Fields.ParamString(LineCode),
-                Fields.ParamString(ErrorCode).PadLeft(2));
+                Fields.ParamString(ErrorCode).PadLeft(Errorlen));
             pb_.WriteString(f);
             pb_.Write('\n');
         }
@@ -401,7 +400,7 @@ namespace prineTia.Translator.Integra {
         protected override bool DeserializeDerived(string lineCode_, PacketBuffer pb_) {
             SetLineCode(pb_, lineCode_);
 
-            ReadField(pb_, ErrorCode, 2, true);
+            ReadField(pb_, ErrorCode, Errorlen, true);
 
             return true;
         }
@@ -415,7 +414,7 @@ namespace prineTia.Translator.Integra {
     /// </summary>
     public class Result_TypeSelection : BlockInfoBase {
 
-        private const int Typeelectorlen = 2;
+        private const int ResultSelectorlen = 2;
         #region Class Method
 
         public static Result_TypeSelection Create() {
@@ -430,7 +429,7 @@ namespace prineTia.Translator.Integra {
         protected override void SerializeDerived(PacketBuffer pb_) {
             string f = string.Join(" ",
                 Fields.ParamString(LineCode),
-                Fields.ParamString("ResultSelector").PadLeft(Typeelectorlen));
+                Fields.ParamString("ResultSelector").PadLeft(ResultSelectorlen));
             pb_.WriteString(f);
             pb_.Write('\n');
         }
@@ -438,7 +437,7 @@ namespace prineTia.Translator.Integra {
         protected override bool DeserializeDerived(string lineCode_, PacketBuffer pb_) {
             SetLineCode(pb_, lineCode_);
 
-            ReadField(pb_, "ResultSelector", Typeelectorlen, true);
+            ReadField(pb_, "ResultSelector", ResultSelectorlen, true);
 
             return true;
         }

@@ -163,9 +163,9 @@ namespace prineTia.Translator.Integra
                         blockstatus = eBlockStatus.Upload;
                         break;
                     case eBlockCodes.Order_Manipulation_Response:
-                        BlockInfoBase btest = lTyped.Find(bib => { return bib.GetType() == typeof(Error_Code); });
+                        BlockInfoBase orderError = lTyped.Find(bib => { return bib.GetType() == typeof(Error_Code); });
 
-                        if (btest == null)
+                        if (orderError == null)
                         {
                             m_log.Error("Integra BlockCode(" + bitem.Get("BlockCode") + " Missing Error Code");
                             this.blockstatus = eBlockStatus.Idle;
@@ -174,14 +174,14 @@ namespace prineTia.Translator.Integra
                         // Error code "00" means the order was accepted. MessageComplete reports
                         // success for the in-flight entry and removes it, and the Upload state
                         // lets tUpload send the next queued order.
-                        if (btest.Get("ErrorCode") == "00")
+                        if (orderError.Get("ErrorCode") == "00")
                         {
                             MessageComplete(null, false);
                             this.blockstatus = eBlockStatus.Upload;
                         }
                         else
                         {
-                            switch (btest.Get("ErrorCode"))
+                            switch (orderError.Get("ErrorCode"))
                             {
                                 // A refusal still returns to Upload, so the remaining queued
                                 // orders continue. Codes "23" and any other value go back to Idle
@@ -203,7 +203,7 @@ namespace prineTia.Translator.Integra
                                     this.blockstatus = eBlockStatus.Idle;
                                     break;
                                 default:
-                                    string strError = "Integra returned an Error Code: " + btest.Get("ErrorCode");
+                                    string strError = "Integra returned an Error Code: " + orderError.Get("ErrorCode");
                                     MessageComplete(strError, true);
                                     this.blockstatus = eBlockStatus.Idle;
                                     break;
@@ -308,9 +308,9 @@ namespace prineTia.Translator.Integra
                         }
                     case eBlockCodes.Control_Message:
                         {
-                            BlockInfoBase btest1 = lTyped.Find(bib => { return bib.GetType() == typeof(Error_Code); });
+                            BlockInfoBase controlError = lTyped.Find(bib => { return bib.GetType() == typeof(Error_Code); });
 
-                            if (btest1 == null)
+                            if (controlError == null)
                             {
                                 m_log.Error("Integra BlockCode(" + bitem.Get("BlockCode") + " Missing Error Code");
                                 this.blockstatus = eBlockStatus.Idle;
@@ -319,7 +319,7 @@ namespace prineTia.Translator.Integra
                             // An error code not listed below leaves the text empty, but it is
                             // still logged and reported as an error.
                             string strErrorItem = string.Empty;
-                            switch (btest1.Get("ErrorCode"))
+                            switch (controlError.Get("ErrorCode"))
                             {
                                 case eGeneralErrorCodes.CheckSum_Error:
                                     strErrorItem = "Check Sum Error";
@@ -371,10 +371,10 @@ namespace prineTia.Translator.Integra
         /// </summary>
         private void UpLoadTests(List<BlockInfoBase> lTyped)
         {
-            var typeList = lTyped.FindAll(bib => { return bib.GetType() == typeof(Tube_Information); });
-            foreach (BlockInfoBase type in typeList)
+            var tubeList = lTyped.FindAll(bib => { return bib.GetType() == typeof(Tube_Information); });
+            foreach (BlockInfoBase tube in tubeList)
             {
-                string barcode = type.Get("Barcode").Trim();
+                string barcode = tube.Get("Barcode").Trim();
                 var entry = xAstmUtil.makeQueue(barcode, m_RoutedMsgBuffer);
 
                 if (entry != null)
@@ -390,12 +390,12 @@ namespace prineTia.Translator.Integra
         /// </summary>
         private string CalculateChecksum(PacketBuffer pb_)
         {
-            int kk = 0;
-            for (int ii = 0; ii < pb_.Length; ++ii)
+            int sum = 0;
+            for (int i = 0; i < pb_.Length; ++i)
             {
-                kk += pb_[ii];
+                sum += pb_[i];
             }
-            return ((kk % 1000)).ToString();
+            return ((sum % 1000)).ToString();
         }
 
         /// <summary>
@@ -509,7 +509,7 @@ namespace prineTia.Translator.Integra
             List<BlockInfoBase> llBlocks = new List<BlockInfoBase>();
 
             llBlocks.Add(Block_Start.Create());
-            llBlocks.Add(Block_Header.Create("09"));
+            llBlocks.Add(Block_Header.Create(eBlockCodes.Result_Request));
             llBlocks.Add(Lines_Start.Create());
             llBlocks.Add(Result_TypeSelection.Create());
             llBlocks.Add(Lines_End.Create());
@@ -533,8 +533,6 @@ namespace prineTia.Translator.Integra
             {
                 item.Serialize(pb1);
             }
-
-            string strDebugx = pb1.GetRangeCopyAsString(0, pb1.Length);
 
             m_log.Debug2("Result Request: " + pb1.GetRangeCopyAsString(0, pb1.Length));
 
@@ -582,7 +580,7 @@ namespace prineTia.Translator.Integra
                         List<BlockInfoBase> llBlocks = new List<BlockInfoBase>();
 
                         llBlocks.Add(Block_Start.Create());
-                        llBlocks.Add(Block_Header.Create("60"));
+                        llBlocks.Add(Block_Header.Create(eBlockCodes.Request_For_Samples));
                         llBlocks.Add(Lines_Start.Create());
                         llBlocks.Add(Service_Request.Create());
                         llBlocks.Add(Lines_End.Create());
@@ -731,7 +729,7 @@ namespace prineTia.Translator.Integra
                 // “Wait for EOT” state
                 m_pb.Write(pb_.GetRangeCopy(0, pb_.Length));
                 // Check for completion <EOT><LF>
-                pos = m_pb.GetPatternPosition(0, new byte[] { 4, 10 });
+                pos = m_pb.GetPatternPosition(0, new byte[] { (byte)eAstmControlChar.EOT, (byte)eAstmControlChar.LF });
                 if (pos < 0)
                 {
                     return;
