@@ -69,8 +69,8 @@ namespace prineTia.Translator.Ruby
 
 			msg_.Storage.Header.f12_ProcessingID = "P";
 
-			string Name_f05 = msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName + ", " + msg_.Storage.Header.Patients[0].f06_Patient.c02_FirstName;
-			Name_f05 = Name_f05.Trunicate(28);
+			string patientName = msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName + ", " + msg_.Storage.Header.Patients[0].f06_Patient.c02_FirstName;
+			patientName = patientName.Trunicate(28);
 
 			string phyId = string.Format(
 				"{0},{1}"
@@ -79,7 +79,7 @@ namespace prineTia.Translator.Ruby
 				);
 			phyId = phyId.Trunicate(22);
 
-			msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName = Name_f05;
+			msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName = patientName;
 			msg_.Storage.Header.Patients[0].f03_PracticeId = string.Empty;
 			msg_.Storage.Header.Patients[0].f14_Physicians = new xAstmSerializableList<xAstmPhysicianInfo>
 															 {
@@ -174,16 +174,16 @@ namespace prineTia.Translator.Ruby
 			// are gathered into one status text and nothing is passed on.
 			if(storage_.Header.Patients.Count > 0 && storage_.Header.Patients[0].Orders[0].f26_RecordType.ToUpper() == "X" )
 			{
-				string td = "Ruby Rejection Message, See below";
+				string rejectionText = "Ruby Rejection Message, See below";
 				foreach(xAstmComment c in storage_.Header.Comments)
 				{
-					td += Environment.NewLine + c.f04c1_CommentCode + " - " + c.f04c2_CommentText;
+					rejectionText += Environment.NewLine + c.f04c1_CommentCode + " - " + c.f04c2_CommentText;
 				}
 				// The rejection is tied to the last message sent to the device, so if none has
 				// been recorded yet, it is only dropped.
 				if (m_LastMessage!=Guid.Empty)
 				{
-					SendStatusMessage(m_LastMessage, kvStatusCode.Failure, td, kvErrorCode.DataError);
+					SendStatusMessage(m_LastMessage, kvStatusCode.Failure, rejectionText, kvErrorCode.DataError);
 				}
 				return null;
 			}
