@@ -226,12 +226,12 @@ namespace prineTia.Translator.CLC800
                 // entry.
                 int patientSeqNr = 1;
 
-                foreach (var queOrder_temp in queriedOrders)
+                foreach (var queriedOrder in queriedOrders)
                 {
-                    queueEntry.OrdersMessageUid.Add(queOrder_temp.MessageUid);
+                    queueEntry.OrdersMessageUid.Add(queriedOrder.MessageUid);
                     //take the patient from (n-th) queried order 
-                    var sourceOrder = queOrder_temp.Storage.Header.Patients[0];
-                    xAstmPatient pat = sourceOrder.Clone(ret, false);
+                    var sourcePatient = queriedOrder.Storage.Header.Patients[0];
+                    xAstmPatient pat = sourcePatient.Clone(ret, false);
                     pat.f02_SequenceNr = patientSeqNr++;
 
                         /* pat */
@@ -273,7 +273,7 @@ namespace prineTia.Translator.CLC800
                         // Orders are numbered across all source orders of this patient. Every test
                         // becomes its own order with the next number.
                         int orderCounter = 1;
-                    foreach (var order in sourceOrder.Orders)
+                    foreach (var order in sourcePatient.Orders)
                     {
                         foreach (var test in order.f05_TestIds)
                         {
