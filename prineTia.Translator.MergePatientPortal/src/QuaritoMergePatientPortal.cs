@@ -68,7 +68,7 @@ namespace prineTia.Translator.MergePatientPortal
                     throw new Exception("Root path cannot be empty");
                 }
 
-                var pdf = getPdf(storage_);
+                var pdf = GetPdf(storage_);
                 if (pdf == null) {
                     throw new Exception("HL7 is missing a Report Record");
                 }
@@ -179,7 +179,7 @@ namespace prineTia.Translator.MergePatientPortal
                     throw new Exception("Root path cannot be empty");
                 }
 
-                var pdf = getPdf(storage_);
+                var pdf = GetPdf(storage_);
                 if (pdf == null) {
                     throw new Exception("HL7 is missing a Report Record");
                 }
@@ -283,7 +283,7 @@ namespace prineTia.Translator.MergePatientPortal
             }
             return string.Empty;
         }
-        private byte[] getPdf(xHL7Storage storage)
+        private byte[] GetPdf(xHL7Storage storage)
         {
             foreach (var orc in storage.Header.Patients[0].ORC) {
                 foreach (var obr in orc.OBR) {
@@ -324,12 +324,12 @@ namespace prineTia.Translator.MergePatientPortal
             }
 
             // A dated subdirectory is created under path, e.g. path\20240131 for that day.
-            m_LogDirectory = System.IO.Path.Combine(path, DateTime.Now.ToString("yyyyMMdd") ?? "");
+            m_LogDirectory = System.IO.Path.Combine(path, DateTime.Now.ToString("yyyyMMdd"));
             if (!Directory.Exists(m_LogDirectory)) {
                 Directory.CreateDirectory(m_LogDirectory);
             }
             // 3) create fileName
-            var fileName = DateTime.Now.ToString("yyyyMMdd") + ".log"; ;
+            var fileName = DateTime.Now.ToString("yyyyMMdd") + ".log";
             // The log file is placed directly in path, not in m_LogDirectory. Its name comes from
             // a second DateTime.Now read.
             m_LogFile = Path.Combine(path, fileName);
