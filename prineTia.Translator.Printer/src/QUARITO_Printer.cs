@@ -167,8 +167,7 @@ namespace prineTia.Translator.Printer{
                             // Clearing vmGuid lets the entry at the head of the queue be sent
                             // again after reconnecting, because it is still in both queues.
                             vmGuid.Value = Guid.Empty;
-                            var err = "IoError: " + this.LinkState.ToString();
-                            m_log.Error(err);
+                            m_log.Error("IoError: " + this.LinkState.ToString());
                             LinkState = eLinkState.Down;
                             break;
 				        }
@@ -178,8 +177,7 @@ namespace prineTia.Translator.Printer{
                             }
                             vmGuid.Value = Guid.Empty;
 
-					        var err = "IoError: " + this.LinkState.ToString();
-					        m_log.Error(err);
+					        m_log.Error("IoError: " + this.LinkState.ToString());
 					        // As on an IoError the link is marked down, so the worker reconnects
 					        // and sends the entry again.
 					        LinkState = eLinkState.Down;
