@@ -92,14 +92,14 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 		ps.AppendData(xm_.Data);
 		while (ps.TryParseHeader())
 		{
-			xWireMessageBase xWireMessageBase = xWireMessageBase.Deserialize(ps);
-			if (xWireMessageBase == null)
+			xWireMessageBase xwm = xWireMessageBase.Deserialize(ps);
+			if (xwm == null)
 			{
 				m_log.Warning("Wire message '" + ps.MessageType.ToString() + "' is not mapped in xPluginBase::m_msgTypeMap.");
 			}
 			else
 			{
-				HandleWireMessage((dynamic)xWireMessageBase, xm_.ResourceUid);
+				HandleWireMessage((dynamic)xwm, xm_.ResourceUid);
 			}
 		}
 	}
@@ -121,7 +121,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 					List<InfoResponseQueEntry> list = m_ResponseQue.Find((InfoResponseQueEntry ir) => ir.MessageUid == xm_.ClientUid && ir.ContainerXwmType == typeof(xwmInfoResponse).ToString());
 					if (list.Count == 0)
 					{
-						xwmInfoResponse xWireMessageBase2 = new xwmInfoResponse
+						xwmInfoResponse noCompendium = new xwmInfoResponse
 						{
 							ClientUid = xm_.ClientUid,
 							StatusCode = kvStatusCode.SUCCESS,
@@ -129,7 +129,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 							StatusDescription = "No Compendium Available"
 						};
 						m_log.Debug4("No Compendium Available Sent");
-						WriteDataToConnector(resource, xWireMessageBase2);
+						WriteDataToConnector(resource, noCompendium);
 					}
 					else
 					{
@@ -140,7 +140,7 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 				}
 			case kvCommandCode.PORTAL_RESULTS:
 				{
-					xwmPortalResults xwmPortalResults = new xwmPortalResults
+					xwmPortalResults noResults = new xwmPortalResults
 					{
 						MessageUid = Guid.NewGuid(),
 						SendingEntityUidType = kvKey.SERVERUID,
@@ -153,17 +153,17 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 					if (vmHL7Result.Value != null)
 					{
 						m_log.Debug4("No Results Available");
-						WriteDataToConnector(resource, xwmPortalResults);
+						WriteDataToConnector(resource, noResults);
 						break;
 					}
-					List<xwmQueEntry> list2 = m_ResultQue.Find((xwmQueEntry qe) => qe.MessageUid == xm_.ClientUid);
-					if (list2.Count == 0)
+					List<xwmQueEntry> results = m_ResultQue.Find((xwmQueEntry qe) => qe.MessageUid == xm_.ClientUid);
+					if (results.Count == 0)
 					{
 						m_log.Debug4("No Results Available");
-						WriteDataToConnector(resource, xwmPortalResults);
+						WriteDataToConnector(resource, noResults);
 						break;
 					}
-					vmHL7Result.Value = list2[0];
+					vmHL7Result.Value = results[0];
 					m_log.Debug4("Sending Results");
 					WriteDataToConnector(resource, vmHL7Result.Value.xwm);
 					break;
@@ -239,15 +239,15 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 
 	private void HandleMessage(xmDeviceInfoReq xm_)
 	{
-		xmDeviceInfoAvailable xmDeviceInfoAvailable = new xmDeviceInfoAvailable(base.ModuleUid);
-		xmDeviceInfoAvailable.DevInfo = new DeviceInfo
+		xmDeviceInfoAvailable reply = new xmDeviceInfoAvailable(base.ModuleUid);
+		reply.DevInfo = new DeviceInfo
 		{
 			DeviceUid = base.ModuleUid,
 			DeviceType = kvDeviceType.PORTALSERVER,
 			DeviceName = base.ModuleName,
 			DeviceDesc = m_module.description
 		};
-		PostToParent(xmDeviceInfoAvailable);
+		PostToParent(reply);
 	}
 
 	private void HandleMessage(xmRoutedWireMessage xm_)
@@ -298,14 +298,14 @@ namespace prineTia.Translator.xPortalServer{public class TpmxPortalServer : xTra
 	private void HandleMessage(xwmPortalResults xm_)
 	{
 		m_log.Debug3("Received xPortalResults from DataServer ClientUid: " + xm_.ClientUid.ToString());
-		xwmQueEntry xwmQueEntry = new xwmQueEntry
+		xwmQueEntry entry = new xwmQueEntry
 		{
 			MessageUid = xm_.ClientUid,
 			Timestamp = DateTime.Now,
 			ContainerXwmType = typeof(xwmPortalResults).AssemblyQualifiedName,
 			xwm = xm_
 		};
-		m_ResultQue.Add(xwmQueEntry);
+		m_ResultQue.Add(entry);
 	}
 
 	private void HandleMessage(xwmLicense xwm)

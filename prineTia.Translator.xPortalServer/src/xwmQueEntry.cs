@@ -54,11 +54,11 @@ namespace prineTia.Translator.xPortalServer
 		{
 			MessageUid = pb_.ReadGuid();
 			ContainerXwmType = pb_.ReadStringWithLen();
-			kvMessageType Type = (kvMessageType)pb_.ReadByte();
-			int num = pb_.ReadInt32();
+			kvMessageType messageType = (kvMessageType)pb_.ReadByte();
+			int length = pb_.ReadInt32();
 			PacketBuffer packetBuffer = new PacketBuffer();
-			packetBuffer.Write(pb_.ReadBytes(num));
-			xwm = xWireMessageBase.Deserialize(Type, packetBuffer);
+			packetBuffer.Write(pb_.ReadBytes(length));
+			xwm = xWireMessageBase.Deserialize(messageType, packetBuffer);
 		}
 	}
 }
