@@ -72,10 +72,10 @@ namespace prineTia.Translator.ABI7500
 
       xAstmStorage ret = new xAstmStorage();
 
-      xAstmHeader Abi7500Defs = new xAstmHeader(ret);
-      ret.Header = Abi7500Defs;
+      xAstmHeader header = new xAstmHeader(ret);
+      ret.Header = header;
 
-      int OrderCount = 1;
+      int patientSeq = 1;
 
       foreach (Abi7500 entry in list)
       {
@@ -92,9 +92,9 @@ namespace prineTia.Translator.ABI7500
         xAstmPatient patient = new xAstmPatient(ret);
         // Patient sequence runs across the whole file; each patient gets a single order numbered
         // 1.
-        patient.f02_SequenceNr = OrderCount++;
+        patient.f02_SequenceNr = patientSeq++;
         patient.f04_LabId = sample;
-        Abi7500Defs.Patients.Add(patient);
+        header.Patients.Add(patient);
 
         int resultCount = 1;
         xAstmOrder order = new xAstmOrder(ret);
@@ -153,9 +153,9 @@ namespace prineTia.Translator.ABI7500
       using (var stream = new MemoryStream(pb_.GetRangeCopy(0, pb_.Length)))
       using (var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(stream))
       {
-        DataSet Results =  ((IExcelDataReader)reader).AsDataSet();
+        DataSet dataSet =  reader.AsDataSet();
         // Only the first sheet is read.
-        DataTable table = Results.Tables[0];
+        DataTable table = dataSet.Tables[0];
 
         int ResultTableHeaderRow = 7; //should be in the 8th row. we using 0-based indexing. 
 
@@ -218,11 +218,10 @@ namespace prineTia.Translator.ABI7500
     {
       if (xm_ is xmTransportError)
       {
-        xmTransportError xX = xm_ as xmTransportError;
-        eTransportError xerr = xX.TransportError;
+        xmTransportError transportError = xm_ as xmTransportError;
         // A disconnect triggers a reconnect instead of being reported; other transport errors stop
         // here, and non-transport errors go to the parent.
-        if (xerr == eTransportError.TE_DISCONNECTED)
+        if (transportError.TransportError == eTransportError.TE_DISCONNECTED)
         {
           LinkState = eLinkState.LS_UNINIT;
           ConnectToResource();
@@ -281,9 +280,9 @@ namespace prineTia.Translator.ABI7500
 
     void HandleMessage(xmDeviceInfoReq xm_)
     {
-      var dbm = new xmDeviceInfoAvailable(ModuleUid);
+      var reply = new xmDeviceInfoAvailable(ModuleUid);
 
-      dbm.DevInfo = new DeviceInfo
+      reply.DevInfo = new DeviceInfo
       {
         DeviceUid = this.ModuleUid,
         DeviceType = kvDeviceType.Unknown,
@@ -292,7 +291,7 @@ namespace prineTia.Translator.ABI7500
 
       };
 
-      PostToParent(dbm);
+      PostToParent(reply);
     }
 
     void HandleMessage(xmRoutedWireMessage xm_)
@@ -304,8 +303,8 @@ namespace prineTia.Translator.ABI7500
           xwmOrder o = xm_.xwmMessage as xwmOrder;
           var opb = new PacketBuffer(o.BinaryBlob, false);
 
-          xAstmStorage ranAsDataSet = new xAstmStorage();
-          if( !ranAsDataSet.Deserialize(opb,true) )
+          xAstmStorage storage = new xAstmStorage();
+          if( !storage.Deserialize(opb,true) )
           {
             m_log.Error("Unable to deserilize ASTM from " + o.GetType() + ", " + o.MessageUid);
             return;
@@ -315,7 +314,7 @@ namespace prineTia.Translator.ABI7500
           {
             ContainerXwmType = o.GetType().AssemblyQualifiedName,
             MessageUid = o.MessageUid,
-            Storage = ranAsDataSet
+            Storage = storage
           };
           m_RoutedMsgBuffer.Add(msg);
         }
