@@ -84,7 +84,7 @@ namespace prineTia.Translator.SolmeNex
         private class DiagCodes
         {
             public string xDiag { get; set; }
-            public string admDiag { get; set; }
+            public string amdDiag { get; set; }
         }
 
 
@@ -238,8 +238,8 @@ namespace prineTia.Translator.SolmeNex
 
                 case eDataState.StartLogin:
 
-                    PacketBufferStream pbsP0 = new PacketBufferStream(xm_.Data);
-                    XDocument xLoginResponse = XDocument.Load(pbsP0);
+                    PacketBufferStream pbsPLogin = new PacketBufferStream(xm_.Data);
+                    XDocument xLoginResponse = XDocument.Load(pbsPLogin);
                     XElement xRootLogin = xLoginResponse?.Root;
                     if(xRootLogin == null)
                     {
@@ -278,11 +278,11 @@ namespace prineTia.Translator.SolmeNex
 
                 case eDataState.RedirectLogin:
 
-                    PacketBufferStream pbsP = new PacketBufferStream(xm_.Data);
+                    PacketBufferStream pbsPRedirectLogin = new PacketBufferStream(xm_.Data);
 
                     m_log.Debug4("Redirect Login Response");
 
-                    XDocument xRedirectLoginResponse = XDocument.Load(pbsP);
+                    XDocument xRedirectLoginResponse = XDocument.Load(pbsPRedirectLogin);
 
                     XElement xRootRedirectLogin = xRedirectLoginResponse?.Root;
                     if (xRootRedirectLogin == null)
@@ -337,15 +337,15 @@ namespace prineTia.Translator.SolmeNex
                         m_DialogState = eDialogState.None;
                         return;
                     }
-                    IEnumerable<XElement> lookupessult = xLkpRoot.Element("Results")?.Element("profilelist")?.Elements("profile");
+                    IEnumerable<XElement> lookupResult = xLkpRoot.Element("Results")?.Element("profilelist")?.Elements("profile");
 
-                    if (lookupessult == null)
+                    if (lookupResult == null)
                     {
                         m_DataState = eDataState.None;
                         m_DialogState = eDialogState.None;
                         return;
                     }
-                    foreach (XElement el in lookupessult)
+                    foreach (XElement el in lookupResult)
                     {
                         string id = el.Attribute("id")?.Value;
                         if (id == null)
@@ -399,12 +399,12 @@ namespace prineTia.Translator.SolmeNex
                         {
                             continue;
                         }
-                        Procedures prfl = new Procedures()
+                        Procedures proc = new Procedures()
                         {
                             xTestCode = el.Attribute("code")?.Value,
                             amdTestCode = el.Attribute("id")?.Value,
                         };
-                        m_ListProcedures.Add(prfl);
+                        m_ListProcedures.Add(proc);
 
                     }
                     m_DialogState = eDialogState.LookUpProcedure;
@@ -436,12 +436,12 @@ namespace prineTia.Translator.SolmeNex
                         {
                             continue;
                         }
-                        DiagCodes prfl = new DiagCodes()
+                        DiagCodes diag = new DiagCodes()
                         {
                             xDiag = el.Attribute("code")?.Value,
-                            admDiag = el.Attribute("id")?.Value
+                            amdDiag = el.Attribute("id")?.Value
                         };
-                        m_listDiagCodes.Add(prfl);
+                        m_listDiagCodes.Add(diag);
 
                     }
                     m_DialogState = eDialogState.LookUpDiagCodes;
@@ -449,9 +449,9 @@ namespace prineTia.Translator.SolmeNex
 
 
                 case eDataState.WaitResultsAck:
-                    PacketBufferStream pbsP1 = new PacketBufferStream(xm_.Data);
+                    PacketBufferStream pbsPResultsAck = new PacketBufferStream(xm_.Data);
                     
-                    m_Response.Add(XDocument.Load(pbsP1));
+                    m_Response.Add(XDocument.Load(pbsPResultsAck));
                     m_DataState = eDataState.None;
                     break;
                 case eDataState.None:
@@ -740,7 +740,7 @@ namespace prineTia.Translator.SolmeNex
             {
                 return null;
             }
-            return diag.admDiag;
+            return diag.amdDiag;
         }
         private void HandleMessage(xmError xm_)
         {
@@ -1032,14 +1032,14 @@ namespace prineTia.Translator.SolmeNex
                                 if (visitcount != "0")
                                 {
                                     //Check for duplicate visits
-                                    IEnumerable<XElement> lookupessult = xRootpatientvisits.Element("Results")?.Elements("visitlist");
-                                    if (lookupessult == null)
+                                    IEnumerable<XElement> lookupResult = xRootpatientvisits.Element("Results")?.Elements("visitlist");
+                                    if (lookupResult == null)
                                     {
                                         string xMsg = "Get Patient Visits: Advanced Md Returned an Null visitlist";
                                         Fail(xMsg);
                                         break;
                                     }
-                                    foreach (XElement el in lookupessult)
+                                    foreach (XElement el in lookupResult)
                                     {
                                         string id = el.Attribute("id")?.Value;
                                         if (id == null)
