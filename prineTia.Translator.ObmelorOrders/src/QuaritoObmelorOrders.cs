@@ -48,8 +48,8 @@ public class QuaritoObmelorOrders : xHl7TranslatorBase
     }
     protected override xmDeviceInfoAvailable ProcessDeviceInfoReq( xmDeviceInfoReq xm_ )
     {
-        xmDeviceInfoAvailable req=new xmDeviceInfoAvailable(ModuleUid);
-        req.DevInfo=new DeviceInfo
+        xmDeviceInfoAvailable xm=new xmDeviceInfoAvailable(ModuleUid);
+        xm.DevInfo=new DeviceInfo
         {
             DeviceUid=ModuleUid,
             DeviceType=kvDeviceType.RADIOLOGY,
@@ -57,7 +57,7 @@ public class QuaritoObmelorOrders : xHl7TranslatorBase
             DeviceDesc=m_module.description
         };
 
-        return( req );
+        return( xm );
     }
 
     protected override xHL7Storage TranslateStorage(xHL7Storage storage_)
@@ -85,8 +85,7 @@ public class QuaritoObmelorOrders : xHl7TranslatorBase
             {
                 // Only the first component of the carrier code is kept, e.g. "ABC^XYZ" with a '^'
                 // delimiter gives "ABC".
-                var parts = insurance.f03_CarrierCode.Split(new[] {storage_.ComponentDelimiter});
-                insurance.f03_CarrierCode = parts[0];
+                insurance.f03_CarrierCode = insurance.f03_CarrierCode.Split(new[] {storage_.ComponentDelimiter})[0];
             }
 
             return( storage_ );
