@@ -141,24 +141,24 @@ namespace prineTia.Translator.AU400e
                 // Data accumulates in m_pb across calls until an ETX arrives, so a frame split
                 // over several reads is reassembled here.
                 m_pb.Write(pb_, 0, pb_.Length);
-                int i = m_pb.GetPatternPosition((byte)eAstmControlChar.STX);
+                int stxPos = m_pb.GetPatternPosition((byte)eAstmControlChar.STX);
                 // With no STX anywhere in the buffer the bytes cannot start a frame, so they are
                 // dropped rather than kept.
-                if (i < 0)
+                if (stxPos < 0)
                 {
                     m_pb.Clear();
                     return;
                 }
-                m_pb.RemoveRange(0, i);
-                int j = m_pb.GetPatternPosition((byte)eAstmControlChar.ETX);
-                if (j < 0) return;
+                m_pb.RemoveRange(0, stxPos);
+                int etxPos = m_pb.GetPatternPosition((byte)eAstmControlChar.ETX);
+                if (etxPos < 0) return;
 
                 // A frame is processed once its checksum byte, after ETX, is in. Bytes after it
                 // (CR LF, the next frame) are handled after this frame.
-                if (m_pb.Length >= j + 2)
+                if (m_pb.Length >= etxPos + 2)
                 {
-                    rest.Write(m_pb, j + 2, m_pb.Length - j - 2);
-                    m_pb.RemoveRange(j + 2, rest.Length);
+                    rest.Write(m_pb, etxPos + 2, m_pb.Length - etxPos - 2);
+                    m_pb.RemoveRange(etxPos + 2, rest.Length);
                     // The two-character command follows STX at offset 1, for example "R " for a
                     // sample ID request.
                     int index = Array.IndexOf(auCommands.au_commands, m_pb.GetRangeCopyAsString(1, 2));
@@ -207,8 +207,8 @@ namespace prineTia.Translator.AU400e
                                         if (order.ContainsSpecimen(query.sampleID.Trim()))
                                         {
                                             m_log.Debug2("Sending Query Response");
-                                            auOrder Norder = new auOrder();
-                                            PacketBuffer pb = Norder.serialize(item, query, m_log);
+                                            auOrder orderMsg = new auOrder();
+                                            PacketBuffer pb = orderMsg.serialize(item, query, m_log);
                                             sendDataWithLog(pb);
                                             m_pb_last = new PacketBuffer();
                                             m_pb_last.Write(pb, 0, pb.Length);
@@ -217,8 +217,8 @@ namespace prineTia.Translator.AU400e
                                             // it. A later NAK resends from m_pb_last, but the
                                             // queue entry is already gone. Tests left out of the
                                             // frame are named in a warning instead.
-                                            if (Norder.errorlist.Count > 0)
-                                                SendStatusMessage(item.MessageUid, kvStatusCode.WARNING, string.Join(Environment.NewLine, Norder.errorlist));
+                                            if (orderMsg.errorlist.Count > 0)
+                                                SendStatusMessage(item.MessageUid, kvStatusCode.WARNING, string.Join(Environment.NewLine, orderMsg.errorlist));
                                             else
                                                 SendStatusMessage(item.MessageUid, kvStatusCode.COMPLETE_NOERROR, "Download Complete");
                                             m_RoutedMsgBuffer.Remove(item);
@@ -250,10 +250,10 @@ namespace prineTia.Translator.AU400e
                         case "d ":
                         case "dH":
                             // Sample Results received. Build the Result Object
-                            auResults Nresult = new auResults();
+                            auResults resultBuilder = new auResults();
                             // Test codes are "test_digits" characters wide (default 3). That width
                             // also sets the per-test stride used when parsing results.
-                            xwmResults auResult = Nresult.auMakeResult(m_pb, this, m_params.ParamInt("test_digits", "3"), m_params, m_log);
+                            xwmResults auResult = resultBuilder.auMakeResult(m_pb, this, m_params.ParamInt("test_digits", "3"), m_params, m_log);
                             // A frame that could not be read gives no result to post.
                             if (auResult != null)
                                 PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, auResult));
@@ -262,8 +262,8 @@ namespace prineTia.Translator.AU400e
 
                         case "DQ":
                             // QC Curve Result Received
-                            auResults Nqc = new auResults();
-                            xwmResults auqc = Nqc.auMakeResult(m_pb, this, m_params.ParamInt("test_digits", "3"), m_params, m_log);
+                            auResults qcBuilder = new auResults();
+                            xwmResults auqc = qcBuilder.auMakeResult(m_pb, this, m_params.ParamInt("test_digits", "3"), m_params, m_log);
                             if (auqc != null)
                                 PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, auqc));
                             m_pb.Clear();
@@ -301,8 +301,7 @@ namespace prineTia.Translator.AU400e
         private void sendDataWithLog(PacketBuffer pb_)
         {
             // "ack_delay" is a pause in milliseconds before each write (default 1).
-            int ackDelay = m_params.ParamInt("ack_delay", "1");
-            Thread.Sleep(ackDelay);
+            Thread.Sleep(m_params.ParamInt("ack_delay", "1"));
             m_log.Debug("Sending Data to AU:" + Environment.NewLine + pb_.GetRangeCopyAsString(0, pb_.Length));
             // A copy is kept so a NAK can resend the exact bytes.
             m_pb_last = new PacketBuffer();
@@ -315,20 +314,17 @@ namespace prineTia.Translator.AU400e
         }
         private void sendControlWithLog(eAstmControlChar char_)
         {
-            int ackDelay = m_params.ParamInt("ack_delay", "1");
-            Thread.Sleep(ackDelay);
+            Thread.Sleep(m_params.ParamInt("ack_delay", "1"));
             m_log.Debug("Ack/Nak :" + char_.ToString());
             m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), char_);
         }
         private void sendSE()
         {
-            int ackDelay = m_params.ParamInt("ack_delay", "1");
-            Thread.Sleep(ackDelay);
+            Thread.Sleep(m_params.ParamInt("ack_delay", "1"));
             auSE seMsg = new auSE();
             // serialize returns null when the checksum step throws. sendDataWithLog does not check
             // for null.
-            PacketBuffer pb = seMsg.serialize();
-            sendDataWithLog(pb);
+            sendDataWithLog(seMsg.serialize());
         }
         #endregion xTranslatorBase Interface
         #region Public Members

@@ -20,7 +20,7 @@ namespace prineTia.Translator.AU400e
             int cs = 0x00;
             for (int i = index_; i < index_ + count_; ++i)
                 cs ^= data_[i];
-            return (byte)((int)cs & 0xff);
+            return (byte)(cs & 0xff);
         }
     }
 }

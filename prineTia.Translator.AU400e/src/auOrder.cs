@@ -21,16 +21,14 @@ namespace prineTia.Translator.AU400e
         public PacketBuffer serialize(xAstmQueueEntry msg_, auQuery query, ILogger m_log)
         {
             PacketBuffer pbAnalyzerMessage = new PacketBuffer();
-            pbAnalyzerMessage.Write((byte)eAstmControlChar.STX);
+            pbAnalyzerMessage.Write(eAstmControlChar.STX);
             pbAnalyzerMessage.WriteString("S ");
-            auOrder auMsg = new auOrder();
-            string reqNo = string.Empty;
             pbAnalyzerMessage.WriteString(query.rack);
             pbAnalyzerMessage.WriteString(query.cup);
             pbAnalyzerMessage.WriteString(query.sampleType);
             pbAnalyzerMessage.WriteString(query.sampleNo);
             xAstmPatient patient = msg_.Storage.Header.Patients[0];
-            xAstmOrder xmOrder = msg_.Storage.Header.Patients[0].Orders[0];
+            xAstmOrder order = msg_.Storage.Header.Patients[0].Orders[0];
             pbAnalyzerMessage.WriteString(query.sampleID);
             pbAnalyzerMessage.WriteString(" ".PadRight(4, ' ')); // routine analysis
             pbAnalyzerMessage.WriteString("E"); // Read CR from BCR, may cause empty measurement if no CR present
@@ -41,16 +39,16 @@ namespace prineTia.Translator.AU400e
             pbAnalyzerMessage.WriteString("  "); // 2 bytes urine percipitate as kind of comment
             pbAnalyzerMessage.WriteString(patient.f03_PracticeId.PadRight(20,' ').Substring(0, 20));
             // Write the patient name
-            string next = patient.f06_Patient.c01_LastName + "," + patient.f06_Patient.c02_FirstName + " " + patient.f06_Patient.c03_Initial;
+            string name = patient.f06_Patient.c01_LastName + "," + patient.f06_Patient.c02_FirstName + " " + patient.f06_Patient.c03_Initial;
             // Name is "Last,First Initial", padded or cut to exactly 20 characters so that later
             // fields stay at fixed offsets.
-            if (next.Length < 20) pbAnalyzerMessage.WriteString(next.PadRight(20, ' '));
-            else pbAnalyzerMessage.WriteString(next.Substring(0, 20));
+            if (name.Length < 20) pbAnalyzerMessage.WriteString(name.PadRight(20, ' '));
+            else pbAnalyzerMessage.WriteString(name.Substring(0, 20));
             pbAnalyzerMessage.WriteString(patient.f08_DOB.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture).PadRight(20, ' '));// birthday will beval align left, align in bracket
             pbAnalyzerMessage.WriteString(" ".PadRight(20, ' '));
             pbAnalyzerMessage.WriteString(" ".PadRight(20, ' '));
             pbAnalyzerMessage.WriteString(" ".PadRight(20, ' '));
-            foreach (xAstmTestInfo test_id in xmOrder.f05_TestIds)
+            foreach (xAstmTestInfo test_id in order.f05_TestIds)
             {
                 string testCode = test_id.c04_TestCode;
                 m_log.Debug2("Original Test Code: " + testCode);
@@ -68,7 +66,7 @@ namespace prineTia.Translator.AU400e
                 else
                     pbAnalyzerMessage.WriteString(testCode);
             }
-            pbAnalyzerMessage.Write((byte)eAstmControlChar.ETX);
+            pbAnalyzerMessage.Write(eAstmControlChar.ETX);
             // Same checksum span as in auSE: from after STX through ETX.
             try { pbAnalyzerMessage.Write(auCommands.auCheckSum(pbAnalyzerMessage.RawUnsafeBuffer, 1, (pbAnalyzerMessage.Length - 1))); }
             catch { return null; }

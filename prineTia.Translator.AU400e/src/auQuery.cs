@@ -19,8 +19,8 @@ namespace prineTia.Translator.AU400e
             qry.cup = pb_.GetRangeCopyAsString(7, 2);
             qry.sampleType = pb_.GetRangeCopyAsString(9, 1);
             qry.sampleNo = pb_.GetRangeCopyAsString(10, 4);
-            int i = pb_.GetPatternPosition((byte)eAstmControlChar.ETX);
-            qry.sampleID = pb_.GetRangeCopyAsString(14, i - 14);
+            int etxPos = pb_.GetPatternPosition((byte)eAstmControlChar.ETX);
+            qry.sampleID = pb_.GetRangeCopyAsString(14, etxPos - 14);
             return qry;
         }
     }

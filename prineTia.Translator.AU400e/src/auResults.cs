@@ -138,7 +138,7 @@ namespace prineTia.Translator.AU400e
                 // The result value is 9 characters, 16 bytes after the test code. It is followed
                 // by a 2-character flag.
                 string testResult = pb_.GetRangeCopyAsString(i + TestDigits + 16, 9);
-                string msg_eq = pb_.GetRangeCopyAsString(i + TestDigits + 16 + 9, 2);
+                string resultFlag = pb_.GetRangeCopyAsString(i + TestDigits + 16 + 9, 2);
                 order.f02_SequenceNr = testSequenceNr++;
                 order.f03_SpecimenIds.Add(specimenID);
                 order.f23_ResultsReportTimestamp = DateTime.Now;
@@ -170,7 +170,7 @@ namespace prineTia.Translator.AU400e
                 }
 
                 result.f04_ResulValues.Add(testResult);
-                switch (msg_eq)
+                switch (resultFlag)
                 {
                     case "H ":
                         result.f07_ResultAbnormal.Add("H");
@@ -198,7 +198,7 @@ namespace prineTia.Translator.AU400e
                 xAstmOrder order = new xAstmOrder(storage);
                 string test_ID = pb_.GetRangeCopyAsString(i, TestDigits);
                 string testResult = pb_.GetRangeCopyAsString(i + TestDigits + 16, 9);
-                string msg_eq = pb_.GetRangeCopyAsString(i + TestDigits + 16 + 9, 2);
+                string resultFlag = pb_.GetRangeCopyAsString(i + TestDigits + 16 + 9, 2);
                 order.f02_SequenceNr = testSequenceNr++;
                 order.f03_SpecimenIds.Add(sampleID);
                 string specimenType = string.Empty;
@@ -227,7 +227,7 @@ namespace prineTia.Translator.AU400e
                     testResult = r.ToString(CultureInfo.InvariantCulture);
                 }
                 result.f04_ResulValues.Add(testResult);
-                switch (msg_eq)
+                switch (resultFlag)
                 {
                     case "H ":
                         result.f07_ResultAbnormal.Add("H");

@@ -7,9 +7,9 @@ namespace prineTia.Translator.AU400e
         public PacketBuffer serialize()
         {
             PacketBuffer pbAnalyzerMessage = new PacketBuffer();
-            pbAnalyzerMessage.Write((byte)eAstmControlChar.STX);
+            pbAnalyzerMessage.Write(eAstmControlChar.STX);
             pbAnalyzerMessage.WriteString("SE");
-            pbAnalyzerMessage.Write((byte)eAstmControlChar.ETX);
+            pbAnalyzerMessage.Write(eAstmControlChar.ETX);
             // The checksum covers from after STX through ETX, so STX itself is excluded.
             try { pbAnalyzerMessage.Write(auCommands.auCheckSum(pbAnalyzerMessage.RawUnsafeBuffer, 1, (pbAnalyzerMessage.Length - 1))); }
             catch { return null; }
