@@ -46,7 +46,7 @@ namespace prineTia.Translator.BioerFQD
             // restart still get forwarded.
             m_RoutedMsgBuffer.ReadFromDisk();
             m_ResultQueue.ReadFromDisk();
-            m_ThreadProcessResult = ThreadProcImpl.CreateThread(new Action<ManualResetEvent>(ProcessResult));
+            m_ThreadProcessResult = ThreadProcImpl.CreateThread(ProcessResult);
         }
 
         protected override void DestroyTranslator()
@@ -111,10 +111,10 @@ namespace prineTia.Translator.BioerFQD
                     o.f23_ResultsReportTimestamp = completeTime;
                     pat.Orders.Add(o);
                     int j = 1;
-                    foreach (DataRow new_c in childrows)
+                    foreach (DataRow childRow in childrows)
                     {
                         // Target and Dye are joined with no separator, so N and FAM give NFAM.
-                        string resultName = new_c["Target"].ToString() + new_c["Dye"];
+                        string resultName = childRow["Target"].ToString() + childRow["Dye"];
                         xAstmResult r = new xAstmResult(storage);
                         r.f02_SequenceNr = j++;
                         r.f03_TestIds.Add(new xAstmTestInfo(storage)
@@ -124,7 +124,7 @@ namespace prineTia.Translator.BioerFQD
                         });
                         // Appending "" turns a DBNull or null Ct into an empty string instead of
                         // throwing.
-                        r.f04_ResulValues.Add(new_c["Ct"] + "");
+                        r.f04_ResulValues.Add(childRow["Ct"] + "");
                         r.f09_ResultStatus = "F";
                         r.f13_CompletedTimestamp = completeTime;
                         o.Results.Add(r);
@@ -148,7 +148,7 @@ namespace prineTia.Translator.BioerFQD
         public DataSet ExcelToDataSet(byte[] data) {
             using (var reader = ExcelReaderFactory.CreateReader(new MemoryStream(data)))
             {
-                DataSet ds = reader.AsDataSet(new ExcelDataSetConfiguration()
+                return reader.AsDataSet(new ExcelDataSetConfiguration()
                 {
                     UseColumnDataType = true,
                     FilterSheet = (tableReader, sheetIndex) => true,
@@ -160,8 +160,6 @@ namespace prineTia.Translator.BioerFQD
                         FilterColumn = (rowReader, columnIndex) => true
                     }
                 });
-                
-                return ds;
             }
         }
 
