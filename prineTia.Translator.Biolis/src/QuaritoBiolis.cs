@@ -510,7 +510,7 @@ namespace prineTia.Translator.Biolis
                 return;
             }
             var final = new xAstmStorage();
-            var fheader = new xAstmHeader(final)
+            final.Header = new xAstmHeader(final)
             {
                 f05_SenderId = new List<string>() { storage_.Header.f05_SenderId[0] },
                 f10_ReceiverID = new xAstmReceiverIdInfo(final)
@@ -522,7 +522,6 @@ namespace prineTia.Translator.Biolis
                 f13_Version = storage_.Header.f13_Version,
                 f14_Timestamp = storage_.Header.f14_Timestamp
             };
-            final.Header = fheader;
             foreach (var pat in storage_.Header.Patients)
             {
                 
@@ -688,8 +687,7 @@ namespace prineTia.Translator.Biolis
             //use - code:tubeType
             PacketBuffer pb = new PacketBuffer();
             pb = final.Serialize(pb);
-            var st = pb.GetRangeCopyAsString(0, pb.Length);
-            m_log.Debug4("Complete Messages received:\n" + st);
+            m_log.Debug4("Complete Messages received:\n" + pb.GetRangeCopyAsString(0, pb.Length));
             var resp = new xwmResults()
             {
                 MessageUid = Guid.NewGuid(),
@@ -711,14 +709,12 @@ namespace prineTia.Translator.Biolis
         /// </summary>
         List<xAstmResult> getResults4Order(xAstmOrder order, xAstmTestInfo tc)
         {
-           var result =  order.Results.FindAll((xr) =>
+           return order.Results.FindAll((xr) =>
             {
                 if (xr.f03_TestIds[0].c04_TestCode == tc.c04_TestCode && xr.f03_TestIds[0].ExtraComps[0] == tc.ExtraComps[0])
                     return true;
                 else return false;
             });
-
-            return result;
         }
 
       
@@ -770,15 +766,15 @@ namespace prineTia.Translator.Biolis
                         // Test codes of the form "code:component" are split. For example, "GLU:1"
                         // sends code "GLU" with extra components "1" and "0". Codes without a
                         // colon pass through unchanged.
-                        var p = test.c04_TestCode.Split(new char[] { ':' });
-                        if (p.Length >= 2)
+                        var parts = test.c04_TestCode.Split(new char[] { ':' });
+                        if (parts.Length >= 2)
                         {
-                            test.ExtraComps.Add(p[1]);
+                            test.ExtraComps.Add(parts[1]);
                             test.ExtraComps.Add("0");
                             test.c01_TestId = string.Empty;
                             test.c02_TestName = string.Empty;
                             test.c03_TestIdType = string.Empty;
-                            test.c04_TestCode = p[0];
+                            test.c04_TestCode = parts[0];
                         }
                     }
                     // MinValue clears the timestamps so they are not sent to the analyzer.
