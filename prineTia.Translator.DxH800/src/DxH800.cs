@@ -91,28 +91,28 @@ namespace prineTia.Translator.DxH800
         /// <param name="query_"></param>
         protected override void ProcessQuery(xAstmQuery query_)
         {
-            bool haveResponse_ = false;
+            bool haveResponse = false;
             // A queued order is looked up by the specimen id in the query's starting range. A match
             // is answered with its order, no match with a message that ends "N".
-            xAstmQueueEntry outStorage =
+            xAstmQueueEntry entry =
                 xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
-            if (outStorage != null)
+            if (entry != null)
             {
-                outStorage.Storage = createQueryResponse(outStorage);
+                entry.Storage = createQueryResponse(entry);
 
-                m_DeviceMsgQue.Add(outStorage);
-                haveResponse_ = true;
+                m_DeviceMsgQue.Add(entry);
+                haveResponse = true;
             }
 
-            if (!haveResponse_)
+            if (!haveResponse)
             {
                 xAstmStorage query_response_s = new xAstmStorage();
                 query_response_s.Terminator.f03_TerminationCode = "N";
-                xAstmQueueEntry qe_ = new xAstmQueueEntry();
-                qe_.MessageUid = Guid.Empty;
-                qe_.ContainerXwmType = typeof (xwmOrder).AssemblyQualifiedName;
-                qe_.Storage = query_response_s;
-                m_DeviceMsgQue.Add(qe_);
+                xAstmQueueEntry qe = new xAstmQueueEntry();
+                qe.MessageUid = Guid.Empty;
+                qe.ContainerXwmType = typeof (xwmOrder).AssemblyQualifiedName;
+                qe.Storage = query_response_s;
+                m_DeviceMsgQue.Add(qe);
             }
         }
 
