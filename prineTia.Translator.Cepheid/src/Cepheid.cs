@@ -59,7 +59,6 @@ namespace prineTia.Translator.Cepheid
             s.EscapeDelimiter = query_.Storage.EscapeDelimiter;
             s.RecordDelimiter = query_.Storage.RecordDelimiter;
 
-            xAstmHeader oHeader_ = qe_.Storage.Header;
             s.Header = new xAstmHeader(s);
             s.Header.f03_Field3 = query_.Storage.Header.f03_Field3;
             s.Header.f04_Field4 = query_.Storage.Header.f04_Field4;
@@ -69,23 +68,23 @@ namespace prineTia.Translator.Cepheid
             // The query's first sender id is split on the reply's component delimiter and its
             // parts become the receiver id. One to three parts are copied in order; with more than
             // three, none are.
-            var ca1 = query_.Storage.Header.f05_SenderId[0].Split(s.ComponentDelimiter);
+            var senderParts = query_.Storage.Header.f05_SenderId[0].Split(s.ComponentDelimiter);
 
             s.Header.f10_ReceiverID = new xAstmReceiverIdInfo(s);
-            if (ca1.Length == 3)
+            if (senderParts.Length == 3)
             {
-                s.Header.f10_ReceiverID.c01_c1 = ca1[0];
-                s.Header.f10_ReceiverID.c02_c2 = ca1[1];
-                s.Header.f10_ReceiverID.c03_c3 = ca1[2];
+                s.Header.f10_ReceiverID.c01_c1 = senderParts[0];
+                s.Header.f10_ReceiverID.c02_c2 = senderParts[1];
+                s.Header.f10_ReceiverID.c03_c3 = senderParts[2];
             }
-            else if (ca1.Length == 2)
+            else if (senderParts.Length == 2)
             {
-                s.Header.f10_ReceiverID.c01_c1 = ca1[0];
-                s.Header.f10_ReceiverID.c02_c2 = ca1[1];
+                s.Header.f10_ReceiverID.c01_c1 = senderParts[0];
+                s.Header.f10_ReceiverID.c02_c2 = senderParts[1];
             }
-            else if (ca1.Length == 1)
+            else if (senderParts.Length == 1)
             {
-                s.Header.f10_ReceiverID.c01_c1 = ca1[0];
+                s.Header.f10_ReceiverID.c01_c1 = senderParts[0];
             }
 
             s.Header.f12_ProcessingID = query_.Storage.Header.f12_ProcessingID;
