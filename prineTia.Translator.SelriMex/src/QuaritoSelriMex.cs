@@ -108,9 +108,7 @@ namespace prineTia.Translator.SelriMex
         protected override xHL7Storage ProcessDeviceQueDerived(xHL7LogEntry msg_)
         {
             // The stored message is translated; TranslateStorage posts it to the endpoint itself.
-            var m = TranslateAndValidateStorage(msg_.Storage);
-
-            return m;
+            return TranslateAndValidateStorage(msg_.Storage);
         }
     }
 }
