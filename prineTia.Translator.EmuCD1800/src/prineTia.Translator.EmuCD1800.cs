@@ -218,8 +218,7 @@ namespace prineTia.Translator.EmuCD1800
 					return;
 				}
 
-				string samples = pb.GetRangeCopyAsString(0, pb.Length);
-				m_log.Debug3(samples);
+				m_log.Debug3(pb.GetRangeCopyAsString(0, pb.Length));
 
 				m_AstmImpl.QueMessageToDevice(
 					xLate(astmStorage));
@@ -346,7 +345,7 @@ namespace prineTia.Translator.EmuCD1800
 					{
 						// A known flag is passed through; an unknown one is reported as "A", and
 						// an empty source list leaves the flag empty.
-						if (eAstmResultAbnormalContains(source_result.f07_ResultAbnormal[0]))
+						if (IsKnownAbnormalFlag(source_result.f07_ResultAbnormal[0]))
 						{
 							result.f07_ResultAbnormal.Add(source_result.f07_ResultAbnormal[0]);
 						}
@@ -374,7 +373,7 @@ namespace prineTia.Translator.EmuCD1800
 		/// <summary>
 		/// Flags accepted as-is in the abnormal field; anything else is replaced by "A" in xLate.
 		/// </summary>
-		private bool eAstmResultAbnormalContains(string flag)
+		private bool IsKnownAbnormalFlag(string flag)
 		{
 			switch (flag)
 			{
