@@ -187,8 +187,7 @@ namespace prineTia.Translator
 
                             // The specimen type is blanked so the server never gets the analyzer's
                             // own value for that field.
-                            string specType = String.Empty;
-                            ord.f16_SpecimenDescriptor.c01_SpecimenType = specType;
+                            ord.f16_SpecimenDescriptor.c01_SpecimenType = String.Empty;
 
                             foreach (xAstmResult res in ord.Results)
                             {
@@ -442,8 +441,7 @@ namespace prineTia.Translator
 
                         foreach (xAstmOrder ord in p.Orders)
                         {
-                            string specType = String.Empty;
-                            ord.f16_SpecimenDescriptor.c01_SpecimenType = specType;
+                            ord.f16_SpecimenDescriptor.c01_SpecimenType = String.Empty;
                             // Every order is sent with action code "A", regardless of the code it
                             // arrived with.
                             ord.f12_ActionCode = "A";
