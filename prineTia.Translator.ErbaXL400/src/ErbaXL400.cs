@@ -24,13 +24,13 @@ namespace prineTia.Translator.ErbaXL400
 
         private xAstmStorage createQueryResponse(xAstmQueueEntry qe_)
         {
-            xAstmStorage xAstmStorage = new xAstmStorage();
-            xAstmStorage.Header = new xAstmHeader(xAstmStorage);
-            xAstmStorage.Header.f12_ProcessingID = "P";
-            xAstmStorage.Header.f13_Version = "1384-97";
-            xAstmStorage.Header.f14_Timestamp = DateTime.Now;
-            xAstmStorage.RepeatDelimiter = '`';
-            xAstmStorage.Header.Patients.Add(new xAstmPatient(xAstmStorage)
+            xAstmStorage storage = new xAstmStorage();
+            storage.Header = new xAstmHeader(storage);
+            storage.Header.f12_ProcessingID = "P";
+            storage.Header.f13_Version = "1384-97";
+            storage.Header.f14_Timestamp = DateTime.Now;
+            storage.RepeatDelimiter = '`';
+            storage.Header.Patients.Add(new xAstmPatient(storage)
             {
                 f03_PracticeId = qe_.Storage.Header.Patients[0].f03_PracticeId,
                 f06_Patient = qe_.Storage.Header.Patients[0].f06_Patient,
@@ -42,36 +42,36 @@ namespace prineTia.Translator.ErbaXL400
             });
             // Only the first order of the first patient is answered; any further patients or
             // orders in the routed message are not sent.
-            xAstmOrder xAstmOrder = qe_.Storage.Header.Patients[0].Orders[0].Clone(xAstmStorage, true);
+            xAstmOrder order = qe_.Storage.Header.Patients[0].Orders[0].Clone(storage, true);
             // Keeps only the first specimen id, so the routed order must carry at least one or
             // this throws.
-            xAstmOrder.f03_SpecimenIds = new List<string> { xAstmOrder.f03_SpecimenIds[0] };
-            xAstmOrder.f26_RecordType = "";
-            xAstmOrder.TrimBlankFields = true;
-            xAstmStorage.Header.Patients[0].Orders.Add(xAstmOrder);
-            string text = "SRM";
+            order.f03_SpecimenIds = new List<string> { order.f03_SpecimenIds[0] };
+            order.f26_RecordType = "";
+            order.TrimBlankFields = true;
+            storage.Header.Patients[0].Orders.Add(order);
+            string specimenType = "SRM";
             // Codes other than SRM, URN and BLD are sent as "SRM".
-            switch (xAstmStorage.Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c01_SpecimenType)
+            switch (storage.Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c01_SpecimenType)
             {
                 case "SRM":
-                    text = "Serum";
+                    specimenType = "Serum";
                     break;
                 case "URN":
-                    text = "Urine";
+                    specimenType = "Urine";
                     break;
                 case "BLD":
-                    text = "Blood";
+                    specimenType = "Blood";
                     break;
             }
-            xAstmStorage.Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c01_SpecimenType = text;
+            storage.Header.Patients[0].Orders[0].f16_SpecimenDescriptor.c01_SpecimenType = specimenType;
             // "N" is the ASTM normal termination code.
-            xAstmStorage.Terminator.f03_TerminationCode = "N";
-            return xAstmStorage;
+            storage.Terminator.f03_TerminationCode = "N";
+            return storage;
         }
 
         protected override void ProcessQuery(xAstmQuery query_)
         {
-            bool flag = false;
+            bool responseQueued = false;
             // ToUpper makes "all" match in any case; a null specimen id would throw here.
             if (query_.f03_StartingRangeId.c02_SpecimenId.ToUpper() == "ALL")
             {
@@ -82,43 +82,43 @@ namespace prineTia.Translator.ErbaXL400
                     // overwritten.
                     item.Storage = createQueryResponse(item);
                     m_DeviceMsgQue.Add(item);
-                    flag = true;
+                    responseQueued = true;
                 }
             }
             else
             {
-                xAstmQueueEntry xAstmQueueEntry = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
-                if (xAstmQueueEntry != null)
+                xAstmQueueEntry entry = xAstmUtil.makeQueue(query_.f03_StartingRangeId.c02_SpecimenId, m_RoutedMsgBuffer)?.Clone();
+                if (entry != null)
                 {
-                    xAstmQueueEntry.Storage = createQueryResponse(xAstmQueueEntry);
-                    m_DeviceMsgQue.Add(xAstmQueueEntry);
-                    flag = true;
+                    entry.Storage = createQueryResponse(entry);
+                    m_DeviceMsgQue.Add(entry);
+                    responseQueued = true;
                 }
             }
             // Also reached for an ALL query when the buffer holds no entries, so the analyzer
             // always gets a reply.
-            if (!flag)
+            if (!responseQueued)
             {
-                xAstmStorage xAstmStorage = new xAstmStorage();
-                xAstmPatient item2 = new xAstmPatient(xAstmStorage);
-                xAstmStorage.Header.Patients.Add(item2);
-                xAstmOrder xAstmOrder = new xAstmOrder(xAstmStorage)
+                xAstmStorage storage = new xAstmStorage();
+                xAstmPatient patient = new xAstmPatient(storage);
+                storage.Header.Patients.Add(patient);
+                xAstmOrder order = new xAstmOrder(storage)
                 {
                     TrimBlankFields = true
                 };
                 // The empty first id puts the queried id second, the same position it was read
                 // from in the query.
-                xAstmOrder.f03_SpecimenIds.Add("");
-                xAstmOrder.f03_SpecimenIds.Add(query_.f03_StartingRangeId.c02_SpecimenId);
-                xAstmOrder.f26_RecordType = "";
-                item2.Orders.Add(xAstmOrder);
-                xAstmStorage.Terminator.f03_TerminationCode = "N";
-                xAstmQueueEntry xAstmQueueEntry2 = new xAstmQueueEntry();
+                order.f03_SpecimenIds.Add("");
+                order.f03_SpecimenIds.Add(query_.f03_StartingRangeId.c02_SpecimenId);
+                order.f26_RecordType = "";
+                patient.Orders.Add(order);
+                storage.Terminator.f03_TerminationCode = "N";
+                xAstmQueueEntry entry = new xAstmQueueEntry();
                 // Not tied to any routed message, so Guid.Empty is used.
-                xAstmQueueEntry2.MessageUid = Guid.Empty;
-                xAstmQueueEntry2.ContainerXwmType = typeof(xwmOrder).AssemblyQualifiedName;
-                xAstmQueueEntry2.Storage = xAstmStorage;
-                m_DeviceMsgQue.Add(xAstmQueueEntry2);
+                entry.MessageUid = Guid.Empty;
+                entry.ContainerXwmType = typeof(xwmOrder).AssemblyQualifiedName;
+                entry.Storage = storage;
+                m_DeviceMsgQue.Add(entry);
             }
         }
 
