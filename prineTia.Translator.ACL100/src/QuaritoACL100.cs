@@ -257,9 +257,8 @@ namespace prineTia.Translator.ACL100
         }
         private aclMsg setProtocol(PacketBuffer pb_)
         { //reads 17 bytes and sets the message protocol header
-            aclMsg msg = null;
             if (pb_.Length < 17)
-                return msg;
+                return null;
             m_currentMsg = new aclMsg();
             m_currentMsg.ProtocolHeader = pb_.GetRangeCopyAsString(0, 17);
             m_messageLength = m_currentMsg.Length();
@@ -398,8 +397,7 @@ namespace prineTia.Translator.ACL100
         public PacketBuffer serialize(xAstmQueueEntry msg_)
         {
             PacketBuffer pb = new PacketBuffer();
-            mcMsg3 msg = new mcMsg3();
-            pb.Write((byte)0x02);
+            pb.Write(eAstmControlChar.STX);
             xAstmPatient p = msg_.Storage.Header.Patients[0];
             xAstmOrder o = msg_.Storage.Header.Patients[0].Orders[0];
             pb.WriteString(o.f05_TestIds[0].c04_TestCode.Substring(0, 1));
@@ -412,7 +410,7 @@ namespace prineTia.Translator.ACL100
             pb.WriteString(p.f09_Sex.Substring(0, 1));
             string filler = " ".PadRight(186, ' ');
             pb.WriteString(filler);
-            pb.Write((byte)0x03);
+            pb.Write(eAstmControlChar.ETX);
             return pb;
         }
     }
@@ -496,7 +494,7 @@ namespace prineTia.Translator.ACL100
             order.Results.Add(result);
 
             PacketBuffer serializeBuffer = new PacketBuffer();
-            xwmResults msg = new xwmResults()
+            return new xwmResults()
             {
                 MessageUid = Guid.NewGuid(),
                 SendingEntityUidType = kvKey.ModuleUid,
@@ -507,7 +505,6 @@ namespace prineTia.Translator.ACL100
                 BlobType = kvKey.xAstmStorage,
                 BinaryBlob = cmplMsg.Serialize(serializeBuffer).GetRangeCopy(0, serializeBuffer.Length)
             };
-            return msg;
         }
         private string returnFieldValue(string key, PacketBuffer pb_)
         {
