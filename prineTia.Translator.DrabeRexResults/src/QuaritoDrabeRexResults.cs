@@ -125,12 +125,12 @@ namespace prineTia.Translator.DrabeRexResults
             {
                 // The audit uses the first patient and its first order. If either is missing, only
                 // the stack trace is logged and no entry is written.
-                xHL7Patient latest_patient = storage_.Header.Patients[0];
-                string patient_name = latest_patient.f05_Patient.c01_LastName + "," +
-                                      latest_patient.f05_Patient.c02_FirstName + " " +
-                                      latest_patient.f05_Patient.c03_Initial;
-                string mrn = latest_patient.f03_PatientIdInternal;
-                string accession = latest_patient.ORC[0].f02_PlacerOrderNumber;
+                xHL7Patient patient = storage_.Header.Patients[0];
+                string patient_name = patient.f05_Patient.c01_LastName + "," +
+                                      patient.f05_Patient.c02_FirstName + " " +
+                                      patient.f05_Patient.c03_Initial;
+                string mrn = patient.f03_PatientIdInternal;
+                string accession = patient.ORC[0].f02_PlacerOrderNumber;
 
                 CreateAudit.CreateAuditEntry(m_AuditQueue, storage_, "AuditQueEntry", mrn, accession, patient_name, m_AuditLimit, status_);
             }
