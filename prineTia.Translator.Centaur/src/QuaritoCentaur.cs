@@ -452,8 +452,7 @@ namespace prineTia.Translator.Centaur
 
                     foreach (var o in p.Orders)
                     {
-                        string sSpecType = string.Empty;
-                        o.f16_SpecimenDescriptor.c01_SpecimenType = sSpecType;
+                        o.f16_SpecimenDescriptor.c01_SpecimenType = string.Empty;
                         o.f12_ActionCode = "A";
                         o.f26_RecordType = string.Empty;
                     }
