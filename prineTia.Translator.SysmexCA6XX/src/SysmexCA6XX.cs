@@ -63,10 +63,10 @@ namespace prineTia.Translator.SysmexCA6XX
                 o.f26_RecordType = string.Empty;
                 o.f08_SpecimenCollectionTimestamp = DateTime.MinValue;
                 o.f06_Priorities = new List<string>() { "R" };
-                foreach (xAstmTestInfo t_i in o.f05_TestIds)
+                foreach (xAstmTestInfo testId in o.f05_TestIds)
                 {
                     // Every test identifier gets two extra components: an empty one, then "100".
-                    t_i.ExtraComps = new List<string>() { "", "100" };
+                    testId.ExtraComps = new List<string>() { "", "100" };
                 }
                 p.Orders.Add(o);
             }
