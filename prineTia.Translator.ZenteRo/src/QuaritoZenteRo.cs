@@ -42,11 +42,11 @@ namespace prineTia.Translator.ZenteRo
                 }
                 return storage_;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // Reached only when recording the first error throws; the same storage is returned
                 // either way.
-                storage_.ErrorList.Add($"System ZenteRo Exception:\n{ex2.Message}");
+                storage_.ErrorList.Add($"System ZenteRo Exception:\n{ex.Message}");
             }
             return storage_;
         }
