@@ -4,7 +4,7 @@ using System.CodeDom;
 using System.Diagnostics;
 using System.Threading;
 
-namespace Connector.ClientFax
+namespace prineTia.Connector.ClientFax
 {
     /// <summary>
     /// <see cref="WaitHandle"/> for waiting for a process to exit.

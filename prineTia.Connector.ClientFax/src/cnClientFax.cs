@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using Connector.ClientFax;
 using prineTia.Framework;
 using prineTia.Framework.MsRpc;
 
