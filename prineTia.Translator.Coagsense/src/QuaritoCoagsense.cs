@@ -110,7 +110,7 @@ namespace prineTia.Translator.Coagsense
 			xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
 			xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
 			{
-				c04_TestCode = ((JToken)obs["OBS.observation_id"]["@DN"]).ToString()
+				c04_TestCode = obs["OBS.observation_id"]["@DN"].ToString()
 			};
 			astmOrder.f05_TestIds.Add(astmTestInfo);
 			patient.Orders.Add(astmOrder);
@@ -120,11 +120,11 @@ namespace prineTia.Translator.Coagsense
 			astmResult.f02_SequenceNr = resultSeq++;
 			astmResult.f03_TestIds.Add(new xAstmTestInfo(storage)
 			{
-				c04_TestCode = ((JToken)obs["OBS.observation_id"]["@DN"]).ToString()
+				c04_TestCode = obs["OBS.observation_id"]["@DN"].ToString()
 			});
-			astmResult.f04_ResulValues.Add(((JToken)obs["OBS.value"]["@V"]).ToString());
-			astmResult.f05_Units = ((JToken)obs["OBS.value"]["@U"]).ToString();
-			astmResult.f07_ResultAbnormal.Add(((JToken)obs["OBS.interpretation_cd"]["@V"]).ToString());
+			astmResult.f04_ResulValues.Add(obs["OBS.value"]["@V"].ToString());
+			astmResult.f05_Units = obs["OBS.value"]["@U"].ToString();
+			astmResult.f07_ResultAbnormal.Add(obs["OBS.interpretation_cd"]["@V"].ToString());
 			astmResult.f09_ResultStatus = "F"; // "F" or "X"
 			astmResult.f13_CompletedTimestamp = m_RunDt;
 			astmOrder.Results.Add(astmResult);
@@ -133,7 +133,7 @@ namespace prineTia.Translator.Coagsense
 
 
 		public xAstmStorage HandleSVC(xAstmStorage storage, JToken svc) {
-			m_RunDt = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+			m_RunDt = GetDateTime(svc["SVC.observation_dttm"]["@V"].ToString());
 
 			JToken jtoken_PT = svc["PT"];
 			if (jtoken_PT is JArray)
@@ -202,16 +202,16 @@ namespace prineTia.Translator.Coagsense
 				astmPatient.f36x_PatientType = "11"; // level 3
 			}
 
-			LotNo = ((JToken)jRgt["RGT.lot_number"]["@V"]).ToString();
+			LotNo = jRgt["RGT.lot_number"]["@V"].ToString();
 
 			astmPatient.f04_LabId = LotNo;
 			astmPatient.f06_Patient = new xAstmPatientInfo(storage) {
-				c01_LastName = ((JToken)jCtc["CTC.name"]["@V"]).ToString()
+				c01_LastName = jCtc["CTC.name"]["@V"].ToString()
 			};
 
 			storage.Header.Patients.Add(astmPatient);
 
-			DateTime dt = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+			DateTime dt = GetDateTime(svc["SVC.observation_dttm"]["@V"].ToString());
 
 			// 여기선 SampleProcessingOrder 할당 안해도 됨.
 			// 다른 Qc Level에서 다른 Result 결과가 왔을 때 new QC(Astm Iselab에서 신규 Scan) 하려면, 1만 되면 됨
@@ -228,7 +228,7 @@ namespace prineTia.Translator.Coagsense
 				xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
 				xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
 				{
-					c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
+					c04_TestCode = jOBs["OBS.observation_id"]["@DN"].ToString()
 				};
 				astmOrder.f05_TestIds.Add(astmTestInfo);
 				astmPatient.Orders.Add(astmOrder);
@@ -237,13 +237,13 @@ namespace prineTia.Translator.Coagsense
 				astmResult.f02_SequenceNr = resultSeq++;
 				astmResult.f03_TestIds.Add(new xAstmTestInfo(storage)
 				{
-					c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
+					c04_TestCode = jOBs["OBS.observation_id"]["@DN"].ToString()
 				});
-				astmResult.f04_ResulValues.Add(((JToken)jOBs["OBS.value"]["@V"]).ToString());
-				astmResult.f05_Units = ((JToken)jOBs["OBS.value"]["@U"]).ToString();
-				astmResult.f07_ResultAbnormal.Add(((JToken)jOBs["OBS.qualitative_value"]["@V"]).ToString());
+				astmResult.f04_ResulValues.Add(jOBs["OBS.value"]["@V"].ToString());
+				astmResult.f05_Units = jOBs["OBS.value"]["@U"].ToString();
+				astmResult.f07_ResultAbnormal.Add(jOBs["OBS.qualitative_value"]["@V"].ToString());
 				astmResult.f09_ResultStatus = "F"; // "F" or "X"
-				astmResult.f13_CompletedTimestamp = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+				astmResult.f13_CompletedTimestamp = GetDateTime(svc["SVC.observation_dttm"]["@V"].ToString());
 				astmOrder.Results.Add(astmResult);
 			}
 			return storage;
