@@ -55,7 +55,7 @@ namespace prineTia.Translator.Coagsense
 			}
 		}
 
-		public static class m_MessageTypes
+		public static class MessageTypes
 		{
 			public const string HEL = "HEL";
 			public const string DST = "DST";
@@ -369,22 +369,22 @@ namespace prineTia.Translator.Coagsense
 				{
 					switch (m_messageType.Substring(1, 3))
 					{
-						case m_MessageTypes.ACK:
+						case MessageTypes.ACK:
 							if (MachineState == eMachineState.END_Sent)
 								MachineState = eMachineState.OffLine;
 							break;
 
-						case m_MessageTypes.HEL:
+						case MessageTypes.HEL:
 							WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
 							MachineState = eMachineState.HEL_Received;
 							break;
 
-						case m_MessageTypes.DST:
+						case MessageTypes.DST:
 							WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
 							MachineState = eMachineState.DST_Received;
 							break;
 
-						case m_MessageTypes.OBS:
+						case MessageTypes.OBS:
 							this.WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
 							switch (m_messageType.Substring(1, 7))
 							{
@@ -402,7 +402,7 @@ namespace prineTia.Translator.Coagsense
 							}
 							break;
 
-						case m_MessageTypes.EOT:
+						case MessageTypes.EOT:
 							this.WriteDataToConnector(m_ResourceUid, this.CreateEnd());
 							MachineState = eMachineState.END_Sent;
 							break;
