@@ -80,8 +80,7 @@ namespace prineTia.Translator.Coagsense
 		{
 			xAstmPatient astmPatient = new xAstmPatient(storage);
 			storage.Header.Patients.Add(astmPatient);
-			JToken jtoken__ = pt["PT.patient_id"]["@V"];
-			astmPatient.f03_PracticeId = jtoken__.ToString(); // id
+			astmPatient.f03_PracticeId = pt["PT.patient_id"]["@V"].ToString(); // id
 
 			// SampleProcessingOrder for Multi Order
 			int orderSeq = 1;
@@ -222,8 +221,8 @@ namespace prineTia.Translator.Coagsense
 				xAstmOrder astmOrder = new xAstmOrder(storage);
 				astmOrder.f02_SequenceNr = orderSeq++; // SampleProcessingOrder
 			
-				string time = DateTime.Now.ToString("MMddhhmmss") + LotNo.Trunicate(10);
-				astmOrder.f03_SpecimenIds.Add(time); // ScanResult
+				string specimenId = DateTime.Now.ToString("MMddhhmmss") + LotNo.Trunicate(10);
+				astmOrder.f03_SpecimenIds.Add(specimenId); // ScanResult
 
 				xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
 				xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
@@ -444,11 +443,11 @@ namespace prineTia.Translator.Coagsense
 
 		private PacketBuffer CreateAck(string ackid)
 		{
-			string hel = "<ACK.R01><HDR><HDR.control_id V = \"4001\"/><HDR.version_id V = \"POCT1\"/>" +
+			string ack = "<ACK.R01><HDR><HDR.control_id V = \"4001\"/><HDR.version_id V = \"POCT1\"/>" +
 						 $"<HDR.creation_dttm V = \"2014-04-01T12:12:01+09:00\"/></HDR><ACK><ACK.type_cd V = \"AA\"/>" +
 						 $"<ACK.ack_control_id V = \"{ackid}\"/></ACK></ACK.R01>";
 
-			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(hel);
+			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(ack);
 			return pb_;
 		}
 
@@ -473,13 +472,13 @@ namespace prineTia.Translator.Coagsense
 			return pb_;
 		}
 
-		private PacketBuffer CrateRequest(string control_id, string req_id)
+		private PacketBuffer CreateRequest(string control_id, string req_id)
 		{
-			string end = $"<REQ.R01><HDR><HDR.control_id V = \"{control_id}\" /><HDR.version_id V = \"POCT1\" />" +
+			string request = $"<REQ.R01><HDR><HDR.control_id V = \"{control_id}\" /><HDR.version_id V = \"POCT1\" />" +
 						 $"<HDR.creation_dttm V = \"2019-06-17T08:39:48-04:00\" /></HDR><REQ>" +
 						 $"<REQ.request_cd V = \"{req_id}\" /></REQ></REQ.R01>";
 
-			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(end);
+			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(request);
 			return pb_;
 		}
 
@@ -491,7 +490,7 @@ namespace prineTia.Translator.Coagsense
 				{
 					case eMachineState.DST_Received:
 						MachineState = eMachineState.REQ_Sent;
-						this.WriteDataToConnector(m_ResourceUid, CrateRequest("1000", "ROBS"));
+						this.WriteDataToConnector(m_ResourceUid, CreateRequest("1000", "ROBS"));
 						break;
 					case eMachineState.EOT_Received:
 						MachineState = eMachineState.OffLine;
