@@ -55,7 +55,7 @@ namespace prineTia.Translator.Coagsense
 			}
 		}
 
-		public static class m_MessageTypes
+		public static class MessageTypes
 		{
 			public const string HEL = "HEL";
 			public const string DST = "DST";
@@ -80,8 +80,7 @@ namespace prineTia.Translator.Coagsense
 		{
 			xAstmPatient astmPatient = new xAstmPatient(storage);
 			storage.Header.Patients.Add(astmPatient);
-			JToken jtoken__ = pt["PT.patient_id"]["@V"];
-			astmPatient.f03_PracticeId = jtoken__.ToString(); // id
+			astmPatient.f03_PracticeId = pt["PT.patient_id"]["@V"].ToString(); // id
 
 			// SampleProcessingOrder for Multi Order
 			int orderSeq = 1;
@@ -110,7 +109,7 @@ namespace prineTia.Translator.Coagsense
 			xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
 			xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
 			{
-				c04_TestCode = ((JToken)obs["OBS.observation_id"]["@DN"]).ToString()
+				c04_TestCode = obs["OBS.observation_id"]["@DN"].ToString()
 			};
 			astmOrder.f05_TestIds.Add(astmTestInfo);
 			patient.Orders.Add(astmOrder);
@@ -120,11 +119,11 @@ namespace prineTia.Translator.Coagsense
 			astmResult.f02_SequenceNr = resultSeq++;
 			astmResult.f03_TestIds.Add(new xAstmTestInfo(storage)
 			{
-				c04_TestCode = ((JToken)obs["OBS.observation_id"]["@DN"]).ToString()
+				c04_TestCode = obs["OBS.observation_id"]["@DN"].ToString()
 			});
-			astmResult.f04_ResulValues.Add(((JToken)obs["OBS.value"]["@V"]).ToString());
-			astmResult.f05_Units = ((JToken)obs["OBS.value"]["@U"]).ToString();
-			astmResult.f07_ResultAbnormal.Add(((JToken)obs["OBS.interpretation_cd"]["@V"]).ToString());
+			astmResult.f04_ResulValues.Add(obs["OBS.value"]["@V"].ToString());
+			astmResult.f05_Units = obs["OBS.value"]["@U"].ToString();
+			astmResult.f07_ResultAbnormal.Add(obs["OBS.interpretation_cd"]["@V"].ToString());
 			astmResult.f09_ResultStatus = "F"; // "F" or "X"
 			astmResult.f13_CompletedTimestamp = m_RunDt;
 			astmOrder.Results.Add(astmResult);
@@ -133,7 +132,7 @@ namespace prineTia.Translator.Coagsense
 
 
 		public xAstmStorage HandleSVC(xAstmStorage storage, JToken svc) {
-			m_RunDt = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+			m_RunDt = GetDateTime(svc["SVC.observation_dttm"]["@V"].ToString());
 
 			JToken jtoken_PT = svc["PT"];
 			if (jtoken_PT is JArray)
@@ -202,16 +201,16 @@ namespace prineTia.Translator.Coagsense
 				astmPatient.f36x_PatientType = "11"; // level 3
 			}
 
-			LotNo = ((JToken)jRgt["RGT.lot_number"]["@V"]).ToString();
+			LotNo = jRgt["RGT.lot_number"]["@V"].ToString();
 
 			astmPatient.f04_LabId = LotNo;
 			astmPatient.f06_Patient = new xAstmPatientInfo(storage) {
-				c01_LastName = ((JToken)jCtc["CTC.name"]["@V"]).ToString()
+				c01_LastName = jCtc["CTC.name"]["@V"].ToString()
 			};
 
 			storage.Header.Patients.Add(astmPatient);
 
-			DateTime dt = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+			DateTime dt = GetDateTime(svc["SVC.observation_dttm"]["@V"].ToString());
 
 			// 여기선 SampleProcessingOrder 할당 안해도 됨.
 			// 다른 Qc Level에서 다른 Result 결과가 왔을 때 new QC(Astm Iselab에서 신규 Scan) 하려면, 1만 되면 됨
@@ -222,13 +221,13 @@ namespace prineTia.Translator.Coagsense
 				xAstmOrder astmOrder = new xAstmOrder(storage);
 				astmOrder.f02_SequenceNr = orderSeq++; // SampleProcessingOrder
 			
-				string time = DateTime.Now.ToString("MMddhhmmss") + LotNo.Trunicate(10);
-				astmOrder.f03_SpecimenIds.Add(time); // ScanResult
+				string specimenId = DateTime.Now.ToString("MMddhhmmss") + LotNo.Trunicate(10);
+				astmOrder.f03_SpecimenIds.Add(specimenId); // ScanResult
 
 				xAstmSerializableList<xAstmTestInfo> testInfos = new xAstmSerializableList<xAstmTestInfo>();
 				xAstmTestInfo astmTestInfo = new xAstmTestInfo(storage)
 				{
-					c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
+					c04_TestCode = jOBs["OBS.observation_id"]["@DN"].ToString()
 				};
 				astmOrder.f05_TestIds.Add(astmTestInfo);
 				astmPatient.Orders.Add(astmOrder);
@@ -237,13 +236,13 @@ namespace prineTia.Translator.Coagsense
 				astmResult.f02_SequenceNr = resultSeq++;
 				astmResult.f03_TestIds.Add(new xAstmTestInfo(storage)
 				{
-					c04_TestCode = ((JToken)jOBs["OBS.observation_id"]["@DN"]).ToString()
+					c04_TestCode = jOBs["OBS.observation_id"]["@DN"].ToString()
 				});
-				astmResult.f04_ResulValues.Add(((JToken)jOBs["OBS.value"]["@V"]).ToString());
-				astmResult.f05_Units = ((JToken)jOBs["OBS.value"]["@U"]).ToString();
-				astmResult.f07_ResultAbnormal.Add(((JToken)jOBs["OBS.qualitative_value"]["@V"]).ToString());
+				astmResult.f04_ResulValues.Add(jOBs["OBS.value"]["@V"].ToString());
+				astmResult.f05_Units = jOBs["OBS.value"]["@U"].ToString();
+				astmResult.f07_ResultAbnormal.Add(jOBs["OBS.qualitative_value"]["@V"].ToString());
 				astmResult.f09_ResultStatus = "F"; // "F" or "X"
-				astmResult.f13_CompletedTimestamp = GetDateTime(((JToken)svc["SVC.observation_dttm"]["@V"]).ToString());
+				astmResult.f13_CompletedTimestamp = GetDateTime(svc["SVC.observation_dttm"]["@V"].ToString());
 				astmOrder.Results.Add(astmResult);
 			}
 			return storage;
@@ -369,22 +368,22 @@ namespace prineTia.Translator.Coagsense
 				{
 					switch (m_messageType.Substring(1, 3))
 					{
-						case m_MessageTypes.ACK:
+						case MessageTypes.ACK:
 							if (MachineState == eMachineState.END_Sent)
 								MachineState = eMachineState.OffLine;
 							break;
 
-						case m_MessageTypes.HEL:
+						case MessageTypes.HEL:
 							WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
 							MachineState = eMachineState.HEL_Received;
 							break;
 
-						case m_MessageTypes.DST:
+						case MessageTypes.DST:
 							WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
 							MachineState = eMachineState.DST_Received;
 							break;
 
-						case m_MessageTypes.OBS:
+						case MessageTypes.OBS:
 							this.WriteDataToConnector(m_ResourceUid, CreateAck(GetControlId(m_poct, m_messageType)));
 							switch (m_messageType.Substring(1, 7))
 							{
@@ -402,7 +401,7 @@ namespace prineTia.Translator.Coagsense
 							}
 							break;
 
-						case m_MessageTypes.EOT:
+						case MessageTypes.EOT:
 							this.WriteDataToConnector(m_ResourceUid, this.CreateEnd());
 							MachineState = eMachineState.END_Sent;
 							break;
@@ -444,11 +443,11 @@ namespace prineTia.Translator.Coagsense
 
 		private PacketBuffer CreateAck(string ackid)
 		{
-			string hel = "<ACK.R01><HDR><HDR.control_id V = \"4001\"/><HDR.version_id V = \"POCT1\"/>" +
+			string ack = "<ACK.R01><HDR><HDR.control_id V = \"4001\"/><HDR.version_id V = \"POCT1\"/>" +
 						 $"<HDR.creation_dttm V = \"2014-04-01T12:12:01+09:00\"/></HDR><ACK><ACK.type_cd V = \"AA\"/>" +
 						 $"<ACK.ack_control_id V = \"{ackid}\"/></ACK></ACK.R01>";
 
-			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(hel);
+			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(ack);
 			return pb_;
 		}
 
@@ -473,13 +472,13 @@ namespace prineTia.Translator.Coagsense
 			return pb_;
 		}
 
-		private PacketBuffer CrateRequest(string control_id, string req_id)
+		private PacketBuffer CreateRequest(string control_id, string req_id)
 		{
-			string end = $"<REQ.R01><HDR><HDR.control_id V = \"{control_id}\" /><HDR.version_id V = \"POCT1\" />" +
+			string request = $"<REQ.R01><HDR><HDR.control_id V = \"{control_id}\" /><HDR.version_id V = \"POCT1\" />" +
 						 $"<HDR.creation_dttm V = \"2019-06-17T08:39:48-04:00\" /></HDR><REQ>" +
 						 $"<REQ.request_cd V = \"{req_id}\" /></REQ></REQ.R01>";
 
-			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(end);
+			PacketBuffer pb_ = new PacketBuffer(); pb_.WriteString(request);
 			return pb_;
 		}
 
@@ -491,7 +490,7 @@ namespace prineTia.Translator.Coagsense
 				{
 					case eMachineState.DST_Received:
 						MachineState = eMachineState.REQ_Sent;
-						this.WriteDataToConnector(m_ResourceUid, CrateRequest("1000", "ROBS"));
+						this.WriteDataToConnector(m_ResourceUid, CreateRequest("1000", "ROBS"));
 						break;
 					case eMachineState.EOT_Received:
 						MachineState = eMachineState.OffLine;
