@@ -72,17 +72,17 @@ namespace prineTia.Translator.IntelliQube
                 // The column count of the first line picks the report kind: four columns means
                 // marker calls, three means copy-number results; any other count yields an empty
                 // list.
-                var sampleIds = aStrings[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                var headerColumns = aStrings[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 //Snp report
-                if (sampleIds.Length == 4)
+                if (headerColumns.Length == 4)
                 {
                     // Every line must have at least four comma-separated fields, or indexing
                     // throws and the whole file is discarded by the catch below.
                     var snpList = aStrings.Select(x =>
                         {
-                            var actionList = x.Split(',');
-                            return new Snp { AssayName = actionList[0].Trim(), AssayId = actionList[1].Trim(), SampleId = actionList[2].Trim(), Gene = actionList[3].Trim() };
-                        }).ToList().ToList();
+                            var fields = x.Split(',');
+                            return new Snp { AssayName = fields[0].Trim(), AssayId = fields[1].Trim(), SampleId = fields[2].Trim(), Gene = fields[3].Trim() };
+                        }).ToList();
                     // Sorting by sample id is ordinal-culture string comparison; grouping below
                     // keeps first-seen order, so samples come out in sorted id order.
                     snpList.Sort((samp1, samp2) => samp1.SampleId.CompareTo(samp2.SampleId));
@@ -108,19 +108,17 @@ namespace prineTia.Translator.IntelliQube
                         var aOrder = new xAstmOrder(aStorage) { f03_SpecimenIds = new List<string> { item.GroupID } };
                         patient.Orders.Add(aOrder);
 
-                        var list = item.csv.ToList();
                         // Sequence numbers restart at 1 for each sample, e.g. three assays for one
                         // sample give 1, 2, 3.
                         int ordNo = 1;
-                        foreach (var testItem in list)
+                        foreach (var testItem in item.csv)
                         {
-                            var item1 = testItem;
                             //Result
                             var aResult = new xAstmResult(aStorage)
                             {
                                 f02_SequenceNr = ordNo++,
-                                f03_TestIds = new xAstmSerializableList<xAstmTestInfo> { new xAstmTestInfo(aStorage) { c02_TestName = item1.AssayName, c04_TestCode = item1.AssayId } },
-                                f04_ResulValues = new List<string> { item1.Gene }
+                                f03_TestIds = new xAstmSerializableList<xAstmTestInfo> { new xAstmTestInfo(aStorage) { c02_TestName = testItem.AssayName, c04_TestCode = testItem.AssayId } },
+                                f04_ResulValues = new List<string> { testItem.Gene }
                             };
                             aOrder.Results.Add(aResult);
                         }
@@ -128,15 +126,15 @@ namespace prineTia.Translator.IntelliQube
                     }
                 }
                 //Cvn report
-                else if (sampleIds.Length == 3)
+                else if (headerColumns.Length == 3)
                 {
                     // Every line must have at least three fields; a short line aborts the whole
                     // copy-number file.
                     var cvnList = aStrings.Select(x =>
                         {
-                            var actionList = x.Split(',');
-                            return new Cvn { SampleId = actionList[0].Trim(), AssayId = actionList[1].Trim(), Result = actionList[2].Trim() };
-                        }).ToList().ToList();
+                            var fields = x.Split(',');
+                            return new Cvn { SampleId = fields[0].Trim(), AssayId = fields[1].Trim(), Result = fields[2].Trim() };
+                        }).ToList();
                     cvnList.Sort((samp1, samp2) => samp1.SampleId.CompareTo(samp2.SampleId));
                     var results = cvnList.GroupBy(u => u.SampleId)
                                     .Select(grp => new { GroupID = grp.Key, csv = grp.ToList() }).ToList();
@@ -160,17 +158,15 @@ namespace prineTia.Translator.IntelliQube
                         var aOrder = new xAstmOrder(aStorage) { f03_SpecimenIds = new List<string> { item.GroupID } };
                         patient.Orders.Add(aOrder);
 
-                        var list = item.csv.ToList();
                         int ordNo = 1;
-                        foreach (var testItem in list)
+                        foreach (var testItem in item.csv)
                         {
-                            var item1 = testItem;
                             //Result
                             var aResult = new xAstmResult(aStorage)
                             {
                                 f02_SequenceNr = ordNo++,
-                                f03_TestIds = new xAstmSerializableList<xAstmTestInfo> { new xAstmTestInfo(aStorage) { c02_TestName = item1.AssayId, c04_TestCode = item1.AssayId } },
-                                f04_ResulValues = new List<string> { item1.Result }
+                                f03_TestIds = new xAstmSerializableList<xAstmTestInfo> { new xAstmTestInfo(aStorage) { c02_TestName = testItem.AssayId, c04_TestCode = testItem.AssayId } },
+                                f04_ResulValues = new List<string> { testItem.Result }
                             };
                             aOrder.Results.Add(aResult);
                         }
@@ -188,11 +184,9 @@ namespace prineTia.Translator.IntelliQube
         }
         public DateTime ConvertFrom(String sDate_)
         {
-            var culture = CultureInfo.InvariantCulture;
             // Expects an invariant-culture date such as "Mon Jan 05 14:03:22 2015"; any other
             // shape throws FormatException.
-            var dtDate = DateTime.ParseExact(sDate_, "ddd MMM dd HH:mm:ss yyyy", culture);
-            return dtDate;
+            return DateTime.ParseExact(sDate_, "ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// The link stays in the waiting state until an xmResourceOpen reply arrives.
@@ -227,16 +221,16 @@ namespace prineTia.Translator.IntelliQube
             {
                 return;
             }    
-            foreach (var xAstmStorage in list)
+            foreach (var storage in list)
             {
                 // Each storage built by ParseData holds exactly one patient, so index 0 is the
                 // only patient.
-                if (xAstmStorage.Header.Patients[0].Orders.Count < 1)
+                if (storage.Header.Patients[0].Orders.Count < 1)
                 {
-                    m_log.Error("Sample Received with not Orders: " + xAstmStorage.Header.Patients[0].f06_Patient.c01_LastName);
+                    m_log.Error("Sample Received with not Orders: " + storage.Header.Patients[0].f06_Patient.c01_LastName);
                     continue;
                 }
-                if (string.IsNullOrEmpty(xAstmStorage.Header.Patients[0].Orders[0].f03_SpecimenIds[0]))
+                if (string.IsNullOrEmpty(storage.Header.Patients[0].Orders[0].f03_SpecimenIds[0]))
                 {
                     continue;
                 }
@@ -247,7 +241,7 @@ namespace prineTia.Translator.IntelliQube
                     MessageUid = Guid.NewGuid(), 
                     Timestamp = DateTime.Now,
                     ContainerXwmType = typeof (xwmOrder).AssemblyQualifiedName, 
-                    Storage = xAstmStorage
+                    Storage = storage
                 };
                 m_ResultQueue.Add(q);
             }
@@ -281,9 +275,9 @@ namespace prineTia.Translator.IntelliQube
                 if (m_ResultQueue.isEmpty) continue;
                 // The entry is taken before the send and is not re-queued if posting fails.
                 var item = m_ResultQueue.Next();
-                var ms = new PacketBuffer();
-                item.Storage.Serialize(ms);
-                var data = ms.GetRangeCopyAsString(0, ms.Length);
+                var pb = new PacketBuffer();
+                item.Storage.Serialize(pb);
+                var data = pb.GetRangeCopyAsString(0, pb.Length);
                 m_log.Debug4("Sending data to DataServer");
                 m_log.Debug4(data);
                 var  xm = new xwmResults
@@ -296,7 +290,7 @@ namespace prineTia.Translator.IntelliQube
 
                     SourceDeviceUid        = ModuleUid,
                     BlobType               = kvKey.blobType_ASTM_LIS2_A2,
-                    BinaryBlob             = ms.GetRangeCopy(0, ms.Length)
+                    BinaryBlob             = pb.GetRangeCopy(0, pb.Length)
                 };
                 // Results are always addressed to the configured data server, whatever the
                 // recipient fields say.
@@ -334,13 +328,13 @@ namespace prineTia.Translator.IntelliQube
             if (xm_.xwmMessage is xwmOrder)
             {
                 var msg = xm_.xwmMessage as xwmOrder;
-                var ms = new PacketBuffer(msg.BinaryBlob, false);
+                var pb = new PacketBuffer(msg.BinaryBlob, false);
                 var aStorage = new xAstmStorage();
                 // Orders whose blob cannot be read as the lab-record format are logged and
                 // dropped, not buffered.
-                if (!aStorage.Deserialize(ms, true))
+                if (!aStorage.Deserialize(pb, true))
                 {
-                    m_log.Error($"Unable to deserilize ASTM from {msg.GetType()}{", "}{msg.MessageUid}");
+                    m_log.Error($"Unable to deserilize ASTM from {msg.GetType()}, {msg.MessageUid}");
                     return;
                 }
 
@@ -379,7 +373,7 @@ namespace prineTia.Translator.IntelliQube
                     m_ThreadProcessResult.Stop();
                     // Waits without timeout for the sending thread, which can take up to one poll
                     // interval to notice the exit event.
-                    m_ThreadProcessResult.WaitForExit(-1);
+                    m_ThreadProcessResult.WaitForExit(Timeout.Infinite);
                 }
                 LinkState = eLinkState.Destroyed;
             }
