@@ -21,12 +21,12 @@ namespace prineTia.Translator.Indiko {
       msg_.Storage.Header.f12_ProcessingID = "P";
       // Built as "Last, First", e.g. "Doe, Jane". The physician name below has no space after the
       // comma.
-      string lastName = msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName + ", " + msg_.Storage.Header.Patients[0].f06_Patient.c02_FirstName;
-      lastName = lastName.Trunicate( 24 );
+      string patientName = msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName + ", " + msg_.Storage.Header.Patients[0].f06_Patient.c02_FirstName;
+      patientName = patientName.Trunicate( 24 );
       string phyName = msg_.Storage.Header.Patients[0].f14_Physicians[0].c02_LastName + "," + msg_.Storage.Header.Patients[0].f14_Physicians[0].c03_FirstName;
       phyName = phyName.Trunicate( 24 );
 
-      msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName = lastName;
+      msg_.Storage.Header.Patients[0].f06_Patient.c01_LastName = patientName;
       // The lab id must be copied into the practice id before the next line clears it.
       msg_.Storage.Header.Patients[0].f03_PracticeId = msg_.Storage.Header.Patients[0].f04_LabId;
       msg_.Storage.Header.Patients[0].f04_LabId = string.Empty;
