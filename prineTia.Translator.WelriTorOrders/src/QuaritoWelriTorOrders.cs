@@ -73,10 +73,10 @@ namespace prineTia.Translator.WelriTorOrders
                 // Any failure, such as a missing patient or ORC, is logged and not rethrown.
                 xHL7Patient patient = storage_.Header.Patients[0];
                 string patientName = $"{patient.f05_Patient.c01_LastName},{patient.f05_Patient.c02_FirstName} {patient.f05_Patient.c03_Initial}";
-                string socialId = patient.f03_PatientIdInternal;
+                string mrn = patient.f03_PatientIdInternal;
                 string accessionNo = patient.ORC[0].f03_FillerOrderNumber;
 
-                CreateAudit.CreateAuditEntry(m_AuditQueue, storage_, "AuditQueEntry", socialId, accessionNo, patientName, m_AuditLimit, status_);
+                CreateAudit.CreateAuditEntry(m_AuditQueue, storage_, "AuditQueEntry", mrn, accessionNo, patientName, m_AuditLimit, status_);
             }
             catch (Exception e)
             {
