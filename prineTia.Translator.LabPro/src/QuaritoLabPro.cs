@@ -333,7 +333,7 @@ namespace prineTia.Translator.LabPro
                     Timestamp = DateTime.Now,
                     ContainerXwmType = worder.GetType().AssemblyQualifiedName,
                     Storage = storage
-                } as xAstmQueueEntry;
+                };
                 // The disk-backed list keeps the order across restarts until it is removed after
                 // sending.
                 m_RoutedMsgBuffer.Add(entry);
