@@ -254,9 +254,9 @@ namespace prineTia.Translator.LabProt {
             m_log.Debug4(string.Format("Sending To LabProt: {0}", chr_));
             // ack_delay is in seconds and defaults to 1. For example, 2 sleeps 2000 ms on the
             // calling thread before the write. Zero or a negative value means no delay.
-            var milisec_delay = m_params.ParamInt("ack_delay", "1");
-            if (milisec_delay > 0)
-                Thread.Sleep(milisec_delay * 1000);
+            var delay = m_params.ParamInt("ack_delay", "1");
+            if (delay > 0)
+                Thread.Sleep(delay * 1000);
             m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), chr_);
         }
 
@@ -376,9 +376,9 @@ namespace prineTia.Translator.LabProt {
 
             m_RoutedMsgBuffer.ReadFromDisk();
 
-            List<xAstmQueueEntry> stcDiskQueEntry = m_RoutedMsgBuffer.Find(itm => itm.ContainerXwmType == typeof(xAstmQueueEntry).AssemblyQualifiedName);
+            List<xAstmQueueEntry> queuedEntries = m_RoutedMsgBuffer.Find(itm => itm.ContainerXwmType == typeof(xAstmQueueEntry).AssemblyQualifiedName);
    
-            Log.Debug1("Preparing " + stcDiskQueEntry.Count.ToString() + " que entries for Host Results");
+            Log.Debug1("Preparing " + queuedEntries.Count.ToString() + " que entries for Host Results");
 
             vmGuid.Value = Guid.Empty;
         }
