@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using prineTia.Framework;
 
 namespace prineTia.Translator.ObdeLin
@@ -35,8 +34,7 @@ namespace prineTia.Translator.ObdeLin
             header_.f06_ReceivingFacility.NameSpaceID = header_.Patients[0].f18_AccountNo;
 
             // Only the first patient's orders are reworked.
-            List<xHL7CommonOrderSegment> listOrc = header_.Patients[0].ORC;
-            foreach (xHL7CommonOrderSegment orc in listOrc)
+            foreach (xHL7CommonOrderSegment orc in header_.Patients[0].ORC)
             {
                 // HL7 order control code RE marks each order as carrying results.
                 orc.f01_OrderControl = "RE";
@@ -48,10 +46,10 @@ namespace prineTia.Translator.ObdeLin
                     {
                         // Both components are read before either is written, so director and phone
                         // trade places instead of one overwriting the other.
-                        string sTempValue1 = obx.f15_ProducerId.c09_Phone;
-                        string sTempValue2 = obx.f15_ProducerId.c08_Director;
-                        obx.f15_ProducerId.c08_Director = sTempValue1;
-                        obx.f15_ProducerId.c09_Phone = sTempValue2;
+                        string phone = obx.f15_ProducerId.c09_Phone;
+                        string director = obx.f15_ProducerId.c08_Director;
+                        obx.f15_ProducerId.c08_Director = phone;
+                        obx.f15_ProducerId.c09_Phone = director;
                     }
                 }
             }

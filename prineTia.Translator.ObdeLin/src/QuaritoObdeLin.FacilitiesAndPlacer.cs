@@ -20,12 +20,11 @@ namespace prineTia.Translator.ObdeLin
             hdr.f06_ReceivingFacility = loc.c04_FacilityName;
 
             //Order Control codes explicitly req'ed by the receiver - don't mess about.
-            var xOrderControlSegments = hdr.Patients[0].ORC;
-            foreach (var cnst in xOrderControlSegments) {
-                cnst.f01_OrderControl = "RE";                   //Force "RE" - don't mess with this.
+            foreach (var orc in hdr.Patients[0].ORC) {
+                orc.f01_OrderControl = "RE";                   //Force "RE" - don't mess with this.
                 // Overwrites any existing placer number; an empty filler number leaves the placer
                 // empty too.
-                cnst.f02_PlacerOrderNumber = cnst.f03_FillerOrderNumber; // Use Filler as Placer.
+                orc.f02_PlacerOrderNumber = orc.f03_FillerOrderNumber; // Use Filler as Placer.
             }
 
             SanitizeAll(storage_, false);
