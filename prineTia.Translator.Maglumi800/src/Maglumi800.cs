@@ -85,7 +85,7 @@ namespace prineTia.Translator.Maglumi800
             else
             {
                 PacketBuffer AstmPacket = new PacketBuffer();
-                xwmResults ret = new xwmResults
+                xwmResults results = new xwmResults
                 {
                     MessageUid = Guid.NewGuid(),
                     SendingEntityUidType = kvKey.engineUid,
@@ -102,7 +102,7 @@ namespace prineTia.Translator.Maglumi800
                     new xmRoutedWireMessage(
                     ModuleUid,
                     ConfigDbBase<ConfigDb>.Instance.QuaritoDataServerUid,
-                    ret));
+                    results));
             }
         }
 
@@ -333,10 +333,10 @@ namespace prineTia.Translator.Maglumi800
             // On start the disk queue is reloaded. Only entries whose ContainerXwmType equals the
             // assembly-qualified name of xAstmQueueEntry go back on the outgoing queue.
             m_RoutedMsgBuffer.ReadFromDisk();
-            var find = m_RoutedMsgBuffer.Find(itm => { return itm.ContainerXwmType == typeof(xAstmQueueEntry).AssemblyQualifiedName; });
+            var queued = m_RoutedMsgBuffer.Find(itm => { return itm.ContainerXwmType == typeof(xAstmQueueEntry).AssemblyQualifiedName; });
 
-            Log.Debug1("Preparing " + find.Count.ToString() + " que entries for Host Results");
-            foreach (xAstmQueueEntry msg in find)
+            Log.Debug1("Preparing " + queued.Count.ToString() + " que entries for Host Results");
+            foreach (xAstmQueueEntry msg in queued)
             {
                 m_ToDeviceMsgQue.Add(msg);
             }
@@ -809,11 +809,11 @@ namespace prineTia.Translator.Maglumi800
             if (xm_.xwmMessage is xwmOrder)
             {
                 xwmOrder ord = xm_.xwmMessage as xwmOrder;
-                PacketBuffer pb_ = new PacketBuffer(ord.BinaryBlob, false);
+                PacketBuffer pb = new PacketBuffer(ord.BinaryBlob, false);
                 xAstmStorage Ast = new xAstmStorage();
                 // An order that cannot be parsed is logged and dropped, and no status is sent back
                 // for it.
-                if (Ast.Deserialize(pb_, true) == false)
+                if (Ast.Deserialize(pb, true) == false)
                 {
                     m_log.Error("Unable to deserilize ASTM from " + ord.GetType().ToString() + ", " + ord.MessageUid.ToString());
                     return;
