@@ -297,10 +297,10 @@ namespace prineTia.Translator.JalreTo
             { 
                 if (xm_ is xmTransportError)
                 {
-                var m_TransErr = xm_ as xmTransportError;
+                var transportError = xm_ as xmTransportError;
 
                 //Record the Audit (Error) 
-                switch (m_TransErr.TransportError)
+                switch (transportError.TransportError)
                 {
                     case eTransportError.ERROR_EXCEPTION_IO:
                         m_log.Error("Connection IoError: See Audit Log");
@@ -309,7 +309,7 @@ namespace prineTia.Translator.JalreTo
                         // sender it will be retried after reconnecting.
                         if (vmMsg.Value != null)
                         {
-                            base.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.STATUS_ERROR, "Host disconnected preventing the sending of results " + m_TransErr.Message + " prineTia will attempt to reconnect and send this message", kvErrorCode.ERROR_OK);
+                            base.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.STATUS_ERROR, "Host disconnected preventing the sending of results " + transportError.Message + " prineTia will attempt to reconnect and send this message", kvErrorCode.ERROR_OK);
                         }
                         vmMsg.Value = null;
                         // WAITCONNECTED keeps the sending thread from calling connect itself, so
@@ -323,7 +323,7 @@ namespace prineTia.Translator.JalreTo
                         ErrorAudit("Timeout " + xm_.Message);
                         if (vmMsg.Value != null)
                         {
-                            base.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.STATUS_ERROR, "Host disconnected preventing the sending of results " + m_TransErr.Message + " prineTia will attempt to reconnect and send this message", kvErrorCode.ERROR_OK);
+                            base.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.STATUS_ERROR, "Host disconnected preventing the sending of results " + transportError.Message + " prineTia will attempt to reconnect and send this message", kvErrorCode.ERROR_OK);
                         }
                         vmMsg.Value = null;
                         LinkState = eLinkState.WAITCONNECTED;
@@ -335,7 +335,7 @@ namespace prineTia.Translator.JalreTo
                         ErrorAudit("PathNotFound " + xm_.Message);
                         if (vmMsg.Value != null)
                         {
-                            base.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.STATUS_ERROR, "Host disconnected preventing the sending of results " + m_TransErr.Message + " prineTia will attempt to reconnect and send this message", kvErrorCode.ERROR_OK);
+                            base.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.STATUS_ERROR, "Host disconnected preventing the sending of results " + transportError.Message + " prineTia will attempt to reconnect and send this message", kvErrorCode.ERROR_OK);
                         }
                         // The ERROR state, like WAITCONNECTED, leaves reconnection to the
                         // reconnect thread.
@@ -422,11 +422,11 @@ namespace prineTia.Translator.JalreTo
                             // Peek, not dequeue: the entry stays at the head of both queues until
                             // the send is confirmed, so after an IO error or timeout the same
                             // entry is sent again once the link is back.
-                            var m_Msg = m_DeviceMsgQue.Peek();
-                            vmMsg.Value = m_Msg;
+                            var entry = m_DeviceMsgQue.Peek();
+                            vmMsg.Value = entry;
 
                             PacketBuffer frame = new PacketBuffer();
-                            frame = m_Msg.Storage.Serialize(frame);
+                            frame = entry.Storage.Serialize(frame);
                             m_log.Debug4("Sending ASTM Results to Weltevik\n" + frame.GetRangeCopyAsString(0, frame.Length));
 
                             WriteDataToConnector(m_ResourceUid, Guid.NewGuid(), frame);
