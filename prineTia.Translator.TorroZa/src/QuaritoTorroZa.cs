@@ -47,42 +47,42 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 			hd.f16_ApplicationAckType			= string.Empty;
 			
 			List<xHL7CommonOrderSegment> orc = hd.Patients[0].ORC;
-			foreach(xHL7CommonOrderSegment e in orc)
+			foreach(xHL7CommonOrderSegment order in orc)
 			{
-				e.f01_OrderControl = "RE";	// Set the OrderControl to RE - Observation for order.	
-				e.f02_PlacerOrderNumber = e.f03_FillerOrderNumber;
+				order.f01_OrderControl = "RE";	// Set the OrderControl to RE - Observation for order.	
+				order.f02_PlacerOrderNumber = order.f03_FillerOrderNumber;
 				
-				foreach(xHL7ObservationRequest f in e.OBR)
+				foreach(xHL7ObservationRequest obr in order.OBR)
 				{
-					if(!f.f04_TestId.c01_TestId.Contains("PDFReport"))
+					if(!obr.f04_TestId.c01_TestId.Contains("PDFReport"))
 					{
-						foreach(xHL7Result h in f.OBX)
+						foreach(xHL7Result obx in obr.OBX)
 						{
-							if(h.NTE.Count != 0)
+							if(obx.NTE.Count != 0)
 							{
-								foreach(xHL7Comment i in h.NTE)
+								foreach(xHL7Comment comment in obx.NTE)
 								{
 									// A single matching comment on any result marks both the
 									// request and that result as corrected; later comments never
 									// reset it.
-									if(i.f03_CommentText.ToUpper().Contains("EDITED BY:"))
+									if(comment.f03_CommentText.ToUpper().Contains("EDITED BY:"))
 									{
-										f.f25_ResultStatus = "C";
-										h.f11_ResultStatus = "C";
+										obr.f25_ResultStatus = "C";
+										obx.f11_ResultStatus = "C";
 									}
 								}
 							}
 						}
 					}
 					
-					f.f02_PlacerOrderNumber = f.f03_FillerOrderNumber;
-					f.f17_CallBackPhone	= new xHL7PhoneInfo(storage_);
+					obr.f02_PlacerOrderNumber = obr.f03_FillerOrderNumber;
+					obr.f17_CallBackPhone	= new xHL7PhoneInfo(storage_);
 					
 					// Every request must carry at least one OBX; a missing one throws, and the
 					// message is reported as an error.
-					xHL7Result result = f.OBX[0];
+					xHL7Result result = obr.OBX[0];
 					
-					if(f.f04_TestId.c01_TestId.Contains("PDFReport"))
+					if(obr.f04_TestId.c01_TestId.Contains("PDFReport"))
 					{
 						
 						result.f03_TestIds.c02_TestName = string.Empty;
@@ -96,9 +96,9 @@ public class QuaritoTorroZa : xHl7TranslatorBase
 						result.ZEF.Clear();
 					}
 					
-					if(!string.IsNullOrWhiteSpace(f.f24_DiagnosticServiceId))
+					if(!string.IsNullOrWhiteSpace(obr.f24_DiagnosticServiceId))
 					{
-						f.f20_Filler1 = ZpsToProducer(storage_, hd.Patients[0].ZPS, f.f24_DiagnosticServiceId);
+						obr.f20_Filler1 = ZpsToProducer(storage_, hd.Patients[0].ZPS, obr.f24_DiagnosticServiceId);
 					}
 					
 				}
