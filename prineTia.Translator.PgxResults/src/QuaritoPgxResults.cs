@@ -63,20 +63,20 @@ namespace prineTia.Translator.PgxResults
         }
         #endregion
 
-        private class Samples
+        private class Sample
         {
             public string sampleType;
             public string sampleID;
-            public List<ResultList> resultList;
+            public List<SampleResult> resultList;
 
-            public Samples(string sid)
+            public Sample(string sid)
             {
                 sampleID = sid;
-                resultList = new List<ResultList>();
+                resultList = new List<SampleResult>();
             }
         }
 
-        private class ResultList
+        private class SampleResult
         {
             public DateTime timestamp;
             public string analyte = string.Empty;
@@ -88,7 +88,7 @@ namespace prineTia.Translator.PgxResults
         }
 
         private List<xAstmStorage> astmPackets;
-        private List<Samples> sampleList;
+        private List<Sample> sampleList;
 
         DiskBackedSyncList<xHL7QueueEntry> m_ResultQueue;
 
@@ -97,7 +97,7 @@ namespace prineTia.Translator.PgxResults
         private List<xAstmStorage> getFrame(string data_)
         {
             astmPackets = new List<xAstmStorage>();
-            sampleList = new List<Samples>();
+            sampleList = new List<Sample>();
 
             // Remove Line Feeds
             data_ = data_.Replace("\n", "");
@@ -148,32 +148,32 @@ namespace prineTia.Translator.PgxResults
                     {
                         // Rows are grouped by sample ID even when they are not adjacent, using a
                         // linear search of the samples seen so far.
-                        Samples currSample = (sampleList.Find(s => s.sampleID == items[m_sample]));
+                        Sample currSample = sampleList.Find(s => s.sampleID == items[m_sample]);
                         if (currSample == null)
                         {
                             m_log.Debug4("Initializing Sample: " + items[m_sample]);
-                            currSample = new Samples(items[m_sample]);
+                            currSample = new Sample(items[m_sample]);
                             currSample.sampleType = eTypeOfSample.eUnknown;
                             sampleList.Add(currSample);
                         }
 
-                        var resultList = new ResultList();
-                        resultList.analyte = items[m_analyte];
+                        var sampleResult = new SampleResult();
+                        sampleResult.analyte = items[m_analyte];
                         var concentra = items[m_concentration];
                         // "N/A" is reported as a concentration of "0".
                         if (concentra == "N/A") concentra = "0";
 
-                        resultList.concentration = concentra;
-                        resultList.result = concentra;
+                        sampleResult.concentration = concentra;
+                        sampleResult.result = concentra;
                         // Per-row dates apply only when there is no fixed date row. A failed parse
                         // uses the current time for that row, and the value carries over to the
                         // rows that follow it.
                         if (m_coldatetime >= 0 && m_rowdatetime == -1)
                             if (!DateTime.TryParse(items[m_coldatetime], out acqDateTime))
                                 acqDateTime = DateTime.Now;
-                        resultList.timestamp = acqDateTime;
+                        sampleResult.timestamp = acqDateTime;
 
-                        currSample.resultList.Add(resultList);
+                        currSample.resultList.Add(sampleResult);
                     }
                 }
             }
@@ -196,7 +196,7 @@ namespace prineTia.Translator.PgxResults
                 p.f04_LabId = currSample.sampleID;
                 astmHeader.Patients.Add(p);
                 int order_seq_num = 1;
-                foreach (var resultlist in currSample.resultList)
+                foreach (var sampleResult in currSample.resultList)
                 {
                     xAstmOrder o = new xAstmOrder(astmStorage);
                     // Order sequence numbers start at 1 within each sample, one order per result
@@ -204,11 +204,11 @@ namespace prineTia.Translator.PgxResults
                     o.f02_SequenceNr = order_seq_num++;
                     o.f05_TestIds.Add(new xAstmTestInfo(astmStorage)
                     {
-                        c02_TestName = resultlist.analyte,
-                        c04_TestCode = resultlist.analyte
+                        c02_TestName = sampleResult.analyte,
+                        c04_TestCode = sampleResult.analyte
                     }); // analyte name and code
                     o.f03_SpecimenIds.Add(currSample.sampleID); // sample id
-                    o.f23_ResultsReportTimestamp = resultlist.timestamp;
+                    o.f23_ResultsReportTimestamp = sampleResult.timestamp;
                     p.Orders.Add(o);
                     // now the result
                     xAstmResult r = new xAstmResult(astmStorage);
@@ -216,13 +216,13 @@ namespace prineTia.Translator.PgxResults
                     r.f02_SequenceNr = 1;
                     r.f03_TestIds.Add(new xAstmTestInfo(astmStorage)
                     {
-                        c02_TestName = resultlist.analyte,
-                        c04_TestCode = resultlist.analyte
+                        c02_TestName = sampleResult.analyte,
+                        c04_TestCode = sampleResult.analyte
                     });
-                    r.f04_ResulValues.Add(resultlist.concentration);
-                    r.f05_Units = resultlist.units;
+                    r.f04_ResulValues.Add(sampleResult.concentration);
+                    r.f05_Units = sampleResult.units;
                     r.f09_ResultStatus = "F";
-                    r.f13_CompletedTimestamp = resultlist.timestamp;
+                    r.f13_CompletedTimestamp = sampleResult.timestamp;
                     o.Results.Add(r);
                 }
                 astmPackets.Add(astmStorage);
