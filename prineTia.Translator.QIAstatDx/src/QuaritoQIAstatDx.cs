@@ -102,7 +102,7 @@ namespace prineTia.Translator.QIAstatDx
                 {
                     // 0x0B marks the start of a frame; bytes ahead of it are dropped so a frame
                     // always begins at index 0 of the buffer.
-                    int idxSTX = Buffer.GetPatternPosition((byte)0x0b);
+                    int idxSTX = Buffer.GetPatternPosition(xHL7Impl.StartBlock);
                     if (idxSTX < 0)
                     {
                         // Nothing is kept when no start byte has arrived; the state stays Idle and
@@ -120,8 +120,8 @@ namespace prineTia.Translator.QIAstatDx
                     m_DataState = eDataState.Receiving;
 
                     byte[] seq = new byte[2];
-                    seq[0] = (byte)0x1c;
-                    seq[1] = (byte)0x0d;
+                    seq[0] = xHL7Impl.EndBlock;
+                    seq[1] = xHL7Impl.CarriageReturn;
                     // The frame ends at the two-byte pair 0x1C 0x0D; the search starts at 0, so
                     // the first such pair in the buffer ends the frame.
                     int end = Buffer.GetPatternPosition(0, seq);
@@ -152,8 +152,8 @@ namespace prineTia.Translator.QIAstatDx
                 else if (m_DataState == eDataState.Receiving)
                 {
                     byte[] seq = new byte[2];
-                    seq[0] = (byte)0x1c;
-                    seq[1] = (byte)0x0d;
+                    seq[0] = xHL7Impl.EndBlock;
+                    seq[1] = xHL7Impl.CarriageReturn;
                     int end = Buffer.GetPatternPosition(0, seq);
 
                     // If End is not found just return and accumulate data until it is found.
@@ -183,7 +183,7 @@ namespace prineTia.Translator.QIAstatDx
         void ConnectToResource()
         {
             LinkState = eLinkState.Initializing;
-            ((xIMessageQueHandler)m_Connector).Post(new xmOpenResource(ModuleUid));
+            m_Connector.Post(new xmOpenResource(ModuleUid));
         }
 
         private void HandleMessage(xmResourceOpen xm_)
