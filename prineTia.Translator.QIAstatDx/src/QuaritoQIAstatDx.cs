@@ -274,12 +274,12 @@ namespace prineTia.Translator.QIAstatDx
 
                             // A null entry means no queued order for this specimen id and leads to
                             // a "not found" reply.
-                            xAstmQueueEntry se = xAstmUtil.makeQueue(sampleId, m_RoutedMsgBuffer);
+                            xAstmQueueEntry qe = xAstmUtil.makeQueue(sampleId, m_RoutedMsgBuffer);
 
-                            if (se != null)
+                            if (qe != null)
                             {
                                 // an order exists, reply with order-found
-                                ProcessQuery(hl7, se);
+                                ProcessQuery(hl7, qe);
                             }
                             else
                             {
@@ -371,8 +371,7 @@ namespace prineTia.Translator.QIAstatDx
             int delay = 500;
             if (m_params.ContainsKey("ack_delay"))
             {
-                string d = m_params["ack_delay"];
-                if (!int.TryParse(d, out delay))
+                if (!int.TryParse(m_params["ack_delay"], out delay))
                     delay = 500;
             }
             // Blocks the calling thread, which holds the buffer lock when reached from
@@ -678,14 +677,14 @@ namespace prineTia.Translator.QIAstatDx
             xAstmOrder order;
             // Each OBR becomes its own ASTM order with sequence number 1; results are numbered
             // from 1 within each order.
-            foreach (xHL7ObservationRequest obx in storage_.Header.Patients[0].OBR)
+            foreach (xHL7ObservationRequest obr in storage_.Header.Patients[0].OBR)
             {
                 order = new xAstmOrder(astm)
                 {
                     f02_SequenceNr = 1
                 };
                 order.f03_SpecimenIds.Add(specimenId);
-                order.f05_TestIds.Add(new xAstmTestInfo(astm) { c04_TestCode = obx.f04_TestId.c01_TestId });
+                order.f05_TestIds.Add(new xAstmTestInfo(astm) { c04_TestCode = obr.f04_TestId.c01_TestId });
                 if (storage_.Header.Patients[0].ORC != null && storage_.Header.Patients[0].ORC.Count > 0)
                 {
                     // Every order gets the transaction time of the first ORC as its collection
@@ -698,20 +697,20 @@ namespace prineTia.Translator.QIAstatDx
 
                 // add results to order
                 int resultSequence = 1;
-                foreach (xHL7Result o in obx.OBX)
+                foreach (xHL7Result obx in obr.OBX)
                 {
                     xAstmResult result = new xAstmResult(astm)
                     {
                         f02_SequenceNr = resultSequence++,
-                        f09_ResultStatus = o.f11_ResultStatus,
+                        f09_ResultStatus = obx.f11_ResultStatus,
                         f13_CompletedTimestamp = DateTime.Now
                     };
                     // For coded (CE) values the second component is kept, e.g. "POS^12.5^L" gives
                     // 12.5; a value with no component delimiter adds no result value.
-                    if (o.f02_ValueType == "CE")
+                    if (obx.f02_ValueType == "CE")
                     {
                         // these results have numeric values in idx1
-                        string[] tok = o.f05_ResultValues.Split(storage_.ComponentDelimiter);
+                        string[] tok = obx.f05_ResultValues.Split(storage_.ComponentDelimiter);
                         if (tok.Length > 1)
                         {
                             result.f04_ResulValues.Add(tok[1]);
@@ -719,11 +718,11 @@ namespace prineTia.Translator.QIAstatDx
                     }
                     else
                     {
-                        result.f04_ResulValues.Add(o.f05_ResultValues);
+                        result.f04_ResulValues.Add(obx.f05_ResultValues);
                     }
                     // The ASTM test code is taken from the alternate id of the OBX observation
                     // identifier, not its main id.
-                    result.f03_TestIds.Add(new xAstmTestInfo(astm) { c04_TestCode = o.f03_TestIds.c04_AltId });
+                    result.f03_TestIds.Add(new xAstmTestInfo(astm) { c04_TestCode = obx.f03_TestIds.c04_AltId });
                     order.Results.Add(result);
                 }
             }
