@@ -92,15 +92,15 @@ namespace prineTia.Translator.ToshoAIA
 
                foreach (xAstmOrder order in patient_val.Orders)
                {
-                   xAstmOrder demo = new xAstmOrder(storage);
+                   xAstmOrder replyOrder = new xAstmOrder(storage);
                    // The clone replaces the order made on the previous line, so that order is
                    // never used.
-                   demo = order.Clone(storage, true);
+                   replyOrder = order.Clone(storage, true);
 
                    // Every order in a query reply carries the fixed specimen type "Sp.1", whatever
                    // the stored type was.
-                   demo.f16_SpecimenDescriptor.c01_SpecimenType = "Sp.1";
-                   patient.Orders.Add(demo);
+                   replyOrder.f16_SpecimenDescriptor.c01_SpecimenType = "Sp.1";
+                   patient.Orders.Add(replyOrder);
                 }
                
                     
