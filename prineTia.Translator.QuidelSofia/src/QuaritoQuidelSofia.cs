@@ -171,9 +171,9 @@ namespace prineTia.Translator.QuidelSofia
         {
             switch (xm_)
             {
-                case xmTransportError errMsg_ when xm_ is xmTransportError:
+                case xmTransportError transportError:
                     {
-                        switch (errMsg_.TransportError)
+                        switch (transportError.TransportError)
                         {
                             case eTransportError.CONNECTION_FAILURE:
                                 {
