@@ -118,7 +118,7 @@ namespace prineTia.Translator.VitrosX600
             ws.Terminator = new xAstmTerminator( ws );
             ws.Terminator.f03_TerminationCode = "I"; // Unknown id
 
-            xAstmQueueEntry qweResponse = new xAstmQueueEntry()
+            xAstmQueueEntry response = new xAstmQueueEntry()
             {
                 MessageUid = Guid.NewGuid(),
                 Timestamp = DateTime.Now,
@@ -127,7 +127,7 @@ namespace prineTia.Translator.VitrosX600
                 Storage = ws
             };
 
-            m_DeviceMsgQue.Add( qweResponse );
+            m_DeviceMsgQue.Add( response );
         }
 
         protected override xAstmStorage ProcessResult( xAstmStorage storage_ )
