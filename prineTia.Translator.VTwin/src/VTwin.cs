@@ -70,7 +70,7 @@ namespace prineTia.Translator.VTwin
 
     protected override void ProcessQuery( xAstmQuery query_ )
     {
-      bool create_blank_order_b = false;
+      bool order_queued_b = false;
 
       // A query for "ALL", in any letter case, answers with every routed message; any other value
       // is looked up as a single specimen id.
@@ -101,7 +101,7 @@ namespace prineTia.Translator.VTwin
           m_DeviceMsgQue.Add( item_o );
           // Set once any order is queued, so the empty reply below is sent only when the query
           // matched nothing.
-          create_blank_order_b = true;
+          order_queued_b = true;
         }
       }
       else
@@ -124,12 +124,12 @@ namespace prineTia.Translator.VTwin
           item_o.Storage.Terminator.f03_TerminationCode = "F";
 
           m_DeviceMsgQue.Add( item_o );
-          create_blank_order_b = true;
+          order_queued_b = true;
         }
       }
       // The analyzer still gets an answer when nothing is pending: a header with terminator "I"
       // and no patients.
-      if ( !create_blank_order_b )
+      if ( !order_queued_b )
       {
         xAstmStorage storage_o = new xAstmStorage();
         if ( !string.IsNullOrWhiteSpace( m_params.ParamString( eHeaderFields.H51, "" ) ) )
