@@ -76,7 +76,7 @@ namespace prineTia.Translator.WatersHPLC
 			try
 			{
 				m_ThreadProcessResult?.Stop();
-				m_ThreadProcessResult?.WaitForExit(-1);
+				m_ThreadProcessResult?.WaitForExit(Timeout.Infinite);
 				LinkState = eLinkState.Failed;
 			}
 			finally
@@ -97,22 +97,21 @@ namespace prineTia.Translator.WatersHPLC
 			// Newlines are dropped and lines are split on carriage returns, so lines ending in LF
 			// only come through as one line.
 			data_ = data_.Replace("\n", "");
-			var lines = data_.Split('\r');
-			List<string> results = new List<string>(lines);
+			List<string> lines = new List<string>(data_.Split('\r'));
 			// A report with no Printed line throws instead of returning an empty list.
-			int idx = results.FindIndex(l => l.Contains("Printed"));
+			int idx = lines.FindIndex(l => l.Contains("Printed"));
 			if (idx < 0)
 			{
 				throw new Exception("Missing Printed Date");
 			}
 			// Skips the seven characters of "Printed" and parses the rest, for example "Mon Jan 06
 			// 14:03:22 2020".
-			DateTime reportdate = ConvertFrom(results[idx].Substring(7).Trim());
+			DateTime reportdate = ConvertFrom(lines[idx].Substring(7).Trim());
 
 			SampleInfo sample = null;
 			string units = string.Empty;
 
-			foreach (string sLine in results)
+			foreach (string sLine in lines)
 			{
 				if (string.IsNullOrWhiteSpace(sLine))
 				{
@@ -125,15 +124,15 @@ namespace prineTia.Translator.WatersHPLC
 					case eLineType.Printed:
 						break;
 					case eLineType.Header:
-						var tmp = sLine.Split('\t');
+						var columns = sLine.Split('\t');
 						// Only a four-column header sets units; any other header keeps the units
 						// already seen.
-						if (tmp.Length != 4)
+						if (columns.Length != 4)
 						{
 							break;
 						}
 
-						units = tmp[3];
+						units = columns[3];
 						break;
 					case eLineType.Sample:
 						if (!GetSampleInfo(sLine, out sample))
@@ -250,19 +249,19 @@ namespace prineTia.Translator.WatersHPLC
 		{
 			info = null;
 			int idKey = itm.IndexOf("Sample ID:");
-			int id = idKey + "Sample ID:".Length;
+			int idStart = idKey + "Sample ID:".Length;
 			int nameKey = itm.IndexOf("Sample Name:");
-			int name = nameKey + "Sample Name:".Length;
+			int nameStart = nameKey + "Sample Name:".Length;
 			// Rejects a line where either label is missing or the ID label sits inside or before
 			// the name text.
-			if (idKey < 0 || nameKey < 0 || idKey < name)
+			if (idKey < 0 || nameKey < 0 || idKey < nameStart)
 			{
 				return false;
 			}
 
 			info = new SampleInfo();
-			info.Name = itm.Substring(name, idKey - name).Trim();
-			info.SampleId = itm.Substring(id).Trim();
+			info.Name = itm.Substring(nameStart, idKey - nameStart).Trim();
+			info.SampleId = itm.Substring(idStart).Trim();
 			return true;
 		}
 
@@ -324,9 +323,7 @@ namespace prineTia.Translator.WatersHPLC
 		public DateTime ConvertFrom(string sDate_)
 		{
 			var format = "ddd MMM dd HH:mm:ss yyyy";
-			CultureInfo culture = CultureInfo.InvariantCulture;
-			DateTime clineDateTime = DateTime.ParseExact(sDate_, format, culture);
-			return clineDateTime;
+			return DateTime.ParseExact(sDate_, format, CultureInfo.InvariantCulture);
 		}
 
 		private void ConnectToResource()
@@ -464,11 +461,10 @@ namespace prineTia.Translator.WatersHPLC
 						BinaryBlob = pb.GetRangeCopy(0, pb.Length)
 					};
 
-					var result = new xmRoutedWireMessage(
+					PostToParent(new xmRoutedWireMessage(
 						ModuleUid,
 						ConfigDb.Instance.QuaritoDataServerUid,
-						message);
-					PostToParent(result);
+						message));
 				}
 			}
 		}
@@ -486,8 +482,7 @@ namespace prineTia.Translator.WatersHPLC
 
 		private void HandleMessage(xmDeviceInfoReq xm_)
 		{
-			xmDeviceInfoAvailable reply;
-			reply = new xmDeviceInfoAvailable(ModuleUid);
+			var reply = new xmDeviceInfoAvailable(ModuleUid);
 			reply.DevInfo = new DeviceInfo()
 			{
 				DeviceUid = ModuleUid,

@@ -31,7 +31,7 @@ namespace prineTia.Translator.WatersHPLC
 		public PacketBuffer Storage { get; set; }
 		#endregion properties -----------------------------------------------------------------------
 
-		#region IDiskBackedQueueItem implementing ---------------------------------------------------
+		#region IDiskQueueEntry implementing --------------------------------------------------------
 
 		Guid IDiskQueueEntry.DQE_EntryUid { get; set; }
 
@@ -57,7 +57,7 @@ namespace prineTia.Translator.WatersHPLC
 			ContainerXwmType = pb_.ReadStringWithLen();
 			Storage = new PacketBuffer(pb_.ReadBlobWithLen(), true);
 		}
-		#endregion IDiskBackedQueueItem implementing ------------------------------------------------
+		#endregion IDiskQueueEntry implementing -----------------------------------------------------
 	}
 	#endregion class WatersHPLC_QueEntry ---------------------------------------------------------
 }
