@@ -69,7 +69,7 @@ namespace prineTia.Translator.VitrosKermit
         private void ConnectToResource()
         {
             LinkState = eLinkState.Connecting;
-            ((xIMessageQueHandler)m_Connector).Post(new xmOpenResource(ModuleUid));
+            m_Connector.Post(new xmOpenResource(ModuleUid));
         }
 
         #region Vitros Kermit LineState Handling
@@ -158,7 +158,6 @@ namespace prineTia.Translator.VitrosKermit
             // Chunks are appended until one contains the end byte, so a packet split across reads
             // is completed here.
             m_currentPb.Write(pb_, 0, pb_.Length);
-            int nEol = pb_.GetPatternPosition((Byte)eAstmControlChar.Eol);
 
             // Only the incoming chunk is searched for the end byte, not the accumulated packet.
             if (pb_.GetPatternPosition((Byte)eAstmControlChar.Eol) > -1)
@@ -293,11 +292,10 @@ namespace prineTia.Translator.VitrosKermit
             List<xAstmStorage> storageLst = Deserialize();
 
             //serialize each astmstorage into a results message for the dataserver.
-            foreach (var i in storageLst)
+            foreach (var storage in storageLst)
             {
                 PacketBuffer pb = new PacketBuffer();
-                pb = i.Serialize(pb);
-                string sResults = pb.GetRangeCopyAsString(0, pb.Length);
+                pb = storage.Serialize(pb);
                 m_log.Debug4("Astm Data:\n " + pb.GetRangeCopyAsString(0, pb.Length) + "\n");
                 xwmResults wm = new xwmResults
                 {
@@ -324,7 +322,7 @@ namespace prineTia.Translator.VitrosKermit
         {
             PacketBuffer pb = new PacketBuffer(pb_);
             int total = 0;
-            int nextchar = 0; ;
+            int nextchar = 0;
 
             pb.ReadByte(); //OSC
             // Sums every byte after the start mark except the last two; the check character sits
@@ -341,7 +339,6 @@ namespace prineTia.Translator.VitrosKermit
             nextchar += total;
             nextchar &= 0x3f;
             char kermitchecksum = (char)(nextchar + 32);
-            char vitroschecksum = (char)pb.PeekByte();
             return kermitchecksum == pb.PeekByte();
         }
 
@@ -353,7 +350,7 @@ namespace prineTia.Translator.VitrosKermit
         {
             PacketBuffer pb = new PacketBuffer(pb_);
             int total = 0;
-            int nextchar = 0; ;
+            int nextchar = 0;
             // Sums every byte in the buffer, so the caller must pass only the length, sequence and
             // data characters, not the start mark or the end byte.
             while (!pb.AtEndOfStream)
@@ -386,10 +383,10 @@ namespace prineTia.Translator.VitrosKermit
             PacketBuffer pb = GetMessage();
             // Each sample record in the file ends with ']', so splitting on it gives one string
             // per sample; the empty piece after the final ']' ends the loop.
-            string[] ss = pb.GetRangeCopyAsString(0, pb.Length).Split(new char[] { ']' });
-            foreach (string s in ss)
+            string[] sampleRecords = pb.GetRangeCopyAsString(0, pb.Length).Split(new char[] { ']' });
+            foreach (string sampleRecord in sampleRecords)
             {
-                if (string.IsNullOrEmpty(s))
+                if (string.IsNullOrEmpty(sampleRecord))
                 {
                     //this is the last one 
                     break;
@@ -402,7 +399,7 @@ namespace prineTia.Translator.VitrosKermit
                 xAstmPatient pt = new xAstmPatient(storage);
                 header.Patients.Add(pt);
 
-                dataPb = new PacketBuffer(PacketEncoding.GetBytes(s), false);
+                dataPb = new PacketBuffer(PacketEncoding.GetBytes(sampleRecord), false);
                 // Fields are read in fixed-width order following m_header: time HHMMSS, date MMDD,
                 // tray, sample, fluid, stat, then mode and dilution. The order of these reads must
                 // match the record layout.
@@ -424,7 +421,7 @@ namespace prineTia.Translator.VitrosKermit
                 dataPb.ReadBytes(m_header["StatFlag"].size); //STAT
                 // A '#' (35) marks an extra cup number byte; otherwise the byte read here is the
                 // cup field itself.
-                if (dataPb.ReadByte() == 35)
+                if (dataPb.ReadByte() == '#')
                 {
                     dataPb.ReadByte(); // CupNo
                 }
@@ -433,9 +430,9 @@ namespace prineTia.Translator.VitrosKermit
                 dataPb.ReadBytes(m_header["Dilution"].size); //Sample Action (dilution);
                 while (!dataPb.AtEndOfStream)
                 {
-                    byte[] lastWord = dataPb.PeekBytes(2);
+                    byte[] nextBytes = dataPb.PeekBytes(2);
                     // '|' ends the test list of a sample.
-                    if (lastWord[0] == '|')
+                    if (nextBytes[0] == '|')
                     {
                         break;
                     }
@@ -457,8 +454,7 @@ namespace prineTia.Translator.VitrosKermit
                     xAstmResult result = new xAstmResult(storage);
                     od.Results.Add(result);
                     od.f03_SpecimenIds.Add(specId);
-                    var ts = new xAstmTestInfo(storage) { c04_TestCode = sTestId };
-                    od.f05_TestIds.Add(ts);
+                    od.f05_TestIds.Add(new xAstmTestInfo(storage) { c04_TestCode = sTestId });
 
                     // Result is a fixed 9-character field, trimmed; the units code that follows is
                     // mapped to a specimen type, with unknown codes treated as serum.
