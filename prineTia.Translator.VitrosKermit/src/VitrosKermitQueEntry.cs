@@ -35,8 +35,8 @@ namespace prineTia.Translator.VitrosKermit
         {
             MessageUid = pb_.ReadGuid();
             ContainerXwmType = pb_.ReadStringWithLen();
-            int s = pb_.ReadInt32();
-            pb=new PacketBuffer(pb_.ReadBytes(s), true);
+            int length = pb_.ReadInt32();
+            pb=new PacketBuffer(pb_.ReadBytes(length), true);
         }
     }
 }
